@@ -1,0 +1,430 @@
+using System;
+using System.Diagnostics;
+using Vortice.Direct3D12;
+using Vortice.Direct3D12.Debug;
+using Vortice.DXGI;
+using Vortice.Direct3D;
+using Vortice.Mathematics;
+using Vortice.D3DCompiler;
+using SharpGen.Runtime;
+using AudioPipeline;
+using AudioTransport;
+using App.Text;
+using static System.Runtime.InteropServices.Marshal;
+using static SharpGen.Runtime.Result;
+
+namespace DXRenderer
+{
+    public partial class DX12Renderer : IRenderer, IDisposable
+    {
+
+        public void OpenSharedTexture(nint sharedHandle)
+        {
+            // Display path: DX11 owns the frame, DX12 displays it. Open DX11's shared handle.
+            statsBuffer = device.OpenSharedHandle<ID3D12Resource>(sharedHandle);
+
+            // Recreate RTV heap for the shared resource
+            statsDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTargetView, 1, DescriptorHeapFlags.None));
+            device.CreateRenderTargetView(statsBuffer, null, statsDescriptorHeap.GetCPUDescriptorHandleForHeapStart());
+
+            DebugLogger.Info(StringTable.SharedTextureOpened());
+        }
+
+        public void RenderToSharedTexture(float time)
+        {
+            // Requires a shared texture and its RTV heap.
+            if (this.statsBuffer == null || this.statsDescriptorHeap == null) return;
+
+            this.deltaSeconds = time - globalTime;
+            this.globalTime = time;
+            // Blocks until the last submitted frame finishes, so the allocator reset below never
+            // discards commands the GPU is still reading.
+            this.WaitForGpu();
+
+            var cmd = this.commandAllocators[this.frameIndex];
+            cmd.Reset();
+            this.commandList.Reset(cmd);
+
+            // Upload latest audio spectrum (written by WriteAudioData)
+            if (this.spectrumDirty)
+            {
+                // One row of 1024 R32 floats read from the start of HistoryResource. RowPitch must
+                // match the stride WriteAudioData used when it wrote the data.
+                var asrc = new TextureCopyLocation(this.HistoryResource, new PlacedSubresourceFootPrint
+                {
+                    Offset = 0, Footprint = new SubresourceFootPrint { Format = Format.R32_Float, Width = 1024, Height = 1, Depth = 1, RowPitch = this.spectrumStride }
+                });
+                // needsResize is false only before the first upload, when scratchBuffer has not
+                // yet been moved to PixelShaderResource. After the copy below it is set true, so
+                // later uploads transition it back to CopyDest first.
+                if (this.needsResize)
+                {
+                    commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+                }
+                // The destination is subresource 0 at offset (0,0,0). A null source box copies the
+                // whole footprint.
+                commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
+                commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+                this.needsResize = true;
+                this.spectrumDirty = false;
+            }
+
+            // ------------------------------------------------------------
+            // The descriptor heap is SHADER_VISIBLE and shared with the present pass.
+            // Every draw below binds this heap and uses explicit descriptor tables.
+            // ------------------------------------------------------------
+            commandList.RSSetViewports(new Viewport(0, 0, this.renderWidth, this.renderHeight));
+            commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, this.renderWidth, this.renderHeight));
+            // Bind the shader-visible heaps
+            commandList.SetGraphicsRootSignature(this.RootSignature);
+            commandList.SetDescriptorHeaps(this.descriptorHeap, this.uiSamplerHeap);
+            commandList.SetGraphicsRootConstantBufferView(0, this.ScratchBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(1, this.OutputBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(2, this.audioBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(3, this.audioBufferAlt.GPUVirtualAddress);
+            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.analysisBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
+            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.analysisReadback.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
+            commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
+            // Descriptor table at the start of the heap
+            var gpuHandle = this.descriptorHeap.GetGPUDescriptorHandleForHeapStart();
+            // Root slot 4 points at the start of the heap for the mode draw. The present pass
+            // later points it two descriptors further in.
+            commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
+
+            // After a mode change, clear renderTargetC once
+            if (this.IsModeDirty)
+            {
+                // renderTargetC rests in PixelShaderResource between passes. It is moved to
+                // RenderTarget only long enough to clear, then returned.
+                commandList.ResourceBarrierTransition(this.renderTargetC, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+                commandList.OMSetRenderTargets(this.uavHeap.GetCPUDescriptorHandleForHeapStart());
+                commandList.ClearRenderTargetView(this.uavHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
+                commandList.ResourceBarrierTransition(this.renderTargetC, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                this.IsModeDirty = false;
+            }
+
+            // Draw the current mode into renderTargetA
+            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+            var currentUavCopyRtv = srvHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ClearRenderTargetView(currentUavCopyRtv, new Color4(0, 0, 0, 1));
+            commandList.OMSetRenderTargets(currentUavCopyRtv);
+            // Guards against an empty mode list or a mode with no compiled pipeline. In that case
+            // renderTargetA stays the cleared black.
+            if (this.ModeNames.Count > 0 && this.Pipelines.TryGetValue(this.ModeNames[this.CurrentIndex], out var pso))
+            {
+                commandList.SetPipelineState(pso);
+                // Four vertices in a triangle-strip topology form one full-screen quad.
+                commandList.DrawInstanced(4, 1, 0, 0);
+            }
+            // Copy renderTargetA → renderTargetC so compositing reads the current frame.
+            commandList.ResourceBarrierTransition(renderTargetC, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+            // CopyResource needs the source in CopySource and the destination in CopyDest, and
+            // both resources must match in size and format.
+            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.CopySource);
+            commandList.CopyResource(renderTargetC, renderTargetA);
+            commandList.ResourceBarrierTransition(renderTargetC, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+            // renderTargetA is returned to RenderTarget so that the later transition from
+            // RenderTarget to PixelShaderResource starts from the right state.
+            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.CopySource, ResourceStates.RenderTarget);
+
+            // Copy each ready color texture into its back buffer.
+            if (this.IsInitialized && ModeNames.Count > 0 && this.ModeNames[this.CurrentIndex] == StringTable.HistoryModeName())
+            {
+                // The history copies run only in the history mode. Six is the fixed count of
+                // colorTextures, backBuffers and ready flags.
+                for (int i = 0; i < 6; i++)
+                {
+                    if (this.bufferReadyFlags[i])
+                    {
+                        commandList.ResourceBarrierTransition(backBuffers[i], ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+                        commandList.ResourceBarrierTransition(colorTextures[i], ResourceStates.PixelShaderResource, ResourceStates.CopySource);
+                        commandList.CopyResource(backBuffers[i], colorTextures[i]);
+                        commandList.ResourceBarrierTransition(backBuffers[i], ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+                        commandList.ResourceBarrierTransition(colorTextures[i], ResourceStates.CopySource, ResourceStates.PixelShaderResource);
+                    }
+                }
+            }
+
+            // Draw the narrow pass into renderTargetB
+            var currentRtv = samplerHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+            commandList.ClearRenderTargetView(currentRtv, new Color4(0, 0, 0, 1));
+            if (this.NarrowPipelineState != null)
+            {
+                commandList.OMSetRenderTargets(currentRtv);
+                commandList.SetPipelineState(this.NarrowPipelineState);
+                commandList.DrawInstanced(4, 1, 0, 0);
+            }
+
+            // Transition output textures back to SRV for the present pass
+            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+            commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+            // Transition the shared output to render target for the present pass.
+            commandList.ResourceBarrierTransition(statsBuffer, ResourceStates.Common, ResourceStates.RenderTarget);
+            var backbufferRtv = statsDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ClearRenderTargetView(backbufferRtv, new Color4(0, 0, 0, 1));
+            commandList.OMSetRenderTargets(backbufferRtv);
+            var presentTable = gpuHandle;
+            // The descriptor handle moves in bytes, so two slots are twice the device's increment;
+            // with a 32-byte increment the table starts 64 bytes into the heap.
+            presentTable += (int)this.descriptorIncrement * 2; // Present bindings start two descriptors into the heap.
+            commandList.SetGraphicsRootDescriptorTable(4, presentTable);
+            if (this.WidePipelineState != null)
+            {
+                commandList.SetPipelineState(this.WidePipelineState);
+                commandList.DrawInstanced(4, 1, 0, 0);
+            }
+            // Returned to Common before the list closes, so the other side sees the expected
+            // state.
+            commandList.ResourceBarrierTransition(statsBuffer, ResourceStates.RenderTarget, ResourceStates.Common);
+
+            commandList.Close();
+            commandQueue.ExecuteCommandList(this.commandList);
+            // Each submission gets a new fence value, which the next WaitForGpu waits on.
+            this.fenceValue++;
+            commandQueue.Signal(this.fence, this.fenceValue);
+            // Two allocators alternate. Because WaitForGpu waits on the latest value, the one
+            // being reset is always idle.
+            this.frameIndex = (this.frameIndex + 1) % 2;
+            this.presentEnabled = false;
+
+            // Latency is measured from gpuTimestamp, which only RenderToVRTexture sets, so on this
+            // path it covers the time since that value was last recorded rather than this call
+            // alone.
+            RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
+            // Exponential moving average with weight 0.1 on the newest sample. The latency is
+            // clamped to 0.1 ms so the rate never divides by zero; at 10 ms latency a prior 60
+            // becomes 60*0.9 + 100*0.1 = 64.
+            targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+        }
+
+        public void RenderToVRTexture(nint destNativePtr, int width, int height, float time)
+        {
+            // A null destination skips the frame entirely, with no GPU work and no timing update.
+            if (destNativePtr == IntPtr.Zero) return;
+
+            gpuTimestamp = frameClock.ElapsedTicks;
+            deltaSeconds = time - globalTime;
+            globalTime = time;
+            WaitForGpu();
+
+            var cmd = commandAllocators[frameIndex];
+            cmd.Reset();
+            commandList.Reset(cmd);
+
+            // Persistent RTV heap for the destination texture, created once.
+            if (!statsReady)
+            {
+                // The heap is created once and reused. Only the RTV inside it is rewritten per
+                // frame.
+                statsSamplerHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription
+                {
+                    DescriptorCount = 1,
+                    Type = DescriptorHeapType.RenderTargetView,
+                    Flags = DescriptorHeapFlags.None
+                });
+                statsReady = true;
+            }
+
+            // The destination is wrapped fresh each call because the pointer can change between
+            // frames, and the finally block below releases the wrapper again.
+            var destCopy = new ID3D12Resource(destNativePtr);
+            try
+            {
+            // The RTV is rewritten every frame into the one persistent slot, since the destination
+            // resource may differ between calls.
+            device.CreateRenderTargetView(destCopy, null, statsSamplerHeap.GetCPUDescriptorHandleForHeapStart());
+
+            // Upload latest audio spectrum
+            if (spectrumDirty)
+            {
+                var asrc = new TextureCopyLocation(HistoryResource, new PlacedSubresourceFootPrint
+                {
+                    Offset = 0, Footprint = new SubresourceFootPrint
+                    {
+                        Format = Format.R32_Float,
+                        Width = 1024, Height = 1, Depth = 1,
+                        RowPitch = spectrumStride
+                    }
+                });
+                if (needsResize)
+                    commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+                commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
+                commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+                needsResize = true;
+                spectrumDirty = false;
+            }
+
+            // Same heap-binding / handle-explicit rules as RenderToSharedTexture.
+            commandList.RSSetViewports(new Viewport(0, 0, width, height));
+            commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, width, height));
+            commandList.SetGraphicsRootSignature(RootSignature);
+            commandList.SetDescriptorHeaps(descriptorHeap, uiSamplerHeap);
+            commandList.SetGraphicsRootConstantBufferView(0, ScratchBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
+            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = analysisBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
+            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = analysisReadback.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
+            commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
+
+            // Draw the current mode into renderTargetA
+            var gpuHandle = descriptorHeap.GetGPUDescriptorHandleForHeapStart();
+            commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
+            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+            var animCompRtv = srvHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ClearRenderTargetView(animCompRtv, new Color4(0, 0, 0, 1));
+            commandList.OMSetRenderTargets(animCompRtv);
+            if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var vr11Pso))
+            {
+                commandList.SetPipelineState(vr11Pso);
+                commandList.DrawInstanced(4, 1, 0, 0);
+            }
+            // Unlike the shared-texture path, this path has no renderTargetC copy, history copy or
+            // narrow pass. renderTargetB is never transitioned here.
+            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+
+            // Present into the destination texture.
+            commandList.ResourceBarrierTransition(destCopy, ResourceStates.Common, ResourceStates.RenderTarget);
+            var presentRtv = statsSamplerHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ClearRenderTargetView(presentRtv, new Color4(0, 0, 0, 1));
+            commandList.OMSetRenderTargets(presentRtv);
+            var presentTable = gpuHandle;
+            presentTable += (int)descriptorIncrement * 2; // Present bindings start two descriptors into the heap.
+            commandList.SetGraphicsRootDescriptorTable(4, presentTable);
+            if (WidePipelineState != null)
+            {
+                commandList.SetPipelineState(WidePipelineState);
+                commandList.DrawInstanced(4, 1, 0, 0);
+            }
+            commandList.ResourceBarrierTransition(destCopy, ResourceStates.RenderTarget, ResourceStates.Common);
+
+            commandList.Close();
+            commandQueue.ExecuteCommandList(commandList);
+            fenceValue++;
+            commandQueue.Signal(fence, fenceValue);
+            frameIndex = (frameIndex + 1) % 2;
+            presentEnabled = false;
+            }
+            finally
+            {
+                // The wrapper is built directly on the caller's pointer and not AddRef'd here.
+                // Looping until the count reaches zero drops every reference this wrapper holds on
+                // each frame.
+                if (destCopy != null) while (ReleaseComObject(destCopy) > 0) { }
+            }
+
+            RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
+            targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+        }
+
+        private void WaitForGpu()
+        {
+            // Wait until the GPU has reached the last signalled fence value
+            if (fence.CompletedValue < (ulong)fenceValue)
+            {
+                // The event is armed before waiting. If the fence has already passed the value,
+                // the event is signalled at once and WaitOne returns.
+                fence.SetEventOnCompletion((ulong)fenceValue, frameSignal);
+                frameSignal.WaitOne();
+            }
+        }
+
+        private void LogDebugMessages(string p)
+        {
+            if (infoQueue == null) return;
+            var prevMessageCount = infoQueue.NumStoredMessages;
+            // Messages are cleared only when some were stored, so an empty queue returns early
+            // with nothing to do.
+            if (prevMessageCount == 0) return;
+
+            for (ulong i = 0; i < prevMessageCount; i++)
+            {
+                var message = infoQueue.GetMessage(i);
+                // Dedup by message ID + description hash
+                if (!this.registeredNames.Add($"{message.Id}|{message.Description?.GetHashCode()}"))
+                    continue;
+                var str = $"{p} [Sev={message.Severity} ID={message.Id} Category={message.Category}] {message.Description?.Trim()}";
+                // Severity values run from Corruption through Error downward, so this comparison
+                // routes Corruption and Error to the error log and the rest to warnings.
+                if (message.Severity <= MessageSeverity.Error)
+                    DebugLogger.Error(str);
+                else
+                    DebugLogger.Warn(str);
+            }
+            // Clearing stops the same messages from being read again on the next call.
+            infoQueue.ClearStoredMessages();
+        }
+
+        public void Dispose()
+        {
+            // Makes Dispose run only once. A second call returns at once.
+            if (isAnalysisRunning) return;
+            isAnalysisRunning = true;
+
+            // The GPU must be idle before any resource it may still reference is released.
+            this.WaitForGpu();
+
+            this.hud?.Dispose();
+            this.commandList?.Dispose();
+            foreach (var allocator in this.commandAllocators) allocator?.Dispose();
+            this.frameSignal.Dispose();
+
+            foreach (var state in this.Pipelines.Values) state.Dispose();
+            foreach (var state in this.pipelines) state.Dispose();
+            this.WidePipelineState?.Dispose();
+            this.RootSignature?.Dispose();
+            this.analysisBuffer?.Dispose();
+            this.analysisReadback?.Dispose();
+            this.ScratchBuffer?.Dispose();
+            this.OutputBuffer?.Dispose();
+            this.audioBuffer?.Dispose();
+            this.audioBufferAlt?.Dispose();
+            this.statsSamplerHeap?.Dispose();
+            this.scratchBuffer?.Dispose();
+            this.HistoryResource?.Dispose();
+            this.renderTargetA?.Dispose();
+            for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
+            this.rootSignature?.Dispose();
+            this.graphicsPipelineState?.Dispose();
+            this.cameraUploadBuffer?.Dispose();
+            this.constantBuffer2?.Dispose();
+            this.commandList2?.Dispose();
+            this.commandAllocator?.Dispose();
+            this.commandQueue2?.Dispose();
+            this.computeFence?.Dispose();
+            this.srvHeap?.Dispose();
+            this.renderTargetB?.Dispose();
+            this.samplerHeap?.Dispose();
+            this.NarrowPipelineState?.Dispose();
+            this.passBuffer?.Dispose();
+            this.postDescriptorHeap?.Dispose();
+            this.TexturedPipelineState?.Dispose();
+            this.indexBuffer?.Dispose();
+            this.DepthPipelineState?.Dispose();
+            this.scratchBuffer2?.Dispose();
+            this.constantBuffer?.Dispose();
+            this.passDescriptorHeap?.Dispose();
+            this.ScenePipelineState?.Dispose();
+            this.OverlayPipelineState?.Dispose();
+            this.PostPipelineState?.Dispose();
+            this.renderTargetC?.Dispose();
+            this.outputBuffer?.Dispose();
+            this.outputBufferAlt?.Dispose();
+            this.BlendPipelineState?.Dispose();
+            this.skiaOverlay?.Dispose();
+            this.rtvHeap?.Dispose();
+            this.descriptorHeap?.Dispose();
+            this.uiSamplerHeap?.Dispose();
+            foreach (var target in this.renderTargets) target?.Dispose();
+            this.statsDescriptorHeap?.Dispose();
+            this.statsBuffer?.Dispose();
+            this.swapChain?.Dispose();
+            this.fence?.Dispose();
+            this.commandQueue?.Dispose();
+            this.device?.Dispose();
+            // The device and factory are released last, after everything created from them.
+            this.dxgiFactory?.Dispose();
+        }
+    }
+}
