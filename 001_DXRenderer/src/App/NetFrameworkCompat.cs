@@ -1,0 +1,50 @@
+// Newer .NET APIs that the code calls and that neither .NET Framework 4.8 nor the Polyfill package
+// has. Each stands under the name the call sites use, so no call site changes.
+
+namespace System.Runtime.Intrinsics.X86
+{
+    // .NET Framework has no hardware intrinsics, so neither instruction set can be used from here.
+    internal static class Avx2
+    {
+        public static bool IsSupported => false;
+    }
+
+    internal static class Avx512F
+    {
+        public static bool IsSupported => false;
+    }
+}
+
+namespace System
+{
+    using System.Diagnostics;
+    using System.Numerics.Tensors;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.InteropServices;
+
+    internal static class NetFrameworkCompat
+    {
+        extension(Environment)
+        {
+            /// <summary>Milliseconds on the monotonic clock; it does not wrap as TickCount does.</summary>
+            public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+        }
+
+        extension(TensorPrimitives)
+        {
+            // The net462 build of System.Numerics.Tensors has Log and Log2 but no Log10.
+            public static void Log10(ReadOnlySpan<float> x, Span<float> destination)
+            {
+                if (destination.Length < x.Length) throw new ArgumentException("Destination is too short.", nameof(destination));
+                for (int i = 0; i < x.Length; i++) destination[i] = MathF.Log10(x[i]);
+            }
+        }
+
+        extension(MemoryMarshal)
+        {
+            // Only for element types without references, as the pointer-based span allows.
+            public static unsafe ReadOnlySpan<T> CreateReadOnlySpan<T>(ref readonly T reference, int length)
+                => new ReadOnlySpan<T>(Unsafe.AsPointer(ref Unsafe.AsRef(in reference)), length);
+        }
+    }
+}
