@@ -47,9 +47,9 @@ public class AdaptiveProfileManager
     /// </summary>
     public void SetContext(string mode, string genre, int section, float currentTime)
     {
-        // _active changes only here, and only when the mode differs from the last one seen. Repeat
-        // calls with the same mode keep the same profile.
-        if (mode != _currentMode)
+        // _active changes only here: on the first call and when the mode differs from the last one
+        // seen. Repeat calls with the same mode keep the same profile.
+        if (_active == null || mode != _currentMode)
         {
             _currentMode = mode;
             _active = GetOrCreateProfile(mode);

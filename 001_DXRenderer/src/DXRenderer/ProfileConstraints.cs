@@ -40,6 +40,9 @@ public class ProfileConstraints
         return this;
     }
 
+    /// <summary>Runs the guards on a snapshot and returns their objections.</summary>
+    public List<string> CheckGuards(ContextSnapshot snapshot) => _guards.Select(g => g(snapshot)).Where(m => m != null).ToList()!;
+
     public bool IsLocked(string key) => _lockedParams.Contains(key);
     public bool IsRelevant(string key) => _relevantParams.Contains(key);
 

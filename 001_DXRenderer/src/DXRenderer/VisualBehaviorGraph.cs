@@ -19,7 +19,7 @@ public class VisualBehaviorGraph
     private string _currentNodeName = DefaultNodeName();
     private float _lastTransitionTime;
     /// <summary>
-    /// Seconds, on the same TickCount/1000 clock used in Tick.
+    /// Seconds, on the same TickCount64/1000 clock used in Tick.
     /// </summary>
     private const float TransitionCooldown = 2.0f;
 
@@ -158,8 +158,8 @@ public class VisualBehaviorGraph
     public List<RenderPassNode> Tick(VisualEvalState state, VisualDirectorBot.MoodPreset mood)
     {
         _mood = mood;
-        // Environment.TickCount is milliseconds since system start, so this gives seconds.
-        float now = Environment.TickCount / 1000f;
+        // Environment.TickCount64 is milliseconds since system start, so this gives seconds.
+        float now = Environment.TickCount64 / 1000f;
 
         // An unknown current name snaps back to the default at once, without waiting for the
         // cooldown or updating the transition time.
