@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Threading;
+
 namespace StageSimWASAPI;
 
 /// <summary>
@@ -44,5 +47,36 @@ public static class QuadBufferedVisuals
         public float MomentaryLUFS, ShortTermLUFS, IntegratedLUFS, THDPercentage, PhaseCorrelationDSP, PeakDbL, PeakDbR, RmsDbL, RmsDbR, CrestFactorDbL, CrestFactorDbR, DspBand0, DspBand1, DspBand2, DspBand3, DspBand4, DspBand5, DspBand6, DspBand7;
         // Stage latencies in milliseconds
         public float LatBufferDwellMs, LatDeinterleaveMs, LatFFTComputeMs, LatTripleDwellMs, LatBrainProcessMs, LatBrainUpdateMs, LatFrameBuildMs, LatRenderMs, LatTotalPipelineMs;
+    }
+
+    /// <summary>
+    /// The four frame slots: the analysis thread writes each frame into the slot after the newest
+    /// and then marks it newest, so a reader copying the newest frame is three frames ahead of the
+    /// writer.
+    /// </summary>
+    public sealed class Slots
+    {
+        private readonly VisualFrame[] frames = new VisualFrame[4];
+        private readonly long[] publishedTicks = new long[4];
+        private long published, taken;
+
+        public void Publish(in VisualFrame frame)
+        {
+            long sequence = published + 1;
+            frames[sequence & 3] = frame;
+            publishedTicks[sequence & 3] = Stopwatch.GetTimestamp();
+            Volatile.Write(ref published, sequence);
+        }
+
+        /// <summary>Copies the newest frame and the time it was published; false when none is new.</summary>
+        public bool TryTakeNewest(out VisualFrame frame, out long ticks)
+        {
+            long sequence = Volatile.Read(ref published);
+            frame = frames[sequence & 3];
+            ticks = publishedTicks[sequence & 3];
+            if (sequence == taken) return false;
+            taken = sequence;
+            return true;
+        }
     }
 }

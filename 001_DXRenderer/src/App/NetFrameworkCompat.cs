@@ -40,6 +40,12 @@ namespace System
             }
         }
 
+        extension(Array)
+        {
+            // .NET 6 added the one-argument form, which clears the whole array.
+            public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        }
+
         extension(MemoryMarshal)
         {
             // Only for element types without references, as the pointer-based span allows.
