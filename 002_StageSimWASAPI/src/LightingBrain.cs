@@ -23,24 +23,24 @@ namespace StageSimWASAPI
         private const int Calm = 0, Build = 1, Drop = 2;
 
         // Per genre from Ambient on: tempo (BPM), bass share, treble share, dynamics, onsets per
-        // second, level.
+        // second, level (0 at -60 dBFS, 1 at 0 dBFS).
         private static readonly float[,] Prototypes =
         {
-            { 80f, .25f, .10f, .30f, 0.5f, .30f },   // Ambient
-            { 100f, .15f, .10f, .70f, 1.5f, .35f },  // Classical
-            { 120f, .20f, .15f, .60f, 3.0f, .45f },  // Jazz
-            { 100f, .20f, .12f, .50f, 2.0f, .45f },  // Folk
-            { 115f, .35f, .15f, .35f, 3.0f, .60f },  // Pop
-            { 125f, .30f, .20f, .40f, 4.0f, .70f },  // Rock
+            { 80f, .25f, .10f, .30f, 0.5f, .50f },   // Ambient
+            { 100f, .15f, .10f, .70f, 1.5f, .55f },  // Classical
+            { 120f, .20f, .15f, .60f, 3.0f, .60f },  // Jazz
+            { 100f, .20f, .12f, .50f, 2.0f, .60f },  // Folk
+            { 115f, .35f, .15f, .35f, 3.0f, .75f },  // Pop
+            { 125f, .30f, .20f, .40f, 4.0f, .78f },  // Rock
             { 160f, .30f, .30f, .25f, 6.0f, .85f },  // Metal
-            { 90f, .50f, .12f, .45f, 3.0f, .65f },   // HipHop
-            { 95f, .45f, .12f, .40f, 2.5f, .55f },   // RnB
-            { 124f, .45f, .15f, .25f, 4.0f, .70f },  // House
-            { 132f, .50f, .18f, .20f, 4.5f, .75f },  // Techno
-            { 138f, .38f, .20f, .20f, 4.0f, .75f },  // Trance
-            { 174f, .45f, .22f, .35f, 6.0f, .80f },  // DrumAndBass
-            { 140f, .60f, .18f, .45f, 3.0f, .80f },  // Dubstep
-            { 75f, .45f, .10f, .45f, 2.5f, .55f },   // Reggae
+            { 90f, .50f, .12f, .45f, 3.0f, .75f },   // HipHop
+            { 95f, .45f, .12f, .40f, 2.5f, .70f },   // RnB
+            { 124f, .45f, .15f, .25f, 4.0f, .78f },  // House
+            { 132f, .50f, .18f, .20f, 4.5f, .80f },  // Techno
+            { 138f, .38f, .20f, .20f, 4.0f, .80f },  // Trance
+            { 174f, .45f, .22f, .35f, 6.0f, .82f },  // DrumAndBass
+            { 140f, .60f, .18f, .45f, 3.0f, .85f },  // Dubstep
+            { 75f, .45f, .10f, .45f, 2.5f, .70f },   // Reggae
         };
 
         private readonly float[] features = new float[6];
@@ -84,6 +84,7 @@ namespace StageSimWASAPI
             float total = 1e-6f;
             foreach (float v in b) total += v;
             float drive = analyzer.Energy * 0.7f + MathUtils.Saturate(b[0] + b[1]) * 0.3f;
+            if (heard == 0f) shortDrive = longDrive = drive;
             float previousShort = shortDrive;
             shortDrive += (drive - shortDrive) * MathUtils.Saturate(dt);
             longDrive += (drive - longDrive) * MathUtils.Saturate(dt / 8f);
@@ -135,28 +136,33 @@ namespace StageSimWASAPI
             for (int i = 1; i < features.Length; i++) features[i] += (now[i] - features[i]) * k;
             if (analyzer.TempoConfidence >= 0.2f) features[0] += (analyzer.Bpm - features[0]) * (features[0] > 0f ? k : 1f);
 
-            float best = float.MaxValue, second = float.MaxValue;
-            Genre bestGenre = Genre.Unknown;
-            for (int g = 0; g < Prototypes.GetLength(0); g++)
+            // Tempo counts once onsets come at least once a second (in octaves: a tempo read at half
+            // or double costs a little, not a genre). Confidence is the best genre's share of
+            // exp(-distance / 0.1) over all genres.
+            var distances = new float[Prototypes.GetLength(0)];
+            int best = 0;
+            for (int g = 0; g < distances.Length; g++)
             {
                 float d = 4f * Sq(features[1] - Prototypes[g, 1]) + 4f * Sq(features[2] - Prototypes[g, 2])
                         + 2f * Sq(features[3] - Prototypes[g, 3]) + 0.05f * Sq(features[4] - Prototypes[g, 4])
                         + 2f * Sq(features[5] - Prototypes[g, 5]);
-                // Tempo in octaves; a tempo read at half or double costs a little, not a genre.
-                if (features[0] > 0f)
+                if (features[0] > 0f && features[4] >= 1f)
                 {
                     float octaves = MathF.Log(features[0] / Prototypes[g, 0]) / MathF.Log(2f);
                     d += 8f * Math.Min(Sq(octaves), Math.Min(Sq(octaves - 1f), Sq(octaves + 1f)) + 0.02f);
                 }
-                if (d < best) { second = best; best = d; bestGenre = (Genre)(g + 1); }
-                else if (d < second) second = d;
+                distances[g] = d;
+                if (d < distances[best]) best = g;
             }
+            float share = 0f;
+            foreach (float d in distances) share += MathF.Exp((distances[best] - d) / 0.1f);
+            Genre bestGenre = (Genre)(best + 1);
 
             candidateTime = bestGenre == candidate ? candidateTime + dt : 0f;
             candidate = bestGenre;
             if (heard >= 3f && candidateTime >= 3f) CurrentGenre = candidate;
             GenreConfidence = CurrentGenre == Genre.Unknown ? 0f
-                : MathUtils.Saturate((second - best) / (second + 0.01f)) * MathUtils.Saturate(heard / 8f) * (CurrentGenre == candidate ? 1f : 0.5f);
+                : MathUtils.Saturate(heard / 8f) * (CurrentGenre == candidate ? 1f / share : 0.5f / share);
         }
 
         // Each section lasts at least 4 s. A drop needs the drive 0.1 above its long-term level, a
