@@ -32,6 +32,7 @@ public class VisualDirectorBot
             return new RenderGraph();
 
         _time += dt;
+        // The frame has no lasers; its effect bursts stand for them.
         var actions = Graph.Tick(new VisualEvalState
         {
             Overall = f.Overall, BeatIntensity = f.BeatIntensity, KickLevel = f.KickLevel, BPM = f.BPM,
