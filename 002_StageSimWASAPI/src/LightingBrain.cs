@@ -137,7 +137,7 @@ namespace StageSimWASAPI
             if (analyzer.TempoConfidence >= 0.2f) features[0] += (analyzer.Bpm - features[0]) * (features[0] > 0f ? k : 1f);
 
             // Tempo counts once onsets come at least once a second (in octaves: a tempo read at half
-            // or double costs a little, not a genre). Confidence is the best genre's share of
+            // or double costs a little, not a genre). Confidence is the current genre's share of
             // exp(-distance / 0.1) over all genres.
             var distances = new float[Prototypes.GetLength(0)];
             int best = 0;
@@ -162,7 +162,7 @@ namespace StageSimWASAPI
             candidate = bestGenre;
             if (heard >= 3f && candidateTime >= 3f) CurrentGenre = candidate;
             GenreConfidence = CurrentGenre == Genre.Unknown ? 0f
-                : MathUtils.Saturate(heard / 8f) * (CurrentGenre == candidate ? 1f / share : 0.5f / share);
+                : MathUtils.Saturate(heard / 8f) * MathF.Exp((distances[best] - distances[(int)CurrentGenre - 1]) / 0.1f) / share;
         }
 
         // Each section lasts at least 4 s. A drop needs the drive 0.1 above its long-term level, a

@@ -45,11 +45,14 @@ public class AdaptiveShaderProfile
     /// </summary>
     public ContextParams GetContext(string genre, int section, float currentTime)
     {
-        _key = (genre, section);
-        if (!_contexts.TryGetValue(_key, out var p))
-            _contexts[_key] = p = _current.Clone();
-        _current = p;
-        return p.Clone();
+        lock (_contexts)
+        {
+            _key = (genre, section);
+            if (!_contexts.TryGetValue(_key, out var p))
+                _contexts[_key] = p = _current.Clone();
+            _current = p;
+            return p.Clone();
+        }
     }
 
     public void UpdateAlignment(float audioEnergy, float visualBrightness, float dt)
@@ -61,9 +64,12 @@ public class AdaptiveShaderProfile
     /// <summary>Moves the intensity against the last alignment error, faster when the vision model is unhappy.</summary>
     public void Tick(float dt)
     {
-        var next = _current.Clone();
-        next.Intensity = Math.Clamp(next.Intensity + _error * LearnRate * (1.5f - Satisfaction) * dt, 0.25f, 4f);
-        Commit(next);
+        lock (_contexts)
+        {
+            var next = _current.Clone();
+            next.Intensity = Math.Clamp(next.Intensity + _error * LearnRate * (1.5f - Satisfaction) * dt, 0.25f, 4f);
+            Commit(next);
+        }
     }
 
     public void ProvideAIFeedback(float satisfaction, float confidence)
@@ -73,17 +79,21 @@ public class AdaptiveShaderProfile
     public void ApplyAISuggestion(ContextParams aiParams, float weight)
     {
         float w = Math.Clamp(weight, 0f, 1f);
-        var next = _current.Clone();
-        next.Brightness += (aiParams.Brightness - next.Brightness) * w;
-        next.Bloom += (aiParams.Bloom - next.Bloom) * w;
-        next.Beam += (aiParams.Beam - next.Beam) * w;
-        next.Ambient += (aiParams.Ambient - next.Ambient) * w;
-        next.Satur += (aiParams.Satur - next.Satur) * w;
-        next.EffectInt += (aiParams.EffectInt - next.EffectInt) * w;
-        next.Intensity += (aiParams.Intensity - next.Intensity) * w;
-        next.Speed += (aiParams.Speed - next.Speed) * w;
-        next.Pulse += (aiParams.Pulse - next.Pulse) * w;
-        Commit(next);
+        // The vision feedback may call from its own thread, so changes are made under the lock.
+        lock (_contexts)
+        {
+            var next = _current.Clone();
+            next.Brightness += (aiParams.Brightness - next.Brightness) * w;
+            next.Bloom += (aiParams.Bloom - next.Bloom) * w;
+            next.Beam += (aiParams.Beam - next.Beam) * w;
+            next.Ambient += (aiParams.Ambient - next.Ambient) * w;
+            next.Satur += (aiParams.Satur - next.Satur) * w;
+            next.EffectInt += (aiParams.EffectInt - next.EffectInt) * w;
+            next.Intensity += (aiParams.Intensity - next.Intensity) * w;
+            next.Speed += (aiParams.Speed - next.Speed) * w;
+            next.Pulse += (aiParams.Pulse - next.Pulse) * w;
+            Commit(next);
+        }
     }
 
     public string GetDebugString()
