@@ -60,7 +60,7 @@ namespace StageSimWASAPI
         public bool TempoBeat { get; private set; }
         public bool KickDetected { get; private set; }
         public float KickLevel { get; private set; }
-        /// <summary>Share of recent grid beats that had a kick on them.</summary>
+        /// <summary>Share of recent kicks that fell on the tempo grid.</summary>
         public float KickConfidence { get; private set; }
         public float BeatIntensity { get; private set; }
         public float BeatAnticipation { get; private set; }
@@ -89,12 +89,22 @@ namespace StageSimWASAPI
 
         public AudioAnalyzer()
         {
-            // Bins between 50 Hz and 5 kHz belong to the pitch class of their centre; others none.
+            // Bins between 200 Hz and 5 kHz belong to the pitch class of their centre; others none
+            // (lower, a bin spans several semitones and drums dominate).
             for (int i = 0; i < Bins; i++)
             {
                 float hz = i * BinHz;
-                pitchClass[i] = hz < 50f || hz > 5000f ? -1 : ((int)Math.Round(12.0 * Math.Log(hz / 261.63, 2)) % 12 + 12) % 12;
+                pitchClass[i] = hz < 200f || hz > 5000f ? -1 : ((int)Math.Round(12.0 * Math.Log(hz / 261.63, 2)) % 12 + 12) % 12;
             }
+        }
+
+        /// <summary>Amplitude of one of the eight bands of a spectrum; a sine at amplitude A reads A.</summary>
+        public static float BandAmplitude(float[] spectrum, int band)
+        {
+            float sum = 0f;
+            int end = Math.Min(Bins, (int)(BandEdgesHz[band + 1] / BinHz));
+            for (int i = (int)(BandEdgesHz[band] / BinHz); i < end; i++) sum += spectrum[i] * spectrum[i];
+            return MathF.Sqrt(sum) / WindowPowerGain;
         }
 
         public void ApplyGpuFeatures(float[] bands8, float centroid, float clarity, float env, float levelEnv, float fluxTotal)
@@ -115,32 +125,27 @@ namespace StageSimWASAPI
             lastTime = time;
             float gain = InputGain;
 
-            for (int b = 0; b < 8; b++)
-            {
-                float sum = 0f;
-                int end = Math.Min(Bins, (int)(BandEdgesHz[b + 1] / BinHz));
-                for (int i = (int)(BandEdgesHz[b] / BinHz); i < end; i++) sum += spectrum[i] * spectrum[i];
-                CpuBands[b] = MathUtils.Saturate(MathF.Sqrt(sum) / WindowPowerGain * gain);
-            }
+            for (int b = 0; b < 8; b++) CpuBands[b] = MathUtils.Saturate(BandAmplitude(spectrum, b) * gain);
 
-            // Centroid, flatness (clarity is its complement), flux and low-band flux over bins 1..
-            float weighted = 0f, total = 0f, logSum = 0f, powerSum = 0f, rise = 0f, lowRise = 0f, lowTotal = 0f;
+            // Centroid (power-weighted, so the window's far side lobes do not pull it up), flatness
+            // (clarity is its complement), flux and low-band flux over bins 1..
+            float weighted = 0f, total = 0f, logSum = 0f, power = 0f, rise = 0f, lowRise = 0f, lowTotal = 0f;
             Array.Clear(chroma, 0, 12);
             for (int i = 1; i < Bins; i++)
             {
                 float m = spectrum[i] * gain;
-                weighted += m * i * BinHz;
+                weighted += m * m * i * BinHz;
                 total += m;
                 logSum += MathF.Log(m * m + 1e-12f);
-                powerSum += m * m + 1e-12f;
+                power += m * m;
                 float up = Math.Max(0f, m - previous[i]);
                 rise += up;
                 if (i <= 8) { lowRise += up; lowTotal += m; }
                 if (pitchClass[i] >= 0) chroma[pitchClass[i]] += m * m;
                 previous[i] = m;
             }
-            CpuSpectralCentroid = total > 1e-6f ? weighted / total : 0f;
-            CpuSpectralClarity = MathUtils.Saturate(1f - MathF.Exp(logSum / (Bins - 1)) / (powerSum / (Bins - 1)));
+            CpuSpectralCentroid = total > 1e-6f ? weighted / power : 0f;
+            CpuSpectralClarity = MathUtils.Saturate(1f - MathF.Exp(logSum / (Bins - 1)) / (power / (Bins - 1) + 1e-12f));
             float flux = rise / Math.Max(total, 0.01f);
             float lowFlux = lowRise / Math.Max(lowTotal, 0.01f);
             CpuSpectralFlux = flux;
@@ -165,20 +170,23 @@ namespace StageSimWASAPI
             if (BeatDetected)
             {
                 lastOnset = time;
-                Tempo.RegisterOnset(time);
                 BeatIntensity = Math.Max(BeatIntensity, MathUtils.Saturate(0.5f + Transient * 0.5f));
             }
             KickDetected = lowFlux > 0.3f && CpuBands[0] + CpuBands[1] > 0.02f && (lastKick < 0f || time - lastKick > 0.15f);
-            if (KickDetected) lastKick = time;
+            // The beat grid locks to kicks, or to any onset while no kick came for 2 s.
+            if (KickDetected || (BeatDetected && (lastKick < 0f || time - lastKick > 2f))) Tempo.RegisterOnset(time);
+            if (KickDetected)
+            {
+                // Kicks within 80 ms of a grid beat count as on the beat.
+                lastKick = time;
+                float offGrid = Math.Min(Math.Abs(time - Tempo.LastBeatTime), Math.Abs(Tempo.NextBeatTime - time));
+                if (Tempo.BeatPeriod > 0f) KickConfidence += ((offGrid < 0.08f ? 1f : 0f) - KickConfidence) * 0.2f;
+            }
             KickLevel = KickDetected ? Math.Max(KickLevel, MathUtils.Saturate(CpuBands[0] + CpuBands[1])) : KickLevel * MathF.Exp(-dt * 8f);
 
             Tempo.RegisterOnsetStrength(flux, time);
             TempoBeat = Tempo.Update(time);
-            if (TempoBeat)
-            {
-                KickConfidence += ((lastKick >= 0f && time - lastKick < 0.08f ? 1f : 0f) - KickConfidence) * 0.2f;
-                BeatIntensity = Math.Max(BeatIntensity, 0.5f + 0.5f * Tempo.Confidence);
-            }
+            if (TempoBeat) BeatIntensity = Math.Max(BeatIntensity, 0.5f + 0.5f * Tempo.Confidence);
             BeatIntensity *= MathF.Exp(-dt * 6f);
             BeatAnticipation = Tempo.BeatPeriod > 0f && Tempo.Confidence >= 0.2f && Tempo.NextBeatTime > 0f
                 ? MathUtils.Saturate(1f - (Tempo.NextBeatTime - time) / Tempo.BeatPeriod) : 0f;

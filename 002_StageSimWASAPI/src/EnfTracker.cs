@@ -86,12 +86,75 @@ namespace StageSimWASAPI
             }
         }
 
+        /// <summary>Samples per measurement: 0.2 s holds a whole number of 50 and 60 Hz cycles, so a
+        /// steady hum keeps its phase from one measurement to the next.</summary>
+        private const int Window = 9_600;
+        private int _count;
+
+        /// <summary>
+        /// Feeds mono samples. Every Window samples the six bins are read out: the stronger
+        /// fundamental picks the grid (Region 1 = 50 Hz, 2 = 60 Hz, 0 = no hum above the floor), its
+        /// phase step between measurements gives the frequency deviation, and the amplitudes,
+        /// harmonics and drift are smoothed.
+        /// </summary>
+        public void Process(ReadOnlySpan<float> samples)
+        {
+            foreach (float x in samples)
+            {
+                for (int k = 0; k < 6; k++)
+                {
+                    double s = x + _cos[k] * _r[k, 0] - _r[k, 1];
+                    _r[k, 1] = _r[k, 0];
+                    _r[k, 0] = s;
+                }
+                if (++_count < Window) continue;
+                _count = 0;
+
+                Span<float> amp = stackalloc float[6];
+                Span<float> phase = stackalloc float[6];
+                for (int k = 0; k < 6; k++)
+                {
+                    double re = _r[k, 0] - _r[k, 1] * _cos2[k], im = _r[k, 1] * _sinB[k];
+                    amp[k] = (float)(2.0 * Math.Sqrt(re * re + im * im) / Window);
+                    phase[k] = (float)Math.Atan2(im, re);
+                    _r[k, 0] = _r[k, 1] = 0.0;
+                }
+                int f = amp[0] >= amp[3] ? 0 : 3;
+                float others = (amp[0] + amp[1] + amp[2] + amp[3] + amp[4] + amp[5] - amp[f]) / 5f;
+
+                // The floor is the mean level of the other five bins: a plain mean over the first
+                // five measurements, then a slow follower. A hum stands at twice the floor or more.
+                _bandEma = _floorReady ? _bandEma + (others - _bandEma) * 0.05f : (_bandEma * _floorCount + others) / (_floorCount + 1);
+                _floorReady = ++_floorCount >= 5;
+                Region = _floorReady && amp[f] > 1e-4f && amp[f] > 2f * _bandEma ? (f == 0 ? 1 : 2) : 0;
+
+                // Phase step over a whole number of cycles is 2*pi*dev*T.
+                float step = phase[f] - _pllPhase;
+                step -= 2f * (float)Math.PI * (float)Math.Round(step / (2.0 * Math.PI));
+                _pllPhase = phase[f];
+                float dev = step / (2f * (float)Math.PI * Window / _fs);
+                float lastFreq = _pllFreq;
+                _pllFreq += (dev - _pllFreq) * 0.3f;
+
+                _ampEma += (amp[f] - _ampEma) * 0.3f;
+                _harmEma += (amp[f + 1] + amp[f + 2] - _harmEma) * 0.3f;
+                _driftEma += (Math.Abs(_pllFreq - lastFreq) - _driftEma) * 0.1f;
+                FreqDevHz = Region != 0 ? _pllFreq : 0f;
+                Amp = _ampEma;
+                HarmAmp = _harmEma;
+                Drift = _driftEma;
+            }
+        }
+
         public void Reset()
         {
             // Clears both recurrence state values of all six bins, 12 doubles in all.
             Array.Clear(_r, 0, _r.Length);
             _floorCount = 0;
             _floorReady = false;
+            _count = 0;
+            _pllPhase = 0f;
+            _pllFreq = 0f;
             FreqDevHz = 0f;
             Amp = 0f;
             Region = 0;

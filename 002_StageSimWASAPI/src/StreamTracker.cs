@@ -58,6 +58,64 @@ namespace StageSimWASAPI
         }
 
         /// <summary>
+        /// Runs one analysis frame: takes the strongest spectral peaks below MaxF0 (spectrum holds
+        /// magnitudes, binHz apart), gives each of the strongest to the stream whose pitch is within
+        /// MatchThreshold Hz, or else to an empty stream, matches it there, then decays all streams.
+        /// </summary>
+        public void Update(float[] spectrum, float binHz, float dt)
+        {
+            Array.Clear(peakValid, 0, MaxPeaks);
+            for (int i = 2; i < spectrum.Length - 1 && i * binHz < MaxF0; i++)
+            {
+                float a = spectrum[i - 1], b = spectrum[i], c = spectrum[i + 1];
+                if (b <= a || b < c || b < 1e-4f) continue;
+                // Keep the MaxPeaks strongest: replace the weakest kept peak.
+                int slot = 0;
+                for (int p = 1; p < MaxPeaks; p++)
+                    if (!peakValid[p] || (peakValid[slot] && peakMag[p] < peakMag[slot])) slot = p;
+                if (peakValid[slot] && peakMag[slot] >= b) continue;
+                // Parabolic interpolation between the neighbouring bins refines the pitch.
+                float denom = a - 2f * b + c;
+                peaks[slot] = (i + (denom != 0f ? 0.5f * (a - c) / denom : 0f)) * binHz;
+                peakMag[slot] = b;
+                peakStream[slot] = -1;
+                peakValid[slot] = true;
+            }
+
+            Span<bool> taken = stackalloc bool[MaxStreams];
+            for (int n = 0; n < MaxStreams; n++)
+            {
+                int best = -1;
+                for (int p = 0; p < MaxPeaks; p++)
+                    if (peakValid[p] && peakStream[p] < 0 && (best < 0 || peakMag[p] > peakMag[best])) best = p;
+                if (best < 0) break;
+                int stream = -1;
+                for (int s = 0; s < MaxStreams; s++)
+                    if (!taken[s] && StreamF0[s] > 0f && Math.Abs(StreamF0[s] - peaks[best]) < MatchThreshold
+                        && (stream < 0 || Math.Abs(StreamF0[s] - peaks[best]) < Math.Abs(StreamF0[stream] - peaks[best]))) stream = s;
+                for (int s = 0; s < MaxStreams && stream < 0; s++)
+                    if (!taken[s] && StreamF0[s] <= 0f) stream = s;
+                peakStream[best] = MaxStreams; // used, matched or not
+                if (stream < 0) continue;
+                taken[stream] = true;
+                peakStream[best] = stream;
+
+                // Harmonicity: share of the other peaks that sit on a whole multiple of this pitch.
+                int others = 0, onHarmonic = 0;
+                for (int p = 0; p < MaxPeaks; p++)
+                {
+                    if (!peakValid[p] || p == best) continue;
+                    others++;
+                    float ratio = peaks[p] / peaks[best];
+                    if (ratio > 1.5f && Math.Abs(ratio - MathF.Round(ratio)) < 0.05f) onHarmonic++;
+                }
+                // A full-scale sine reads about 0.54 here, which makes an onset energy near 1.
+                RunMatching(stream, peaks[best], peakMag[best] * 8f, others > 0 ? onHarmonic / (float)others : 0f, StreamF0[stream] <= 0f, dt);
+            }
+            TickDecay(dt);
+        }
+
+        /// <summary>
         /// The first guess forces an onset even when pitch and energy match the stream.
         /// </summary>
         private void RunMatching(int stream, float peakF0, float peakE, float harm, bool isFirstGuess, float dt)
