@@ -1,0 +1,101 @@
+using System.Net;
+using System.Net.Sockets;
+using MusicBrainServer;
+using StageSimWASAPI;
+using Xunit;
+
+namespace DXRenderer.Tests;
+
+/// <summary>The music brain as the Director HUD and the main loop drive it, against the planning stand-in.</summary>
+public class MusicBrainTests : IDisposable
+{
+    private readonly PlanningServer _server;
+    private readonly MusicBrainAI _brain;
+
+    public MusicBrainTests()
+    {
+        string url = $"http://127.0.0.1:{FreePort()}/";
+        _server = new PlanningServer(url);
+        _server.Start();
+        Environment.SetEnvironmentVariable("MUSICBRAIN_URL", url);
+        _brain = new MusicBrainAI { IntervalMs = 20 };
+        _brain.Start();
+    }
+
+    public void Dispose()
+    {
+        _brain.Dispose();
+        _server.Stop();
+    }
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private static bool WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 250 && !condition(); i++)
+            Thread.Sleep(20);
+        return condition();
+    }
+
+    [Fact]
+    public async Task GoalPlansNumberedStepsAndStatesThatMeetThemAdvanceToGoalDone()
+    {
+        _brain.Enabled = true;
+        await _brain.SetGoalAsync("build to high energy 0.9 and drop");
+        Assert.True(_brain.IsConnected);
+        Assert.Equal(new[] { 1, 2, 3 }, _brain.Plan.Select(s => s.Step));
+        Assert.Equal(new[] { "section in 1,4,7", "energy >= 0.90", "section in 2,5,8" }, _brain.Plan.Select(s => s.DoneWhen));
+
+        // An intro at low energy meets no step: evaluated, not advanced.
+        _brain.SetState(3, "", 0.8f, 0, "", 0.2f);
+        Assert.True(WaitFor(() => _brain.GetLatestEvaluation() != null));
+        Assert.False(_brain.GetLatestEvaluation().StepDone);
+        Assert.Equal(0, _brain.PlanIndex);
+
+        _brain.SetState(3, "", 0.8f, 4, "", 0.5f);
+        Assert.True(WaitFor(() => _brain.PlanIndex == 1));
+        _brain.SetState(3, "", 0.8f, 4, "", 0.95f);
+        Assert.True(WaitFor(() => _brain.PlanIndex == 2));
+        Assert.False(_brain.GetLatestEvaluation().GoalDone);
+        _brain.SetState(3, "", 0.8f, 5, "", 0.95f);
+        Assert.True(WaitFor(() => _brain.PlanIndex == 3));
+        Assert.True(_brain.GetLatestEvaluation().GoalDone);
+        Assert.Equal(3, _brain.PlanCount);
+    }
+
+    [Fact]
+    public async Task TogglingTheBrainOffStopsEvaluations()
+    {
+        await _brain.SetGoalAsync("drop");
+        _brain.Enabled = true;
+        _brain.Enabled = false;
+        _brain.SetState(0, "", 1f, 2, "", 0.9f);
+        Thread.Sleep(300);
+        Assert.Null(_brain.GetLatestEvaluation());
+        Assert.Equal(0, _brain.PlanIndex);
+
+        _brain.Enabled = true;
+        Assert.True(WaitFor(() => _brain.PlanIndex == 1));
+    }
+
+    [Fact]
+    public async Task SetGoalFailsWithAMessageWhenTheServerIsUnreachableOrCannotPlan()
+    {
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => _brain.SetGoalAsync("make it nice"));
+        Assert.Contains("make it nice", error.Message);
+        Assert.Empty(_brain.Plan);
+
+        Environment.SetEnvironmentVariable("MUSICBRAIN_URL", $"http://127.0.0.1:{FreePort()}/");
+        using var offline = new MusicBrainAI();
+        error = await Assert.ThrowsAsync<InvalidOperationException>(() => offline.SetGoalAsync("drop"));
+        Assert.Contains("unreachable", error.Message);
+        Assert.False(offline.IsConnected);
+    }
+}
