@@ -72,6 +72,12 @@ namespace StageSimWASAPI
             }
         }
 
+        /// <summary>
+        /// Keeps the lighting brain's state for the next evaluation; called every frame.
+        /// </summary>
+        public void UpdateBrainState(LightingBrain brain) =>
+            SetState((int)brain.CurrentGenre, brain.GetGenreName(), brain.GenreConfidence, brain.CurrentSection, brain.GetSectionName(), brain.Energy);
+
         internal void SetState(int genre, string genreName, float genreConfidence, int section, string sectionName, float energy)
         {
             lock (_lock)

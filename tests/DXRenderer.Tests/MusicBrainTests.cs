@@ -14,6 +14,7 @@ public class MusicBrainTests : IDisposable
 
     public MusicBrainTests()
     {
+        App.Startup.Initialize();
         string url = $"http://127.0.0.1:{FreePort()}/";
         _server = new PlanningServer(url);
         _server.Start();
@@ -42,6 +43,30 @@ public class MusicBrainTests : IDisposable
         for (int i = 0; i < 250 && !condition(); i++)
             Thread.Sleep(20);
         return condition();
+    }
+
+    [Fact]
+    public async Task TheLightingBrainsSectionsCarryTheGoalThroughToItsEnd()
+    {
+        var lighting = new LightingBrain();
+        _brain.Enabled = true;
+        await _brain.SetGoalAsync("from the intro to silence");
+        _brain.UpdateBrainState(lighting);
+        Assert.True(WaitFor(() => _brain.PlanIndex == 1));
+        Assert.False(_brain.GetLatestEvaluation().GoalDone);
+
+        // Two seconds of silence, as the main loop feeds the lighting brain and the music brain.
+        var analyzer = new AudioAnalyzer();
+        var spectrum = new float[AudioAnalyzer.Bins];
+        var hop = new float[480];
+        for (int i = 1; i <= 200; i++)
+        {
+            analyzer.Process(spectrum, hop, i * 0.01f);
+            lighting.Update(analyzer, 0.01f);
+            _brain.UpdateBrainState(lighting);
+        }
+        Assert.True(WaitFor(() => _brain.PlanIndex == 2));
+        Assert.True(_brain.GetLatestEvaluation().GoalDone);
     }
 
     [Fact]
