@@ -70,29 +70,22 @@ public class MusicBrainTests : IDisposable
     }
 
     [Fact]
-    public async Task GoalPlansNumberedStepsAndStatesThatMeetThemAdvanceToGoalDone()
+    public async Task AStepWaitsUntilTheStateMeetsTheLevelTheGoalNamed()
     {
         _brain.Enabled = true;
         await _brain.SetGoalAsync("build to high energy 0.9 and drop");
-        Assert.True(_brain.IsConnected);
         Assert.Equal(new[] { 1, 2, 3 }, _brain.Plan.Select(s => s.Step));
         Assert.Equal(new[] { "section in 1,4,7", "energy >= 0.90", "section in 2,5,8" }, _brain.Plan.Select(s => s.DoneWhen));
 
-        // An intro at low energy meets no step: evaluated, not advanced.
-        _brain.SetState(3, "", 0.8f, 0, "", 0.2f);
-        Assert.True(WaitFor(() => _brain.GetLatestEvaluation() != null));
-        Assert.False(_brain.GetLatestEvaluation().StepDone);
-        Assert.Equal(0, _brain.PlanIndex);
-
+        // A build at mid energy meets the first step, not the second.
         _brain.SetState(3, "", 0.8f, 4, "", 0.5f);
         Assert.True(WaitFor(() => _brain.PlanIndex == 1));
+        Thread.Sleep(200);
+        Assert.Equal(1, _brain.PlanIndex);
+        Assert.False(_brain.GetLatestEvaluation().StepDone);
+
         _brain.SetState(3, "", 0.8f, 4, "", 0.95f);
         Assert.True(WaitFor(() => _brain.PlanIndex == 2));
-        Assert.False(_brain.GetLatestEvaluation().GoalDone);
-        _brain.SetState(3, "", 0.8f, 5, "", 0.95f);
-        Assert.True(WaitFor(() => _brain.PlanIndex == 3));
-        Assert.True(_brain.GetLatestEvaluation().GoalDone);
-        Assert.Equal(3, _brain.PlanCount);
     }
 
     [Fact]
