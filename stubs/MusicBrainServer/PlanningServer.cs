@@ -117,7 +117,7 @@ namespace MusicBrainServer
 
         /// <summary>
         /// One step per target the goal names, in the goal's order: a section word, a high or low
-        /// word (energy, its level from a number that follows: 0.9, 90 or 90%), "energy N", "genre N".
+        /// word (energy, its level from a number within three words after: 0.9, 90 or 90%), "energy N", "genre N".
         /// </summary>
         public static List<PlanStep> Plan(string goal)
         {
@@ -127,7 +127,7 @@ namespace MusicBrainServer
             {
                 string w = words[i];
                 float? number = null;
-                for (int j = i + 1; j < Math.Min(i + 3, words.Count) && number == null; j++)
+                for (int j = i + 1; j < Math.Min(i + 4, words.Count) && number == null && words[j] != "genre"; j++)
                     if (float.TryParse(words[j], NumberStyles.Float, CultureInfo.InvariantCulture, out float n))
                         number = n > 1f ? n / 100f : n;
                 PlanStep step = null;
