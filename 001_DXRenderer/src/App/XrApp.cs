@@ -130,7 +130,11 @@ namespace App
         FrameBeginType  = 24,
         CompositionLayerType = 25,
         SpaceLocationType     = 26,
-        SwapchainImageAcquireType       = 51
+        SwapchainImageAcquireType       = 51,
+        InstanceCreateType = 1,
+        ReferenceSpaceCreateType = 4,
+        DepthInfoType = 7,
+        ProjectionViewType = 10
     }
 
     

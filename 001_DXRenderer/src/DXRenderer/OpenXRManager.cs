@@ -20,9 +20,9 @@ namespace DXRenderer
         private ulong systemId = 0;
 
         // OpenXR state
-        private App.G sessionState;
+        private App.SessionState sessionState;
 
-        private App.T frameState = default;
+        private App.FrameState frameState = default;
         private bool frameBegun = false;
         private bool initialized = false;
         private int eyeWidth = 0;
@@ -45,7 +45,7 @@ namespace DXRenderer
         /// The poses and fields of view from the latest LocateViews; EndFrame submits these, so it
         /// has to run after LocateViews in the same frame.
         /// </summary>
-        private App.q[] views = new App.q[2];
+        private App.CompositionLayerProjection[] views = new App.CompositionLayerProjection[2];
 
         public bool IsInitialized
         {
@@ -57,14 +57,14 @@ namespace DXRenderer
         {
             // Counts three session states as running, so the flag holds from BeginSession until
             // EndSession.
-            get { return sessionState == App.G.c || sessionState == App.G.C || sessionState == App.G.b; }
+            get { return sessionState == App.SessionState.Synchronized || sessionState == App.SessionState.Visible || sessionState == App.SessionState.Running; }
         }
 
         public bool ShouldRender
         {
             // Reads the render flag the runtime returned in the last WaitFrame; it is false before
             // the first wait.
-            get { return frameState.a != 0; }
+            get { return frameState.ShouldRender != 0; }
         }
 
         public int EyeWidth
@@ -164,14 +164,14 @@ namespace DXRenderer
         private bool IsExtensionSupported(string ext)
         {
             uint count = 0;
-            var result = App.x.a(IntPtr.Zero, 0, ref count, IntPtr.Zero);
+            var result = App.OpenXrNative.EnumerateInstanceExtensionProperties(IntPtr.Zero, 0, ref count, IntPtr.Zero);
             if (result != 0)
             {
                 DebugLogger.Warn(StringTable.kF() + result);
                 return false;
             }
 
-            int size = Marshal.SizeOf<App.y>();
+            int size = Marshal.SizeOf<App.SpaceVelocity>();
             // With a count of zero the buffer is empty, the loops do nothing and the method
             // returns false.
             IntPtr ptr = Marshal.AllocHGlobal((int)(count * size));
@@ -188,7 +188,7 @@ namespace DXRenderer
 
                 // The runtime can lower count here, so the scan only covers the entries it
                 // actually wrote.
-                result = App.x.a(IntPtr.Zero, count, ref count, ptr);
+                result = App.OpenXrNative.EnumerateInstanceExtensionProperties(IntPtr.Zero, count, ref count, ptr);
                 if (result != 0)
                 {
                     DebugLogger.Warn(StringTable.kf() + result);
@@ -220,13 +220,13 @@ namespace DXRenderer
             // with a minor of 0.
             uint loaderVersion = 65536u;
 
-            var loaderInfo = new App.i
+            var loaderInfo = new App.ApplicationInfo
             {
-                A = StringTable.kG(),
-                aqm = 1,
-                a = StringTable.kg(),
-                aqn = 1,
-                B = loaderVersion
+                ApplicationName = StringTable.kG(),
+                ApplicationVersion = 1,
+                EngineName = StringTable.kg(),
+                EngineVersion = 1,
+                ApiVersion = loaderVersion
             };
 
             // The graphics extension is always requested. The depth extension is added only when
@@ -248,19 +248,19 @@ namespace DXRenderer
                     );
                 }
 
-                var instanceInfo = new App.I
+                var instanceInfo = new App.InstanceCreateInfo
                 {
-                    A = App.d.A,  // XR_TYPE_INSTANCE_CREATE_INFO
-                    aqh = IntPtr.Zero,
-                    aqi = 0,
-                    aqj = loaderInfo,
-                    a = 0,  // createFlags (reserved, always 0)
-                    aqk = IntPtr.Zero,
-                    B = (uint)extensions.Length,
-                    aql = extensionsPtr
+                    Type = App.StructureType.InstanceCreateType,
+                    Next = IntPtr.Zero,
+                    CreateFlags = 0,
+                    ApplicationInfo = loaderInfo,
+                    EnabledApiLayerCount = 0,
+                    EnabledApiLayerNames = IntPtr.Zero,
+                    EnabledExtensionCount = (uint)extensions.Length,
+                    EnabledExtensionNames = extensionsPtr
                 };
 
-                var result = App.x.A(ref instanceInfo, out instance);
+                var result = App.OpenXrNative.CreateInstance(ref instanceInfo, out instance);
                 if (result != 0)
                 {
                     DebugLogger.Error(StringTable.kH() + result);
@@ -268,16 +268,16 @@ namespace DXRenderer
                 }
 
                 // Get instance properties
-                var instanceProps = new App.J
+                var instanceProps = new App.InstanceProperties
                 {
-                    A = App.d.a,  // XR_TYPE_INSTANCE_PROPERTIES
-                    aqo = IntPtr.Zero,
-                    aqq = new string('\0', 128)
+                    Type = App.StructureType.InstancePropertiesType,
+                    Next = IntPtr.Zero,
+                    RuntimeName = new string('\0', 128)
                 };
 
                 // The result is ignored because the properties are only logged.
-                App.x.A(instance, ref instanceProps);
-                DebugLogger.Info(StringTable.kh() + instanceProps.aqq?.TrimEnd('\0') + StringTable.kI() + instanceProps.aqp);
+                App.OpenXrNative.GetInstanceProperties(instance, ref instanceProps);
+                DebugLogger.Info(StringTable.kh() + instanceProps.RuntimeName?.TrimEnd('\0') + StringTable.kI() + instanceProps.RuntimeVersion);
 
                 return true;
             }
@@ -294,31 +294,31 @@ namespace DXRenderer
 
         private bool GetSystem()
         {
-            var systemGetInfo = new App.j
+            var systemGetInfo = new App.SystemGetInfoData
             {
-                A = App.d.B,  // XR_TYPE_SYSTEM_GET_INFO
-                aqr = IntPtr.Zero,
-                aqs = App.E.A  // XR_FORM_FACTOR_HEAD_MOUNTED_DISPLAY
+                Type = App.StructureType.SystemGetType,
+                Next = IntPtr.Zero,
+                FormFactor = App.FormFactor.HeadMountedDisplay
             };
 
             // Fails when no head-mounted system is available, for example when no headset is
             // connected.
-            var result = App.x.A(instance, ref systemGetInfo, out systemId);
+            var result = App.OpenXrNative.GetSystem(instance, ref systemGetInfo, out systemId);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.ki() + result);
                 return false;
             }
 
-            var systemProps = new App.K
+            var systemProps = new App.SystemProperties
             {
-                A = App.d.b,  // XR_TYPE_SYSTEM_PROPERTIES
-                aqt = IntPtr.Zero,
-                aqw = new string('\0', 256)
+                Type = App.StructureType.SystemPropertiesType,
+                Next = IntPtr.Zero,
+                SystemName = new string('\0', 256)
             };
 
-            App.x.A(instance, systemId, ref systemProps);
-            DebugLogger.Info(StringTable.kJ() + systemProps.aqw?.TrimEnd('\0') + StringTable.kj() + systemProps.aqx.a + StringTable.kd() + systemProps.aqx.A);
+            App.OpenXrNative.GetSystemProperties(instance, systemId, ref systemProps);
+            DebugLogger.Info(StringTable.kJ() + systemProps.SystemName?.TrimEnd('\0') + StringTable.kj() + systemProps.GraphicsProperties.MaxWidth + StringTable.kd() + systemProps.GraphicsProperties.MaxHeight);
 
             return true;
         }
@@ -326,29 +326,29 @@ namespace DXRenderer
         private bool CreateSession(IntPtr device, IntPtr commandQueue)
         {
             // Marshal the graphics binding to unmanaged memory
-            IntPtr bindingPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.l>());
+            IntPtr bindingPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainImageWaitInfo>());
             try
             {
                 // Use Marshal.StructureToPtr for proper alignment
-                var graphicsBinding = new App.l
+                var graphicsBinding = new App.SwapchainImageWaitInfo
                 {
-                    A = App.d.G,  // XR_TYPE_GRAPHICS_BINDING_D3D12_KHR
-                    aqz = IntPtr.Zero,
-                    a = device,
-                    B = commandQueue
+                    Type = App.StructureType.GraphicsBindingType,
+                    Next = IntPtr.Zero,
+                    Timeout = device,
+                    Reserved = commandQueue
                 };
                 Marshal.StructureToPtr(graphicsBinding, bindingPtr, fDeleteOld: false);
 
-                var createInfo = new App.M
+                var createInfo = new App.SessionCreateInfo
                 {
-                    A = App.d.C,  // XR_TYPE_SESSION_CREATE_INFO
-                    ara = IntPtr.Zero,
-                    arb = 0,  // createFlags (reserved)
-                    arc = systemId,  // XrSystemId systemId (8 bytes, NOT pointer)
-                    a = bindingPtr  // graphics binding pointer
+                    Type = App.StructureType.SessionCreateType,
+                    Next = IntPtr.Zero,
+                    CreateFlags = 0,
+                    SystemId = systemId,
+                    GraphicsBinding = bindingPtr
                 };
 
-                var result = App.x.A(instance, ref createInfo, out session);
+                var result = App.OpenXrNative.CreateSession(instance, ref createInfo, out session);
                 if (result != 0)
                 {
                     DebugLogger.Error(StringTable.kK() + result);
@@ -366,19 +366,19 @@ namespace DXRenderer
         private bool CreateReferenceSpace()
         {
             // Create reference space
-            var spaceCreate = new App.N
+            var spaceCreate = new App.ReferenceSpaceCreateInfo
             {
-                A = App.d.d,  // XR_TYPE_REFERENCE_SPACE_CREATE_INFO
-                arf = IntPtr.Zero,
-                arg = App.F.a,  // XR_REFERENCE_SPACE_TYPE_LOCAL
-                arh = new App.n
+                Type = App.StructureType.ReferenceSpaceCreateType,
+                Next = IntPtr.Zero,
+                ReferenceSpaceType = App.ReferenceSpaceType.Local,
+                PoseInReferenceSpace = new App.Posef
                 {
-                    A = new App.O { A = 0, a = 0, B = 0, b = 1 },
-                    ari = new App.o { A = 0, a = 0, B = 0 }
+                    Orientation = new App.Quaternion2 { X = 0, Y = 0, Z = 0, W = 1 },
+                    Position = new App.Vector3f { X = 0, Y = 0, Z = 0 }
                 }
             };
 
-            var result = App.x.A(session, ref spaceCreate, out space);
+            var result = App.OpenXrNative.CreateReferenceSpace(session, ref spaceCreate, out space);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.kk() + result);
@@ -392,10 +392,10 @@ namespace DXRenderer
         {
             // Get configuration views
             uint viewCount = 0;
-            var result = App.x.A(
+            var result = App.OpenXrNative.EnumerateViewConfigurationViews(
                 instance,
                 systemId,
-                App.e.A,  // XR_VIEW_CONFIGURATION_TYPE_PRIMARY_STEREO
+                App.ViewConfigurationType.PrimaryStereo,
                 0,
                 ref viewCount,
                 IntPtr.Zero
@@ -409,7 +409,7 @@ namespace DXRenderer
                 return false;
             }
 
-            int size = Marshal.SizeOf<App.P>();
+            int size = Marshal.SizeOf<App.ViewConfigurationView>();
             IntPtr ptr = Marshal.AllocHGlobal((int)(viewCount * size));
             try
             {
@@ -421,10 +421,10 @@ namespace DXRenderer
                     );
                 }
 
-                result = App.x.A(
+                result = App.OpenXrNative.EnumerateViewConfigurationViews(
                     instance,
                     systemId,
-                    App.e.A,
+                    App.ViewConfigurationType.PrimaryStereo,
                     viewCount,
                     ref viewCount,
                     ptr
@@ -438,9 +438,9 @@ namespace DXRenderer
 
                 // Only the first view's recommended size is read; both eyes share it for
                 // swapchains and submitted rectangles.
-                var configView = Marshal.PtrToStructure<App.P>(ptr);
-                EyeWidth = (int)configView.ark;
-                EyeHeight = (int)configView.a;
+                var configView = Marshal.PtrToStructure<App.ViewConfigurationView>(ptr);
+                EyeWidth = (int)configView.Layout.RecommendedWidth;
+                EyeHeight = (int)configView.Layout.RecommendedHeight;
             }
             finally
             {
@@ -470,22 +470,22 @@ namespace DXRenderer
 
         private bool CreateSwapchain(int eyeIndex, bool isDepth)
         {
-            var createInfo = new App.p
+            var createInfo = new App.SwapchainCreateInfoExt
             {
-                A = App.d.F,  // XR_TYPE_SWAPCHAIN_CREATE_INFO
-                arl = IntPtr.Zero,
-                arm = 0,
-                a = isDepth ? 2u : 33u,  // usage flags
-                arn = isDepth ? (App.e)40 : (App.e)28,  // DXGI_FORMAT_D32_FLOAT : DXGI_FORMAT_R8G8B8A8_UNORM
-                B = 1,  // faceCount
-                b = (uint)EyeWidth,  // width
-                C = (uint)EyeHeight,  // height
-                c = 1,  // sampleCount
-                D = 1,  // mipCount
-                d = 1  // arraySize
+                Type = App.StructureType.SwapchainCreateType,
+                Next = IntPtr.Zero,
+                CreateFlags = 0,
+                UsageFlags = isDepth ? 2u : 33u,  // usage flags
+                Format = isDepth ? (App.ViewConfigurationType)40 : (App.ViewConfigurationType)28,  // DXGI_FORMAT_D32_FLOAT : DXGI_FORMAT_R8G8B8A8_UNORM
+                SampleCount = 1,
+                Width = (uint)EyeWidth,
+                Height = (uint)EyeHeight,
+                FaceCount = 1,
+                ArraySize = 1,
+                MipCount = 1
             };
 
-            var result = App.x.A(session, ref createInfo, out var swapchainPtr);
+            var result = App.OpenXrNative.CreateSwapchain(session, ref createInfo, out var swapchainPtr);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.kN() + eyeIndex + StringTable.EO() + (isDepth ? StringTable.kO() : StringTable.kn()) + StringTable.ko() + result);
@@ -494,7 +494,7 @@ namespace DXRenderer
 
             // Enumerate images
             uint imageCount = 0;
-            result = App.x.A(
+            result = App.OpenXrNative.EnumerateSwapchainImages(
                 swapchainPtr,
                 0,
                 ref imageCount,
@@ -507,7 +507,7 @@ namespace DXRenderer
                 return false;
             }
 
-            int imageSize = Marshal.SizeOf<App.Q>();
+            int imageSize = Marshal.SizeOf<App.SpaceQueryInfo>();
             IntPtr imagesPtr = Marshal.AllocHGlobal((int)(imageCount * imageSize));
             try
             {
@@ -522,7 +522,7 @@ namespace DXRenderer
 
                 // The same two-call pattern as extension enumeration; every entry's type field
                 // must be set before the second call.
-                result = App.x.A(
+                result = App.OpenXrNative.EnumerateSwapchainImages(
                     swapchainPtr,
                     imageCount,
                     ref imageCount,
@@ -538,10 +538,10 @@ namespace DXRenderer
                 var imagePtrs = new IntPtr[imageCount];
                 for (uint i = 0; i < imageCount; i++)
                 {
-                    var imgStruct = Marshal.PtrToStructure<App.Q>(imagesPtr + (int)(i * imageSize));
+                    var imgStruct = Marshal.PtrToStructure<App.SpaceQueryInfo>(imagesPtr + (int)(i * imageSize));
                     // Only the native texture pointer is kept. The image index from acquire
                     // selects one of these.
-                    imagePtrs[i] = imgStruct.a;
+                    imagePtrs[i] = imgStruct.Space;
                 }
 
                 if (isDepth)
@@ -572,14 +572,14 @@ namespace DXRenderer
         /// </summary>
         public void PollEvents()
         {
-            var evt = new App.X
+            var evt = new App.EventDataBuffer
             {
-                A = App.d.k,  // XR_TYPE_EVENT_DATA_BUFFER
-                asp = IntPtr.Zero,
-                asq = 0
+                Type = App.StructureType.EventDataType,
+                Next = IntPtr.Zero,
+                Varying = 0
             };
 
-            while (App.x.A(instance, ref evt) == 0)
+            while (App.OpenXrNative.PollEvent(instance, ref evt) == 0)
             {
             }
         }
@@ -590,15 +590,15 @@ namespace DXRenderer
         /// </summary>
         public void WaitFrame()
         {
-            frameState = new App.T
+            frameState = new App.FrameState
             {
-                A = App.d.J,  // XR_TYPE_FRAME_STATE
-                asa = IntPtr.Zero
+                Type = App.StructureType.FrameStateType,
+                Next = IntPtr.Zero
             };
 
             // On failure the frame state keeps what the runtime left in it, and the failure is
             // only logged.
-            var result = App.x.A(session, IntPtr.Zero, ref frameState);
+            var result = App.OpenXrNative.WaitFrame(session, IntPtr.Zero, ref frameState);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.kQ() + result);
@@ -607,13 +607,13 @@ namespace DXRenderer
 
         public void BeginFrame()
         {
-            var frameBeginInfo = new App.S
+            var frameBeginInfo = new App.FrameBeginInfo
             {
-                A = App.d.I,  // XR_TYPE_FRAME_BEGIN_INFO
-                arv = IntPtr.Zero
+                Type = App.StructureType.FrameBeginType,
+                Next = IntPtr.Zero
             };
 
-            var result = App.x.A(session, ref frameBeginInfo);
+            var result = App.OpenXrNative.BeginFrame(session, ref frameBeginInfo);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.kq() + result);
@@ -631,18 +631,18 @@ namespace DXRenderer
         /// </summary>
         public EyePose[] LocateViews()
         {
-            var locateInfo = new App.r
+            var locateInfo = new App.ViewLocateInfoExt
             {
-                A = App.d.j,  // XR_TYPE_VIEW_LOCATE_INFO
-                ars = IntPtr.Zero,
-                art = App.e.A,
-                aru = frameState.asb,
-                a = space
+                Type = App.StructureType.ViewLocateType,
+                Next = IntPtr.Zero,
+                ViewConfigurationType = App.ViewConfigurationType.PrimaryStereo,
+                DisplayTime = frameState.PredictedDisplayTime,
+                Space = space
             };
 
             // The array is fixed at two stereo views, and the runtime may lower viewCount.
             uint viewCount = 2;
-            int size = Marshal.SizeOf<App.q>();
+            int size = Marshal.SizeOf<App.CompositionLayerProjection>();
             IntPtr ptr = Marshal.AllocHGlobal((int)viewCount * size);
             try
             {
@@ -654,7 +654,7 @@ namespace DXRenderer
                     );
                 }
 
-                var result = App.x.A(session, ref locateInfo, out App.Y viewState, viewCount, ref viewCount, ptr);
+                var result = App.OpenXrNative.LocateViews(session, ref locateInfo, out App.ViewState viewState, viewCount, ref viewCount, ptr);
                 if (result != 0)
                 {
                     DebugLogger.Error(StringTable.kR() + result);
@@ -665,15 +665,15 @@ namespace DXRenderer
                 for (int i = 0; i < 2; i++)
                 {
                     IntPtr viewPtr = ptr + i * size;
-                    views[i] = Marshal.PtrToStructure<App.q>(viewPtr);
+                    views[i] = Marshal.PtrToStructure<App.CompositionLayerProjection>(viewPtr);
                     eyePoses[i] = new EyePose
                     {
-                        Position = new Vector3(views[i].arq.ari.A, views[i].arq.ari.a, views[i].arq.ari.B),
-                        Orientation = new Quaternion(views[i].arq.A.A, views[i].arq.A.a, views[i].arq.A.B, views[i].arq.A.b),
-                        FovLeft = views[i].arr.A,
-                        FovRight = views[i].arr.a,
-                        FovUp = views[i].arr.B,
-                        FovDown = views[i].arr.b
+                        Position = new Vector3(views[i].Pose.Position.X, views[i].Pose.Position.Y, views[i].Pose.Position.Z),
+                        Orientation = new Quaternion(views[i].Pose.Orientation.X, views[i].Pose.Orientation.Y, views[i].Pose.Orientation.Z, views[i].Pose.Orientation.W),
+                        FovLeft = views[i].Fov.AngleLeft,
+                        FovRight = views[i].Fov.AngleRight,
+                        FovUp = views[i].Fov.AngleUp,
+                        FovDown = views[i].Fov.AngleDown
                     };
                 }
 
@@ -699,7 +699,7 @@ namespace DXRenderer
         /// </summary>
         public IntPtr AcquireColorImage(int eyeIndex)
         {
-            var result = App.x.A(
+            var result = App.OpenXrNative.AcquireSwapchainImage(
                 swapchains[eyeIndex],
                 IntPtr.Zero,
                 out colorImageIndices[eyeIndex]
@@ -711,7 +711,7 @@ namespace DXRenderer
                 return IntPtr.Zero;
             }
 
-            result = App.x.A(swapchains[eyeIndex], IntPtr.Zero);
+            result = App.OpenXrNative.WaitSwapchainImage(swapchains[eyeIndex], IntPtr.Zero);
 
             if (result != 0)
             {
@@ -730,7 +730,7 @@ namespace DXRenderer
             // acquire is kept even if this is called twice.
             if (!swapchainAcquired[eyeIndex]) return;
 
-            var result = App.x.a(swapchains[eyeIndex], IntPtr.Zero);
+            var result = App.OpenXrNative.ReleaseSwapchainImage(swapchains[eyeIndex], IntPtr.Zero);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.ks() + eyeIndex + StringTable.StringResource46() + result);
@@ -748,62 +748,62 @@ namespace DXRenderer
         {
             if (!frameBegun) return;
 
-            int projectionLayerSize = Marshal.SizeOf<App.t>();
+            int projectionLayerSize = Marshal.SizeOf<App.CompositionLayerQuad>();
             IntPtr projectionLayersPtr = Marshal.AllocHGlobal(2 * projectionLayerSize);
             try
             {
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var colorSubImage = new App.U
+                    var colorSubImage = new App.ViewLocateInfo
                     {
-                        A = swapchains[eye],
-                        asg = new App.u
+                        Space = swapchains[eye],
+                        ViewConfigurationType = new App.ViewFov
                         {
-                            A = new App.V { A = 0, a = 0 },
-                            asi = new App.v { A = EyeWidth, a = EyeHeight }
+                            Offset = new App.Offset2Di { X = 0, Y = 0 },
+                            Extent = new App.Extent2Di { Width = EyeWidth, Height = EyeHeight }
                         },
-                        ash = 0
+                        DisplayTime = 0
                     };
-                    IntPtr colorSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.U>());
+                    IntPtr colorSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ViewLocateInfo>());
                     Marshal.StructureToPtr(colorSubImage, colorSubImagePtr, fDeleteOld: false);
 
                     IntPtr depthExtPtr = IntPtr.Zero;
                     if (depthSupported && depthSwapchains[eye] != IntPtr.Zero)
                     {
-                        var depthSubImage = new App.U
+                        var depthSubImage = new App.ViewLocateInfo
                         {
-                            A = depthSwapchains[eye],
-                            asg = new App.u
+                            Space = depthSwapchains[eye],
+                            ViewConfigurationType = new App.ViewFov
                             {
-                                A = new App.V { A = 0, a = 0 },
-                                asi = new App.v { A = EyeWidth, a = EyeHeight }
+                                Offset = new App.Offset2Di { X = 0, Y = 0 },
+                                Extent = new App.Extent2Di { Width = EyeWidth, Height = EyeHeight }
                             },
-                            ash = 0
+                            DisplayTime = 0
                         };
-                        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.U>());
+                        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ViewLocateInfo>());
                         Marshal.StructureToPtr(depthSubImage, ptr, fDeleteOld: false);
 
-                        var depthExt = new App.w
+                        var depthExt = new App.ActionSpaceCreateInfo
                         {
-                            A = App.d.h,
-                            asm = IntPtr.Zero,
-                            a = ptr,
-                            asn = 1.0f,
-                            aso = 0.0f,
-                            B = 0.1f,
-                            b = 100.0f
+                            Type = App.StructureType.DepthInfoType,
+                            Next = IntPtr.Zero,
+                            Action = ptr,
+                            PoseX = 1.0f,
+                            PoseY = 0.0f,
+                            PositionZ = 0.1f,
+                            PositionW = 100.0f
                         };
-                        depthExtPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.w>());
+                        depthExtPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ActionSpaceCreateInfo>());
                         Marshal.StructureToPtr(depthExt, depthExtPtr, fDeleteOld: false);
                     }
 
-                    var projLayer = new App.t
+                    var projLayer = new App.CompositionLayerQuad
                     {
-                        A = App.d.H,
-                        asd = depthExtPtr,
-                        ase = views[eye].arq,
-                        asf = views[eye].arr,
-                        a = colorSubImagePtr
+                        Type = App.StructureType.ProjectionViewType,
+                        Next = depthExtPtr,
+                        Pose = views[eye].Pose,
+                        Fov = views[eye].Fov,
+                        Space = colorSubImagePtr
                     };
 
                     Marshal.StructureToPtr(projLayer,
@@ -811,19 +811,19 @@ namespace DXRenderer
                         fDeleteOld: false);
                 }
 
-                var frameEndInfo = new App.W
+                var frameEndInfo = new App.SystemGetInfo
                 {
-                    A = App.d.g,  // XR_TYPE_FRAME_END_INFO
-                    asj = IntPtr.Zero,
-                    ask = 2,
-                    a = space,
-                    asl = 2,
-                    B = projectionLayersPtr
+                    Type = App.StructureType.CompositionLayerType,
+                    Next = IntPtr.Zero,
+                    FormFactor = 2,
+                    ViewConfigurationType = space,
+                    ReservedPadding = 2,
+                    NextUnused = projectionLayersPtr
                 };
 
                 // The frame end structure is passed through a one-element pointer array that the
                 // submit structure refers to.
-                IntPtr frameEndInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.W>());
+                IntPtr frameEndInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SystemGetInfo>());
                 try
                 {
                     Marshal.StructureToPtr(frameEndInfo, frameEndInfoPtr, fDeleteOld: false);
@@ -833,17 +833,17 @@ namespace DXRenderer
 
                     try
                     {
-                        var submitInfo = new App.s
+                        var submitInfo = new App.FrameEndInfo
                         {
-                            A = App.d.i,  // XR_TYPE_SUBMIT_FRAME_INFO
-                            arw = IntPtr.Zero,
-                            arx = frameState.asb,
-                            ary = App.f.A,
-                            arz = 1,
-                            a = arrayPtr
+                            Type = App.StructureType.FrameEndType,
+                            Next = IntPtr.Zero,
+                            DisplayTime = frameState.PredictedDisplayTime,
+                            EnvironmentBlendMode = App.EnvironmentBlendMode.Opaque,
+                            LayerCount = 1,
+                            Layers = arrayPtr
                         };
 
-                        var result = App.x.A(session, ref submitInfo);
+                        var result = App.OpenXrNative.EndFrame(session, ref submitInfo);
                         if (result != 0)
                         {
                             DebugLogger.Error(StringTable.kT() + result);
@@ -864,13 +864,13 @@ namespace DXRenderer
                 // the depth struct itself.
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var layer = Marshal.PtrToStructure<App.t>(projectionLayersPtr + eye * projectionLayerSize);
-                    if (layer.a != IntPtr.Zero) Marshal.FreeHGlobal(layer.a);
-                    if (layer.asd != IntPtr.Zero)
+                    var layer = Marshal.PtrToStructure<App.CompositionLayerQuad>(projectionLayersPtr + eye * projectionLayerSize);
+                    if (layer.Space != IntPtr.Zero) Marshal.FreeHGlobal(layer.Space);
+                    if (layer.Next != IntPtr.Zero)
                     {
-                        var depthLayer = Marshal.PtrToStructure<App.w>(layer.asd);
-                        if (depthLayer.a != IntPtr.Zero) Marshal.FreeHGlobal(depthLayer.a);
-                        Marshal.FreeHGlobal(layer.asd);
+                        var depthLayer = Marshal.PtrToStructure<App.ActionSpaceCreateInfo>(layer.Next);
+                        if (depthLayer.Action != IntPtr.Zero) Marshal.FreeHGlobal(depthLayer.Action);
+                        Marshal.FreeHGlobal(layer.Next);
                     }
                 }
             }
@@ -886,14 +886,14 @@ namespace DXRenderer
         {
             if (session == IntPtr.Zero) return false;
 
-            var beginInfo = new App.m
+            var beginInfo = new App.SessionBeginInfo
             {
-                A = App.d.c,  // XR_TYPE_SESSION_BEGIN_INFO
-                ard = IntPtr.Zero,
-                are = App.e.A  // XR_VIEW_CONFIGURATION_TYPE_PRIMARY_STEREO
+                Type = App.StructureType.SessionBeginType,
+                Next = IntPtr.Zero,
+                ViewConfigurationType = App.ViewConfigurationType.PrimaryStereo
             };
 
-            var result = App.x.A(session, ref beginInfo);
+            var result = App.OpenXrNative.BeginSession(session, ref beginInfo);
             if (result != 0)
             {
                 DebugLogger.Error(StringTable.kt() + result);
@@ -901,7 +901,7 @@ namespace DXRenderer
             }
 
             // The state is set here directly, since PollEvents does not track state changes.
-            sessionState = App.G.b;  // XR_SESSION_STATE_RUNNING
+            sessionState = App.SessionState.Running;
             DebugLogger.Info(StringTable.kU());
             return true;
         }
@@ -910,10 +910,10 @@ namespace DXRenderer
         {
             if (session != IntPtr.Zero)
             {
-                App.x.B(session);
+                App.OpenXrNative.EndSession(session);
                 // The result of ending the session is not checked; the state is set to stopping
                 // either way, which makes IsSessionRunning false.
-                sessionState = App.G.D;  // XR_SESSION_STATE_STOPPING
+                sessionState = App.SessionState.Stopping;
             }
         }
 
@@ -925,12 +925,12 @@ namespace DXRenderer
         {
             for (int i = 0; i < 2; i++)
             {
-                if (swapchains[i] != IntPtr.Zero) { App.x.C(swapchains[i]); swapchains[i] = IntPtr.Zero; }
-                if (depthSwapchains[i] != IntPtr.Zero) { App.x.C(depthSwapchains[i]); depthSwapchains[i] = IntPtr.Zero; }
+                if (swapchains[i] != IntPtr.Zero) { App.OpenXrNative.DestroySwapchain(swapchains[i]); swapchains[i] = IntPtr.Zero; }
+                if (depthSwapchains[i] != IntPtr.Zero) { App.OpenXrNative.DestroySwapchain(depthSwapchains[i]); depthSwapchains[i] = IntPtr.Zero; }
             }
-            if (space != IntPtr.Zero) { App.x.b(space); space = IntPtr.Zero; }
-            if (session != IntPtr.Zero) { App.x.a(session); session = IntPtr.Zero; }
-            if (instance != IntPtr.Zero) { App.x.A(instance); instance = IntPtr.Zero; }
+            if (space != IntPtr.Zero) { App.OpenXrNative.DestroySpace(space); space = IntPtr.Zero; }
+            if (session != IntPtr.Zero) { App.OpenXrNative.DestroySession(session); session = IntPtr.Zero; }
+            if (instance != IntPtr.Zero) { App.OpenXrNative.DestroyInstance(instance); instance = IntPtr.Zero; }
             IsInitialized = false;
         }
     }
