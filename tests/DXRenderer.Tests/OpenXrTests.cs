@@ -15,7 +15,10 @@ public class OpenXrTests
 
     public OpenXrTests() => App.Startup.Initialize();
 
-    /// <summary>The runtime failures OpenXRManager logged while <paramref name="run"/> ran.</summary>
+    /// <summary>
+    /// The runtime failures OpenXRManager logged while <paramref name="run"/> ran: with the blank
+    /// string table such a line holds only the eye index, if any, and the result code.
+    /// </summary>
     private static string[] LoggedRuntimeErrors(Action run)
     {
         string log = Path.Combine(DebugLogger.LogDirectory, "rendering.log");
@@ -23,7 +26,7 @@ public class OpenXrTests
         run();
         using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
         reader.BaseStream.Seek(start, SeekOrigin.Begin);
-        return reader.ReadToEnd().Split('\n').Where(l => Regex.IsMatch(l, @"\[ERROR\] .*(Code\d+|\d{6,})\s*$")).ToArray();
+        return reader.ReadToEnd().Split('\n').Where(l => Regex.IsMatch(l.Trim(), @"\[ERROR\] \d?(Code\d+|\d{9,10})$")).ToArray();
     }
 
     [Fact]
