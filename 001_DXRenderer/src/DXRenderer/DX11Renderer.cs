@@ -74,7 +74,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         }
         """;
 
-    private static readonly string s_hudPixelShaderHlsl = """
+    internal static readonly string s_hudPixelShaderHlsl = """
         Texture2D HudTexture : register(t7);
         SamplerState LinearSampler : register(s0);
         float4 main(float4 pos : SV_POSITION, float2 uv : TEXCOORD0) : SV_TARGET {

@@ -130,7 +130,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         var pw = GenSettings.PackForGPU();
         // Copies only the first 16 floats, so a packed array shorter than 16 would throw and any
         // extra values are dropped.
-        Marshal.Copy(pw, 0, act, 16);
+        Marshal.Copy(pw, 0, cameraUploadPointer, 16);
 
         // Upload graph blend weights
         var gw = GenSettings.PackGraphWeightsForGPU();

@@ -555,6 +555,66 @@ namespace DXRenderer
         /// </summary>
         float currentFps = 60f;
 
+        // Members the partial files use. Where the older declarations above are what the
+        // IRenderer-facing properties read, these names point at them.
+        List<string> ModeNames => availableModes;
+        int CurrentIndex { get => currentMode; set => currentMode = value; }
+        readonly Dictionary<string, string> ModeTitles = new Dictionary<string, string>();
+        readonly Dictionary<string, ID3D12PipelineState> Pipelines = new Dictionary<string, ID3D12PipelineState>();
+        readonly List<ID3D12PipelineState> pipelines = new List<ID3D12PipelineState>();
+        int renderWidth => windowWidth;
+        int renderHeight => windowHeight;
+        bool headless => _headless;
+        bool DxrSupported { get => supportsDXR; set => supportsDXR = value; }
+        bool isFenceReady { get => supportsMeshShaders; set => supportsMeshShaders = value; }
+        bool VrsSupported { get => supportsVRS; set => supportsVRS = value; }
+        bool isCommandAllocatorReady { get => supportsWorkGraphs; set => supportsWorkGraphs = value; }
+        ID3D12PipelineState? analysisPipeline { get => analysisPipelineState; set => analysisPipelineState = value; }
+        ID3D12InfoQueue? infoQueue { get => _infoQueue; set => _infoQueue = value; }
+        HashSet<string> registeredNames => loggedMessages;
+        System.Threading.AutoResetEvent frameSignal => fenceEvent;
+        bool[] bufferReadyFlags => bufferInitialized;
+        static System.Reflection.Assembly agu => executingAssembly;
+        static byte[]? LoadManifestResource(string name) => GetResourceData(name);
+        bool IsVerboseLogging() => VerboseLogging;
+        PipelineValidator? Validator;
+        byte[]? shaderBytecode;
+        QuadBufferedVisuals.VisualFrame currentFrame;
+        AudioUBO audioData;
+        BrainExtUBO brainExtData;
+
+        static IDxcCompiler3? DxcCompiler;
+        static IDxcUtils? DxcUtils;
+        static IDxcIncludeHandler? IncludeHandler;
+        static bool CompilerInitAttempted;
+        static string? ShaderDirectory;
+
+        ID3D12Resource? renderTargetA, renderTargetB, renderTargetC, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
+            ScratchBuffer, OutputBuffer, audioBufferAlt, indexBuffer, HistoryResource, analysisBuffer, analysisReadback, cameraUploadBuffer,
+            constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, statsBuffer;
+        readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
+        readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
+        ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, statsDescriptorHeap, statsSamplerHeap;
+        ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
+            ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
+        ID3D12RootSignature? RootSignature;
+        ID3D12CommandQueue? commandQueue2;
+        ID3D12CommandAllocator? commandAllocator;
+        ID3D12GraphicsCommandList6? commandList2;
+        nint audioAltPointer, audioBufferPointer, indexBufferPointer, outputPointer, pongPointer, cameraUploadPointer, constantBufferPointer,
+            brainExtPtr, analysisPtr, constantUploadPointer;
+        uint descriptorIncrement, spectrumStride, outputStride;
+        int raytracingTier, frameTimeCounter, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
+        long gpuTimestamp;
+        float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, attackRate, fov, smoothedLevel;
+        float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
+        bool IsReady, IsInitialized, IsModeDirty, fluxEnabled, hudVisible2, hudDetailsVisible, debugLayerActive, wasInitialized, analysisDirty,
+            analysisEnabled, spectrumDirty, needsResize, usesAudioInput, isResizing, isDisposed, isAnalysisRunning, presentEnabled, gpuReady,
+            audioReady, statsReady;
+        readonly float[] bandValues = new float[16], bandWeights = new float[12];
+        Vector3 headPosition;
+        Quaternion headRotation;
+
         #endregion
 
         #region Constructor
