@@ -20,13 +20,13 @@ namespace Vortice.DXGI
         };
     }
 
-    [Flags] public enum AdapterFlags { None = 0, Remote = 1, Software = 2 }
-    public enum GpuPreference { Unspecified, MinimumPower, HighPerformance }
+    [Flags] public enum AdapterFlags { None = 0, Software = 2 }
+    public enum GpuPreference { HighPerformance = 2 }
     [Flags] public enum PresentFlags { None = 0 }
-    public enum Scaling { Stretch, None, AspectRatioStretch }
-    public enum SwapEffect { Discard = 0, Sequential = 1, FlipSequential = 3, FlipDiscard = 4 }
-    [Flags] public enum Usage { ShaderInput = 0x10, RenderTargetOutput = 0x20 }
-    [Flags] public enum WindowAssociationFlags { None = 0, IgnoreAll = 1, IgnoreAltEnter = 2, IgnorePrintScreen = 4 }
+    public enum Scaling { Stretch }
+    public enum SwapEffect { FlipDiscard = 4 }
+    [Flags] public enum Usage { RenderTargetOutput = 0x20 }
+    [Flags] public enum WindowAssociationFlags { IgnoreAltEnter = 2 }
 
     public struct SampleDescription
     {
@@ -46,7 +46,6 @@ namespace Vortice.DXGI
 
     public struct AdapterDescription1
     {
-        public string Description;
         public AdapterFlags Flags;
     }
 
@@ -64,7 +63,7 @@ namespace Vortice.DXGI
 
     public class IDXGIAdapter1 : IDXGIAdapter
     {
-        public AdapterDescription1 Description1 => new AdapterDescription1 { Description = "stand-in adapter", Flags = AdapterFlags.None };
+        public AdapterDescription1 Description1 => new AdapterDescription1 { Flags = AdapterFlags.None };
     }
 
     public class IDXGIDevice : IDXGIObject

@@ -10,19 +10,19 @@ using Vortice.Mathematics;
 
 namespace Vortice.Direct3D11
 {
-    [Flags] public enum BindFlags { None = 0, VertexBuffer = 1, IndexBuffer = 2, ConstantBuffer = 4, ShaderResource = 8, RenderTarget = 32 }
+    [Flags] public enum BindFlags { VertexBuffer = 1, ConstantBuffer = 4, ShaderResource = 8 }
     public enum Blend { Zero = 1, One = 2, SourceAlpha = 5, InverseSourceAlpha = 6 }
     public enum BlendOperation { Add = 1 }
     [Flags] public enum ColorWriteEnable : byte { All = 15 }
-    [Flags] public enum CpuAccessFlags { None = 0, Write = 0x10000, Read = 0x20000 }
-    public enum CullMode { None = 1, Front = 2, Back = 3 }
+    [Flags] public enum CpuAccessFlags { Write = 0x10000 }
+    public enum CullMode { None = 1 }
     [Flags] public enum DeviceCreationFlags { None = 0, Debug = 2 }
-    public enum FillMode { Wireframe = 2, Solid = 3 }
-    public enum Filter { MinMagMipPoint = 0, MinMagLinearMipPoint = 0x14, MinMagMipLinear = 0x15 }
+    public enum FillMode { Solid = 3 }
+    public enum Filter { MinMagLinearMipPoint = 0x14, MinMagMipLinear = 0x15 }
     [Flags] public enum MapFlags { None = 0 }
-    public enum MapMode { Read = 1, Write = 2, ReadWrite = 3, WriteDiscard = 4 }
-    public enum ResourceUsage { Default, Immutable, Dynamic, Staging }
-    public enum TextureAddressMode { Wrap = 1, Mirror = 2, Clamp = 3 }
+    public enum MapMode { WriteDiscard = 4 }
+    public enum ResourceUsage { Default = 0, Dynamic = 2 }
+    public enum TextureAddressMode { Wrap = 1, Clamp = 3 }
 
     public struct BufferDescription
     {
@@ -81,7 +81,7 @@ namespace Vortice.Direct3D11
     public struct MappedSubresource
     {
         public IntPtr DataPointer;
-        public uint RowPitch, DepthPitch;
+        public uint RowPitch;
     }
 
     public class ID3D11DeviceChild : ComObject { }
@@ -181,9 +181,9 @@ namespace Vortice.Direct3D11
 
 namespace Vortice.Direct3D11.Debug
 {
-    public enum MessageCategory { ApplicationDefined, Miscellaneous }
-    public enum MessageId { Unknown }
-    public enum MessageSeverity { Corruption, Error, Warning, Info, Message }
+    public enum MessageCategory { }
+    public enum MessageId { }
+    public enum MessageSeverity { Error = 1 }
 
     public struct Message
     {

@@ -15,29 +15,29 @@ namespace Vortice.Direct3D12
     public enum Blend { Zero = 1, One = 2, SourceAlpha = 5, InverseSourceAlpha = 6 }
     public enum BlendOperation { Add = 1 }
     [Flags] public enum ColorWriteEnable : byte { All = 15 }
-    public enum CommandListType { Direct = 0, Bundle = 1, Compute = 2, Copy = 3 }
+    public enum CommandListType { Direct = 0, Compute = 2 }
     [Flags] public enum CommandQueueFlags { None = 0 }
-    public enum ComparisonFunction { Never = 1, Less = 2, Equal = 3, LessEqual = 4, Always = 8 }
-    public enum ConservativeRasterizationMode { Off, On }
-    public enum CullMode { None = 1, Front = 2, Back = 3 }
-    public enum DepthWriteMask { Zero, All }
+    public enum ComparisonFunction { Never = 1, LessEqual = 4 }
+    public enum ConservativeRasterizationMode { }
+    public enum CullMode { None = 1 }
+    public enum DepthWriteMask { All = 1 }
     [Flags] public enum DescriptorHeapFlags { None = 0, ShaderVisible = 1 }
-    public enum DescriptorHeapType { ConstantBufferViewShaderResourceViewUnorderedAccessView, Sampler, RenderTarget, RenderTargetView = RenderTarget, DepthStencil }
+    public enum DescriptorHeapType { ConstantBufferViewShaderResourceViewUnorderedAccessView, Sampler, RenderTarget, RenderTargetView = RenderTarget }
     [Flags] public enum DescriptorRangeFlags { None = 0, DataVolatile = 2 }
-    public enum DescriptorRangeType { ShaderResourceView, UnorderedAccessView, ConstantBufferView, Sampler }
+    public enum DescriptorRangeType { ShaderResourceView, UnorderedAccessView }
     public enum Feature { Options5 = 27, Options6 = 30, Options7 = 32, Options21 = 51 }
     [Flags] public enum FenceFlags { None = 0 }
-    public enum FillMode { Wireframe = 2, Solid = 3 }
-    public enum Filter { MinMagMipPoint = 0, MinMagLinearMipPoint = 0x14, MinMagMipLinear = 0x15 }
+    public enum FillMode { Solid = 3 }
+    public enum Filter { MinMagLinearMipPoint = 0x14, MinMagMipLinear = 0x15 }
     public enum HeapType { Default = 1, Upload = 2, Readback = 3 }
-    public enum InputClassification { PerVertexData, PerInstanceData }
-    public enum LogicOperation { Clear, Set, Copy, Noop = 4 }
+    public enum InputClassification { PerVertexData }
+    public enum LogicOperation { }
     [Flags] public enum MapFlags { None = 0 }
-    public enum MeshShaderTier { NotSupported = 0, Tier1 = 10 }
+    public enum MeshShaderTier { NotSupported = 0 }
     [Flags] public enum PipelineStateFlags { None = 0 }
-    public enum PrimitiveTopologyType { Undefined, Point, Line, Triangle, Patch }
-    public enum RaytracingTier { NotSupported = 0, Tier1_0 = 10, Tier1_1 = 11 }
-    [Flags] public enum ResourceFlags { None = 0, AllowRenderTarget = 1, AllowDepthStencil = 2, AllowUnorderedAccess = 4 }
+    public enum PrimitiveTopologyType { Triangle = 3 }
+    public enum RaytracingTier { NotSupported = 0 }
+    [Flags] public enum ResourceFlags { None = 0, AllowRenderTarget = 1, AllowUnorderedAccess = 4 }
     [Flags]
     public enum ResourceStates
     {
@@ -45,17 +45,17 @@ namespace Vortice.Direct3D12
         CopyDest = 0x400, CopySource = 0x800, GenericRead = 0xAC3,
     }
     [Flags] public enum RootDescriptorFlags { None = 0 }
-    public enum RootParameterType { DescriptorTable, Constants32Bits, ConstantBufferView, ShaderResourceView, UnorderedAccessView }
+    public enum RootParameterType { DescriptorTable = 0, ConstantBufferView = 2 }
     [Flags] public enum RootSignatureFlags { None = 0, AllowInputAssemblerInputLayout = 1 }
     public enum ShaderComponentMapping { Default = 0x1688 }
-    public enum ShaderResourceViewDimension { Unknown, Buffer, Texture2D = 4 }
-    public enum ShaderVisibility { All, Vertex, Hull, Domain, Geometry, Pixel }
-    public enum StaticBorderColor { TransparentBlack, OpaqueBlack, OpaqueWhite }
-    public enum StencilOperation { Keep = 1 }
-    public enum TextureAddressMode { Wrap = 1, Mirror = 2, Clamp = 3 }
-    public enum UnorderedAccessViewDimension { Unknown, Buffer, Texture2D = 4 }
-    public enum VariableShadingRateTier { NotSupported, Tier1, Tier2 }
-    public enum WorkGraphsTier { NotSupported = 0, Tier1_0 = 10 }
+    public enum ShaderResourceViewDimension { Buffer = 1 }
+    public enum ShaderVisibility { All = 0, Pixel = 5 }
+    public enum StaticBorderColor { OpaqueWhite = 2 }
+    public enum StencilOperation { }
+    public enum TextureAddressMode { Wrap = 1, Clamp = 3 }
+    public enum UnorderedAccessViewDimension { Buffer = 1 }
+    public enum VariableShadingRateTier { NotSupported }
+    public enum WorkGraphsTier { NotSupported = 0 }
 
     /// <summary>Named by a using static directive; it has no members.</summary>
     public static class Direct3D12 { }
@@ -319,8 +319,8 @@ namespace Vortice.Direct3D12
         public IntPtr SubObjectStream;
     }
 
-    public struct BufferShaderResourceView { public ulong FirstElement; public uint NumElements, StructureByteStride; }
-    public struct BufferUnorderedAccessView { public ulong FirstElement; public uint NumElements, StructureByteStride; }
+    public struct BufferShaderResourceView { public uint NumElements, StructureByteStride; }
+    public struct BufferUnorderedAccessView { public uint NumElements, StructureByteStride; }
 
     public struct ShaderResourceViewDescription
     {
@@ -337,14 +337,14 @@ namespace Vortice.Direct3D12
         public BufferUnorderedAccessView Buffer;
     }
 
-    public struct RenderTargetViewDescription { public Format Format; }
+    public struct RenderTargetViewDescription { }
 
     public struct IndexBufferView { public ulong BufferLocation; public uint SizeInBytes; public Format Format; }
     public struct VertexBufferView { public ulong BufferLocation; public uint SizeInBytes, StrideInBytes; }
 
     public struct SubresourceFootPrint { public Format Format; public uint Width, Height, Depth, RowPitch; }
     public struct PlacedSubresourceFootPrint { public ulong Offset; public SubresourceFootPrint Footprint; }
-    public struct Box { public uint Left, Top, Front, Right, Bottom, Back; }
+    public struct Box { }
 
     public struct TextureCopyLocation
     {
@@ -355,7 +355,7 @@ namespace Vortice.Direct3D12
         public TextureCopyLocation(ID3D12Resource resource, uint subresourceIndex) { Resource = resource; PlacedFootprint = default; SubresourceIndex = subresourceIndex; }
     }
 
-    public struct ProgramIdentifier { public ulong OpaqueData0, OpaqueData1, OpaqueData2, OpaqueData3; }
+    public struct ProgramIdentifier { }
 
     public class ID3D12Object : ComObject { public string Name { get; set; } }
     public class ID3D12DeviceChild : ID3D12Object { }
@@ -486,9 +486,9 @@ namespace Vortice.Direct3D12
 
 namespace Vortice.Direct3D12.Debug
 {
-    public enum MessageCategory { ApplicationDefined, Miscellaneous }
-    public enum MessageId { Unknown }
-    public enum MessageSeverity { Corruption, Error, Warning, Info, Message }
+    public enum MessageCategory { }
+    public enum MessageId { }
+    public enum MessageSeverity { Error = 1 }
 
     public struct Message
     {

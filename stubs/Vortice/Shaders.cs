@@ -6,9 +6,9 @@ using SharpGen.Runtime;
 
 namespace Vortice.Direct3D
 {
-    public enum DriverType { Unknown, Hardware, Reference, Null, Software, Warp }
-    public enum FeatureLevel { Level_11_0 = 0xb000, Level_11_1 = 0xb100, Level_12_0 = 0xc000, Level_12_1 = 0xc100, Level_12_2 = 0xc200 }
-    public enum PrimitiveTopology { Undefined = 0, PointList = 1, LineList = 2, LineStrip = 3, TriangleList = 4, TriangleStrip = 5 }
+    public enum DriverType { Hardware = 1 }
+    public enum FeatureLevel { Level_11_0 = 0xb000, Level_11_1 = 0xb100, Level_12_0 = 0xc000, Level_12_2 = 0xc200 }
+    public enum PrimitiveTopology { TriangleStrip = 5 }
 }
 
 namespace Vortice.D3DCompiler

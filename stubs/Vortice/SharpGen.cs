@@ -105,7 +105,7 @@ namespace Vortice.Mathematics
 
     public struct Viewport
     {
-        public float X, Y, Width, Height, MinDepth, MaxDepth;
-        public Viewport(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; MinDepth = 0; MaxDepth = 1; }
+        public float X, Y, Width, Height;
+        public Viewport(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; }
     }
 }
