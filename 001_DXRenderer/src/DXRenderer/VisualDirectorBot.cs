@@ -18,6 +18,8 @@ public class VisualDirectorBot
     public string CurrentModeName { get; set; } = string.Empty;
     public string CurrentGenre { get; set; } = string.Empty;
     public AdaptiveProfileManager AdaptiveProfiles { get; } = new();
+    /// <summary>Its generated behaviour graphs replace the director's graph.</summary>
+    public OllamaVisionFeedback? VisionFeedback { get; set; }
 
     internal VisualBehaviorGraph Graph { get; set; } = VisualBehaviorGraph.CreateDefault();
     private float _time, _hue, _observeTimer;
@@ -32,6 +34,8 @@ public class VisualDirectorBot
             return new RenderGraph();
 
         _time += dt;
+        if (VisionFeedback?.TakeGeneratedGraph() is { } generated)
+            Graph = generated;
         var actions = Graph.Tick(new VisualEvalState
         {
             Overall = f.Overall, BeatIntensity = f.BeatIntensity, KickLevel = f.KickLevel, BPM = f.BPM,
