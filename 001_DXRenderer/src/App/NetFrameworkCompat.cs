@@ -21,6 +21,7 @@ namespace System
     using System.Numerics.Tensors;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
+    using System.Windows.Forms;
 
     internal static class NetFrameworkCompat
     {
@@ -44,6 +45,12 @@ namespace System
         {
             // .NET 6 added the one-argument form, which clears the whole array.
             public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+        }
+
+        extension(TextBox box)
+        {
+            // Neither .NET Framework's nor Mono's TextBox draws a placeholder, so the hint is dropped.
+            public string PlaceholderText { get => string.Empty; set { } }
         }
 
         extension(MemoryMarshal)

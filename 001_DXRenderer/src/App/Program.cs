@@ -9,7 +9,7 @@ using DXRenderer;
 using DXRenderer.Hal;
 using DXRenderer.Hal.Backends;
 using StageSimWASAPI;
-using StageSimWASAPI.QuadBufferedVisuals;
+using static StageSimWASAPI.QuadBufferedVisuals;
 
 namespace App;
 
