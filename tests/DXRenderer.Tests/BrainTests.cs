@@ -6,8 +6,10 @@ using static StageSimWASAPI.QuadBufferedVisuals;
 namespace DXRenderer.Tests;
 
 /// <summary>
-/// LightingBrain on music played through the analyzer as the audio bridge feeds it (a 2048-sample
-/// spectrum every 960-sample hop), then the director, the smoother and the rules under them.
+/// LightingBrain on music played through the analyzer as the audio bridge feeds it (a Hamming-
+/// windowed 2048-sample spectrum every 960-sample hop; an FFT of its own, since FFTProvider's
+/// static buffers are the bridge's, whose tests may run meanwhile), then the director, the
+/// smoother and the rules under them.
 /// </summary>
 public class BrainTests
 {
@@ -20,7 +22,8 @@ public class BrainTests
     {
         public readonly AudioAnalyzer Analyzer = new();
         public readonly LightingBrain Brain = new();
-        private readonly float[] history = new float[2048], spectrum = new float[2048], bins = new float[1024], hop = new float[Hop];
+        private readonly float[] history = new float[2048], windowed = new float[2048], bins = new float[1024], hop = new float[Hop];
+        private readonly StageSimWASAPI.DSP.FFT fft = new(2048);
         private readonly Random noise = new(7);
         private long n;
 
@@ -31,8 +34,8 @@ public class BrainTests
                 for (int i = 0; i < Hop; i++) hop[i] = signal(n++ / (double)Rate, noise);
                 Array.Copy(history, Hop, history, 0, history.Length - Hop);
                 Array.Copy(hop, 0, history, history.Length - Hop, Hop);
-                FFTProvider.ComputeMagnitudeSpectrum(history, spectrum, spectrum.Length);
-                Array.Copy(spectrum, bins, bins.Length);
+                for (int i = 0; i < history.Length; i++) windowed[i] = history[i] * (float)(0.54 - 0.46 * Math.Cos(2 * Math.PI * i / 2047));
+                fft.Process(windowed, bins);
                 Analyzer.Process(bins, hop, n / (float)Rate);
                 Brain.Update(Analyzer, Hop / (float)Rate);
                 afterHop?.Invoke(Brain);
