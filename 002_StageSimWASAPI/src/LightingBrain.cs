@@ -70,7 +70,8 @@ namespace StageSimWASAPI
             StringTable.StringResource183(), StringTable.StringResource184(), StringTable.StringResource185()
         }[CurrentSection];
 
-        /// <summary>What the vision model saw (each 0..1); it counts while it keeps coming.</summary>
+        /// <summary>What the vision model saw (each 0..1); it counts while it keeps coming. Energy and
+        /// complexity weigh in (Update); mood and colour balance have no rule here.</summary>
         public void UpdateVisionFeedback(float energy, float mood, float colorBalance, float complexity)
         {
             visionAge = 0f;
