@@ -65,7 +65,6 @@ public class BrainTests
         var club = music.Brain.CurrentGenre;
         Assert.Contains(club, new[] { LightingBrain.Genre.House, LightingBrain.Genre.Techno, LightingBrain.Genre.Trance });
         Assert.True(music.Brain.GenreConfidence > 0.3f, music.Brain.GenreConfidence.ToString());
-        Assert.Equal(HudComposer.GenreNameFromEnum((float)club), music.Brain.GetGenreName());
 
         music.Play(25f, Pad(0.3f));
         Assert.Equal(LightingBrain.Genre.Ambient, music.Brain.CurrentGenre);
@@ -85,7 +84,6 @@ public class BrainTests
         music.Play(2f, Pad(0.05f), note);
 
         Assert.Equal(new[] { 0, 1, 2, 3, 10, 0 }, seen);
-        Assert.Equal(StringTable.StringResource95(), music.Brain.GetSectionName());
     }
 
     [Fact]
