@@ -32,12 +32,12 @@ public class VisualDirectorBot
             return new RenderGraph();
 
         _time += dt;
-        // The frame has no lasers; its effect bursts stand for them.
         var actions = Graph.Tick(new VisualEvalState
         {
             Overall = f.Overall, BeatIntensity = f.BeatIntensity, KickLevel = f.KickLevel, BPM = f.BPM,
             Section = f.Section, SectionConfidence = f.SectionConfidence, BeatAnticipation = f.BeatAnticipation,
             Transient = f.Transient, SpectralClarity = f.SpectralClarity, MotionPersistence = f.MotionPersistence,
+            // The frame has no lasers; its effect bursts stand for them.
             PhraseBeat = f.PhraseBeat, BeamsActive = f.BeamsActive > 0, LasersActive = f.TriggerEffectBurst > 0.5f,
         }, Mood);
         AdaptiveProfiles.SetContext(CurrentModeName, CurrentGenre, f.Section, _time);
