@@ -87,7 +87,7 @@ public class RendererTests : IDisposable
     public void RegisterRuntimeModeListsTheGeneratedModeByNameAndTitle()
     {
         using var r = CreateDx12();
-        string name = "rt" + Guid.NewGuid().ToString("N"), title = "Title " + name;
+        string name = "RendererTestsRuntime", title = "Renderer tests runtime";
         int count = r.ModeCount;
         Assert.False(r.RegisterRuntimeMode(name));   // nothing generated yet
         Assert.Equal(count, r.ModeCount);
@@ -120,7 +120,7 @@ public class RendererTests : IDisposable
         // The built-in modes share the generative mode's (blank) name: nothing to reload.
         Assert.False(r.ReloadCurrentModeShader());
 
-        string name = "f5" + Guid.NewGuid().ToString("N");
+        string name = "RendererTestsReload";
         string file = GenerateMode(name);
         Assert.True(r.RegisterRuntimeMode(name));
         r.SetMode(name);
