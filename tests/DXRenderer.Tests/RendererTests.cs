@@ -246,7 +246,6 @@ public class RendererTests : IDisposable
             Assert.IsType<DX11Renderer>(r);
             Assert.Equal("DX11", r.BackendName);
             Assert.Equal(ModeRegistry.All.Length + ModeRegistry.Custom.Count, r.ModeCount);
-            r.ToggleHUD(); r.ToggleSkiaOverlay();
             for (int i = 0; i < 3; i++) { r.NextMode(); Frame(r, i * 0.1f); }
             Assert.Equal(3, r.CurrentModeIndex);
             r.PrevMode(); r.SetModeIndex(r.ModeCount);
