@@ -1,5 +1,6 @@
-// Stand-in for the Direct3D bindings (SharpGen.Runtime base types) on a machine without a GPU:
-// every object gets a non-zero handle, results report success unless a stand-in setting refuses.
+// Stand-in for the Direct3D bindings (SharpGen.Runtime base types, RawRect, Vortice.Mathematics) on
+// a machine without a GPU: every object gets a non-zero handle, and results report success unless
+// the stand-in setting refuses.
 using System;
 using System.Threading;
 
