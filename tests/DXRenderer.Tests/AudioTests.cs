@@ -117,4 +117,144 @@ public class AudioTests
         Assert.Equal(0f, frame.PhaseCorrelationDSP);
         Assert.All(bridge.GetRightSpectrum(), v => Assert.Equal(0f, v));
     }
+
+    // ---- The rules underneath ----
+
+    private static float[] Tone(float hz, float amplitude, int count, float harmonic3 = 0f)
+        => Enumerable.Range(0, count).Select(i => Sine(i, hz, amplitude) + Sine(i, 3 * hz, harmonic3)).ToArray();
+
+    private static float PeakDb(float[] block, int from) => 20f * (float)Math.Log10(block.Skip(from).Max(Math.Abs));
+
+    [Fact]
+    public void GateOpensAboveItsOpenThresholdAndClosesBelowItsThreshold()
+    {
+        // Closes below -40 dB, opens above -34 dB, 20 dB of attenuation when closed.
+        var gate = new Gate(thresholdDb: -40f, openThresholdDb: 6f, attackMs: 1f, releaseMs: 5f, rangeDb: -20f);
+        gate.Prepare(Rate, 4800);
+        float[] Run(float db)
+        {
+            var input = Tone(1000f, (float)Math.Pow(10, db / 20), 4800);
+            var output = new float[input.Length];
+            gate.Process(input, output);
+            return output;
+        }
+        Assert.InRange(PeakDb(Run(-37f), 2400), -57.5f, -56.5f);  // between the thresholds, closed: stays closed
+        Assert.InRange(PeakDb(Run(-30f), 2400), -30.5f, -29.5f);  // above the open threshold: opens
+        Assert.InRange(PeakDb(Run(-37f), 2400), -37.5f, -36.5f);  // between the thresholds, open: stays open
+        Assert.InRange(PeakDb(Run(-45f), 2400), -65.5f, -64.5f);  // below the threshold: closes
+    }
+
+    [Fact]
+    public void CompressorReducesOnlyAboveItsThresholdByItsRatio()
+    {
+        var compressor = new Compressor(thresholdDb: -20f, ratio: 4f, attackMs: 0.05f, releaseMs: 500f, makeupGainDb: 2f, kneeDb: 0f);
+        compressor.Prepare(Rate, 9600);
+        var quiet = Tone(1000f, 0.05f, 9600);              // -26 dB: below the threshold
+        var output = new float[quiet.Length];
+        compressor.Process(quiet, output);
+        Assert.InRange(PeakDb(output, 4800), -24.2f, -23.8f); // only the 2 dB makeup
+        var loud = Tone(1000f, 0.4f, 9600);                // -8 dB: 12 dB over, 3 dB through
+        compressor.Process(loud, output);
+        Assert.InRange(PeakDb(output, 4800), -15.5f, -14.5f); // -20 + 3 + 2
+    }
+
+    [Fact]
+    public void TempoNeedsARegularPulseForConfidenceAndOnsetsToPlaceBeats()
+    {
+        TempoTracker Feed(Func<int, float> strength, bool onsets)
+        {
+            var tracker = new TempoTracker();
+            for (int hop = 1; hop <= 400; hop++) // 8 s at 50 hops a second
+            {
+                float t = hop * 0.02f, s = strength(hop);
+                tracker.RegisterOnsetStrength(s, t);
+                if (onsets && hop % 25 == 0) tracker.RegisterOnset(t);
+                tracker.Update(t);
+            }
+            return tracker;
+        }
+        var pulse = Feed(hop => hop % 25 == 0 ? 1f : 0f, onsets: true); // every 0.5 s: 120 BPM
+        Assert.InRange(pulse.BPM, 118f, 122f);
+        Assert.True(pulse.Confidence >= 0.2f);
+        Assert.InRange(pulse.BeatCount, 8, 14);
+        var unanchored = Feed(hop => hop % 25 == 0 ? 1f : 0f, onsets: false);
+        Assert.True(unanchored.Confidence >= 0.2f);
+        Assert.Equal(0, unanchored.BeatCount);
+        var silent = Feed(hop => 0f, onsets: true);
+        Assert.Equal(0f, silent.Confidence);
+        Assert.Equal(0f, silent.BPM);
+        Assert.Equal(0, silent.BeatCount);
+    }
+
+    [Fact]
+    public void StreamTrackerFollowsPitchesAndHarmonicityAndClearsFadedStreams()
+    {
+        var tracker = new StreamTracker();
+        var spectrum = new float[1024];
+        void Peak(float hz, float magnitude)
+        {
+            int bin = (int)Math.Round(hz / AudioAnalyzer.BinHz);
+            spectrum[bin] = magnitude;
+            spectrum[bin - 1] = spectrum[bin + 1] = magnitude * 0.4f;
+        }
+        Peak(234.375f, 0.3f);                  // bin 10, with harmonics at bins 20 and 30
+        Peak(468.75f, 0.1f);
+        Peak(703.125f, 0.05f);
+        Peak(3000f, 0.2f);                     // a separate pitch
+        for (int i = 0; i < 50; i++) tracker.Update(spectrum, AudioAnalyzer.BinHz, 0.02f);
+        int low = Array.FindIndex(tracker.StreamF0, f => Math.Abs(f - 234.375f) < 2f);
+        int high = Array.FindIndex(tracker.StreamF0, f => Math.Abs(f - 3000f) < 12f);
+        Assert.True(low >= 0 && high >= 0, string.Join(", ", tracker.StreamF0));
+        Assert.InRange(tracker.StreamHarm[low], 0.6f, 0.7f);   // two of the three other peaks are its harmonics
+        Assert.True(tracker.StreamStab[low] > 0.5f);
+        Assert.True(tracker.StreamEnergy[low] > tracker.StreamEnergy[high]);
+
+        Array.Clear(spectrum, 0, spectrum.Length);
+        for (int i = 0; i < 100; i++) tracker.Update(spectrum, AudioAnalyzer.BinHz, 0.02f);
+        Assert.Equal(0, tracker.ActiveStreams);
+    }
+
+    [Fact]
+    public void EnfTrackerFindsTheMainsGridAndItsDeviation()
+    {
+        EnfTracker Hum(float hz)
+        {
+            var enf = new EnfTracker();
+            var noise = new Random(3);
+            var block = Enumerable.Range(0, Rate * 3).Select(i => Sine(i, hz, 0.01f) + Sine(i, 2 * hz, 0.002f) + (float)(noise.NextDouble() - 0.5) * 0.001f).ToArray();
+            enf.Process(block);
+            return enf;
+        }
+        var europe = Hum(50f);
+        Assert.Equal(1, europe.Region);
+        Assert.InRange(europe.Amp, 0.008f, 0.011f);
+        Assert.InRange(europe.HarmAmp, 0.0015f, 0.0025f);
+        Assert.InRange(europe.FreqDevHz, -0.02f, 0.02f);
+        var america = Hum(60.5f);
+        Assert.Equal(2, america.Region);
+        Assert.InRange(america.FreqDevHz, 0.4f, 0.6f);
+        var none = new EnfTracker();
+        none.Process(new float[Rate * 2]);
+        Assert.Equal(0, none.Region);
+    }
+
+    [Fact]
+    public void MetersReadLoudnessAndDistortionOfASine()
+    {
+        // BS.1770: a 1 kHz sine peaking at -20 dBFS in both channels reads about -20 LUFS.
+        var loudness = new LoudnessMeter();
+        var sine = Tone(1000f, 0.1f, Rate);
+        for (int hop = 0; hop < 50; hop++) loudness.Process(sine.AsSpan(hop * 960, 960), sine.AsSpan(hop * 960, 960));
+        Assert.InRange(loudness.Momentary, -20.5f, -19.5f);
+        var silence = new float[960];
+        for (int hop = 0; hop < 50; hop++) loudness.Process(silence, silence);
+        Assert.Equal(-70f, loudness.Momentary);
+        Assert.InRange(loudness.Integrated, -21f, -19.5f); // the silent windows stay out of the integrated value
+
+        // A 937.5 Hz sine (bin 40 of 2048) with a third harmonic at a tenth of it: 10 % THD.
+        var thd = new THDMeter(2048);
+        thd.Prepare(Rate, 2048);
+        thd.Process(Tone(937.5f, 0.5f, 2048, harmonic3: 0.05f), Span<float>.Empty);
+        Assert.InRange(thd.THDPercentage, 9.5f, 10.5f);
+    }
 }
