@@ -12,7 +12,7 @@ namespace NAudio.Wave
     public class WasapiLoopbackCapture : IWaveIn
     {
         /// <summary>The setting that names the WAV file to play as the captured mix.</summary>
-        public const string WavSetting = "STAGESIM_CAPTURE_WAV";
+        private const string WavSetting = "STAGESIM_CAPTURE_WAV";
 
         private Thread thread;
         private volatile bool recording;

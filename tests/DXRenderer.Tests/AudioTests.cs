@@ -14,6 +14,8 @@ namespace DXRenderer.Tests;
 public class AudioTests
 {
     private const int Rate = 48000;
+    /// <summary>The capture setting: the WAV file the loopback capture plays as the system's mix.</summary>
+    private const string CaptureWav = "STAGESIM_CAPTURE_WAV";
 
     public AudioTests() => App.Startup.Initialize();
 
@@ -36,7 +38,7 @@ public class AudioTests
     /// <summary>Plays the file (or silence for null) through a started bridge, polling every 20 ms.</summary>
     private static (VisualFrame frame, AudioBridge bridge) Run(string wav, float seconds)
     {
-        Environment.SetEnvironmentVariable(WasapiLoopbackCapture.WavSetting, wav);
+        Environment.SetEnvironmentVariable(CaptureWav, wav);
         var bridge = new AudioBridge();
         bridge.Start();
         try
@@ -52,7 +54,7 @@ public class AudioTests
         finally
         {
             bridge.Stop();
-            Environment.SetEnvironmentVariable(WasapiLoopbackCapture.WavSetting, null);
+            Environment.SetEnvironmentVariable(CaptureWav, null);
         }
     }
 
