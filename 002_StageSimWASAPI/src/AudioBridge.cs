@@ -212,7 +212,8 @@ namespace StageSimWASAPI
         // Rule state for the frame's section, look and profile.
         private float fastEnergy, slowEnergy, sectionTime, transientAverage, lastBeatShown = -1f, lastBurst = -1f, lastSectionChange = -1f;
         private float burstIntensity;
-        private int section, drops, burstType, frames;
+        private int section, drops, burstType, frames, pendingSection;
+        private float pendingTime;
         private readonly float[] profile = new float[12];
 
         private static bool IsDrop(int s) => s == 2 || s == 5 || s == 8;
@@ -269,7 +270,7 @@ namespace StageSimWASAPI
             // before the first); each holds at least 2 s. Silence is section 10.
             // Both start as running means, so the first seconds are not read as a build.
             frames++;
-            fastEnergy += (a.Energy - fastEnergy) * Math.Max(dt * 1f, 1f / frames);
+            fastEnergy += (a.Energy - fastEnergy) * Math.Max(dt * 3f, 1f / frames);
             slowEnergy += (a.Energy - slowEnergy) * Math.Max(dt * 0.1f, 1f / frames);
             sectionTime += dt;
             // Energy is a dB scale, so 0.1 is 6 dB.
@@ -279,21 +280,25 @@ namespace StageSimWASAPI
             else if (section == 10) next = drops == 0 ? 0 : drops == 1 ? 3 : 6;
             else if (sectionTime > 2f)
             {
-                if (rise > 0.08f && fastEnergy > 0.5f)
-                {
-                    if (!IsDrop(section)) drops++;
-                    next = drops <= 1 ? 2 : drops == 2 ? 5 : 8;
-                }
+                int dropNumber = IsDrop(section) ? drops : drops + 1;
+                if (rise > 0.08f && fastEnergy > 0.5f) next = dropNumber <= 1 ? 2 : dropNumber == 2 ? 5 : 8;
                 else if (rise > 0.03f && !IsDrop(section)) next = drops == 0 ? 1 : drops == 1 ? 4 : 7;
                 else if (rise < -0.08f) next = drops == 0 ? 0 : drops >= 3 ? 9 : drops == 1 ? 3 : 6;
             }
-            if (next != section)
+            // A new section must be called for 0.5 s running (silence at once), so a jump in level
+            // that passes through the build range on its way up becomes a drop.
+            pendingTime = next == pendingSection ? pendingTime + dt : 0f;
+            pendingSection = next;
+            bool enteredDrop = false;
+            if (next != section && (next == 10 || pendingTime >= 0.5f))
             {
+                enteredDrop = IsDrop(next) && !IsDrop(section);
+                if (enteredDrop) drops++;
                 section = next;
                 sectionTime = 0f;
                 lastSectionChange = time;
             }
-            bool changedNow = lastSectionChange >= 0f && time - lastSectionChange < 0.1f;
+            bool changedRecently = lastSectionChange >= 0f && time - lastSectionChange < 0.1f;
             int category = section == 1 || section == 4 || section == 7 ? 1 : IsDrop(section) ? 2 : section == 3 || section == 6 ? 3 : 0;
             f.Section = section;
             f.SectionConfidence = section == 10 ? 1f : MathUtils.Saturate(Math.Abs(rise) * 12f) * MathUtils.Saturate(sectionTime / 4f);
@@ -319,10 +324,10 @@ namespace StageSimWASAPI
 
             // Bursts: on entering a drop (type 3), or on a strong onset at most once a second, typed by
             // where the energy sits (0 low, 1 mid, 2 high).
-            if ((changedNow && IsDrop(section) && time == lastSectionChange) || (a.BeatDetected && a.Transient > 0.7f && (lastBurst < 0f || time - lastBurst > 1f)))
+            if (enteredDrop || (a.BeatDetected && a.Transient > 0.7f && (lastBurst < 0f || time - lastBurst > 1f)))
             {
                 lastBurst = time;
-                burstType = time == lastSectionChange ? 3 : lowShare >= highShare && lowShare > 0.5f ? 0 : highShare > 0.4f ? 2 : 1;
+                burstType = enteredDrop ? 3 : lowShare >= highShare && lowShare > 0.5f ? 0 : highShare > 0.4f ? 2 : 1;
                 burstIntensity = MathUtils.Saturate(0.2f + a.Transient);
             }
             bool burst = lastBurst >= 0f && time - lastBurst < 0.1f;
@@ -333,7 +338,7 @@ namespace StageSimWASAPI
             float beatFraction = a.Tempo.BeatPeriod > 0f && a.Tempo.LastBeatTime >= 0f ? MathUtils.Saturate((time - a.Tempo.LastBeatTime) / a.Tempo.BeatPeriod) : 0f;
             f.GroupBehaviorPhase = ((a.BeatCount % 4) + beatFraction) / 4f;
             f.DesiredEffectMode = Math.Min(3, (int)(fastEnergy * 4f));
-            f.ShouldChangeEffectMode = changedNow ? 1f : 0f;
+            f.ShouldChangeEffectMode = changedRecently ? 1f : 0f;
             f.AtmosphereDensity = MathUtils.Saturate(0.5f * room.Reverb + 0.5f * f.MotionPersistence * a.Envelope);
             f.DynamicLightsActive = (int)Math.Round(f.DynamicLightIntensity * 16f);
             f.BeamsActive = (int)Math.Round(f.BeamIntensity * 8f);

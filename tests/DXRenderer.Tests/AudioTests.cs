@@ -36,7 +36,7 @@ public class AudioTests
     }
 
     /// <summary>Plays the file (or silence for null) through a started bridge, polling every 20 ms.</summary>
-    private static (VisualFrame frame, AudioBridge bridge) Run(string wav, float seconds)
+    private static (VisualFrame frame, AudioBridge bridge) Run(string wav, float seconds, List<VisualFrame> frames = null)
     {
         Environment.SetEnvironmentVariable(CaptureWav, wav);
         var bridge = new AudioBridge();
@@ -48,6 +48,7 @@ public class AudioTests
             {
                 Thread.Sleep(20);
                 bridge.PollFrame();
+                frames?.Add(bridge.GetLatestFrame());
             }
             return (bridge.GetLatestFrame(), bridge);
         }
@@ -118,6 +119,27 @@ public class AudioTests
         Assert.True(frame.LeftEnergy > 0.8f && frame.RightEnergy == 0f);
         Assert.Equal(0f, frame.PhaseCorrelationDSP);
         Assert.All(bridge.GetRightSpectrum(), v => Assert.Equal(0f, v));
+    }
+
+    [Fact]
+    public void LookFollowsTheMusicIntoADrop()
+    {
+        // Two seconds of quiet beats (-30 dB), then loud ones (-6 dB).
+        var noise = new Random(2);
+        string wav = MakeWav("drop", 5f, (i, c) => (i < 2 * Rate ? 0.03f : 0.5f) * ((i % (Rate / 2) < 2400 ? (float)Math.Sin(2 * Math.PI * 55 * i / Rate) : 0f) + (float)(noise.NextDouble() - 0.5)));
+        var frames = new List<VisualFrame>();
+        Run(wav, 4.5f, frames);
+        var quiet = frames.Where(f => f.Overall > 0f && f.Overall < 0.6f).ToList();
+        var drop = frames.Where(f => f.Section == 2).ToList();
+        Assert.NotEmpty(quiet);
+        Assert.NotEmpty(drop);
+        Assert.All(quiet, f => Assert.Equal(0, f.Section));
+        Assert.Contains(frames, f => f.TriggerEffectBurst > 0.5f && f.EffectBurstType == 3 && f.ShouldChangeEffectMode > 0.5f);
+        Assert.True(drop.Average(f => f.Brightness) > quiet.Average(f => f.Brightness) + 0.2f);
+        Assert.True(drop.Last().SectionHueCenter != quiet.Last().SectionHueCenter);
+        // Colours are 0..1 (the HUD turns them into bytes), hues wrap into 0..1.
+        Assert.All(frames, f => Assert.All(new[] { f.ColorR, f.ColorG, f.ColorB, f.Color2R, f.Color2G, f.Color2B, f.Color3R, f.Color3G, f.Color3B, f.BaseHue },
+            v => Assert.InRange(v, 0f, 1f)));
     }
 
     // ---- The rules underneath ----
