@@ -85,13 +85,13 @@ public class VisionTests : IDisposable
     {
         var director = new VisualDirectorBot();
         using var vision = Start(director);
-        Assert.True(Frames(vision, director, () => vision.VisionObservation.Contains("dark")));
+        Assert.True(Frames(vision, director, () => vision.VisionObservation.StartsWith("dark")));
         Assert.True(vision.IsConnected);
         float darkEnergy = vision.VisualEnergy, darkMood = vision.VisualMood;
         Assert.True(vision.FastBrightness < 0.1f);
 
         Paint(Color.White);
-        Assert.True(Frames(vision, director, () => vision.VisionObservation.Contains("bright")));
+        Assert.True(Frames(vision, director, () => vision.VisionObservation.StartsWith("bright")));
         Assert.True(vision.VisualEnergy > darkEnergy + 0.3f);
         Assert.True(vision.VisualMood > darkMood);
         Assert.True(vision.FastBrightness > 0.9f);
@@ -102,15 +102,15 @@ public class VisionTests : IDisposable
     {
         var director = new VisualDirectorBot();
         using var vision = Start(director);
-        Assert.True(Frames(vision, director, () => vision.VisionObservation.Contains("dark")));
+        Assert.True(Frames(vision, director, () => vision.VisionObservation.StartsWith("dark")));
 
         vision.Enabled = !vision.Enabled;   // O
         Thread.Sleep(300);
         Paint(Color.White);
-        Assert.False(Frames(vision, director, () => !vision.VisionObservation.Contains("dark"), 1500));
+        Assert.False(Frames(vision, director, () => !vision.VisionObservation.StartsWith("dark"), 1500));
 
         vision.Enabled = !vision.Enabled;
-        Assert.True(Frames(vision, director, () => vision.VisionObservation.Contains("bright")));
+        Assert.True(Frames(vision, director, () => vision.VisionObservation.StartsWith("bright")));
     }
 
     [Fact]
