@@ -44,7 +44,7 @@ public class OllamaVisionFeedback : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private JsonObject? _pending;
     private VisualBehaviorGraph? _generated;
-    private string _mode = "", _mood = "";
+    private string _mode = "", _mood = "", _lastError = "";
     private float _bpm, _overall;
     private int _section;
 
@@ -137,7 +137,9 @@ public class OllamaVisionFeedback : IDisposable
             if (Enabled)
             {
                 try { await Observe(); }
-                catch (Exception ex) { DebugLogger.Warn("vision: " + ex.Message); }
+                // A failure repeating every interval is logged once.
+                catch (Exception ex) when (ex.Message == _lastError) { }
+                catch (Exception ex) { DebugLogger.Warn("vision: " + (_lastError = ex.Message)); }
             }
             try { await Task.Delay(_interval, _stop.Token); }
             catch (OperationCanceledException) { return; }

@@ -36,6 +36,7 @@ public class VisualDirectorBot
         _time += dt;
         if (VisionFeedback?.TakeGeneratedGraph() is { } generated)
             Graph = generated;
+        // The frame has no lasers; its effect bursts stand for them.
         var actions = Graph.Tick(new VisualEvalState
         {
             Overall = f.Overall, BeatIntensity = f.BeatIntensity, KickLevel = f.KickLevel, BPM = f.BPM,
