@@ -128,7 +128,7 @@ public class VisionTests : IDisposable
         var frame = Assert.Single(passes.OfType<FullscreenPassNode>());
         Assert.Contains(frame.ShaderName, ShaderConstraintManifest.ValidModes);
         Assert.Contains(passes, p => p is ParticlePassNode);
-        Assert.StartsWith("graph:", vision.Graph.LastSuggestion);
+        Assert.StartsWith("graph ", vision.Graph.LastSuggestion);
     }
 
     [Fact]

@@ -118,7 +118,7 @@ public class OllamaVisionFeedback : IDisposable
             var constraints = Constraints();
             string reply = await Generate(ShaderConstraintManifest.BuildConstraintPrompt() + constraints?.BuildSterilePrompt(), null);
             var graph = CheckGraph(reply, constraints, out string problem);
-            Graph.LastSuggestion = graph != null ? "graph: " + reply : "graph rejected: " + problem;
+            Graph.LastSuggestion = graph != null ? "graph " + graph.Name + ": " + string.Join(", ", graph.Nodes.Select(n => n.Name)) : "graph rejected: " + problem;
             if (graph != null) Interlocked.Exchange(ref _generated, graph.ToBehaviorGraph());
             else DebugLogger.Warn("vision: generated graph rejected: " + problem);
         }
