@@ -59,13 +59,14 @@ public class VisionTests : IDisposable
     }
 
     /// <summary>Runs frames as the main loop does until the condition holds.</summary>
-    private bool Frames(OllamaVisionFeedback vision, VisualDirectorBot director, Func<bool> done, int ms = 15000)
+    private bool Frames(OllamaVisionFeedback vision, VisualDirectorBot director, Func<bool> done, int ms = 15000, string mode = "")
     {
         var clock = Stopwatch.StartNew();
         while (clock.ElapsedMilliseconds < ms)
         {
             Application.DoEvents();
-            vision.UpdatePipelineContext("", director.Mood.ToString(), 120f, 0.5f, 1);
+            director.CurrentModeName = mode;
+            vision.UpdatePipelineContext(mode, director.Mood.ToString(), 120f, 0.5f, 1);
             director.Compose(default(VisualFrame), 0.016f);
             if (done()) return true;
             Thread.Sleep(15);
@@ -145,6 +146,24 @@ public class VisionTests : IDisposable
         Frames(vision, director, () => false, 300);
         Assert.Equal(0, vision.Graph.ActiveCurveCount);
         Assert.Equal(0, vision.Graph.TotalKeyframeCount);
+    }
+
+    [Fact]
+    public void ProposedParametersReachTheProfileOnlyWhenApplied()
+    {
+        var director = new VisualDirectorBot();
+        // A mode without registered constraints is manual; these bound the brightness key.
+        string brightness = App.Text.StringTable.StringResource14();
+        director.AdaptiveProfiles.GetOrCreateProfile("plasma").Constraints = new ProfileConstraints("plasma").Bound(brightness, 0.2f, 0.9f);
+        using var vision = Start(director);
+        Assert.True(Frames(vision, director, () => vision.Graph.TotalKeyframeCount >= 2, mode: "plasma"));
+        Assert.False(vision.IsCurrentModeAutonomous);
+        Assert.Equal(0.5f, director.AdaptiveProfiles.GetCurrentParams().Brightness);
+
+        vision.AutoApply = true;
+        // The dark window makes the stand-in propose the top of the range.
+        Assert.True(Frames(vision, director, () => director.AdaptiveProfiles.GetCurrentParams().Brightness > 0.6f, mode: "plasma"));
+        Assert.True(director.AdaptiveProfiles.GetCurrentParams().Brightness <= 0.9f);
     }
 
     [Fact]
