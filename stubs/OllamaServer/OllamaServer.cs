@@ -1,7 +1,7 @@
 // Stand-in for the vision model server (Ollama's HTTP API) on a machine without one or a model.
-// It answers POST /api/generate in Ollama's reply format. No model runs: a reply
-// fills the JSON template found in the request's prompt, from the pixels of the attached picture
-// (brightness, colour, detail) or, for a prompt without a picture, from the lists in the prompt.
+// It answers POST /api/generate in Ollama's reply format. No model runs: a reply fills the JSON
+// template found in the request's prompt, from the pixels of the attached picture (brightness,
+// colour, detail) or, for a prompt without a picture, from the lists in the prompt.
 using System.Drawing;
 using System.Globalization;
 using System.Net;
