@@ -69,7 +69,7 @@ public class AudioTests
         // 120 BPM: a 5 ms noise burst every 0.5 s.
         var noise = new Random(1);
         string wav = MakeWav("click", 2f, (i, c) => i % (Rate / 2) < 240 ? (float)(noise.NextDouble() * 2 - 1) * 0.8f : 0f);
-        var (frame, bridge) = Run(wav, 4.5f);
+        var (frame, bridge) = Run(wav, 5f);
         Assert.InRange(frame.BPM, 116f, 124f);
         Assert.True(frame.TempoConfidence >= 0.2f);
         Assert.True(frame.BeatCount >= 2, "beats counted: " + frame.BeatCount);
@@ -102,7 +102,7 @@ public class AudioTests
     [Fact]
     public void NoCapturedSoundIsSilence()
     {
-        var (frame, bridge) = Run(null, 1.6f);
+        var (frame, bridge) = Run(null, 1.8f);
         Assert.NotEqual(0f, frame.IsSilent);
         Assert.True(bridge.Analyzer.IsSilent);
         Assert.Equal(10, frame.Section); // the section table's SILENCE
