@@ -134,7 +134,7 @@ namespace StageSimWASAPI
                 _pllPhase = phase[f];
                 float dev = step / (2f * (float)Math.PI * Window / _fs);
                 float lastFreq = _pllFreq;
-                _pllFreq += (dev - _pllFreq) * 0.3f;
+                if (_floorCount > 1) _pllFreq += (dev - _pllFreq) * 0.3f; // the first has no step
 
                 _ampEma += (amp[f] - _ampEma) * 0.3f;
                 _harmEma += (amp[f + 1] + amp[f + 2] - _harmEma) * 0.3f;
