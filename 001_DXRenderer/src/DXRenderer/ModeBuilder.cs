@@ -456,6 +456,8 @@ public static class ModeBuilder
 
     private static void Seed(string file, string json)
     {
+        // An example whose file name the string table does not hold has no file to be written to.
+        if (file.Length == 0) return;
         var dst = Path.Combine(CustomDir, file);
         // Rewrites an example only when it is missing or its content differs, so example files are
         // always reset to the built-in text and user edits to them are lost.
