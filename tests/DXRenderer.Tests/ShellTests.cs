@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using NAudio.Wave;
 using StageSimWASAPI;
@@ -94,6 +95,7 @@ public class ShellTests : IDisposable
         combo.SelectedIndexChanged += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), state, "OnModeSelected");
         form.Controls.Add(combo);
         form.Shown += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), state, "OnShown");
+        form.KeyDown += (KeyEventHandler)Delegate.CreateDelegate(typeof(KeyEventHandler), state, "OnKeyDown");
         form.FormClosing += (FormClosingEventHandler)Delegate.CreateDelegate(typeof(FormClosingEventHandler), state, "OnFormClosing");
         form.Show();
         Application.DoEvents();
@@ -181,6 +183,51 @@ public class ShellTests : IDisposable
         Assert.True(shown.Overall > 0f);                        // the tone's frame reached the renderer
         Assert.True(((AudioUBO)Private(Renderer, "audioData")).Overall > 0f);
         Assert.True(shown.LatTotalPipelineMs >= shown.LatRenderMs);
+    }
+
+    [StructLayout(LayoutKind.Sequential, Size = 192)]
+    private struct XKeyEvent
+    {
+        public int type; public IntPtr serial; public int send_event;
+        public IntPtr display, window, root, subwindow, time;
+        public int x, y, x_root, y_root; public uint state, keycode; public int same_screen;
+    }
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern uint XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XKeyEvent e);
+    [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+
+    /// <summary>A key press as the X server delivers it to the main window.</summary>
+    private void SendKey(char keysym)
+    {
+        IntPtr display = XOpenDisplay(IntPtr.Zero);
+        var press = new XKeyEvent { type = 2, display = display, window = Form.Handle, same_screen = 1, keycode = XKeysymToKeycode(display, (IntPtr)keysym) };
+        XSendEvent(display, Form.Handle, true, (IntPtr)1, ref press);
+        XFlush(display);
+        XCloseDisplay(display);
+    }
+
+    [Fact]
+    public void TheIdleLoopDrawsFramesAndStillHandlesAKey()
+    {
+        Open();
+        Application.Idle += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), state, "OnIdle");
+        try
+        {
+            int start = Get<int>("frameCounter");
+            // The message loop as Application.Run runs it in Main, until the window closes.
+            using var stop = new System.Windows.Forms.Timer { Interval = 1500 };
+            stop.Tick += (s, e) => { stop.Stop(); Form.Close(); };
+            stop.Start();
+            using var key = new System.Windows.Forms.Timer { Interval = 500 };
+            key.Tick += (s, e) => { key.Stop(); SendKey('d'); };
+            key.Start();
+            Application.Run(Form);
+            Assert.True(Get<int>("frameCounter") > start + 10, $"{Get<int>("frameCounter") - start} frames");
+            Assert.Equal(VisualDirectorBot.DirectorMode.Observe, Get<VisualDirectorBot>("director").Mode);
+        }
+        finally { Application.Idle -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), state, "OnIdle"); }
     }
 
     [Fact]
