@@ -43,7 +43,10 @@ public class AudioTests
         bridge.Start();
         try
         {
+            // The clip's time counts from the first analysed hop, whenever the threads get going.
             var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (bridge.GetSpectrum() == null && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(5);
+            clock.Restart();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
                 Thread.Sleep(20);
