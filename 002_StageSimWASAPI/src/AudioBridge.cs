@@ -37,7 +37,7 @@ namespace StageSimWASAPI
         public void Start()
         {
             if (running) return;
-            ring = new CircularAudioBuffer(AudioAnalyzer.SampleRate * 2 * 2);
+            ring = new CircularAudioBuffer(AudioAnalyzer.SampleRate * 2 * 4); // 4 s of stereo
             capture = new WasapiLoopbackCapture();
             channels = capture.WaveFormat.Channels;
             capture.DataAvailable += OnDataAvailable;

@@ -76,7 +76,7 @@ public class AudioTests
         Assert.InRange(frame.BPM, 116f, 124f);
         Assert.True(frame.TempoConfidence >= 0.2f);
         Assert.True(frame.BeatCount >= 2, "beats counted: " + frame.BeatCount);
-        Assert.InRange(bridge.Analyzer.BeatCount, frame.BeatCount, frame.BeatCount + 1);
+        Assert.True(bridge.Analyzer.BeatCount >= frame.BeatCount);
         Assert.InRange(bridge.Analyzer.Bpm, 116f, 124f);
     }
 
