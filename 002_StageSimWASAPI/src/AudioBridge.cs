@@ -30,6 +30,8 @@ namespace StageSimWASAPI
         private VisualFrame latest;
         private readonly object spectrumLock = new object();
         private readonly float[] spectrum = new float[Bins], leftSpectrum = new float[Bins], rightSpectrum = new float[Bins];
+        // The render loop's copies, reused every frame.
+        private readonly float[] spectrumOut = new float[Bins], leftSpectrumOut = new float[Bins], rightSpectrumOut = new float[Bins];
         private bool haveSpectrum;
 
         public AudioAnalyzer Analyzer { get; } = new AudioAnalyzer();
@@ -41,6 +43,7 @@ namespace StageSimWASAPI
             capture = new WasapiLoopbackCapture();
             channels = capture.WaveFormat.Channels;
             capture.DataAvailable += OnDataAvailable;
+            capture.RecordingStopped += OnRecordingStopped;
             running = true;
             analysisThread = new Thread(AnalysisLoop) { IsBackground = true, Name = "Audio analysis" };
             analysisThread.Start();
@@ -53,6 +56,7 @@ namespace StageSimWASAPI
             running = false;
             capture.StopRecording();
             capture.DataAvailable -= OnDataAvailable;
+            capture.RecordingStopped -= OnRecordingStopped;
             capture.Dispose();
             analysisThread.Join();
         }
@@ -70,9 +74,9 @@ namespace StageSimWASAPI
 
         public VisualFrame GetLatestFrame() => latest;
 
-        public float[] GetSpectrum() => CopySpectrum(spectrum);
-        public float[] GetLeftSpectrum() => CopySpectrum(leftSpectrum);
-        public float[] GetRightSpectrum() => CopySpectrum(rightSpectrum);
+        public float[] GetSpectrum() => CopySpectrum(spectrum, spectrumOut);
+        public float[] GetLeftSpectrum() => CopySpectrum(leftSpectrum, leftSpectrumOut);
+        public float[] GetRightSpectrum() => CopySpectrum(rightSpectrum, rightSpectrumOut);
 
         public void GetRawSpectrumsInto(float[] mono, float[] left, float[] right)
         {
@@ -86,9 +90,15 @@ namespace StageSimWASAPI
 
         public void SetGpuAnalysisActive(bool active) => Analyzer.GpuActive = active;
 
-        private float[] CopySpectrum(float[] source)
+        /// <summary>Null until the first hop is analysed.</summary>
+        private float[] CopySpectrum(float[] source, float[] copy)
         {
-            lock (spectrumLock) return haveSpectrum ? (float[])source.Clone() : null;
+            lock (spectrumLock)
+            {
+                if (!haveSpectrum) return null;
+                Array.Copy(source, copy, Bins);
+                return copy;
+            }
         }
 
         private void OnDataAvailable(object sender, WaveInEventArgs e)
@@ -98,6 +108,13 @@ namespace StageSimWASAPI
             Buffer.BlockCopy(e.Buffer, 0, samples, 0, samples.Length * 4);
             ring.Write(samples, 0, samples.Length);
             Interlocked.Exchange(ref lastWriteTicks, Stopwatch.GetTimestamp());
+        }
+
+        /// <summary>A capture that fails (no device, an unreadable file) stops with its error; the
+        /// analysis then sees no more audio.</summary>
+        private void OnRecordingStopped(object sender, StoppedEventArgs e)
+        {
+            if (e.Exception != null) DXRenderer.DebugLogger.Error(e.Exception.ToString());
         }
 
         private static float Ms(long ticks) => ticks * 1000f / Stopwatch.Frequency;

@@ -145,6 +145,22 @@ public class AudioTests
             v => Assert.InRange(v, 0f, 1f)));
     }
 
+    [Fact]
+    public void AnUnreadableCaptureIsLoggedAndLeavesNoAudio()
+    {
+        string missing = Path.Combine(Path.GetTempPath(), "audio-test-missing-" + Guid.NewGuid() + ".wav");
+        Environment.SetEnvironmentVariable(CaptureWav, missing);
+        var bridge = new AudioBridge();
+        bridge.Start();
+        Thread.Sleep(300);
+        bridge.PollFrame();
+        bridge.Stop();
+        Environment.SetEnvironmentVariable(CaptureWav, null);
+        Assert.Null(bridge.GetSpectrum());
+        string log = File.ReadAllText(Path.Combine(DebugLogger.LogDirectory, "rendering.log"));
+        Assert.Contains(Path.GetFileName(missing), log);
+    }
+
     // ---- The rules underneath ----
 
     private static float[] Tone(float hz, float amplitude, int count, float harmonic3 = 0f)
