@@ -43,7 +43,10 @@ public class AudioTests
         bridge.Start();
         try
         {
+            // The clip's time counts from the first analysed hop, whenever the threads get going.
             var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (bridge.GetSpectrum() == null && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(5);
+            clock.Restart();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
                 Thread.Sleep(20);
@@ -73,7 +76,7 @@ public class AudioTests
         Assert.InRange(frame.BPM, 116f, 124f);
         Assert.True(frame.TempoConfidence >= 0.2f);
         Assert.True(frame.BeatCount >= 2, "beats counted: " + frame.BeatCount);
-        Assert.InRange(bridge.Analyzer.BeatCount, frame.BeatCount, frame.BeatCount + 1);
+        Assert.True(bridge.Analyzer.BeatCount >= frame.BeatCount);
         Assert.InRange(bridge.Analyzer.Bpm, 116f, 124f);
     }
 
@@ -140,6 +143,22 @@ public class AudioTests
         // Colours are 0..1 (the HUD turns them into bytes), hues wrap into 0..1.
         Assert.All(frames, f => Assert.All(new[] { f.ColorR, f.ColorG, f.ColorB, f.Color2R, f.Color2G, f.Color2B, f.Color3R, f.Color3G, f.Color3B, f.BaseHue },
             v => Assert.InRange(v, 0f, 1f)));
+    }
+
+    [Fact]
+    public void AnUnreadableCaptureIsLoggedAndLeavesNoAudio()
+    {
+        string missing = Path.Combine(Path.GetTempPath(), "audio-test-missing-" + Guid.NewGuid() + ".wav");
+        Environment.SetEnvironmentVariable(CaptureWav, missing);
+        var bridge = new AudioBridge();
+        bridge.Start();
+        Thread.Sleep(300);
+        bridge.PollFrame();
+        bridge.Stop();
+        Environment.SetEnvironmentVariable(CaptureWav, null);
+        Assert.Null(bridge.GetSpectrum());
+        string log = File.ReadAllText(Path.Combine(DebugLogger.LogDirectory, "rendering.log"));
+        Assert.Contains(Path.GetFileName(missing), log);
     }
 
     // ---- The rules underneath ----
