@@ -275,11 +275,13 @@ public class ShellTests : IDisposable
         Frames(2);
         Assert.Contains("%", Renderer.GetValidatorHudLine());
 
+        string log = Path.Combine(DebugLogger.LogDirectory, "rendering.log");
+        int crashes = File.ReadAllLines(log).Count(l => l.Contains("[CRASH]"));
         Key(Keys.V); Assert.True(Get<bool>("vrSessionActive"));
-        Frames(2);                                               // both eyes into the headset's images
+        Frames(3);                                               // both eyes into the headset's images
+        Assert.Equal(crashes, File.ReadAllLines(log).Count(l => l.Contains("[CRASH]")));
         Key(Keys.V); Assert.False(Get<bool>("vrSessionActive"));
 
-        string log = Path.Combine(DebugLogger.LogDirectory, "rendering.log");
         long length = new FileInfo(log).Length;
         Key(Keys.A);
         Assert.True(new FileInfo(log).Length > length);
