@@ -1,5 +1,6 @@
 // Stand-in for the Direct3D common types and the shader compilers (FXC, DXC) on a machine without a
-// GPU: a compile returns a blob made of the source's bytes; nothing is checked or translated.
+// GPU: a compile returns a blob made of the source's bytes; nothing is translated, and the only check
+// is the first syntax one a compiler makes: brackets outside comments must pair.
 using System;
 using System.Text;
 using SharpGen.Runtime;
@@ -20,7 +21,26 @@ namespace Vortice.D3DCompiler
     {
         public static ReadOnlyMemory<byte> Compile(string shaderSource, string entryPoint, string sourceName, string profile,
             ShaderFlags shaderFlags = ShaderFlags.None, EffectFlags effectFlags = EffectFlags.None)
-            => Encoding.UTF8.GetBytes(shaderSource);
+            => SyntaxError(shaderSource) is string error
+                ? throw new Exception($"{sourceName}: {error}")
+                : Encoding.UTF8.GetBytes(shaderSource);
+
+        /// <summary>A ( [ { without its partner, or a stray closing one, outside // comments; null when they pair.</summary>
+        internal static string SyntaxError(string source)
+        {
+            var open = new System.Collections.Generic.Stack<char>();
+            for (int i = 0; i < source.Length; i++)
+            {
+                char c = source[i];
+                if (c == '/' && i + 1 < source.Length && source[i + 1] == '/')
+                    while (i < source.Length && source[i] != '\n') i++;
+                else if ("([{".IndexOf(c) >= 0)
+                    open.Push(c);
+                else if (")]}".IndexOf(c) is int k && k >= 0 && (open.Count == 0 || open.Pop() != "([{"[k]))
+                    return $"error X3000: syntax error: unexpected '{c}'";
+            }
+            return open.Count == 0 ? null : "error X3000: syntax error: unexpected end of file";
+        }
     }
 }
 
@@ -50,15 +70,16 @@ namespace Vortice.Dxc
     public class IDxcResult : ComObject
     {
         internal byte[] Output;
-        public Result GetStatus(out Result status) { status = Result.Ok; return Result.Ok; }
+        internal string Errors;
+        public Result GetStatus(out Result status) { status = Errors == null ? Result.Ok : Result.Fail; return status; }
         public IDxcBlob GetResult() => new IDxcBlob { Bytes = Output };
-        /// <summary>No diagnostics: an empty buffer.</summary>
-        public IDxcBlobUtf8 GetErrorBuffer() => new IDxcBlobUtf8();
+        /// <summary>The compiler's diagnostics; empty after a clean compile.</summary>
+        public IDxcBlobUtf8 GetErrorBuffer() => new IDxcBlobUtf8 { Bytes = Encoding.UTF8.GetBytes(Errors ?? "") };
     }
 
     public class IDxcCompiler3 : ComObject
     {
         public IDxcResult Compile(string source, string[] arguments, IDxcIncludeHandler includeHandler)
-            => new IDxcResult { Output = Encoding.UTF8.GetBytes(source) };
+            => new IDxcResult { Output = Encoding.UTF8.GetBytes(source), Errors = Vortice.D3DCompiler.Compiler.SyntaxError(source) };
     }
 }

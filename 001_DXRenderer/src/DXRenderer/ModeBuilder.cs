@@ -106,7 +106,7 @@ public static class ModeBuilder
             // Examples are seeded before the folder is listed, so they are loaded in the same
             // pass.
             SeedExamples();
-            foreach (var file in Directory.GetFiles(CustomDir, "*.json"))
+            foreach (var file in Directory.GetFiles(CustomDir, "*" + StringResource618()))
             {
                 ModeDef? def;
                 try { def = JsonSerializer.Deserialize<ModeDef>(File.ReadAllText(file),
@@ -155,17 +155,17 @@ public static class ModeBuilder
 
     /// <summary>
     /// Lists every definition file that still parses, sorted by path. A file counts as an example
-    /// when its name starts with the example prefix.
+    /// when its name starts with the example prefix; a blank prefix marks none.
     /// </summary>
     public static List<(string Name, string Path, bool IsExample, string Title, string Archetype)> ListDefs()
     {
         var list = new List<(string Name, string Path, bool IsExample, string Title, string Archetype)>();
         if (!Directory.Exists(CustomDir)) return list;
-        foreach (var file in Directory.GetFiles(CustomDir, "*.json").OrderBy(f => f))
+        foreach (var file in Directory.GetFiles(CustomDir, "*" + StringResource618()).OrderBy(f => f))
         {
             var def = LoadDefFile(file);
             if (def != null)
-                list.Add((def.Name, file, Path.GetFileName(file).StartsWith(StringResource542()),
+                list.Add((def.Name, file, StringResource542().Length > 0 && Path.GetFileName(file).StartsWith(StringResource542()),
                     def.Title ?? StringResource94(), def.Archetype ?? StringResource94()));
         }
         return list;
@@ -456,6 +456,8 @@ public static class ModeBuilder
 
     private static void Seed(string file, string json)
     {
+        // An example without a file name is not shipped.
+        if (file.Length == 0) return;
         var dst = Path.Combine(CustomDir, file);
         // Rewrites an example only when it is missing or its content differs, so example files are
         // always reset to the built-in text and user edits to them are lost.

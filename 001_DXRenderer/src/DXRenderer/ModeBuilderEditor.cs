@@ -17,17 +17,17 @@ namespace DXRenderer
     {
         private static readonly string[] ShapeTypes = { StringTable.StringResource78(), StringTable.StringResource583(), StringTable.StringResource584(), StringTable.StringResource585(), StringTable.StringResource586(), StringTable.StringResource587() };
         private static readonly string[] SourceTypes = { StringTable.StringResource590(), StringTable.StringResource591(), StringTable.StringResource592(), StringTable.StringResource593(), StringTable.StringResource594(), StringTable.StringResource550() };
-        private static readonly string[] ArchetypeTypes = { StringTable.StringResource560(), StringTable.StringResource561(), "chain", StringTable.StringResource563() };
-        private static readonly string[] CameraTypes = { StringTable.StringResource570(), "chain", StringTable.StringResource571(), StringTable.StringResource572(), StringTable.StringResource569() };
+        private static readonly string[] ArchetypeTypes = { StringTable.StringResource560(), StringTable.StringResource561(), StringTable.StringResource562(), StringTable.StringResource563() };
+        private static readonly string[] CameraTypes = { StringTable.StringResource570(), StringTable.StringResource562(), StringTable.StringResource571(), StringTable.StringResource572(), StringTable.StringResource569() };
         private static readonly string[] CameraFields = { "speed", "radius", "height", "targetY", "pos", "lookAt", "fov" };
-        private static readonly string[] ObjectFields = { "pos", "radius", StringTable.StringResource604(), StringTable.StringResource605(), StringTable.StringResource608(), StringTable.StringResource609(), StringTable.StringResource610(), StringTable.StringResource611(), StringTable.StringResource607(), StringTable.StringResource612(), StringTable.StringResource613() };
-        private static readonly string[] CenterFields = { "pos", "radius", StringTable.StringResource604(), StringTable.StringResource605(), StringTable.StringResource608(), StringTable.StringResource609(), StringTable.StringResource610() };
+        private static readonly string[] ObjectFields = { StringTable.StringResource603(), StringTable.StringResource606(), StringTable.StringResource604(), StringTable.StringResource605(), StringTable.StringResource608(), StringTable.StringResource609(), StringTable.StringResource610(), StringTable.StringResource611(), StringTable.StringResource607(), StringTable.StringResource612(), StringTable.StringResource613() };
+        private static readonly string[] CenterFields = { StringTable.StringResource603(), StringTable.StringResource606(), StringTable.StringResource604(), StringTable.StringResource605(), StringTable.StringResource608(), StringTable.StringResource609(), StringTable.StringResource610() };
 
         private readonly DX12Renderer renderer;
         private readonly Action<string>? onModeRegistered;
         private readonly Action? onModeSelected;
 
-        private List<(string name, string path, bool builtIn, string archetype, string summary)> defs = new();
+        private List<(string name, string path, bool builtIn, string summary, string archetype)> defs = new();
         private ModeBuilder.ModeDef def = new();
         private string currentPath = "";
         private bool loading, isBuiltIn, dirty;
@@ -230,7 +230,7 @@ namespace DXRenderer
             centerGroup.Controls.Add(centerFlow);
             modeFlow.Controls.Add(centerGroup);
 
-            archetypeBox.SelectedIndexChanged += (_, __) => centerGroup.Visible = archetypeBox.Text == "chain";
+            archetypeBox.SelectedIndexChanged += (_, __) => centerGroup.Visible = archetypeBox.Text == StringTable.StringResource562();
             tabs.TabPages.Add(modeTab);
 
             // ---------------- Generator tab ----------------
@@ -372,7 +372,7 @@ namespace DXRenderer
             RefreshObjList();
             foreach (var f in CenterFields)
                 centerBoxes[f].Text = def.Center != null && def.Center.Bind.TryGetValue(f, out var binding) ? binding : "";
-            centerGroup.Visible = def.Archetype == "chain";
+            centerGroup.Visible = def.Archetype == StringTable.StringResource562();
             Preview();
             loading = false;
             // Reset after the flag drops, since a freshly loaded mode matches its file.
@@ -479,7 +479,7 @@ namespace DXRenderer
             }
             // The center object is written only for the chain archetype; for other archetypes any
             // existing Center is left untouched.
-            if (def.Archetype == "chain")
+            if (def.Archetype == StringTable.StringResource562())
             {
                 def.Center ??= new ModeBuilder.ObjectDef();
                 def.Center.Bind.Clear();
@@ -498,7 +498,7 @@ namespace DXRenderer
             // The starting camera type is chosen by archetype, and the chain archetype is one of
             // the archetypes that falls into the last branch.
             def.Camera = archetype == StringTable.StringResource561() ? new ModeBuilder.CameraDef { Type = StringTable.StringResource572() }
-                : archetype == StringTable.StringResource563() ? new ModeBuilder.CameraDef { Type = "chain" }
+                : archetype == StringTable.StringResource563() ? new ModeBuilder.CameraDef { Type = StringTable.StringResource562() }
                 : new ModeBuilder.CameraDef { Type = StringTable.StringResource570() };
             AddStarterObjects(archetype, def);
             currentPath = ""; isBuiltIn = false;
@@ -516,9 +516,9 @@ namespace DXRenderer
                 mode.Objects.Add(CreateObjectDef(StringTable.StringResource78(), StringTable.StringResource590(), StringTable.StringResource590(),
                     StringTable.StringResource608(), StringTable.StringResource967(), StringTable.StringResource610(), StringTable.StringResource681()));
                 mode.Objects.Add(CreateObjectDef(StringTable.StringResource583(), StringTable.StringResource601(), StringTable.StringResource591(),
-                    "pos", StringTable.StringResource968(), StringTable.StringResource608(), StringTable.StringResource969()));
+                    StringTable.StringResource603(), StringTable.StringResource968(), StringTable.StringResource608(), StringTable.StringResource969()));
             }
-            else if (archetype == "chain")
+            else if (archetype == StringTable.StringResource562())
             {
                 mode.Center = new ModeBuilder.ObjectDef { Shape = StringTable.StringResource78(), Source = StringTable.StringResource592() };
                 mode.Objects.Add(CreateObjectDef(StringTable.StringResource78(), StringTable.StringResource590(), StringTable.StringResource590(),
@@ -536,7 +536,7 @@ namespace DXRenderer
                 mode.Objects.Add(CreateObjectDef(StringTable.StringResource78(), StringTable.StringResource590(), StringTable.StringResource590(),
                     StringTable.StringResource608(), StringTable.StringResource970(), StringTable.StringResource610(), StringTable.StringResource681()));
                 mode.Objects.Add(CreateObjectDef(StringTable.StringResource583(), StringTable.StringResource600(), StringTable.StringResource591(),
-                    "radius", StringTable.StringResource973(), StringTable.StringResource608(), StringTable.StringResource683()));
+                    StringTable.StringResource606(), StringTable.StringResource973(), StringTable.StringResource608(), StringTable.StringResource683()));
             }
         }
 
@@ -604,6 +604,8 @@ namespace DXRenderer
                 // Editor values are copied into the definition before any check, so validation and
                 // saving see the current text.
                 ApplyEditor();
+                // Save As keeps the opened definition and saves the edits as a copy under a new name.
+                if (saveAs) DuplicateMode();
                 // Saving is refused only while the name still matches a built-in definition;
                 // renaming a built-in mode first allows it to be saved as a custom one.
                 if (isBuiltIn && defs.Any(d => d.builtIn && d.name == def.Name))
@@ -623,7 +625,7 @@ namespace DXRenderer
                 // The list is reloaded right after writing, so a new or renamed mode appears and
                 // stays selected through its name.
                 RefreshModeList();
-                currentPath = Path.Combine(ModeBuilder.CustomDir, def.Name + ".txt");
+                currentPath = Path.Combine(ModeBuilder.CustomDir, def.Name + StringTable.StringResource618());
                 isBuiltIn = false;
                 string verb;
                 // A runtime slot is registered only the first time a name is saved; later saves of
