@@ -1,19 +1,30 @@
 using System.IO;
 using System.Numerics;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DXRenderer.Tests;
 
 /// <summary>
-/// VR through OpenXRManager on the stand-in runtime (stubs/openxr), driven as the main window
-/// drives it: Initialize on the renderer's device and queue, V to begin, the per-frame calls, V to end.
+/// VR through OpenXRManager on the stand-in runtime (stubs/openxr) and DX12Renderer on the
+/// Direct3D stand-in, driven as the main window drives them: Initialize on the renderer's device
+/// and queue, V to begin, the per-frame calls, V to end.
 /// </summary>
-public class OpenXrTests
+public class OpenXrTests : IDisposable
 {
     private static readonly IntPtr Device = (IntPtr)0x1000, Queue = (IntPtr)0x2000;
+    private readonly Form form = new Form { Width = 320, Height = 240 };
 
     public OpenXrTests() => App.Startup.Initialize();
+
+    public void Dispose() => form.Dispose();
+
+    private DX12Renderer Renderer()
+    {
+        ModeBuilder.Scan();
+        return new DX12Renderer(form.Handle, 320, 240);
+    }
 
     /// <summary>
     /// The runtime failures OpenXRManager logged while <paramref name="run"/> ran: with the blank
@@ -30,11 +41,12 @@ public class OpenXrTests
     }
 
     [Fact]
-    public void InitializeOnTheDeviceAndQueueMakesTheSessionAndEyeSwapchains()
+    public void InitializeOnTheRenderersDeviceAndQueueMakesTheSessionAndEyeSwapchains()
     {
+        using var dx12 = Renderer();
         using var xr = new OpenXRManager();
 
-        Assert.True(xr.Initialize(Device, Queue));
+        Assert.True(xr.Initialize(dx12.NativeDevice, dx12.NativeCommandQueue));
         Assert.True(xr.IsInitialized);
         Assert.False(xr.IsSessionRunning);
         Assert.Equal(1024, xr.EyeWidth);
@@ -44,8 +56,9 @@ public class OpenXrTests
     [Fact]
     public void VBeginsTheSessionFramesRenderBothEyesAndVEndsIt()
     {
+        using var dx12 = Renderer();
         using var xr = new OpenXRManager();
-        Assert.True(xr.Initialize(Device, Queue));
+        Assert.True(xr.Initialize(dx12.NativeDevice, dx12.NativeCommandQueue));
         Assert.True(xr.BeginSession());
         var images = new HashSet<IntPtr>();
 
@@ -65,9 +78,11 @@ public class OpenXrTests
                 Assert.True(eyes[1].FovRight > eyes[1].FovLeft && eyes[1].FovUp > eyes[1].FovDown);
                 for (int eye = 0; eye < 2; eye++)
                 {
+                    dx12.UpdateVRHeadPose(eyes[eye].Position, eyes[eye].Orientation, xr.IPD, eye, eyes[eye].FovRight - eyes[eye].FovLeft);
                     IntPtr image = xr.AcquireColorImage(eye);
                     Assert.NotEqual(IntPtr.Zero, image);
                     images.Add(image);
+                    dx12.RenderToVRTexture(image, xr.EyeWidth, xr.EyeHeight, frame / 90f);
                     xr.ReleaseColorImage(eye);
                 }
                 xr.EndFrame();
@@ -77,8 +92,11 @@ public class OpenXrTests
         Assert.Empty(errors);
         Assert.Equal(0.064f, xr.IPD, 4);
         Assert.Equal(6, images.Count);   // three images per eye, taken in turn
+        Assert.True(dx12.VRActive);
         xr.EndSession();
+        dx12.DisableVR();
         Assert.False(xr.IsSessionRunning);
+        Assert.False(dx12.VRActive);
         Assert.True(xr.BeginSession());  // V again starts a new session
     }
 

@@ -227,10 +227,8 @@ namespace DXRenderer
             }
 
             // The destination is wrapped fresh each call because the pointer can change between
-            // frames, and the finally block below releases the wrapper again.
+            // frames. It is not AddRef'd and the runtime owns the image, so it is not released.
             var destCopy = new ID3D12Resource(destNativePtr);
-            try
-            {
             // The RTV is rewritten every frame into the one persistent slot, since the destination
             // resource may differ between calls.
             device.CreateRenderTargetView(destCopy, null, statsSamplerHeap.GetCPUDescriptorHandleForHeapStart());
@@ -305,14 +303,6 @@ namespace DXRenderer
             commandQueue.Signal(fence, fenceValue);
             frameIndex = (frameIndex + 1) % 2;
             presentEnabled = false;
-            }
-            finally
-            {
-                // The wrapper is built directly on the caller's pointer and not AddRef'd here.
-                // Looping until the count reaches zero drops every reference this wrapper holds on
-                // each frame.
-                if (destCopy != null) while (ReleaseComObject(destCopy) > 0) { }
-            }
 
             RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
             targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
