@@ -104,6 +104,13 @@ public class DirectorHudTests : IDisposable
     }
 
     [Fact]
+    public void EveryButtonAndTheGoalBoxLieInsideTheWindow()
+    {
+        foreach (var control in All(hud).Where(c => c is Button || c is TextBox))
+            Assert.True(hud.ClientRectangle.Contains(hud.RectangleToClient(control.RectangleToScreen(control.ClientRectangle))), control.Text);
+    }
+
+    [Fact]
     public void EachMoodButtonSetsItsMoodAndIsHighlighted()
     {
         var buttons = F<FlowLayoutPanel>("_moodPanel").Controls.Cast<Button>().ToList();

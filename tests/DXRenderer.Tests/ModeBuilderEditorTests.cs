@@ -201,7 +201,7 @@ public class ModeBuilderEditorTests : IDisposable
         Open();
         string name = Prefix + "generated";
         New(name);
-        Camera("fov").Text = "(1";   // passes the expression check, but the shader does not compile
+        Camera("pos").Text = "(1";   // passes the expression check, but the shader does not compile
         int count = renderer.ModeCount;
         Click("Save");
         Assert.Contains("RegisterRuntimeMode failed for " + name, LastLogLine());
@@ -209,7 +209,7 @@ public class ModeBuilderEditorTests : IDisposable
         Assert.False(renderer.HasMode(name));
         Assert.Equal(count, modes.Items.Count);
 
-        Camera("fov").Text = "1";
+        Camera("pos").Text = "1";
         Click("Save");
         All(editor).OfType<TabControl>().Single().SelectedIndex = 1;
         var text = F<TextBox>("genBox");
@@ -233,13 +233,13 @@ public class ModeBuilderEditorTests : IDisposable
             """{ "Name": "tooltest_taken", "Objects": [ {} ] }""");
         Open();
         New(Prefix + "invalid");
-        Camera("fov").Text = "1;2";
+        Camera("pos").Text = "1;2";
         Click("Save");
         Assert.StartsWith("Cannot save: ", Status);
         Assert.Null(Saved(Prefix + "invalid"));
         Assert.Null(ModeBuilder.GeneratedFileFor(Prefix + "invalid"));
 
-        Camera("fov").Text = "";
+        Camera("pos").Text = "";
         F<TextBox>("nameBox").Text = Prefix + "taken";
         Click("Save");
         Assert.Contains(Prefix + "other.json", Status);

@@ -89,6 +89,8 @@ namespace DXRenderer
                 RowCount = 8,
                 Padding = new Padding(0)
             };
+            // One column as wide as the window, so no row pushes the others past its right edge.
+            mainPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             mainPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));   // header
             mainPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));   // audio
             mainPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));   // director
@@ -147,7 +149,7 @@ namespace DXRenderer
                 Dock = DockStyle.Fill,
                 AutoSize = true,
                 FlowDirection = FlowDirection.LeftToRight,
-                WrapContents = false,
+                WrapContents = true,
                 Padding = new Padding(12, 4, 12, 4),
                 BackColor = BgDark
             };
