@@ -70,7 +70,7 @@ public class ModeBuilderEditorTests : IDisposable
     }
 
     [Fact]
-    public void TheListShowsTheDefinitionsInTheFolderAndOpensOne()
+    public void TheListShowsTheDefinitionsInTheFolderOpensOneAndTheScanLoadsIt()
     {
         File.WriteAllText(Path.Combine(ModeBuilder.CustomDir, Prefix + "listed.json"),
             """{ "Name": "tooltest_listed", "Title": "Listed by hand", "Objects": [ { "Count": 3 } ] }""");
@@ -88,6 +88,11 @@ public class ModeBuilderEditorTests : IDisposable
         Assert.Equal("Listed by hand", F<TextBox>("titleBox").Text);
         Assert.Single(F<ListBox>("objList").Items);
         Assert.Equal("3", F<TextBox>("oCount").Text);
+
+        // The next start's scan registers it as a mode.
+        ModeBuilder.Scan();
+        Assert.Contains("tooltest_listed", ModeRegistry.Custom);
+        Assert.NotNull(ModeBuilder.GeneratedFileFor("tooltest_listed"));
     }
 
     [Fact]
