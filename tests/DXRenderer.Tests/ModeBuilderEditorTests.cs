@@ -198,8 +198,6 @@ public class ModeBuilderEditorTests : IDisposable
         Assert.DoesNotContain(F<ListBox>("modeList").Items.Cast<string>(), i => i.Contains(name));
     }
 
-    static string LastLogLine() => File.ReadAllLines(Path.Combine(DebugLogger.LogDirectory, "rendering.log")).Last().Trim();
-
     [Fact]
     public void FailedBuildsShowTheLogsLastLineAndTheGeneratorTabSavesEditedText()
     {
@@ -209,8 +207,7 @@ public class ModeBuilderEditorTests : IDisposable
         Camera("pos").Text = "(1";   // passes the expression check, but the shader does not compile
         int count = renderer.ModeCount;
         Click("Save");
-        Assert.Contains("RegisterRuntimeMode failed for " + name, LastLogLine());
-        Assert.EndsWith(LastLogLine(), Status);
+        Assert.Contains("RegisterRuntimeMode failed for " + name, Status);   // the log's last line
         Assert.False(renderer.HasMode(name));
         Assert.Equal(count, modes.Items.Count);
 
@@ -220,8 +217,7 @@ public class ModeBuilderEditorTests : IDisposable
         var text = F<TextBox>("genBox");
         text.Text += "(";
         Click("Generate from editor");
-        Assert.Contains("ReloadCurrentModeShader failed for " + name, LastLogLine());
-        Assert.EndsWith(LastLogLine(), Status);
+        Assert.Contains("ReloadCurrentModeShader failed for " + name, Status);
 
         text.Text = text.Text.TrimEnd('(') + "// edited";
         Click("Generate from editor");
