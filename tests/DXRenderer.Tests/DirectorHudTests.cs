@@ -57,6 +57,7 @@ public class DirectorHudTests : IDisposable
         visionServer?.Dispose();
         main.Dispose();
         Environment.SetEnvironmentVariable("OLLAMA_HOST", null);
+        Environment.SetEnvironmentVariable("MUSICBRAIN_URL", null);
     }
 
     T F<T>(string name) => Field<T>(hud, name);
@@ -79,10 +80,11 @@ public class DirectorHudTests : IDisposable
     {
         public override void Post(SendOrPostCallback callback, object? state) => window.BeginInvoke(callback, state);
     }
+
     string Log => F<RichTextBox>("_agentLog").Text;
 
     /// <summary>Runs frames as the main loop does, the HUD's snapshot last, until the condition holds.</summary>
-    bool Frames(Func<bool> done, QuadBufferedVisuals.VisualFrame frame = default, int ms = 10000) => Pump(() =>
+    bool Frames(Func<bool> done, VisualFrame frame = default, int ms = 10000) => Pump(() =>
     {
         vision.UpdatePipelineContext("", director.Mood.ToString(), frame.BPM, frame.Overall, frame.Section);
         hud.UpdateSnapshot(frame, director.Compose(frame, 0.016f), director, vision);
@@ -217,7 +219,7 @@ public class DirectorHudTests : IDisposable
     [Fact]
     public void TheSnapshotShowsTheAudioDirectorAndFeedbackPanels()
     {
-        var frame = new QuadBufferedVisuals.VisualFrame { Section = 2, BPM = 128f, BeatIntensity = 0.5f, Band1 = 0.25f };
+        var frame = new VisualFrame { Section = 2, BPM = 128f, BeatIntensity = 0.5f, Band1 = 0.25f };
         director.Mood = VisualDirectorBot.MoodPreset.Chaos;
         Frames(() => true, frame);
         Assert.Contains("SECT  DROP_A", F<Label>("_audioLabel").Text);
@@ -229,7 +231,7 @@ public class DirectorHudTests : IDisposable
         Assert.Contains("Vision  OFFLINE", F<Label>("_feedbackLabel").Text);
         Assert.Contains("Brain  OFF: ", F<Label>("_feedbackLabel").Text);
 
-        Frames(() => true, new QuadBufferedVisuals.VisualFrame { Section = 11, IsSilent = 1 });
+        Frames(() => true, new VisualFrame { Section = 11, IsSilent = 1 });
         Assert.Contains("SECT  ?", F<Label>("_audioLabel").Text);
         Assert.Contains("State SILENCE", F<Label>("_audioLabel").Text);
     }
