@@ -104,6 +104,7 @@ public class GenerativeSettingsPanelTests : IDisposable
         foreach (var field in typeof(GenerativeSettings).GetFields().Where(f => !f.IsStatic))
             Assert.Equal(field.GetValue(defaults), field.GetValue(s));
         Assert.Equal(20, F<TrackBar>("BrightnessTrack").Value);
+        Assert.Equal("1", F<TrackBar>("BrightnessTrack").Parent.Controls[2].Text);   // its value label
         Assert.Equal(30, F<TrackBar>("ExposureTrack").Value);
         Assert.Equal(0, F<ComboBox>("TonemapperCombo").SelectedIndex);
         Assert.Equal(2, F<ComboBox>("VRSRateCombo").SelectedIndex);

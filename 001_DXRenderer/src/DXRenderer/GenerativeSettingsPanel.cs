@@ -110,6 +110,8 @@ public class GenerativeSettingsPanel : Form
             valLbl.Text = v.ToString(StringTable.StringResource6());
             onChange(v);
         };
+        // SyncControls moves the slider without Scroll (after Reset, or a hotkey); its value shows too.
+        track.ValueChanged += (_, _) => valLbl.Text = (min + track.Value * step).ToString(StringTable.StringResource6());
         row.Controls.AddRange([lbl, track, valLbl]);
         ScrollPanel.Controls.Add(row);
         return track;
