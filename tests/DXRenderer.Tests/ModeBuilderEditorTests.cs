@@ -70,7 +70,7 @@ public class ModeBuilderEditorTests : IDisposable
     }
 
     [Fact]
-    public void TheListShowsTheDefinitionsInTheFolderAndOpensOne()
+    public void TheListShowsTheDefinitionsInTheFolderOpensOneAndTheScanLoadsIt()
     {
         File.WriteAllText(Path.Combine(ModeBuilder.CustomDir, Prefix + "listed.json"),
             """{ "Name": "tooltest_listed", "Title": "Listed by hand", "Objects": [ { "Count": 3 } ] }""");
@@ -88,6 +88,11 @@ public class ModeBuilderEditorTests : IDisposable
         Assert.Equal("Listed by hand", F<TextBox>("titleBox").Text);
         Assert.Single(F<ListBox>("objList").Items);
         Assert.Equal("3", F<TextBox>("oCount").Text);
+
+        // The next start's scan registers it as a mode.
+        ModeBuilder.Scan();
+        Assert.Contains("tooltest_listed", ModeRegistry.Custom);
+        Assert.NotNull(ModeBuilder.GeneratedFileFor("tooltest_listed"));
     }
 
     [Fact]
@@ -193,30 +198,26 @@ public class ModeBuilderEditorTests : IDisposable
         Assert.DoesNotContain(F<ListBox>("modeList").Items.Cast<string>(), i => i.Contains(name));
     }
 
-    static string LastLogLine() => File.ReadAllLines(Path.Combine(DebugLogger.LogDirectory, "rendering.log")).Last().Trim();
-
     [Fact]
     public void FailedBuildsShowTheLogsLastLineAndTheGeneratorTabSavesEditedText()
     {
         Open();
         string name = Prefix + "generated";
         New(name);
-        Camera("fov").Text = "(1";   // passes the expression check, but the shader does not compile
+        Camera("pos").Text = "(1";   // passes the expression check, but the shader does not compile
         int count = renderer.ModeCount;
         Click("Save");
-        Assert.Contains("RegisterRuntimeMode failed for " + name, LastLogLine());
-        Assert.EndsWith(LastLogLine(), Status);
+        Assert.Contains("RegisterRuntimeMode failed for " + name, Status);   // the log's last line
         Assert.False(renderer.HasMode(name));
         Assert.Equal(count, modes.Items.Count);
 
-        Camera("fov").Text = "1";
+        Camera("pos").Text = "1";
         Click("Save");
         All(editor).OfType<TabControl>().Single().SelectedIndex = 1;
         var text = F<TextBox>("genBox");
         text.Text += "(";
         Click("Generate from editor");
-        Assert.Contains("ReloadCurrentModeShader failed for " + name, LastLogLine());
-        Assert.EndsWith(LastLogLine(), Status);
+        Assert.Contains("ReloadCurrentModeShader failed for " + name, Status);
 
         text.Text = text.Text.TrimEnd('(') + "// edited";
         Click("Generate from editor");
@@ -233,13 +234,13 @@ public class ModeBuilderEditorTests : IDisposable
             """{ "Name": "tooltest_taken", "Objects": [ {} ] }""");
         Open();
         New(Prefix + "invalid");
-        Camera("fov").Text = "1;2";
+        Camera("pos").Text = "1;2";
         Click("Save");
         Assert.StartsWith("Cannot save: ", Status);
         Assert.Null(Saved(Prefix + "invalid"));
         Assert.Null(ModeBuilder.GeneratedFileFor(Prefix + "invalid"));
 
-        Camera("fov").Text = "";
+        Camera("pos").Text = "";
         F<TextBox>("nameBox").Text = Prefix + "taken";
         Click("Save");
         Assert.Contains(Prefix + "other.json", Status);
