@@ -14,6 +14,10 @@
  *
  * PrintWindow: returns false, so callers take their own screen-copy path. */
 #include <X11/Xlib.h>
+#include <pthread.h>
+
+/* One X connection, used by one caller at a time. */
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 typedef struct { int left, top, right, bottom; } RECT;
 typedef struct { int x, y; } POINT;
@@ -33,7 +37,17 @@ int PeekMessage(void *msg, void *hwnd, unsigned filter_min, unsigned filter_max,
     return !busy;
 }
 
+static int client_rect(Window hwnd, RECT *rect);
+
 int GetClientRect(Window hwnd, RECT *rect)
+{
+    pthread_mutex_lock(&lock);
+    int ok = client_rect(hwnd, rect);
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+static int client_rect(Window hwnd, RECT *rect)
 {
     Display *d = display();
     XWindowAttributes a, pa;
@@ -66,9 +80,12 @@ int GetClientRect(Window hwnd, RECT *rect)
 
 int ClientToScreen(Window hwnd, POINT *point)
 {
+    pthread_mutex_lock(&lock);
     Display *d = display();
     Window child;
-    return d && XTranslateCoordinates(d, hwnd, DefaultRootWindow(d), point->x, point->y, &point->x, &point->y, &child);
+    int ok = d && XTranslateCoordinates(d, hwnd, DefaultRootWindow(d), point->x, point->y, &point->x, &point->y, &child);
+    pthread_mutex_unlock(&lock);
+    return ok;
 }
 
 int PrintWindow(Window hwnd, void *hdc, unsigned flags)

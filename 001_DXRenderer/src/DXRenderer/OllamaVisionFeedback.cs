@@ -42,6 +42,9 @@ public class OllamaVisionFeedback : IDisposable
     private readonly FastVisionAnalyzer _fast;
     private readonly Stopwatch _clock = new();
     private readonly CancellationTokenSource _stop = new();
+    private Task? _loop;
+    // The screen is read through one X connection, which takes one caller at a time.
+    private static readonly object ScreenLock = new();
     private JsonObject? _pending;
     private VisualBehaviorGraph? _generated;
     private string _mode = "", _mood = "", _lastError = "";
@@ -86,13 +89,15 @@ public class OllamaVisionFeedback : IDisposable
     public void Start()
     {
         _clock.Start();
-        Task.Run(Loop);
+        _loop = Task.Run(Loop);
     }
 
     public void Dispose()
     {
         _stop.Cancel();
         _http.Dispose();
+        // The window may go right after this, so no capture of it may still be under way.
+        try { _loop?.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
     }
 
     /// <summary>Called every frame on the UI thread: records the state sent with the next picture and takes over the last reply.</summary>
@@ -148,8 +153,12 @@ public class OllamaVisionFeedback : IDisposable
 
     private async Task Observe()
     {
-        (FastBrightness, FastMotion, FastColorVariance) = _fast.Analyze();
-        string picture = Capture();
+        string picture;
+        lock (ScreenLock)
+        {
+            (FastBrightness, FastMotion, FastColorVariance) = _fast.Analyze();
+            picture = Capture();
+        }
         var prompt = new StringBuilder();
         prompt.AppendLine(string.Format(CultureInfo.InvariantCulture,
             "You watch a live music visualiser. Mode {0}, director mood {1}, {2:F0} BPM, loudness {3:F2}, song section {4}. Fast metrics: brightness {5:F2}, motion {6:F2}, colour variance {7:F2}.",
