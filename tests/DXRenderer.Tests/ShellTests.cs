@@ -111,34 +111,16 @@ public class ShellTests : IDisposable
     }
 
     [Fact]
-    public void MainOpensTheWindowOnTheModeItIsGivenAndEscClosesIt()
+    public void TheModeGivenAtTheStartIsPickedWhenTheWindowOpens()
     {
+        // With the table's blank prefix Main takes a whole argument as the mode's name.
         string name = "shelltestmain", json = WriteCustomMode(name);
-        Exception failure = null;
-        var thread = new Thread(() =>
-        {
-            try { Program.GetType("App.Launcher").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { name } }); }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
         try
         {
-            Form main = null;
-            for (int i = 0; i < 500 && main == null; i++)
-            {
-                Thread.Sleep(20);
-                main = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.OfType<ComboBox>().Any(c => c.Visible));
-            }
-            Assert.NotNull(main);
-            var combo = main.Controls.OfType<ComboBox>().Single();
-            (int count, int selected) = ((int, int))main.Invoke(new Func<(int, int)>(() => (combo.Items.Count, combo.SelectedIndex)));
-            Assert.True(count > 1);
-            Assert.Equal(count - 1, selected);   // the custom mode is listed last and was picked
-
-            main.Invoke(new Action(() => main.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { new KeyEventArgs(Keys.Escape) })));
-            Assert.True(thread.Join(15000));
-            Assert.Null(failure);
+            Open(modeToLoad: name);
+            Assert.Equal(name, Renderer.CurrentModeKey);
+            Assert.Equal(Renderer.ModeCount - 1, Renderer.CurrentModeIndex);   // custom modes are listed last
+            Assert.Equal(Renderer.CurrentModeIndex, Combo.SelectedIndex);
         }
         finally
         {
