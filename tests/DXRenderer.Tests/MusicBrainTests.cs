@@ -15,7 +15,7 @@ public class MusicBrainTests : IDisposable
     public MusicBrainTests()
     {
         App.Startup.Initialize();
-        string url = $"http://127.0.0.1:{FreePort()}/";
+        string url = $"http://127.0.0.1:{MainWindowShell.FreePort()}/";
         _server = new PlanningServer(url);
         _server.Start();
         Environment.SetEnvironmentVariable("MUSICBRAIN_URL", url);
@@ -29,14 +29,6 @@ public class MusicBrainTests : IDisposable
         _server.Stop();
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private static bool WaitFor(Func<bool> condition)
     {
@@ -110,7 +102,7 @@ public class MusicBrainTests : IDisposable
         Assert.Contains("make it nice", error.Message);
         Assert.Empty(_brain.Plan);
 
-        Environment.SetEnvironmentVariable("MUSICBRAIN_URL", $"http://127.0.0.1:{FreePort()}/");
+        Environment.SetEnvironmentVariable("MUSICBRAIN_URL", $"http://127.0.0.1:{MainWindowShell.FreePort()}/");
         using var offline = new MusicBrainAI();
         error = await Assert.ThrowsAsync<InvalidOperationException>(() => offline.SetGoalAsync("drop"));
         Assert.Contains("unreachable", error.Message);

@@ -27,11 +27,11 @@ public class ShellTests : IDisposable
     public ShellTests()
     {
         App.Startup.Initialize();
-        string plans = $"http://127.0.0.1:{FreePort()}/";
+        string plans = $"http://127.0.0.1:{MainWindowShell.FreePort()}/";
         planning = new MusicBrainServer.PlanningServer(plans);
         planning.Start();
         Environment.SetEnvironmentVariable("MUSICBRAIN_URL", plans);
-        string model = $"http://127.0.0.1:{FreePort()}";
+        string model = $"http://127.0.0.1:{MainWindowShell.FreePort()}";
         vision = new OllamaServer.Server(model);
         Environment.SetEnvironmentVariable("OLLAMA_HOST", model);
         // A 440 Hz tone as the captured mix.
@@ -55,14 +55,6 @@ public class ShellTests : IDisposable
         File.Delete(wav);
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private T Get<T>(string field) => (T)ShellType.GetField(field).GetValue(state);
     private void Set(string field, object value) => ShellType.GetField(field).SetValue(state, value);

@@ -25,7 +25,7 @@ public class VisionTests : IDisposable
     public VisionTests()
     {
         App.Startup.Initialize();
-        string address = "http://127.0.0.1:" + FreePort();
+        string address = "http://127.0.0.1:" + MainWindowShell.FreePort();
         _server = new OllamaServer.Server(address);
         Environment.SetEnvironmentVariable("OLLAMA_HOST", address);
         _window = new Form { BackColor = Color.Black, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Location = new Point(100, 100), ClientSize = new Size(320, 180) };
@@ -39,14 +39,6 @@ public class VisionTests : IDisposable
         Environment.SetEnvironmentVariable("OLLAMA_HOST", null);
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>As Program.cs builds it, with the table's blank strings, a short interval and the director's profiles.</summary>
     private OllamaVisionFeedback Start(VisualDirectorBot director)
@@ -169,7 +161,7 @@ public class VisionTests : IDisposable
     [Fact]
     public void AnUnreachableServerLeavesItDisconnected()
     {
-        Environment.SetEnvironmentVariable("OLLAMA_HOST", "http://127.0.0.1:" + FreePort());
+        Environment.SetEnvironmentVariable("OLLAMA_HOST", "http://127.0.0.1:" + MainWindowShell.FreePort());
         var director = new VisualDirectorBot();
         using var vision = Start(director);
         vision.RequestGenerate();
