@@ -129,10 +129,11 @@ public class AudioTests
     {
         // Two seconds of quiet beats (-30 dB), then loud ones (-6 dB).
         var noise = new Random(2);
-        string wav = MakeWav("drop", 5f, (i, c) => (i < 2 * Rate ? 0.03f : 0.5f) * ((i % (Rate / 2) < 2400 ? (float)Math.Sin(2 * Math.PI * 55 * i / Rate) : 0f) + (float)(noise.NextDouble() - 0.5)));
+        string wav = MakeWav("drop", 6.5f, (i, c) => (i < 2 * Rate ? 0.03f : 0.5f) * ((i % (Rate / 2) < 2400 ? (float)Math.Sin(2 * Math.PI * 55 * i / Rate) : 0f) + (float)(noise.NextDouble() - 0.5)));
         var frames = new List<VisualFrame>();
-        Run(wav, 4.5f, frames);
-        var quiet = frames.Where(f => f.Overall > 0f && f.Overall < 0.6f).ToList();
+        Run(wav, 6f, frames);
+        // The frames before the music first gets loud, so a late analysis under load still counts.
+        var quiet = frames.TakeWhile(f => f.Overall < 0.6f).Where(f => f.Overall > 0f).ToList();
         var drop = frames.Where(f => f.Section == 2).ToList();
         Assert.NotEmpty(quiet);
         Assert.NotEmpty(drop);
