@@ -62,7 +62,6 @@ public class ShellTests : IDisposable
     private Form Form => state == null ? null : Get<Form>("mainForm");
     private DX12Renderer Renderer => Get<DX12Renderer>("dx12Renderer");
     private ComboBox Combo => Get<ComboBox>("modeSelector");
-    private static object Private(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
     private void Key(Keys key) => Call("OnKeyDown", new KeyEventArgs(key));
     /// <summary>Idles until n frames are drawn; the user32 stand-in's queue reads busy every other time.</summary>
@@ -153,9 +152,9 @@ public class ShellTests : IDisposable
         int before = Get<int>("frameCounter");
         Assert.True(Frames(5) <= 6);                            // one frame per idle, as the queue alternates
         Assert.Equal(before + 5, Get<int>("frameCounter"));
-        var shown = (QuadBufferedVisuals.VisualFrame)Private(Renderer, "currentFrame");
+        var shown = MainWindowShell.Field<QuadBufferedVisuals.VisualFrame>(Renderer, "currentFrame");
         Assert.True(shown.Overall > 0f);                        // the tone's frame reached the renderer
-        Assert.True(((AudioUBO)Private(Renderer, "audioData")).Overall > 0f);
+        Assert.True(MainWindowShell.Field<AudioUBO>(Renderer, "audioData").Overall > 0f);
         Assert.True(shown.LatTotalPipelineMs >= shown.LatRenderMs);
     }
 
@@ -243,8 +242,8 @@ public class ShellTests : IDisposable
         bool vsync = Renderer.VSyncEnabled;
         Key(Keys.Y); Assert.NotEqual(vsync, Renderer.VSyncEnabled);
 
-        Key(Keys.H); Assert.True((bool)Private(Renderer, "hudVisible2"));
-        Key(Keys.P); Assert.True((bool)Private(Renderer, "fluxEnabled"));
+        Key(Keys.H); Assert.True(MainWindowShell.Field<bool>(Renderer, "hudVisible2"));
+        Key(Keys.P); Assert.True(MainWindowShell.Field<bool>(Renderer, "fluxEnabled"));
         Key(Keys.K); Assert.NotNull(Renderer.GetValidatorHudLine());
         Frames(2);
         Assert.Contains("%", Renderer.GetValidatorHudLine());
@@ -303,13 +302,13 @@ public class ShellTests : IDisposable
         Open();
         Frames(1);
         var director = Get<VisualDirectorBot>("director");
-        float time = (float)Private(director, "_time");
+        float time = MainWindowShell.Field<float>(director, "_time");
         Set("previousElapsed", -100f);                    // as after a long stall
         Frames(1);
-        Assert.Equal(time + 0.25f, (float)Private(director, "_time"), 3);
+        Assert.Equal(time + 0.25f, MainWindowShell.Field<float>(director, "_time"), 3);
         Set("previousElapsed", 1e6f);                      // a clock that went backwards
         Frames(1);
-        Assert.Equal(time + 0.2501f, (float)Private(director, "_time"), 3);
+        Assert.Equal(time + 0.2501f, MainWindowShell.Field<float>(director, "_time"), 3);
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public static class DebugLogger
 {
     private static readonly object Sync = new object();
 
-    /// <summary>The logs folder beside the custom-modes folder; Startup creates it.</summary>
+    /// <summary>The logs folder beside the custom-modes folder; Startup creates it once.</summary>
     public static string LogDirectory => Path.Combine(Path.GetDirectoryName(ModeBuilder.CustomDir), "logs");
 
     public static void Info(string message) => Write("INFO", message);
@@ -31,7 +31,6 @@ public static class DebugLogger
         {
             try
             {
-                Directory.CreateDirectory(LogDirectory);
                 File.AppendAllText(Path.Combine(LogDirectory, "rendering.log"), line + Environment.NewLine, Encoding.UTF8);
             }
             catch (IOException)
