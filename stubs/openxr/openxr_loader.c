@@ -14,7 +14,7 @@
 #define EXPORT __attribute__((visibility("default")))
 
 enum {
-    OK = 0, EVENT_UNAVAILABLE = 4,
+    OK = 0, EVENT_UNAVAILABLE = 4, FRAME_DISCARDED = 9,
     ERR_VALIDATION = 0xFFFF0001u, ERR_RUNTIME = 0xFFFF0002u, ERR_HANDLE = 0xFFFF0003u,
     ERR_SIZE = 0xFFFF0004u, ERR_CALL_ORDER = 0xFFFF0006u, ERR_LIMIT = 0xFFFF0007u,
     ERR_UNSUPPORTED = 0xFFFF0008u, ERR_NOT_RUNNING = 0xFFFF0009u, ERR_RUNNING = 0xFFFF000Au,
@@ -47,7 +47,7 @@ typedef struct { uint32_t type; void *next; } Header;
 typedef struct { uint32_t type; void *next; char name[128]; uint32_t version; } ExtensionProperties;
 typedef struct { char appName[128]; uint32_t appVersion; char engineName[128]; uint32_t engineVersion; uint32_t apiVersion; } ApplicationInfo;
 typedef struct { uint32_t type; void *next; uint32_t flags; ApplicationInfo app; uint32_t layerCount; const char *const *layers; uint32_t extensionCount; const char *const *extensions; } InstanceCreateInfo;
-typedef struct { uint32_t type; void *next; uint32_t runtimeVersion; char runtimeName[128]; } InstanceProperties;
+typedef struct { uint32_t type; void *next; uint64_t runtimeVersion; char runtimeName[128]; } InstanceProperties;
 typedef struct { uint32_t type; void *next; uint32_t formFactor; } SystemGetInfo;
 typedef struct { uint32_t recommendedWidth, maxWidth, recommendedHeight, maxHeight, sampleCount; } ViewLayout;
 typedef struct { uint32_t type; void *next; uint64_t systemId; uint32_t vendorId; char systemName[256]; ViewLayout graphics; uint32_t trackingWidth, trackingHeight; } SystemProperties;
@@ -59,10 +59,10 @@ typedef struct { Quat orientation; float x, y, z; } Pose;
 typedef struct { float left, right, up, down; } Fov;
 typedef struct { uint32_t type; void *next; uint32_t spaceType; Pose pose; } SpaceCreateInfo;
 typedef struct { uint32_t type; void *next; ViewLayout layout; } ViewConfigurationView;
-typedef struct { uint32_t type; void *next; uint32_t flags, usage, format, sampleCount, width, height, faceCount, arraySize, mipCount; } SwapchainCreateInfo;
+typedef struct { uint32_t type; void *next; uint64_t flags, usage; int64_t format; uint32_t sampleCount, width, height, faceCount, arraySize, mipCount; } SwapchainCreateInfo;
 typedef struct { uint32_t type; void *next; void *texture; } SwapchainImage;
 typedef struct { uint32_t type; void *next; int32_t varying; } EventBuffer;
-typedef struct { uint32_t type; void *next; int64_t predictedDisplayTime; uint32_t predictedDisplayPeriod; uint32_t shouldRender; } FrameState;
+typedef struct { uint32_t type; void *next; int64_t predictedDisplayTime; int64_t predictedDisplayPeriod; uint32_t shouldRender; } FrameState;
 typedef struct { uint32_t type; void *next; uint32_t viewConfigurationType; int64_t displayTime; void *space; } ViewLocateInfo;
 typedef struct { uint32_t type; void *next; uint32_t flags; } ViewState;
 typedef struct { uint32_t type; void *next; Pose pose; Fov fov; } View;
@@ -220,13 +220,22 @@ EXPORT uint32_t xrGetSystemProperties(void *instance, uint64_t systemId, SystemP
     return OK;
 }
 
-EXPORT uint32_t xrGetD3D12GraphicsRequirementsKHR(void *instance, uint64_t systemId, GraphicsRequirements *req)
+static uint32_t xrGetD3D12GraphicsRequirementsKHR(void *instance, uint64_t systemId, GraphicsRequirements *req)
 {
     if (!find(instance, INSTANCE)) return ERR_HANDLE;
     if (systemId != SYSTEM_ID || !req || req->type != T_GRAPHICS_REQUIREMENTS) return ERR_VALIDATION;
     req->adapterLuid = 0;
     req->minFeatureLevel = 0xb000; /* feature level 11_0 */
     return OK;
+}
+
+/* Extension functions are not exported; they are handed out here by name. */
+EXPORT uint32_t xrGetInstanceProcAddr(void *instance, const char *name, void (**function)(void))
+{
+    if (!find(instance, INSTANCE)) return ERR_HANDLE;
+    if (!name || !function) return ERR_VALIDATION;
+    *function = strcmp(name, "xrGetD3D12GraphicsRequirementsKHR") == 0 ? (void (*)(void))xrGetD3D12GraphicsRequirementsKHR : NULL;
+    return *function ? OK : ERR_UNSUPPORTED;
 }
 
 EXPORT uint32_t xrCreateSession(void *instance, const SessionCreateInfo *info, void **session)
@@ -423,6 +432,7 @@ EXPORT uint32_t xrBeginFrame(void *session, const Header *info)
     if (!info || info->type != T_FRAME_BEGIN) return ERR_VALIDATION;
     if (!s->waited) return ERR_CALL_ORDER;
     s->waited = 0;
+    if (s->begun) return FRAME_DISCARDED; /* the frame begun and never ended is dropped */
     s->begun = 1;
     return OK;
 }
@@ -485,7 +495,7 @@ EXPORT uint32_t xrPollEvent(void *instance, EventBuffer *event)
 {
     Handle *in = find(instance, INSTANCE);
     if (!in) return ERR_HANDLE;
-    if (!event) return ERR_VALIDATION;
+    if (!event || event->type != T_EVENT) return ERR_VALIDATION;
     if (in->eventCount == 0) return EVENT_UNAVAILABLE;
     event->type = T_SESSION_STATE;
     event->next = NULL;

@@ -101,6 +101,31 @@ public class OpenXrTests : IDisposable
     }
 
     [Fact]
+    public void AFrameBegunOverOneLeftUnendedIsStillEnded()
+    {
+        using var dx12 = Renderer();
+        using var xr = new OpenXRManager();
+        Assert.True(xr.Initialize(dx12.NativeDevice, dx12.NativeCommandQueue));
+        Assert.True(xr.BeginSession());
+        xr.WaitFrame();
+        xr.BeginFrame();
+        Environment.SetEnvironmentVariable("XR_STANDIN_FAIL", "xrEndFrame");
+        try
+        {
+            xr.EndFrame();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XR_STANDIN_FAIL", null);
+        }
+
+        // The runtime discards the unended frame and begins this one with a success code.
+        xr.WaitFrame();
+        xr.BeginFrame();
+        Assert.True(MainWindowShell.Field<bool>(xr, "frameBegun"));
+    }
+
+    [Fact]
     public void AZeroDeviceIsRefusedAndNoSessionCanBegin()
     {
         using var xr = new OpenXRManager();

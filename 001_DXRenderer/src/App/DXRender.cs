@@ -156,11 +156,17 @@ namespace App
             nint p0, uint p1,
             ref uint p2, nint p3);
 
+        [DllImport(LibraryName, EntryPoint = "xrGetInstanceProcAddr", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern ResultCodeValue GetInstanceProcAddr(
+            nint p0, string p1, out nint p2);
+
         /// <summary>
         /// Under the OpenXR rules this must be called before CreateSession with a D3D12 binding.
+        /// The loader exports no extension function: GetInstanceProcAddr with
+        /// "xrGetD3D12GraphicsRequirementsKHR" gives the pointer to call through this delegate.
         /// </summary>
-        [DllImport(LibraryName, EntryPoint = "xrGetD3D12GraphicsRequirementsKHR", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue GetD3D12GraphicsRequirementsKHR(
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        internal delegate ResultCodeValue GetD3D12GraphicsRequirementsKHR(
             nint p0, ulong p1, nint p2);
 
     }

@@ -43,10 +43,10 @@ namespace App
     /// </summary>
     internal enum SpaceLocationFlags : uint
     {
-        PositionValid       = 1,
-        OrientationValid    = 2,
+        PositionValid       = 2,
+        OrientationValid    = 1,
         PositionTracked     = 8,
-        OrientationTracked  = 16,
+        OrientationTracked  = 4,
         LinearVelocityValid = 32,
         AngularVelocityValid = 64,
     }
@@ -98,9 +98,9 @@ namespace App
     {
         public StructureType Type;
         public nint Next;
-        public uint CreateFlags;
-        public uint UsageFlags;
-        public ViewConfigurationType Format;
+        public ulong CreateFlags;
+        public ulong UsageFlags;
+        public long Format;
         public uint SampleCount;
         public uint Width;
         public uint Height;

@@ -11,7 +11,7 @@ namespace App
     {
         public StructureType Type;
         public nint Next;
-        public uint RuntimeVersion;
+        public ulong RuntimeVersion;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
         public string RuntimeName;

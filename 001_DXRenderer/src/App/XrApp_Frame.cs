@@ -14,7 +14,7 @@ namespace App
         public nint Next;
         
         public long PredictedDisplayTime;
-        public uint PredictedDisplayPeriod;
+        public long PredictedDisplayPeriod;
         /// <summary>
         /// Read this as a flag: any non-zero value means render.
         /// </summary>

@@ -476,7 +476,7 @@ namespace DXRenderer
                 Next = IntPtr.Zero,
                 CreateFlags = 0,
                 UsageFlags = isDepth ? 2u : 33u,  // usage flags
-                Format = isDepth ? (App.ViewConfigurationType)40 : (App.ViewConfigurationType)28,  // DXGI_FORMAT_D32_FLOAT : DXGI_FORMAT_R8G8B8A8_UNORM
+                Format = isDepth ? 40 : 28,  // DXGI_FORMAT_D32_FLOAT : DXGI_FORMAT_R8G8B8A8_UNORM
                 SampleCount = 1,
                 Width = (uint)EyeWidth,
                 Height = (uint)EyeHeight,
@@ -567,8 +567,8 @@ namespace DXRenderer
 
         /// <summary>
         /// Drains the event queue and throws the events away. The same buffer is reused, and its
-        /// type field is not reset between reads. Session state is only changed by BeginSession and
-        /// EndSession.
+        /// type field, which each read overwrites, is set again before the next. Session state is
+        /// only changed by BeginSession and EndSession.
         /// </summary>
         public void PollEvents()
         {
@@ -581,6 +581,7 @@ namespace DXRenderer
 
             while (App.OpenXrNative.PollEvent(instance, ref evt) == 0)
             {
+                evt.Type = App.StructureType.EventDataType;
             }
         }
 
@@ -614,14 +615,14 @@ namespace DXRenderer
             };
 
             var result = App.OpenXrNative.BeginFrame(session, ref frameBeginInfo);
-            if (result != 0)
+            if ((int)result < 0)
             {
                 DebugLogger.Error(StringTable.kq() + result);
                 return;
             }
 
-            // Set only on success; EndFrame does nothing unless this is true, so a failed begin
-            // submits no frame.
+            // Set on any success code, frame discarded included; EndFrame does nothing unless this
+            // is true, so a failed begin submits no frame.
             frameBegun = true;
         }
 
