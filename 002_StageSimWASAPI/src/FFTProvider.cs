@@ -36,11 +36,11 @@ namespace StageSimWASAPI
             InPlaceFFT(re, im, size);
 
             int half = size / 2;
-            for (int i = 0; i < half; i++)
+            for (int i = 0; i <= half; i++)
             {
                 output[i] = (float)Math.Sqrt(re[i] * re[i] + im[i] * im[i]);
             }
-            for (int i = half; i < size; i++)
+            for (int i = half + 1; i < size; i++)
             {
                 output[i] = output[size - i];
             }

@@ -129,6 +129,9 @@ namespace StageSimWASAPI
                 lastSpikeAlive = true;
             }
 
+            // Bleed out through exponential decay
+            EchoDensity *= MathF.Exp(-dt * 0.35f);
+
             if (!lastSpikeAlive) return;
 
             // Ring distance in frames times the smoothed frame time; wraps after FluxHistory
@@ -136,13 +139,14 @@ namespace StageSimWASAPI
             float elapsed = ((ringIdx - lastSpikeIdx + FluxHistory) % FluxHistory) * dtRough;
 
             // --- Echo density: count transient bumps in the 30ms–150ms window after the hit ---
-            if (elapsed >= 0.03f && elapsed <= 0.15f)
+            if (elapsed - dtRough >= 0.03f && elapsed - dtRough <= 0.15f)
             {
-                int prevIdx = (ringIdx - 1 + FluxHistory) % FluxHistory;
-                int nextIdx = (ringIdx + 1)               % FluxHistory;
-                float cur = transientRing[ringIdx];
+                int prevIdx = (ringIdx - 2 + FluxHistory) % FluxHistory;
+                int nextIdx = ringIdx;
+                float cur = transientRing[(ringIdx - 1 + FluxHistory) % FluxHistory];
                 // A local peak in the transient ring that beats a quarter of the anchor hit and an
-                // absolute 0.05 counts as one echo.
+                // absolute 0.05 counts as one echo. The peak is the frame before the newest, so both
+                // its neighbours are already in the ring.
                 bool isBump = cur > transientRing[prevIdx]
                            && cur >= transientRing[nextIdx]
                            && cur > lastSpikeFlux * 0.25f    // past 25% of hit size
@@ -151,9 +155,6 @@ namespace StageSimWASAPI
                 if (isBump)
                     EchoDensity = Math.Min(1f, EchoDensity + 0.18f);
             }
-
-            // Bleed out through exponential decay
-            EchoDensity *= MathF.Exp(-dt * 0.35f);
 
             // The +500 ms sample must already be in the ring, so evaluation waits until at least
             // 550 ms have passed.
@@ -170,7 +171,7 @@ namespace StageSimWASAPI
             float r2Flux = Math.Max(fluxRing[r2Idx] + levelRing[r2Idx], 1e-5f);
 
             // Decay slope between the two measuring points.
-            float slopeDbPerSec = (r1Flux - r2Flux) * 20f / 0.44f;
+            float slopeDbPerSec = 20f * MathF.Log10(r1Flux / r2Flux) / 0.44f;
             // Flooring the slope at 1 caps T60 at 60 s before the clamp and stops division by zero
             // or a negative slope.
             if (slopeDbPerSec < 1f)

@@ -203,6 +203,43 @@ public class AudioTests
     }
 
     [Fact]
+    public void StereoChainKeepsEachChannelsDynamicsApart()
+    {
+        // A loud left channel must not open the gates or drive the compressors of a quiet right one.
+        var stereo = new GainStagingChain();
+        var mono = new GainStagingChain();
+        stereo.Prepare(Rate, 960);
+        mono.Prepare(Rate, 960);
+        float[] loud = Tone(1000f, 0.5f, 960), quiet = Tone(1000f, 0.001f, 960);
+        float[] left = new float[960], right = new float[960], alone = new float[960];
+        for (int hop = 0; hop < 10; hop++)
+        {
+            stereo.ProcessStereo(loud, quiet, left, right);
+            mono.Process(quiet, alone);
+        }
+        Assert.Equal(alone, right);
+    }
+
+    [Fact]
+    public void RoomReadsADryHitAsSmallAndItsEchoesFadeAfterwards()
+    {
+        var room = new RoomEstimator();
+        var bands = new float[8];
+        void Frame(float transient, float band)
+        {
+            for (int b = 0; b < 8; b++) bands[b] = band;
+            room.Update(0.02f, bands, transient, 0.1f);
+        }
+        // A hit, an echo 80 ms after it, and bands falling 2 dB a frame: 100 dB/s, a T60 of 0.6 s.
+        for (int frame = 0; frame < 30; frame++) Frame(frame == 0 ? 1f : frame == 4 ? 0.5f : 0f, 0.5f * (float)Math.Pow(10, -0.1 * frame));
+        Assert.True(room.RoomSize < 0.4f, "room size " + room.RoomSize); // smaller than where it starts
+        float echoes = room.EchoDensity;
+        Assert.True(echoes > 0f);
+        for (int frame = 0; frame < 100; frame++) Frame(0f, 0f);
+        Assert.True(room.EchoDensity < echoes * 0.6f, "echo density " + room.EchoDensity); // 2 s at 0.35/s
+    }
+
+    [Fact]
     public void TempoNeedsARegularPulseForConfidenceAndOnsetsToPlaceBeats()
     {
         TempoTracker Feed(Func<int, float> strength, bool onsets)

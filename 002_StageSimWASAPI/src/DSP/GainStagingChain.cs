@@ -21,6 +21,8 @@ public sealed class GainStagingChain : IDspModule
     private readonly Compressor _comp1;
     private readonly Compressor _comp2;
     private readonly Compressor _limiter;
+    // ProcessStereo runs the left channel through this chain of its own; null inside that chain.
+    private readonly GainStagingChain? _leftChain;
 
     private float _signalGainLinear;
     private float _makeupGainLinear;
@@ -61,7 +63,9 @@ public sealed class GainStagingChain : IDspModule
 
     public float OutputLevelDb { get => _outputLevelDb; private set => _outputLevelDb = value; }
 
-    public GainStagingChain()
+    public GainStagingChain() : this(true) { }
+
+    private GainStagingChain(bool stereo)
     {
         // Gate thresholds rise stage by stage from -66 to -12 dB, and the ranges get shallower
         // from -60 to -3 dB.
@@ -85,6 +89,7 @@ public sealed class GainStagingChain : IDspModule
         // 3 dB gives 10^(3/20), about 1.413. This matches the MakeupGainDb default so the chain is
         // consistent before UpdateGains runs.
         _makeupGainLinear = MathF.Pow(10.0f, 3.0f / 20.0f);
+        if (stereo) _leftChain = new GainStagingChain(false);
     }
 
     public void Prepare(double sampleRate, int maxBlockSize)
@@ -101,6 +106,7 @@ public sealed class GainStagingChain : IDspModule
         _comp1.Prepare(sampleRate, maxBlockSize);
         _comp2.Prepare(sampleRate, maxBlockSize);
         _limiter.Prepare(sampleRate, maxBlockSize);
+        _leftChain?.Prepare(sampleRate, maxBlockSize);
 
         // These are sized here so Process does not allocate for blocks up to maxBlockSize.
         _tempA = new float[maxBlockSize];
@@ -230,9 +236,9 @@ public sealed class GainStagingChain : IDspModule
 
     public void ProcessStereo(ReadOnlySpan<float> leftIn, ReadOnlySpan<float> rightIn, Span<float> leftOut, Span<float> rightOut)
     {
-        // Both channels run through the same gates, compressors and meters one after the other, so
-        // the reported levels reflect the right channel last.
-        Process(leftIn, leftOut);
+        // Each channel has its own gates, compressors and meter, so one channel's level never moves
+        // the other's gain; the reported levels are the right channel's.
+        _leftChain!.Process(leftIn, leftOut);
         Process(rightIn, rightOut);
     }
 
@@ -249,6 +255,7 @@ public sealed class GainStagingChain : IDspModule
         _comp1.Reset();
         _comp2.Reset();
         _limiter.Reset();
+        _leftChain?.Reset();
 
         _smoothPeak = 0.0f;
         Gate1ReductionDb = Gate2ReductionDb = Gate3ReductionDb = Gate4ReductionDb = 0.0f;
@@ -264,5 +271,6 @@ public sealed class GainStagingChain : IDspModule
         // Converts dB to linear with 10^(dB/20). Example: -6 dB gives about 0.501.
         _signalGainLinear = MathF.Pow(10.0f, InputTrimDb / 20.0f);
         _makeupGainLinear = MathF.Pow(10.0f, MakeupGainDb / 20.0f);
+        if (_leftChain != null) { _leftChain._signalGainLinear = _signalGainLinear; _leftChain._makeupGainLinear = _makeupGainLinear; }
     }
 }
