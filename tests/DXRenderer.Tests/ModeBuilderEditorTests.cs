@@ -105,6 +105,10 @@ public class ModeBuilderEditorTests : IDisposable
         Assert.Equal((string)archetypes.Items[2], archetypes.Text);
         Assert.NotEmpty(F<ListBox>("objList").Items);
         F<TextBox>("titleBox").Text = "Made in a test";
+        string asked = "";
+        AnswerDialog(() => Click("+ New"), dialog => { asked = dialog.Text; dialog.DialogResult = DialogResult.No; });
+        Assert.Equal("Mode Builder", asked);   // the discard prompt; No keeps the edits
+        Assert.Equal("Made in a test", F<TextBox>("titleBox").Text);
         int count = renderer.ModeCount;
 
         Click("Save");
@@ -141,6 +145,7 @@ public class ModeBuilderEditorTests : IDisposable
         shapes.SelectedIndex = shapes.Items.Count - 1;
         F<TextBox>("oCount").Text = "7";
         F<Dictionary<string, TextBox>>("bindBoxes")[StringTable.StringResource604()].Text = "0.5";
+        objects.SelectedIndex = 0;   // the typed edits stay with the object they were made in
         Click("Save");
         var added = Saved(name)!.Objects[n];
         Assert.Equal((string)shapes.Items[shapes.Items.Count - 1], added.Shape);
@@ -164,12 +169,14 @@ public class ModeBuilderEditorTests : IDisposable
         New(name);
         Click("Save");
 
+        F<TextBox>("titleBox").Text = "Copied with its edits";
         Click("Duplicate");
         string copy = F<TextBox>("nameBox").Text;
         Assert.StartsWith(name, copy);
         Assert.Null(Saved(copy));   // nothing is written until Save
+        Assert.True(F<bool>("dirty"));
         Click("Save");
-        Assert.NotNull(Saved(copy));
+        Assert.Equal("Copied with its edits", Saved(copy)!.Title);
         Assert.NotNull(Saved(name));
 
         F<TextBox>("titleBox").Text = "Saved as";

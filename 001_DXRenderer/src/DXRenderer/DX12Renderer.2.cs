@@ -62,6 +62,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // present.
         if (hardwareAdapter == null)
             throw new InvalidOperationException(StringTable.StringResource1574());
+        // Releases the adapter when an exception leaves this constructor early.
+        using var adapterOnThrow = hardwareAdapter;
 
         // WorkGraphs requires feature level 12_2; fall back to 12_0 on older hardware
         bool forceFL121 = Environment.GetEnvironmentVariable(StringTable.StringResource1575()) == StringTable.StringResource1576();
@@ -329,10 +331,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         outputBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Texture2D(Format.R8G8B8A8_UNorm, (uint)renderWidth, (uint)renderHeight), ResourceStates.CopyDest);
         outputBuffer.Name = StringTable.StringResource1598();
-        // Four bytes per R8G8B8A8 pixel, rounded up to a multiple of 256; 1920x1080 gives
-        // 8,294,400 bytes, which is already aligned, while 100x100 gives 40,000 and rounds up to
-        // 40,192.
-        outputStride = (uint)(renderWidth * renderHeight * 4); outputStride = (outputStride + 255U) & ~255U;
+        // Four bytes per R8G8B8A8 pixel, each row rounded up to the 256-byte pitch a texture copy
+        // needs; 1920x1080 gives 8,294,400 bytes, which is already aligned, while 100x100 rounds
+        // each 400-byte row up to 512 and gives 51,200.
+        outputStride = (((uint)renderWidth * 4 + 255U) & ~255U) * (uint)renderHeight;
 
         outputBufferAlt = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(outputStride), ResourceStates.GenericRead);
         unsafe
@@ -459,8 +461,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         Validator = new PipelineValidator();
         DebugLogger.Info(StringTable.StringResource1518());
-        // The adapter is released only at the end; an exception earlier in this method skips this
-        // line.
+        // The adapter is released here at the end; an exception earlier in this method leaves it
+        // to the using above.
         hardwareAdapter.Dispose();
 
         DebugLogger.Info(

@@ -148,7 +148,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
 			// Exposure (stops)
 			case System.Windows.Forms.Keys.E:
 				// Steps in half stops from -3.0 to 3.0; the press after 3.0 wraps back to -3.0.
-				GenSettings.ExposureStops = GenSettings.ExposureStops >= 2.5f ? -3.0f : GenSettings.ExposureStops + 0.5f;
+				GenSettings.ExposureStops = GenSettings.ExposureStops >= 3.0f ? -3.0f : GenSettings.ExposureStops + 0.5f;
 				DebugLogger.Info(StringTable.StringResource1603() + GenSettings.ExposureStops.ToString(StringTable.StringResource129()) + StringTable.StringResource1571());
 				return true;
 			// Toggle: Half-res compute

@@ -215,10 +215,10 @@ namespace DXRenderer
                     // The calls run in order and each appends one record, so their order is the
                     // record order in the stream. Each call passes a numeric tag, a byte size and
                     // the delegate that writes that record's payload.
-                    builder.WriteRecord(0u, 8, builder.WriteDevicePointer);
-                    builder.WriteRecord(20u, 16, builder.WriteGeometryRef);
-                    builder.WriteRecord(21u, 16, builder.WriteIndexRef);
-                    builder.WriteRecord(2u, 16, builder.WriteConstantRef);
+                    builder.WriteRecord(0u, 8, builder.WriteDevicePointer, pointerBody: true);
+                    builder.WriteRecord(20u, 16, builder.WriteGeometryRef, pointerBody: true);
+                    builder.WriteRecord(21u, 16, builder.WriteIndexRef, pointerBody: true);
+                    builder.WriteRecord(2u, 16, builder.WriteConstantRef, pointerBody: true);
                     builder.WriteRecord(7u, 0, builder.WriteBlendState);
                     builder.WriteRecord(8u, 4, builder.WriteSampleMask);
                     builder.WriteRecord(9u, 0, builder.WriteRasterizerState);
@@ -230,7 +230,7 @@ namespace DXRenderer
                     byte[] data = builder.Stream.ToArray();
                     // The stream is copied into unmanaged memory because the description carries a
                     // raw pointer, not a managed array. The block is freed as soon as the device
-                    // call returns.
+                    // call returns or throws.
                     IntPtr psoPtr = Marshal.AllocHGlobal(data.Length);
                     Marshal.Copy(data, 0, psoPtr, data.Length);
                     var streamDesc = new PipelineStateStreamDescription
@@ -240,9 +240,14 @@ namespace DXRenderer
                     };
                     // The pipeline is created from the raw stream, which holds the records exactly
                     // as written above.
-                    ID3D12PipelineState result = device.CreatePipelineState<PipelineStateStreamDescription>(streamDesc);
-                    Marshal.FreeHGlobal(psoPtr);
-                    return result;
+                    try
+                    {
+                        return device.CreatePipelineState<PipelineStateStreamDescription>(streamDesc);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(psoPtr);
+                    }
                 }
             }
             catch (Exception ex) { DebugLogger.Error(StringTable.StringResource1647() + ex.Message); throw; }

@@ -20,7 +20,10 @@ namespace DXRenderer
 
         public void OpenSharedTexture(nint sharedHandle)
         {
-            // Display path: DX11 owns the frame, DX12 displays it. Open DX11's shared handle.
+            // Display path: DX11 owns the frame, DX12 displays it. Open DX11's shared handle,
+            // releasing the one opened before.
+            statsBuffer?.Dispose();
+            statsDescriptorHeap?.Dispose();
             statsBuffer = device.OpenSharedHandle<ID3D12Resource>(sharedHandle);
 
             // Recreate RTV heap for the shared resource
@@ -35,6 +38,7 @@ namespace DXRenderer
             // Requires a shared texture and its RTV heap.
             if (this.statsBuffer == null || this.statsDescriptorHeap == null) return;
 
+            this.gpuTimestamp = frameClock.ElapsedTicks;
             this.deltaSeconds = time - globalTime;
             this.globalTime = time;
             // Blocks until the last submitted frame finishes, so the allocator reset below never
@@ -188,9 +192,7 @@ namespace DXRenderer
             this.frameIndex = (this.frameIndex + 1) % 2;
             this.presentEnabled = false;
 
-            // Latency is measured from gpuTimestamp, which only RenderToVRTexture sets, so on this
-            // path it covers the time since that value was last recorded rather than this call
-            // alone.
+            // Latency is measured from gpuTimestamp, set at the start of this call.
             RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
             // Exponential moving average with weight 0.1 on the newest sample. The latency is
             // clamped to 0.1 ms so the rate never divides by zero; at 10 ms latency a prior 60

@@ -65,15 +65,16 @@ public partial class DX12Renderer : IRenderer, IDisposable
         public MemoryStream Stream;
         public BinaryWriter Writer;
 
-        internal void WriteRecord(uint type, int size, Action writeBody)
+        internal void WriteRecord(uint type, int size, Action writeBody, bool pointerBody = false)
         {
             // Pads to an 8-byte boundary before the header so that every record begins aligned.
             while (Stream.Position % 8 != 0)
                 Writer.Write((byte)0);
             Writer.Write(type);
-            // Writes a zero uint after the type, making the header 8 bytes so the body starts
-            // aligned.
-            Writer.Write(0u);
+            // A body that holds pointers gets a zero uint after the type, making the header 8 bytes
+            // so the body starts 8-byte aligned; a body of 4-byte fields follows the type directly.
+            if (pointerBody)
+                Writer.Write(0u);
             writeBody();
             // Pads the tail as well, so the next record and the total length stay multiples of 8.
             while (Stream.Position % 8 != 0)

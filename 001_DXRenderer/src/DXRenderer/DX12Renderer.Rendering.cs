@@ -439,11 +439,13 @@ public partial class DX12Renderer
         if (fluxEnabled && BlendPipelineState != null && skiaOverlay != null)
         {
             ReadOnlySpan<byte> overlayPixels = skiaOverlay.Render(globalTime, ref audioData);
+            uint rowPitch = ((uint)renderWidth * 4 + 255U) & ~255U;
             fixed (byte* overlaySource = overlayPixels)
             {
-                // The overlay bytes are copied into the mapped upload memory. outputStride is the
-                // destination capacity and must be at least overlayPixels.Length.
-                Buffer.MemoryCopy(overlaySource, (void*)outputPointer, outputStride, overlayPixels.Length);
+                // The overlay rows are copied into the mapped upload memory, each at the start of
+                // its 256-byte aligned row, the pitch the texture copy below reads.
+                for (int row = 0; row < renderHeight; row++)
+                    Buffer.MemoryCopy(overlaySource + row * renderWidth * 4, (void*)(outputPointer + row * rowPitch), rowPitch, renderWidth * 4);
             }
             // isDisposed tracks outputBuffer's state: while it is false the texture is treated as
             // still in CopyDest, so no transition is recorded.
@@ -463,7 +465,7 @@ public partial class DX12Renderer
                         Width = (uint)renderWidth,
                         Height = (uint)renderHeight,
                         Depth = 1,
-                        RowPitch = (uint)(renderWidth * 4)
+                        RowPitch = rowPitch
                     }
                 });
             var overlayDst = new TextureCopyLocation(outputBuffer, 0);

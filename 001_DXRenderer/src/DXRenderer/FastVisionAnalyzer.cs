@@ -68,28 +68,27 @@ public class FastVisionAnalyzer
             g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
             
-            // Get window DC and print into graphics context
-            IntPtr srcHdc = g.GetHdc();
-            bool printed = PrintWindow(_windowHandle, srcHdc, 0);
-            // The HDC must be released before the Graphics object is used again, including the
-            // DrawImage call in the fallback path.
-            g.ReleaseHdc(srcHdc);
-            
-            if (!printed)
+            // Print the client area (flag 1, PW_CLIENTONLY) into a full-size bitmap
+            using var capture = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            using (var capG = Graphics.FromImage(capture))
             {
-                // Fallback: copy from screen
-                using var capture = new Bitmap(width, height, PixelFormat.Format24bppRgb);
-                using (var capG = Graphics.FromImage(capture))
+                IntPtr srcHdc = capG.GetHdc();
+                bool printed = PrintWindow(_windowHandle, srcHdc, 1);
+                // The HDC must be released before the Graphics object is used again, including the
+                // CopyFromScreen call in the fallback path.
+                capG.ReleaseHdc(srcHdc);
+
+                if (!printed)
                 {
-                    // The client rect origin is (0,0), so this converts the client area's top-left
-                    // to screen coordinates for CopyFromScreen.
+                    // Fallback: copy from screen. The client rect origin is (0,0), so this converts
+                    // the client area's top-left to screen coordinates for CopyFromScreen.
                     var sp = new Point(rect.Left, rect.Top);
                     ClientToScreen(_windowHandle, ref sp);
                     capG.CopyFromScreen(sp.X, sp.Y, 0, 0, new Size(width, height));
                 }
-                // Scales the full-size screen copy down to 64x36.
-                g.DrawImage(capture, 0, 0, vw, vh);
             }
+            // Scales the full-size copy down to 64x36.
+            g.DrawImage(capture, 0, 0, vw, vh);
         }
         
         // Lock bits for fast pixel access

@@ -102,6 +102,8 @@ public class GenerativeSettings
         FilmGrain = 0.0f;
         Scanlines = 0.0f;
         SelectedGraph = -1;
+        ThreadGroupX = 8;
+        ThreadGroupY = 8;
     }
     
     /// <summary>

@@ -266,6 +266,22 @@ namespace DXRenderer
             oShape.SelectedIndexChanged += (_, __) => { if (!loading) dirty = true; };
             oSource.SelectedIndexChanged += (_, __) => { if (!loading) dirty = true; };
             floorBox.CheckedChanged += (_, __) => { if (!loading) dirty = true; };
+            // The selected object takes its count and bindings as they are typed, as it takes its
+            // shape and source, so selecting, adding or reshaping objects keeps the edits.
+            oCount.TextChanged += (_, __) =>
+            {
+                if (loading || CurrentObject() is not { } obj) return;
+                string cnt = oCount.Text.Trim();
+                if (int.TryParse(cnt, out int val)) { obj.Count = val; obj.CountExpr = ""; }
+                else obj.CountExpr = cnt;
+            };
+            foreach (var f in bindBoxes.Keys)
+                bindBoxes[f].TextChanged += (_, __) =>
+                {
+                    if (loading || CurrentObject() is not { } obj) return;
+                    if (string.IsNullOrWhiteSpace(bindBoxes[f].Text)) obj.Bind.Remove(f);
+                    else obj.Bind[f] = bindBoxes[f].Text.Trim();
+                };
 
             // Polls the renderer every 400 ms so mode changes made outside this window show up in
             // the list.
@@ -446,8 +462,8 @@ namespace DXRenderer
 
         private void ApplyEditor()
         {
-            // Only the object selected in the list is written back; edits left in the boxes for an
-            // earlier selection are not stored in that object.
+            // Only the object selected in the list is written back here; the others took their
+            // edits as they were typed.
             def.Name = nameBox.Text.Trim();
             def.Title = titleBox.Text.Trim();
             def.Archetype = archetypeBox.Text;
@@ -490,6 +506,7 @@ namespace DXRenderer
 
         private void NewMode()
         {
+            if (dirty && MessageBox.Show("Discard unsaved changes?", "Mode Builder", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             string? archetype = PickArchetype();
             if (archetype == null) return;
             int n = 1;
@@ -568,6 +585,8 @@ namespace DXRenderer
 
         private void DuplicateMode()
         {
+            // The copy starts from the definition with the edits in the boxes applied.
+            ApplyEditor();
             int n = 1;
             while (defs.Any(d => d.name == def.Name + StringTable.StringResource976() + n)) n++;
             // The current definition object is renamed in place rather than copied, and nothing is
@@ -577,6 +596,8 @@ namespace DXRenderer
             // custom mode.
             currentPath = ""; isBuiltIn = false;
             PopulateEditor();
+            // Set after PopulateEditor, which clears dirty, so the copy counts as unsaved.
+            dirty = true;
             Status(StringTable.StringResource977() + def.Name + StringTable.StringResource535());
         }
 
