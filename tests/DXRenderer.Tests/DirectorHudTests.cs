@@ -178,9 +178,11 @@ public class DirectorHudTests : IDisposable
     [Fact]
     public void AGoalIsPlannedWithTheBrainAndThePlanAndEvaluationsAreLogged()
     {
+        Assert.Contains("AI Director HUD Online", Log);   // written as the window is built
         var goal = F<TextBox>("_goalInput");
         goal.Text = "build to high energy 0.9 and drop";
         OnWindowThread(() => Raise(goal, "OnKeyDown", new KeyEventArgs(Keys.Enter)));
+        hud.Log("logged while planning");
         Assert.Equal("", goal.Text);
         Assert.True(brain.Enabled);   // sending a goal turns the brain on
         Assert.True(Frames(() => Log.Contains("Plan (3 steps):")));
@@ -188,6 +190,7 @@ public class DirectorHudTests : IDisposable
         Assert.Contains("Goal: build to high energy 0.9 and drop", Log);
         Assert.Contains("when section in 1,4,7", Log);
         Assert.DoesNotContain("Planning...", Log);
+        Assert.Contains("] logged while planning\n", Log);
 
         // A build meets the first step; its evaluation is logged once, as the snapshot sees it.
         brain.SetState(3, "", 0.8f, 4, "", 0.5f);

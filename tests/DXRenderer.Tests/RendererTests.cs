@@ -151,6 +151,11 @@ public class RendererTests : IDisposable
         byte* upload = (byte*)(nint)Field(hud, "uploadPtr");
         Assert.Equal(new byte[] { 0, 0, 0, 140 }, new ReadOnlySpan<byte>(upload, 4).ToArray());
 
+        // Generative lines with too few colours, and a scene colour past 1, still compose.
+        composer.SetGenerativeLines(new[] { "one", "two" }, new[] { System.Drawing.Color.Red });
+        composer.Compose(new QuadBufferedVisuals.VisualFrame { ColorR = 1.2f, LatTotalPipelineMs = 12f }, 0.1f);
+        Assert.Equal(height + 2 * 18, composer.ContentHeight);
+
         r.ToggleHUD();
         Frame(r, 0.3f);
         Assert.False(hud.Visible);

@@ -232,7 +232,8 @@ public class BrainHUD : IDisposable
             // Empty entries still advance y, so each line stays at index × LineH + Pad and keeps
             // its pairing with colors[i].
             if (string.IsNullOrEmpty(lines[i])) { y += LineH; continue; }
-            _graphics.DrawString(lines[i], _font!, new SolidBrush(colors[i]), Pad, y);
+            using var brush = new SolidBrush(colors[i]);
+            _graphics.DrawString(lines[i], _font!, brush, Pad, y);
             y += LineH;
         }
 

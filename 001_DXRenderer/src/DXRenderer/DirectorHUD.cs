@@ -527,9 +527,10 @@ namespace DXRenderer
 
         private void AppendLogText(string text, Color color)
         {
-            // Writes are dropped silently once the form or log is disposed or before a handle
-            // exists. Callers never get an exception while the window is closing.
-            if (IsDisposed || !IsHandleCreated || _agentLog.IsDisposed)
+            // Writes are dropped silently once the form or log is disposed; lines written before
+            // the handle exists, as the constructor's are, are kept. Callers never get an exception
+            // while the window is closing.
+            if (IsDisposed || _agentLog.IsDisposed)
                 return;
 
             // Moves the caret to the end with an empty selection so the colour applies only to the
@@ -585,6 +586,7 @@ namespace DXRenderer
             }
 
             AppendLogText("[DarkRoomJukeBox] ", AccentGreen);
+            int planningAt = _agentLog.TextLength;
             AppendLogText("Planning...\n", TextSecondary);
             ScrollToBottom();
 
@@ -592,12 +594,10 @@ namespace DXRenderer
             {
                 await _musicAI.SetGoalAsync(goal);
                 var plan = _musicAI.Plan;
-                // Deletes the "Planning..." line by its length from the end of the log. This
-                // relies on nothing else having been appended since it was written; a Log or
-                // UpdateSnapshot entry arriving during the await would shift the tail, and the
-                // wrong text would be removed.
+                // Deletes the "Planning..." line where it was written, so a Log or UpdateSnapshot
+                // entry arriving during the await stays whole.
                 int thinkingLen = "Planning...\n".Length;
-                _agentLog.SelectionStart = _agentLog.TextLength - thinkingLen;
+                _agentLog.SelectionStart = planningAt;
                 _agentLog.SelectionLength = thinkingLen;
                 _agentLog.SelectedText = "";
 
@@ -614,11 +614,12 @@ namespace DXRenderer
                     AppendLogText("\n", TextPrimary);
                 }
 
-                // This check does not update _lastSuggestion, so the same evaluation may be logged
-                // once here and once more by the next UpdateSnapshot.
+                // Updates _lastSuggestion as UpdateSnapshot does, so the next snapshot does not log
+                // the same evaluation again.
                 var eval = _musicAI.GetLatestEvaluation();
-                if (eval != null && !string.IsNullOrEmpty(eval.Suggestion))
+                if (eval != null && !string.IsNullOrEmpty(eval.Suggestion) && eval.Suggestion != _lastSuggestion)
                 {
+                    _lastSuggestion = eval.Suggestion;
                     AppendLogText("[DarkRoomJukeBox] ", AccentGreen);
                     AppendLogText($"{eval.Suggestion}\n", TextPrimary);
                 }

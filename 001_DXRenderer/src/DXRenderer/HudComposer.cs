@@ -182,9 +182,9 @@ public sealed class HudComposer : IDisposable
         tl.Add(StringTable.StringResource94()); tc.Add(Color.FromArgb(120,120,120));
         tl.Add($"{StringTable.StringResource141()}{sectionName}{StringTable.StringResource142()}{f.PhraseBeat}{StringTable.StringResource143()}{f.EffectIntensity.ToString(StringTable.StringResource6())}"); tc.Add(Color.FromArgb(255,200,80));
         tl.Add($"{StringTable.StringResource144()}{f.MovementIntensity.ToString(StringTable.StringResource6())}{StringTable.StringResource145()}{f.BaseHue.ToString(StringTable.StringResource111())}{StringTable.StringResource146()}{f.ColorPulse.ToString(StringTable.StringResource6())}"); tc.Add(Color.FromArgb(120,200,255));
-        // Color.FromArgb throws for components outside 0..255, so ColorR/G/B must lie in 0..1 for
-        // this line colour.
-        tl.Add($"{StringTable.StringResource147()}{f.ColorR.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorG.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorB.ToString(StringTable.StringResource6())}{StringTable.StringResource149()}{f.Color2R.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2G.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2B.ToString(StringTable.StringResource6())}{StringTable.StringResource12()}"); tc.Add(Color.FromArgb((int)(f.ColorR*255), (int)(f.ColorG*255), (int)(f.ColorB*255)));
+        // Color.FromArgb throws for components outside 0..255, so ColorR/G/B are clamped to 0..1
+        // for this line colour.
+        tl.Add($"{StringTable.StringResource147()}{f.ColorR.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorG.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorB.ToString(StringTable.StringResource6())}{StringTable.StringResource149()}{f.Color2R.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2G.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2B.ToString(StringTable.StringResource6())}{StringTable.StringResource12()}"); tc.Add(Color.FromArgb((int)(Math.Clamp(f.ColorR, 0f, 1f)*255), (int)(Math.Clamp(f.ColorG, 0f, 1f)*255), (int)(Math.Clamp(f.ColorB, 0f, 1f)*255)));
         tl.Add($"{StringTable.StringResource150()}{f.Brightness.ToString(StringTable.StringResource6())}{StringTable.StringResource151()}{f.BeamIntensity.ToString(StringTable.StringResource6())}{StringTable.StringResource152()}{f.BloomIntensity.ToString(StringTable.StringResource6())}"); tc.Add(white);
         tl.Add($"{StringTable.StringResource153()}{f.DynamicLightIntensity.ToString(StringTable.StringResource6())}{StringTable.StringResource154()}{f.AmbientLightIntensity.ToString(StringTable.StringResource6())}"); tc.Add(white);
 
@@ -232,8 +232,8 @@ public sealed class HudComposer : IDisposable
         // Validator consensus outcome
         if (valLine != null) { tl.Add(valLine); tc.Add(valColor); }
 
-        // Generative lines
-        if (genLines.Length > 0) { tl.AddRange(genLines); tc.AddRange(genColors); }
+        // Generative lines; a line without a colour of its own is white
+        for (int i = 0; i < genLines.Length; i++) { tl.Add(genLines[i]); tc.Add(i < genColors.Length ? genColors[i] : white); }
 
         l = tl.ToArray();
         c = tc.ToArray();
@@ -277,7 +277,8 @@ public sealed class HudComposer : IDisposable
             if (string.IsNullOrEmpty(l[i])) { yy += LineHeight; continue; }
             // c[i] is indexed in step with l[i], so the colour array must be at least as long as
             // the line array.
-            g.DrawString(l[i], font, new SolidBrush(c[i]), Margin, yy);
+            using var brush = new SolidBrush(c[i]);
+            g.DrawString(l[i], font, brush, Margin, yy);
             yy += LineHeight;
         }
 

@@ -23,9 +23,9 @@ public static class VisualConditionEvaluator
         string op = parts[1];
         string thresholdText = parts[2];
         float value = GetMetric(metric, state);
-        // An unparseable threshold fails the check; parsing uses the current culture's number
-        // format.
-        if (!float.TryParse(thresholdText, out float threshold))
+        // An unparseable threshold fails the check; parsing uses the invariant number format, so
+        // "0.5" reads the same on every machine.
+        if (!float.TryParse(thresholdText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float threshold))
             return false;
 
         if (op == OperatorGreater()) return value > threshold;
