@@ -229,8 +229,9 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         });
         _audioPublishSrv = _device.CreateShaderResourceView(_audioPublishTexture);
 
-        // Brain extension texture: 1x1, zero-initialised.
-        var brainExtTexture = _device.CreateTexture2D(new Texture2DDescription
+        // Brain extension texture: 1x1, zero-initialised. Its view keeps it alive, so this
+        // reference is released when the constructor ends.
+        using var brainExtTexture = _device.CreateTexture2D(new Texture2DDescription
         {
             Format = Format.R32G32B32A32_Float,
             Width = 1,
@@ -890,6 +891,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         _vertexShader.Dispose();
         _renderTargetView.Dispose();
         _swapChain.Dispose();
+        _infoQueue?.Dispose();
         _context.Dispose();
         _device.Dispose();
     }

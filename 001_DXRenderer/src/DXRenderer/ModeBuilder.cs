@@ -427,6 +427,9 @@ public static class ModeBuilder
         // The generated shader is removed even when no JSON definition matched.
         string genPath = Path.Combine(GenDir, $"custom_{SanitizeFileName(name)}.hlsl");
         if (File.Exists(genPath)) File.Delete(genPath);
+        // A scan or save registered the mode with its title; with its shader gone it goes too.
+        ModeRegistry.Custom.Remove(name);
+        Titles.Remove(name);
     }
 
     private static string SanitizeFileName(string name)
@@ -643,16 +646,16 @@ public static class ModeBuilder
         {
             // Camera height and radius are pasted in as raw text. They are validated expressions,
             // not numbers.
-            string defaultPos = $"{StringResource744()}{cam.Height}{StringResource745()}{cam.Radius}{StringResource746()}";
+            string defaultPos = $"{StringResource744()}{cam.Height}{StringResource745()}{OrDefault(cam.Radius, StringResource1733())}{StringResource746()}";
             sb.AppendLine($"{StringResource732()}{OrDefault(cam.Pos, defaultPos)}{StringResource663()}");
             sb.AppendLine($"{StringResource734()}{OrDefault(cam.LookAt, StringResource744() + cam.TargetY + StringResource747())}{StringResource663()}");
         }
         else
         {
-            // The default camera branch uses Speed and Radius directly, with no fallback, so an
-            // empty value produces an empty slot in the shader.
-            sb.AppendLine($"{StringResource748()}{cam.Speed}{StringResource738()}");
-            sb.AppendLine($"{StringResource749()}{cam.Radius}{StringResource663()}");
+            // An empty Speed or Radius falls back to the camera's default, so the shader never gets
+            // an empty slot.
+            sb.AppendLine($"{StringResource748()}{OrDefault(cam.Speed, StringResource1732())}{StringResource738()}");
+            sb.AppendLine($"{StringResource749()}{OrDefault(cam.Radius, StringResource1733())}{StringResource663()}");
             sb.AppendLine($"{StringResource732()}{OrDefault(cam.Pos, StringResource750() + cam.Height + StringResource751())}{StringResource663()}");
             sb.AppendLine($"{StringResource734()}{OrDefault(cam.LookAt, StringResource744() + cam.TargetY + StringResource747())}{StringResource663()}");
         }
