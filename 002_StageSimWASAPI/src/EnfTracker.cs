@@ -8,10 +8,10 @@ namespace StageSimWASAPI
     public sealed class EnfTracker
     {
         // --- DFT bins ---
-        private readonly double[,] _r = new double[6, 2];
+        private readonly double[,] _state = new double[6, 2];
+        private readonly double[] _coeff = new double[6];
         private readonly double[] _cos = new double[6];
-        private readonly double[] _cos2 = new double[6];
-        private readonly double[] _sinB = new double[6];
+        private readonly double[] _sin = new double[6];
         private float _fs = 48_000f;
 
         // --- Noise floor ---
@@ -58,7 +58,7 @@ namespace StageSimWASAPI
         private float _harmAmp;
 
         private float _ampEma;
-        private float _bandEma;
+        private float _floorEma;
         private float _harmEma;
         private float _driftEma;
 
@@ -80,9 +80,9 @@ namespace StageSimWASAPI
                 // 2*cos(omega) is the feedback coefficient of a Goertzel-style two-term
                 // recurrence. The plain cos and sin are kept apart for turning the final state
                 // into a magnitude or phase.
-                _cos[k] = 2 * Math.Cos(omega);
-                _cos2[k] = Math.Cos(omega);
-                _sinB[k] = Math.Sin(omega);
+                _coeff[k] = 2 * Math.Cos(omega);
+                _cos[k] = Math.Cos(omega);
+                _sin[k] = Math.Sin(omega);
             }
         }
 
@@ -103,9 +103,9 @@ namespace StageSimWASAPI
             {
                 for (int k = 0; k < 6; k++)
                 {
-                    double s = x + _cos[k] * _r[k, 0] - _r[k, 1];
-                    _r[k, 1] = _r[k, 0];
-                    _r[k, 0] = s;
+                    double s = x + _coeff[k] * _state[k, 0] - _state[k, 1];
+                    _state[k, 1] = _state[k, 0];
+                    _state[k, 0] = s;
                 }
                 if (++_count < Window) continue;
                 _count = 0;
@@ -114,19 +114,19 @@ namespace StageSimWASAPI
                 Span<float> phase = stackalloc float[6];
                 for (int k = 0; k < 6; k++)
                 {
-                    double re = _r[k, 0] - _r[k, 1] * _cos2[k], im = _r[k, 1] * _sinB[k];
+                    double re = _state[k, 0] - _state[k, 1] * _cos[k], im = _state[k, 1] * _sin[k];
                     amp[k] = (float)(2.0 * Math.Sqrt(re * re + im * im) / Window);
                     phase[k] = (float)Math.Atan2(im, re);
-                    _r[k, 0] = _r[k, 1] = 0.0;
+                    _state[k, 0] = _state[k, 1] = 0.0;
                 }
                 int f = amp[0] >= amp[3] ? 0 : 3;
                 float others = (amp[0] + amp[1] + amp[2] + amp[3] + amp[4] + amp[5] - amp[f]) / 5f;
 
                 // The floor is the mean level of the other five bins: a plain mean over the first
                 // five measurements, then a slow follower. A hum stands at twice the floor or more.
-                _bandEma = _floorReady ? _bandEma + (others - _bandEma) * 0.05f : (_bandEma * _floorCount + others) / (_floorCount + 1);
+                _floorEma = _floorReady ? _floorEma + (others - _floorEma) * 0.05f : (_floorEma * _floorCount + others) / (_floorCount + 1);
                 _floorReady = ++_floorCount >= 5;
-                Region = _floorReady && amp[f] > 1e-4f && amp[f] > 2f * _bandEma ? (f == 0 ? 1 : 2) : 0;
+                Region = _floorReady && amp[f] > 1e-4f && amp[f] > 2f * _floorEma ? (f == 0 ? 1 : 2) : 0;
 
                 // Phase step over a whole number of cycles is 2*pi*dev*T.
                 float step = phase[f] - _pllPhase;
@@ -149,7 +149,7 @@ namespace StageSimWASAPI
         public void Reset()
         {
             // Clears both recurrence state values of all six bins, 12 doubles in all.
-            Array.Clear(_r, 0, _r.Length);
+            Array.Clear(_state, 0, _state.Length);
             _floorCount = 0;
             _floorReady = false;
             _count = 0;
@@ -161,7 +161,7 @@ namespace StageSimWASAPI
             Drift = 0f;
             HarmAmp = 0f;
             _ampEma = 0f;
-            _bandEma = 0f;
+            _floorEma = 0f;
             _harmEma = 0f;
             _driftEma = 0f;
         }
