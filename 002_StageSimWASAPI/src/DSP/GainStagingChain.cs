@@ -120,19 +120,19 @@ public sealed class GainStagingChain : IDspModule
     /// </summary>
     private static float ComputeGainReduction(ReadOnlySpan<float> before, ReadOnlySpan<float> after)
     {
-        float beforePeak = 0.0f;
-        float afterPeak = 0.0f;
+        float beforeRms = 0.0f;
+        float afterRms = 0.0f;
 
         for (int i = 0; i < before.Length; i++)
         {
-            beforePeak += before[i] * before[i];
-            afterPeak += after[i] * after[i];
+            beforeRms += before[i] * before[i];
+            afterRms += after[i] * after[i];
         }
 
-        beforePeak = MathF.Sqrt(beforePeak / before.Length) + 1e-10f;
-        afterPeak = MathF.Sqrt(afterPeak / after.Length) + 1e-10f;
+        beforeRms = MathF.Sqrt(beforeRms / before.Length) + 1e-10f;
+        afterRms = MathF.Sqrt(afterRms / after.Length) + 1e-10f;
 
-        return 20.0f * MathF.Log10(beforePeak / afterPeak);
+        return 20.0f * MathF.Log10(beforeRms / afterRms);
     }
 
     public void Process(ReadOnlySpan<float> input, Span<float> output)
