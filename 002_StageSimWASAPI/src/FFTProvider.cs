@@ -4,15 +4,15 @@ namespace StageSimWASAPI
 {
     public static class FFTProvider
     {
-        private static float[] _hann = Array.Empty<float>();
-        private static int _hannSize;
+        private static float[] _hamming = Array.Empty<float>();
+        private static int _hammingSize;
 
         public static void ComputeMagnitudeSpectrum(float[] input, float[] output, int size)
         {
             // Size must be a positive power of two. Any other size returns at once and leaves
             // output untouched.
             if (size <= 0 || (size & (size - 1)) != 0) return;
-            EnsureHann(size);
+            EnsureHamming(size);
 
             // Temporary buffers for real/imaginary parts
             if (_fftRe.Length != size)
@@ -27,7 +27,7 @@ namespace StageSimWASAPI
             // Input must hold at least 'size' samples, and output must be 'size' long.
             for (int i = 0; i < size; i++)
             {
-                re[i] = input[i] * _hann[i];
+                re[i] = input[i] * _hamming[i];
                 im[i] = 0;
             }
 
@@ -53,17 +53,17 @@ namespace StageSimWASAPI
             }
         }
 
-        private static void EnsureHann(int size)
+        private static void EnsureHamming(int size)
         {
-            if (_hann == null || _hannSize != size)
+            if (_hamming == null || _hammingSize != size)
             {
-                _hann = new float[size];
-                _hannSize = size;
+                _hamming = new float[size];
+                _hammingSize = size;
                 for (int i = 0; i < size; i++)
                 {
                     // Raised cosine 0.54 - 0.46*cos, running from 0.08 at both ends to 1.0 in the
                     // middle.
-                    _hann[i] = (float)(0.54 - 0.46 * Math.Cos(2.0 * Math.PI * i / (size - 1)));
+                    _hamming[i] = (float)(0.54 - 0.46 * Math.Cos(2.0 * Math.PI * i / (size - 1)));
                 }
             }
         }
