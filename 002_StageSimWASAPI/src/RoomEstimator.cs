@@ -27,8 +27,8 @@ namespace StageSimWASAPI
         /// it.
         /// </summary>
         private const int FluxHistory = 96;     // ~2s at 20 ms per frame
-        private readonly float[] fluxRing = new float[FluxHistory];
-        private readonly float[] levelRing = new float[FluxHistory];
+        private readonly float[] lowRing = new float[FluxHistory];
+        private readonly float[] highRing = new float[FluxHistory];
         private readonly float[] transientRing = new float[FluxHistory];
         private int ringIdx;
 
@@ -62,8 +62,8 @@ namespace StageSimWASAPI
         /// </summary>
         public void Reset()
         {
-            Array.Clear(fluxRing, 0, FluxHistory);
-            Array.Clear(levelRing, 0, FluxHistory);
+            Array.Clear(lowRing, 0, FluxHistory);
+            Array.Clear(highRing, 0, FluxHistory);
             Array.Clear(transientRing, 0, FluxHistory);
             lastSpikeAlive = false;
             spikePendingClear = 0f;
@@ -89,14 +89,14 @@ namespace StageSimWASAPI
 
             // Bands 0-2 average as the low signal and 5-7 as the high one, so bands must hold at
             // least eight entries; 3 and 4 are never read.
-            float lowOrMid = (bands[0] + bands[1] + bands[2]) / 3f;
-            float highMidFlux = (bands[5] + bands[6] + bands[7]) / 3f;
+            float lowBand = (bands[0] + bands[1] + bands[2]) / 3f;
+            float highBand = (bands[5] + bands[6] + bands[7]) / 3f;
 
             // Advance before writing, so ringIdx always points at the newest frame; elapsed and
             // the +60/+500 ms lookups count from it.
             ringIdx = (ringIdx + 1) % FluxHistory;
-            fluxRing[ringIdx] = lowOrMid;
-            levelRing[ringIdx] = highMidFlux;
+            lowRing[ringIdx] = lowBand;
+            highRing[ringIdx] = highBand;
             transientRing[ringIdx] = transient;
 
             // --- Floor level: slow tracker ---
@@ -110,7 +110,7 @@ namespace StageSimWASAPI
             FloorLevel = Math.Clamp(murmurFloor, 0f, 1f);
 
             // --- Spectrum tilt: slow-smoothed low - high flux difference ---
-            float ratio = (lowOrMid - highMidFlux) / Math.Max(lowOrMid + highMidFlux, 0.01f);
+            float ratio = (lowBand - highBand) / Math.Max(lowBand + highBand, 0.01f);
             // Each frame closes dt*1.5 of the gap; at 20 ms that is 3% per frame, about 0.67 s
             // time constant.
             smoothedTilt += (ratio - smoothedTilt) * Math.Clamp(dt * 1.5f, 0f, 1f);
@@ -167,11 +167,11 @@ namespace StageSimWASAPI
             int r1Idx = (lastSpikeIdx + (int)(0.06f / dtRough)) % FluxHistory;  // +60ms
             int r2Idx = (lastSpikeIdx + (int)(0.50f / dtRough)) % FluxHistory;  // +500ms
 
-            float r1Flux = Math.Max(fluxRing[r1Idx] + levelRing[r1Idx], 1e-5f);
-            float r2Flux = Math.Max(fluxRing[r2Idx] + levelRing[r2Idx], 1e-5f);
+            float r1Level = Math.Max(lowRing[r1Idx] + highRing[r1Idx], 1e-5f);
+            float r2Level = Math.Max(lowRing[r2Idx] + highRing[r2Idx], 1e-5f);
 
             // Decay slope between the two measuring points.
-            float slopeDbPerSec = 20f * MathF.Log10(r1Flux / r2Flux) / 0.44f;
+            float slopeDbPerSec = 20f * MathF.Log10(r1Level / r2Level) / 0.44f;
             // Flooring the slope at 1 caps T60 at 60 s before the clamp and stops division by zero
             // or a negative slope.
             if (slopeDbPerSec < 1f)
@@ -192,8 +192,8 @@ namespace StageSimWASAPI
             Reverb += (newReverb - Reverb) * 0.25f;
 
             // WallHard: soft absorptive surfaces kill high-band energy quickly.
-            float slopeLow = Math.Max(fluxRing[r1Idx] - fluxRing[r2Idx], 0f);
-            float slopeHigh = Math.Max(levelRing[r1Idx] - levelRing[r2Idx], 0f);
+            float slopeLow = Math.Max(lowRing[r1Idx] - lowRing[r2Idx], 0f);
+            float slopeHigh = Math.Max(highRing[r1Idx] - highRing[r2Idx], 0f);
             // Only a high band decaying faster than the low one lowers hardness; a 0.1 excess
             // gives 0.7.
             float bandRatio = 1f - Math.Clamp((slopeHigh - slopeLow) * 3f, 0f, 1f);
