@@ -293,8 +293,8 @@ namespace StageSimWASAPI
             // Energy is a dB scale, so 0.1 is 6 dB.
             float rise = fastEnergy - slowEnergy;
             int next = section;
-            if (a.IsSilent) next = 10;
-            else if (section == 10) next = drops == 0 ? 0 : drops == 1 ? 3 : 6;
+            if (a.IsSilent) next = LightingBrain.SectionSilence;
+            else if (section == LightingBrain.SectionSilence) next = drops == 0 ? 0 : drops == 1 ? 3 : 6;
             else if (sectionTime > 2f)
             {
                 int dropNumber = IsDrop(section) ? drops : drops + 1;
@@ -307,7 +307,7 @@ namespace StageSimWASAPI
             pendingTime = next == pendingSection ? pendingTime + dt : 0f;
             pendingSection = next;
             bool enteredDrop = false;
-            if (next != section && (next == 10 || pendingTime >= 0.5f))
+            if (next != section && (next == LightingBrain.SectionSilence || pendingTime >= 0.5f))
             {
                 enteredDrop = IsDrop(next) && !IsDrop(section);
                 if (enteredDrop) drops++;
@@ -318,7 +318,7 @@ namespace StageSimWASAPI
             bool changedRecently = lastSectionChange >= 0f && time - lastSectionChange < 0.1f;
             int category = section == 1 || section == 4 || section == 7 ? 1 : IsDrop(section) ? 2 : section == 3 || section == 6 ? 3 : 0;
             f.Section = section;
-            f.SectionConfidence = section == 10 ? 1f : MathUtils.Saturate(Math.Abs(rise) * 12f) * MathUtils.Saturate(sectionTime / 4f);
+            f.SectionConfidence = section == LightingBrain.SectionSilence ? 1f : MathUtils.Saturate(Math.Abs(rise) * 12f) * MathUtils.Saturate(sectionTime / 4f);
             f.SectionHueCenter = Frac(0.62f + section * 0.37f);
             f.SectionHueRange = MathUtils.Saturate(0.05f + 0.3f * fastEnergy);
 
