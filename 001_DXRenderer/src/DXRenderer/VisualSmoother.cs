@@ -135,23 +135,23 @@ public class VisualSmoother
     // Hue decay uses shortest wrap direction so recoloring does not swing backward through HSV.
     private void SmoothGraph(ref AudioUBO audioUBO, RenderGraph g)
     {
-        // 0.06 is the smallest of the three, so fields using fastDecay move the least per call.
+        // 0.06 is the smallest of the three, so fields using slowDecay move the least per call.
         const float quickDecay = 0.18f;
         const float gentleDecay = 0.12f;
-        const float fastDecay = 0.06f;
+        const float slowDecay = 0.06f;
 
         if (_graphFirstSample) {
             _outputIntensity = g.Intensity; _pulse = g.Pulse; _accent = g.Accent;
             _colorShift = g.ColorShift; _speed = g.Speed; _zoom = g.Zoom; _feedback = g.Feedback;
             _graphFirstSample = false;
         } else {
-            _outputIntensity = SineDecay(_outputIntensity, g.Intensity, fastDecay);
+            _outputIntensity = SineDecay(_outputIntensity, g.Intensity, slowDecay);
             _pulse           = SineDecay(_pulse, g.Pulse, quickDecay);
             _accent          = SineDecay(_accent, g.Accent, gentleDecay);
-            _colorShift      = DecayHue(_colorShift, g.ColorShift, fastDecay);
-            _speed           = SineDecay(_speed, g.Speed, fastDecay);
-            _zoom            = SineDecay(_zoom, g.Zoom, fastDecay);
-            _feedback        = SineDecay(_feedback, g.Feedback, fastDecay);
+            _colorShift      = DecayHue(_colorShift, g.ColorShift, slowDecay);
+            _speed           = SineDecay(_speed, g.Speed, slowDecay);
+            _zoom            = SineDecay(_zoom, g.Zoom, slowDecay);
+            _feedback        = SineDecay(_feedback, g.Feedback, slowDecay);
         }
 
         var rawBrightness = audioUBO.VisualModifiers.X;
