@@ -24,11 +24,11 @@ public class VisualSmoother
     {
         if (target >= current)
         {
-            float releaseCoef = 1.0f - MathF.Cos(release * MathF.PI * 0.5f * 0.3f);
-            return current + (target - current) * releaseCoef;
+            float riseCoef = 1.0f - MathF.Cos(release * MathF.PI * 0.5f * 0.3f);
+            return current + (target - current) * riseCoef;
         }
-        float decayCoef = 1.0f - MathF.Cos(release * MathF.PI * 0.5f);
-        return current + (target - current) * decayCoef;
+        float fallCoef = 1.0f - MathF.Cos(release * MathF.PI * 0.5f);
+        return current + (target - current) * fallCoef;
     }
 
     private static float DecayHue(float current, float target, float decay)
