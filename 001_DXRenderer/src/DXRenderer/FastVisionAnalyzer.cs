@@ -10,7 +10,7 @@ namespace DXRenderer;
 public class FastVisionAnalyzer
 {
     [StructLayout(LayoutKind.Sequential)]
-    struct ScreenRect
+    struct ClientRect
     {
         public int Left;
         public int Top;
@@ -19,7 +19,7 @@ public class FastVisionAnalyzer
     }
 
     [DllImport("user32.dll")]
-    static extern bool GetClientRect(IntPtr hWnd, ref ScreenRect lpRect);
+    static extern bool GetClientRect(IntPtr hWnd, ref ClientRect lpRect);
 
     [DllImport("user32.dll")]
     static extern bool ClientToScreen(IntPtr hWnd, ref Point lpPoint);
@@ -45,7 +45,7 @@ public class FastVisionAnalyzer
     /// </summary>
     public (float brightness, float motion, float contrast) Analyze()
     {
-        ScreenRect rect = default;
+        ClientRect rect = default;
         // On failure it returns neutral values (mid brightness, no motion, mid contrast) and keeps
         // the previous frame untouched.
         if (!GetClientRect(_windowHandle, ref rect))
