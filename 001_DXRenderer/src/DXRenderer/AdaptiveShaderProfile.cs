@@ -15,8 +15,8 @@ public class AdaptiveShaderProfile
     {
         public ContextParams()
         {
-            Brightness = 0.5f; Bloom = 0.4f; Beam = 0.2f; Ambient = 0.4f; Satur = 0.7f;
-            EffectInt = 0.5f; Intensity = 1f; Speed = 1f; Pulse = 0.5f;
+            Brightness = 0.5f; Bloom = 0.4f; Beam = 0.2f; Ambient = 0.4f; Saturation = 0.7f;
+            EffectIntensity = 0.5f; Intensity = 1f; Speed = 1f; Pulse = 0.5f;
         }
 
         public ContextParams Clone() => (ContextParams)MemberwiseClone();
@@ -87,8 +87,8 @@ public class AdaptiveShaderProfile
             next.Bloom += (aiParams.Bloom - next.Bloom) * w;
             next.Beam += (aiParams.Beam - next.Beam) * w;
             next.Ambient += (aiParams.Ambient - next.Ambient) * w;
-            next.Satur += (aiParams.Satur - next.Satur) * w;
-            next.EffectInt += (aiParams.EffectInt - next.EffectInt) * w;
+            next.Saturation += (aiParams.Saturation - next.Saturation) * w;
+            next.EffectIntensity += (aiParams.EffectIntensity - next.EffectIntensity) * w;
             next.Intensity += (aiParams.Intensity - next.Intensity) * w;
             next.Speed += (aiParams.Speed - next.Speed) * w;
             next.Pulse += (aiParams.Pulse - next.Pulse) * w;
@@ -110,8 +110,8 @@ public class AdaptiveShaderProfile
             next.Bloom = Bounded(StringTable.StringResource20(), next.Bloom, _current.Bloom);
             next.Beam = Bounded(StringTable.StringResource18(), next.Beam, _current.Beam);
             next.Ambient = Bounded(StringTable.StringResource26(), next.Ambient, _current.Ambient);
-            next.Satur = Bounded(StringTable.StringResource21(), next.Satur, _current.Satur);
-            next.EffectInt = Bounded(StringTable.StringResource15(), next.EffectInt, _current.EffectInt);
+            next.Saturation = Bounded(StringTable.StringResource21(), next.Saturation, _current.Saturation);
+            next.EffectIntensity = Bounded(StringTable.StringResource15(), next.EffectIntensity, _current.EffectIntensity);
             next.Intensity = Bounded(StringTable.StringResource31(), next.Intensity, _current.Intensity);
             next.Speed = Bounded(StringTable.StringResource25(), next.Speed, _current.Speed);
             next.Pulse = Bounded(StringTable.StringResource24(), next.Pulse, _current.Pulse);

@@ -14,8 +14,8 @@ public class ContextSnapshot
     public float Bloom;
     public float Beam;
     public float Ambient;
-    public float Satur;
-    public float EffectInt;
+    public float Saturation;
+    public float EffectIntensity;
     public float Intensity;
     public float Speed;
     public float Pulse;
@@ -31,8 +31,8 @@ public class ContextSnapshot
             Bloom = d.GetValueOrDefault(StringTable.StringResource20(), 0.4f),
             Beam = d.GetValueOrDefault(StringTable.StringResource18(), 0.2f),
             Ambient = d.GetValueOrDefault(StringTable.StringResource26(), 0.4f),
-            Satur = d.GetValueOrDefault(StringTable.StringResource21(), 0.7f),
-            EffectInt = d.GetValueOrDefault(StringTable.StringResource15(), 0.5f),
+            Saturation = d.GetValueOrDefault(StringTable.StringResource21(), 0.7f),
+            EffectIntensity = d.GetValueOrDefault(StringTable.StringResource15(), 0.5f),
             Intensity = d.GetValueOrDefault(StringTable.StringResource31(), 1f),
             Speed = d.GetValueOrDefault(StringTable.StringResource25(), 1f),
             Pulse = d.GetValueOrDefault(StringTable.StringResource24(), 0.5f)

@@ -58,12 +58,12 @@ public class VisualDirectorBot
             MoodPreset.Release => (0.9f, 0.8f, 0.8f),
             _ => (1.1f, 1.2f, 1.2f),
         };
-        _hue = (_hue + dt * 0.05f * p.Satur * speed * (1f + f.Transient)) % 1f;
+        _hue = (_hue + dt * 0.05f * p.Saturation * speed * (1f + f.Transient)) % 1f;
         var graph = new RenderGraph
         {
             Intensity = p.Intensity * (0.5f + p.Brightness) * gain,
             Pulse = 2f * p.Pulse * p.Bloom * f.BeatIntensity * pulse,
-            Accent = beams * (p.Beam + p.EffectInt * f.KickLevel),
+            Accent = beams * (p.Beam + p.EffectIntensity * f.KickLevel),
             ColorShift = _hue,
             Speed = p.Speed * speed * (1f + 0.1f * swirl),
             Zoom = 1f + 0.1f * swirl * f.Overall,
