@@ -130,7 +130,7 @@ public class BrainHUD : IDisposable
         var cOn = Color.FromArgb(80, 255, 80);
         var cOff = Color.FromArgb(255, 80, 80);
         var cW = Color.White;
-        var cYел = Color.FromArgb(255, 200, 80);
+        var cYel = Color.FromArgb(255, 200, 80);
         var cCy = Color.FromArgb(120, 200, 255);
         var cD = Color.FromArgb(120, 120, 120);
         var cOr = Color.FromArgb(255, 140, 60);
@@ -157,7 +157,7 @@ public class BrainHUD : IDisposable
 
         // Section, color and light state
         l.Add(StringTable.StringResource94()); c.Add(cD);
-        l.Add($"{StringTable.StringResource141()}{sectionName}{StringTable.StringResource142()}{f.PhraseBeat}{StringTable.StringResource143()}{f.EffectIntensity.ToString(StringTable.StringResource6())}"); c.Add(cYел);
+        l.Add($"{StringTable.StringResource141()}{sectionName}{StringTable.StringResource142()}{f.PhraseBeat}{StringTable.StringResource143()}{f.EffectIntensity.ToString(StringTable.StringResource6())}"); c.Add(cYel);
         l.Add($"{StringTable.StringResource144()}{f.MovementIntensity.ToString(StringTable.StringResource6())}{StringTable.StringResource145()}{f.BaseHue.ToString(StringTable.StringResource111())}{StringTable.StringResource146()}{f.ColorPulse.ToString(StringTable.StringResource6())}"); c.Add(cCy);
         l.Add($"{StringTable.StringResource147()}{f.ColorR.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorG.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorB.ToString(StringTable.StringResource6())}{StringTable.StringResource149()}{f.Color2R.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2G.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2B.ToString(StringTable.StringResource6())}{StringTable.StringResource12()}");
         // This line is drawn in the frame's primary colour, with each 0..1 component scaled to
@@ -192,7 +192,7 @@ public class BrainHUD : IDisposable
         l.Add($"{StringTable.StringResource174()}{f.LatTotalPipelineMs.ToString(StringTable.StringResource111())}{StringTable.StringResource175()}");
         // Total latency above 20 ms turns red, above 10 ms turns amber, and anything else is
         // green. For example, 12.3 ms shows amber.
-        c.Add(f.LatTotalPipelineMs > 20 ? cOff : f.LatTotalPipelineMs > 10 ? cYел : cOn);
+        c.Add(f.LatTotalPipelineMs > 20 ? cOff : f.LatTotalPipelineMs > 10 ? cYel : cOn);
 
         lines = l.ToArray();
         colors = c.ToArray();
