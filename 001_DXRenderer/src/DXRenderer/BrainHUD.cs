@@ -123,8 +123,8 @@ public class BrainHUD : IDisposable
         string sectionName = f.Section >= 0 && f.Section < _sectionNames.Length
             ? _sectionNames[f.Section] : StringTable.StringResource105();
         // IsSilent counts as set when nonzero, and BeatDetected counts as a beat when above 0.5.
-        bool siliB = f.IsSilent != 0, beatB = f.BeatDetected > 0.5f;
-        int domB = f.DominantBand;
+        bool isSilent = f.IsSilent != 0, beat = f.BeatDetected > 0.5f;
+        int dominantBand = f.DominantBand;
 
         // Color indicators — green=on, red=off/silent
         var cOn = Color.FromArgb(80, 255, 80);
@@ -136,7 +136,7 @@ public class BrainHUD : IDisposable
         var cOr = Color.FromArgb(255, 140, 60);
 
         // Header
-        l.Add($"{StringTable.StringResource106()}{(siliB ? StringTable.StringResource108() : StringTable.StringResource107())}"); c.Add(siliB ? cOff : cOn);
+        l.Add($"{StringTable.StringResource106()}{(isSilent ? StringTable.StringResource108() : StringTable.StringResource107())}"); c.Add(isSilent ? cOff : cOn);
         l.Add(StringTable.StringResource109()); c.Add(cOn);
         l.Add(StringTable.StringResource94()); c.Add(cW);
 
@@ -146,7 +146,7 @@ public class BrainHUD : IDisposable
         l.Add($"{StringTable.StringResource114()}{f.Band0.ToString(StringTable.StringResource111())}{StringTable.StringResource115()}{f.Band1.ToString(StringTable.StringResource111())}{StringTable.StringResource116()}{f.Band2.ToString(StringTable.StringResource111())}"); c.Add(cW);
         l.Add($"{StringTable.StringResource117()}{f.Band3.ToString(StringTable.StringResource111())}{StringTable.StringResource118()}{f.Band4.ToString(StringTable.StringResource111())}"); c.Add(cW);
         l.Add($"{StringTable.StringResource119()}{f.Band5.ToString(StringTable.StringResource111())}{StringTable.StringResource120()}{f.Band6.ToString(StringTable.StringResource111())}{StringTable.StringResource121()}{f.Band7.ToString(StringTable.StringResource111())}"); c.Add(cW);
-        l.Add($"{StringTable.StringResource122()}{f.Overall.ToString(StringTable.StringResource111())}{StringTable.StringResource123()}{(siliB ? StringTable.StringResource125() : StringTable.StringResource124())}{StringTable.StringResource126()}{domB}{StringTable.StringResource127()}{(beatB ? StringTable.StringResource125() : StringTable.StringResource124())}");
+        l.Add($"{StringTable.StringResource122()}{f.Overall.ToString(StringTable.StringResource111())}{StringTable.StringResource123()}{(isSilent ? StringTable.StringResource125() : StringTable.StringResource124())}{StringTable.StringResource126()}{dominantBand}{StringTable.StringResource127()}{(beat ? StringTable.StringResource125() : StringTable.StringResource124())}");
         c.Add(cW);
 
         // Smoothed / cross-frame
