@@ -255,10 +255,10 @@ public class BrainHUD : IDisposable
                 int copyW = Math.Min(srcS, _overlayW * 4);
                 int copyH = _bitmap.Height;
                 byte[] row = new byte[copyW];
-                for (int row2 = 0; row2 < copyH; row2++)
+                for (int rowIndex = 0; rowIndex < copyH; rowIndex++)
                 {
-                    Marshal.Copy(bd.Scan0 + row2 * srcS, row, 0, copyW);
-                    Marshal.Copy(row, 0, mapped.DataPointer + row2 * dstS, copyW);
+                    Marshal.Copy(bd.Scan0 + rowIndex * srcS, row, 0, copyW);
+                    Marshal.Copy(row, 0, mapped.DataPointer + rowIndex * dstS, copyW);
                 }
             }
             finally { _bitmap.UnlockBits(bd); }
