@@ -17,7 +17,7 @@ public sealed class HudComposer : IDisposable
     const int Margin = 8;
 
     public bool Visible { get; set; } = true;
-    public int ContentHeight => actual;
+    public int ContentHeight => contentHeight;
 
     string[] lines = Array.Empty<string>();
     Color[] colors = Array.Empty<Color>();
@@ -27,7 +27,7 @@ public sealed class HudComposer : IDisposable
     bool vsync = true;
     float fps;
     bool vr;
-    int actual;
+    int contentHeight;
     float interval;
 
     public string CurrentModeName { get => mode; set => mode = value; }
@@ -103,7 +103,7 @@ public sealed class HudComposer : IDisposable
         g.SmoothingMode = SmoothingMode.AntiAlias;
         font = new Font(StringTable.StringResource104(), 11f, FontStyle.Regular);
         // This is the reported content height before the first Compose call.
-        actual = 16;
+        contentHeight = 16;
     }
 
     /// <summary>
@@ -264,7 +264,7 @@ public sealed class HudComposer : IDisposable
 
         // ContentHeight reports this value, which can be smaller than bmp.Height once the bitmap
         // has grown.
-        actual = hudHeight;
+        contentHeight = hudHeight;
         // The background is black at alpha 140, so the HUD stays translucent over the scene. The
         // whole bitmap is cleared, including rows beyond the current content height.
         g.Clear(Color.FromArgb(140, 0, 0, 0));
