@@ -28,7 +28,7 @@ public sealed class HudComposer : IDisposable
     float fps;
     bool vr;
     int contentHeight;
-    float interval;
+    float updateTimer;
 
     public string CurrentModeName { get => mode; set => mode = value; }
     public int CurrentModeIndex { get => modeIdx; set => modeIdx = value; }
@@ -112,13 +112,13 @@ public sealed class HudComposer : IDisposable
     public void Compose(StageSimWASAPI.QuadBufferedVisuals.VisualFrame frame, float dt)
     {
         // Rebuild text lines every 50ms
-        interval -= dt;
+        updateTimer -= dt;
         // An empty cache forces a rebuild on the first call, whatever the timer says.
-        if (interval <= 0 || lines.Length == 0)
+        if (updateTimer <= 0 || lines.Length == 0)
         {
             // The timer is reset rather than decremented by 0.05. After a long frame, this gives
             // one rebuild instead of a burst of catch-up rebuilds.
-            interval = 0.05f; // 50ms = 20 updates per second
+            updateTimer = 0.05f; // 50ms = 20 updates per second
             BuildLinesFrame(frame, out lines, out colors);
         }
         // Draw cached text lines + visualizer
