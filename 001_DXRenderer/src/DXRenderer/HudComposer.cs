@@ -284,7 +284,7 @@ public sealed class HudComposer : IDisposable
 
         // The band frames sit directly below the text block. The percept panel, if present,
         // follows below them.
-        DrawVRFrame(frame, textHeight, 88);
+        DrawBandFrames(frame, textHeight, 88);
         if (Percept != null)
             DrawPerceptPanel(Percept, frame, textHeight + 88, 78);
     }
@@ -352,7 +352,7 @@ public sealed class HudComposer : IDisposable
         g.DrawString(StringTable.StringResource471(), f, lbl, HudWidth - 38, yOff);
     }
 
-    void DrawVRFrame(StageSimWASAPI.QuadBufferedVisuals.VisualFrame fv, int yOff, int panelH)
+    void DrawBandFrames(StageSimWASAPI.QuadBufferedVisuals.VisualFrame fv, int yOff, int panelH)
     {
         float[] EQ = { fv.Band0, fv.Band1, fv.Band2, fv.Band3, fv.Band4, fv.Band5, fv.Band6, fv.Band7 };
         float[] DSP = { fv.DspBand0, fv.DspBand1, fv.DspBand2, fv.DspBand3, fv.DspBand4, fv.DspBand5, fv.DspBand6, fv.DspBand7 };
