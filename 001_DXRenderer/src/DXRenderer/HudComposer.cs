@@ -425,11 +425,11 @@ public sealed class HudComposer : IDisposable
     /// <summary>Map float genre value to human-readable name.</summary>
     public static string GenreNameFromEnum(float genre)
     {
-        int g = (int)genre;
+        int index = (int)genre;
         string[] names = [StringTable.StringResource95(), StringTable.StringResource481(), StringTable.StringResource482(), StringTable.StringResource483(), StringTable.StringResource484(), StringTable.StringResource485(), StringTable.StringResource486(), StringTable.StringResource487(), StringTable.StringResource488(), StringTable.StringResource489(), StringTable.StringResource490(), StringTable.StringResource491(), StringTable.StringResource492(), StringTable.StringResource493(), StringTable.StringResource494(), StringTable.StringResource495()];
         // The float is truncated toward zero, so 3.7 maps to entry 3. Out-of-range values return
         // the same string as entry 0.
-        return (g >= 0 && g < names.Length) ? names[g] : StringTable.StringResource95();
+        return (index >= 0 && index < names.Length) ? names[index] : StringTable.StringResource95();
     }
 
     public void Dispose()
