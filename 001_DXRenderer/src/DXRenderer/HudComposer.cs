@@ -356,7 +356,7 @@ public sealed class HudComposer : IDisposable
     {
         float[] EQ = { fv.Band0, fv.Band1, fv.Band2, fv.Band3, fv.Band4, fv.Band5, fv.Band6, fv.Band7 };
         float[] DSP = { fv.DspBand0, fv.DspBand1, fv.DspBand2, fv.DspBand3, fv.DspBand4, fv.DspBand5, fv.DspBand6, fv.DspBand7 };
-        string[] RL = [
+        string[] bandLabels = [
             StringTable.StringResource472(), StringTable.StringResource473(), StringTable.StringResource474(), StringTable.StringResource475(), StringTable.StringResource476(), StringTable.StringResource477(), StringTable.StringResource478(), StringTable.StringResource479()
         ];
 
@@ -396,7 +396,7 @@ public sealed class HudComposer : IDisposable
         int sepY = dspY + halfH + 2;
         // The band labels are aligned to the left edge of each grid column, under both frames.
         for (int b = 0; b < 8; b++)
-            g.DrawString(RL[b], lblFont, lblBr, Margin + LogLeft + b * gridW, sepY);
+            g.DrawString(bandLabels[b], lblFont, lblBr, Margin + LogLeft + b * gridW, sepY);
 
     }
 
