@@ -312,11 +312,11 @@ public sealed class HudComposer : IDisposable
         using var pred = new Pen(cPred, 1.5f);
         using var lbl  = new SolidBrush(Color.FromArgb(120, 200, 255));
         using var dim  = new SolidBrush(Color.FromArgb(50,50,50));
-        using var f    = new Font(StringTable.StringResource104(), 7.5f);
+        using var lblFont = new Font(StringTable.StringResource104(), 7.5f);
         using var gp   = new Pen(Color.FromArgb(70,255,255,255), 1f);
 
         // The label is vertically centred in the bar area, assuming text about 10 pixels tall.
-        g.DrawString(StringTable.StringResource470(), f, lbl, Margin, yOff + (barH - 10) / 2);
+        g.DrawString(StringTable.StringResource470(), lblFont, lbl, Margin, yOff + (barH - 10) / 2);
 
         // Baseline
         g.DrawLine(gp, DLeft, midY, HudWidth - Margin, midY);
@@ -349,7 +349,7 @@ public sealed class HudComposer : IDisposable
         }
         // DrawLines needs at least two points, and there are always 24 here.
         g.DrawLines(pred, ePts);
-        g.DrawString(StringTable.StringResource471(), f, lbl, HudWidth - 38, yOff);
+        g.DrawString(StringTable.StringResource471(), lblFont, lbl, HudWidth - 38, yOff);
     }
 
     void DrawBandFrames(StageSimWASAPI.QuadBufferedVisuals.VisualFrame fv, int yOff, int panelH)
