@@ -60,7 +60,7 @@ public sealed class HudComposer : IDisposable
     {
         valLine  = line;
         // Green means a passing outcome and amber a failing one.
-        valColor = ok ? Color.FromArgb(80,255,80) : Color.FromArgb(255,200,80);
+        valColor = ok ? green : Color.FromArgb(255,200,80);
     }
 
     /// <summary>Replaces the generative lines and their colors.</summary>
@@ -162,7 +162,7 @@ public sealed class HudComposer : IDisposable
         tl.Add($"{StringTable.StringResource449()}{(VSyncEnabled ? StringTable.StringResource107() : StringTable.StringResource108())}{StringTable.StringResource450()}{FPS.ToString(StringTable.StringResource451())}{StringTable.StringResource452()}{(VRMode ? StringTable.StringResource107() : StringTable.StringResource108())}{StringTable.StringResource453()}"); tc.Add(VSyncEnabled ? Color.FromArgb(120,120,120) : Color.FromArgb(255,200,80));
 
         // Separator
-        tl.Add(StringTable.StringResource109()); tc.Add(Color.FromArgb(80,255,80));
+        tl.Add(StringTable.StringResource109()); tc.Add(green);
 
         // Audio data
         tl.Add(StringTable.StringResource94()); tc.Add(white);
@@ -205,7 +205,7 @@ public sealed class HudComposer : IDisposable
         tl.Add($"{StringTable.StringResource166()}{f.LatBufferDwellMs.ToString(StringTable.StringResource111())}{StringTable.StringResource167()}{f.LatDeinterleaveMs.ToString(StringTable.StringResource111())}{StringTable.StringResource168()}{f.LatFFTComputeMs.ToString(StringTable.StringResource111())}{StringTable.StringResource169()}{f.LatTripleDwellMs.ToString(StringTable.StringResource111())}"); tc.Add(Color.FromArgb(120,120,120));
         tl.Add($"{StringTable.StringResource170()}{f.LatBrainProcessMs.ToString(StringTable.StringResource111())}{StringTable.StringResource171()}{f.LatBrainUpdateMs.ToString(StringTable.StringResource111())}{StringTable.StringResource172()}{f.LatFrameBuildMs.ToString(StringTable.StringResource111())}{StringTable.StringResource173()}{f.LatRenderMs.ToString(StringTable.StringResource111())}"); tc.Add(Color.FromArgb(120,120,120));
         // Total latency is coloured green up to 10 ms, amber up to 20 ms, and red above that.
-        tl.Add($"{StringTable.StringResource174()}{f.LatTotalPipelineMs.ToString(StringTable.StringResource111())}{StringTable.StringResource175()}"); tc.Add(f.LatTotalPipelineMs > 20 ? Color.FromArgb(255,80,80) : f.LatTotalPipelineMs > 10 ? Color.FromArgb(255,200,80) : Color.FromArgb(80,255,80));
+        tl.Add($"{StringTable.StringResource174()}{f.LatTotalPipelineMs.ToString(StringTable.StringResource111())}{StringTable.StringResource175()}"); tc.Add(f.LatTotalPipelineMs > 20 ? red : f.LatTotalPipelineMs > 10 ? Color.FromArgb(255,200,80) : green);
         tl.Add(StringTable.StringResource94()); tc.Add(Color.FromArgb(120,120,120));
         tl.Add(StringTable.StringResource454()); tc.Add(Color.FromArgb(120,200,255));
 
