@@ -596,9 +596,8 @@ namespace DXRenderer
                 var plan = _musicAI.Plan;
                 // Deletes the "Planning..." line where it was written, so a Log or UpdateSnapshot
                 // entry arriving during the await stays whole.
-                int thinkingLen = "Planning...\n".Length;
                 _agentLog.SelectionStart = planningAt;
-                _agentLog.SelectionLength = thinkingLen;
+                _agentLog.SelectionLength = "Planning...\n".Length;
                 _agentLog.SelectedText = "";
 
                 if (plan.Count > 0)
