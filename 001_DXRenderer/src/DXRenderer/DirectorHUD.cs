@@ -356,7 +356,7 @@ namespace DXRenderer
 
         private static Button MakeToggleButton(string text, Color activeColor)
         {
-            var btn = new Button
+            return new Button
             {
                 Text = text,
                 AutoSize = true,
@@ -367,7 +367,6 @@ namespace DXRenderer
                 Padding = new Padding(10, 3, 10, 3),
                 Margin = new Padding(0, 0, 4, 0)
             };
-            return btn;
         }
 
         private void UpdateToggleStates()
