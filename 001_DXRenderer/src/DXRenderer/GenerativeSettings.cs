@@ -122,7 +122,7 @@ public class GenerativeSettings
         data[6] = HueShift;
         data[7] = Contrast;
         data[8] = ExposureStops;
-        data[9] = (float)Tonemapper;
+        data[9] = Tonemapper;
         data[10] = ChromaticAberration;
         data[11] = Vignette;
         data[12] = FilmGrain;
@@ -131,11 +131,11 @@ public class GenerativeSettings
         // Bit i is set when graph i is enabled. All six enabled gives 63, which a float holds
         // exactly.
         float enabledBits = 0;
-        for (int i = 0; i < 6; i++) if (GraphEnabled[i]) enabledBits += (float)(1 << i);
+        for (int i = 0; i < 6; i++) if (GraphEnabled[i]) enabledBits += 1 << i;
         data[14] = enabledBits;
         // For example, graph 2 with only the grid view on packs as 102, and no graph with both
         // debug views on packs as -1 + 300 = 299.
-        data[15] = (float)SelectedGraph + (DebugGraphGrid ? 100f : 0f) + (DebugBlendWeights ? 200f : 0f);
+        data[15] = SelectedGraph + (DebugGraphGrid ? 100f : 0f) + (DebugBlendWeights ? 200f : 0f);
         return data;
     }
     
