@@ -421,8 +421,8 @@ namespace DXRenderer
                 var o = def.Objects[i];
                 // A count expression takes precedence over the numeric count; the same rule is
                 // used when filling the count box and when reading it back.
-                string ratio = !string.IsNullOrWhiteSpace(o.CountExpr) ? o.CountExpr : o.Count.ToString();
-                objList.Items.Add($"{i} {o.Shape} x {ratio} -> {o.Source}{StringTable.StringResource422()}");
+                string count = !string.IsNullOrWhiteSpace(o.CountExpr) ? o.CountExpr : o.Count.ToString();
+                objList.Items.Add($"{i} {o.Shape} x {count} -> {o.Source}{StringTable.StringResource422()}");
             }
             if (objList.Items.Count > 0)
                 objList.SelectedIndex = Math.Clamp(prev < 0 ? 0 : prev, 0, objList.Items.Count - 1);
