@@ -304,10 +304,10 @@ namespace DXRenderer
             // A timer tick while a load is underway or edits are unsaved would move the selection
             // and open another mode, so syncing waits until the editor is clean.
             if (loading || dirty) return;
-            var effective = renderer.CurrentModeKey;
+            var currentKey = renderer.CurrentModeKey;
             // Matches on the bare mode name, so the renderer's current key must equal a definition
             // name; a key with no matching definition leaves the selection alone.
-            int target = defs.FindIndex(d => d.name == effective);
+            int target = defs.FindIndex(d => d.name == currentKey);
             if (target >= 0 && modeList.SelectedIndex != target)
                 modeList.SelectedIndex = target;
         }
