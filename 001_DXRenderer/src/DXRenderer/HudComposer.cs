@@ -313,13 +313,13 @@ public sealed class HudComposer : IDisposable
         using var lbl  = new SolidBrush(Color.FromArgb(120, 200, 255));
         using var dim  = new SolidBrush(Color.FromArgb(50,50,50));
         using var lblFont = new Font(StringTable.StringResource104(), 7.5f);
-        using var gp   = new Pen(Color.FromArgb(70,255,255,255), 1f);
+        using var gridPen = new Pen(Color.FromArgb(70,255,255,255), 1f);
 
         // The label is vertically centred in the bar area, assuming text about 10 pixels tall.
         g.DrawString(StringTable.StringResource470(), lblFont, lbl, Margin, yOff + (barH - 10) / 2);
 
         // Baseline
-        g.DrawLine(gp, DLeft, midY, HudWidth - Margin, midY);
+        g.DrawLine(gridPen, DLeft, midY, HudWidth - Margin, midY);
 
         // Band bars + second-band line
         var ePts = new PointF[24];
