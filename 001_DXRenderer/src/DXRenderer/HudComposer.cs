@@ -193,9 +193,9 @@ public sealed class HudComposer : IDisposable
         // Burst details are listed only while the trigger flag exceeds 0.5.
         if (f.TriggerEffectBurst > 0.5f)
         {
-            string[] bt = { StringTable.StringResource155(), StringTable.StringResource156(), StringTable.StringResource157(), StringTable.StringResource158() };
+            string[] burstNames = { StringTable.StringResource155(), StringTable.StringResource156(), StringTable.StringResource157(), StringTable.StringResource158() };
             // A burst type outside 0..3 shows the fallback name.
-            string burst = f.EffectBurstType >= 0 && f.EffectBurstType < 4 ? bt[f.EffectBurstType] : StringTable.StringResource105();
+            string burst = f.EffectBurstType >= 0 && f.EffectBurstType < 4 ? burstNames[f.EffectBurstType] : StringTable.StringResource105();
             bursts.Add($"{StringTable.StringResource159()}{burst}{StringTable.StringResource160()}{f.EffectBurstIntensity.ToString(StringTable.StringResource129())}{StringTable.StringResource12()}");
         }
         tl.Add($"{StringTable.StringResource161()}{(bursts.Count > 0 ? string.Join(StringTable.StringResource62(), bursts) : StringTable.StringResource11())}"); tc.Add(bursts.Count > 0 ? Color.FromArgb(255,140,60) : Color.FromArgb(120,120,120));
