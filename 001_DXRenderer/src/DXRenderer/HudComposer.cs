@@ -269,17 +269,17 @@ public sealed class HudComposer : IDisposable
         // whole bitmap is cleared, including rows beyond the current content height.
         g.Clear(Color.FromArgb(140, 0, 0, 0));
 
-        int yy = Margin;
+        int y = Margin;
         for (int i = 0; i < l.Length; i++)
         {
             // Empty lines are spacers: nothing is drawn, but the row height is still consumed so
             // the layout stays aligned.
-            if (string.IsNullOrEmpty(l[i])) { yy += LineHeight; continue; }
+            if (string.IsNullOrEmpty(l[i])) { y += LineHeight; continue; }
             // c[i] is indexed in step with l[i], so the colour array must be at least as long as
             // the line array.
             using var brush = new SolidBrush(c[i]);
-            g.DrawString(l[i], font, brush, Margin, yy);
-            yy += LineHeight;
+            g.DrawString(l[i], font, brush, Margin, y);
+            y += LineHeight;
         }
 
         // The band frames sit directly below the text block. The percept panel, if present,
