@@ -123,20 +123,20 @@ public class BrainHUD : IDisposable
         string sectionName = f.Section >= 0 && f.Section < _sectionNames.Length
             ? _sectionNames[f.Section] : StringTable.StringResource105();
         // IsSilent counts as set when nonzero, and BeatDetected counts as a beat when above 0.5.
-        bool siliB = f.IsSilent != 0, beatB = f.BeatDetected > 0.5f;
-        int domB = f.DominantBand;
+        bool isSilent = f.IsSilent != 0, beat = f.BeatDetected > 0.5f;
+        int dominantBand = f.DominantBand;
 
         // Color indicators — green=on, red=off/silent
         var cOn = Color.FromArgb(80, 255, 80);
         var cOff = Color.FromArgb(255, 80, 80);
         var cW = Color.White;
-        var cYел = Color.FromArgb(255, 200, 80);
+        var cYel = Color.FromArgb(255, 200, 80);
         var cCy = Color.FromArgb(120, 200, 255);
         var cD = Color.FromArgb(120, 120, 120);
         var cOr = Color.FromArgb(255, 140, 60);
 
         // Header
-        l.Add($"{StringTable.StringResource106()}{(siliB ? StringTable.StringResource108() : StringTable.StringResource107())}"); c.Add(siliB ? cOff : cOn);
+        l.Add($"{StringTable.StringResource106()}{(isSilent ? StringTable.StringResource108() : StringTable.StringResource107())}"); c.Add(isSilent ? cOff : cOn);
         l.Add(StringTable.StringResource109()); c.Add(cOn);
         l.Add(StringTable.StringResource94()); c.Add(cW);
 
@@ -146,7 +146,7 @@ public class BrainHUD : IDisposable
         l.Add($"{StringTable.StringResource114()}{f.Band0.ToString(StringTable.StringResource111())}{StringTable.StringResource115()}{f.Band1.ToString(StringTable.StringResource111())}{StringTable.StringResource116()}{f.Band2.ToString(StringTable.StringResource111())}"); c.Add(cW);
         l.Add($"{StringTable.StringResource117()}{f.Band3.ToString(StringTable.StringResource111())}{StringTable.StringResource118()}{f.Band4.ToString(StringTable.StringResource111())}"); c.Add(cW);
         l.Add($"{StringTable.StringResource119()}{f.Band5.ToString(StringTable.StringResource111())}{StringTable.StringResource120()}{f.Band6.ToString(StringTable.StringResource111())}{StringTable.StringResource121()}{f.Band7.ToString(StringTable.StringResource111())}"); c.Add(cW);
-        l.Add($"{StringTable.StringResource122()}{f.Overall.ToString(StringTable.StringResource111())}{StringTable.StringResource123()}{(siliB ? StringTable.StringResource125() : StringTable.StringResource124())}{StringTable.StringResource126()}{domB}{StringTable.StringResource127()}{(beatB ? StringTable.StringResource125() : StringTable.StringResource124())}");
+        l.Add($"{StringTable.StringResource122()}{f.Overall.ToString(StringTable.StringResource111())}{StringTable.StringResource123()}{(isSilent ? StringTable.StringResource125() : StringTable.StringResource124())}{StringTable.StringResource126()}{dominantBand}{StringTable.StringResource127()}{(beat ? StringTable.StringResource125() : StringTable.StringResource124())}");
         c.Add(cW);
 
         // Smoothed / cross-frame
@@ -157,7 +157,7 @@ public class BrainHUD : IDisposable
 
         // Section, color and light state
         l.Add(StringTable.StringResource94()); c.Add(cD);
-        l.Add($"{StringTable.StringResource141()}{sectionName}{StringTable.StringResource142()}{f.PhraseBeat}{StringTable.StringResource143()}{f.EffectIntensity.ToString(StringTable.StringResource6())}"); c.Add(cYел);
+        l.Add($"{StringTable.StringResource141()}{sectionName}{StringTable.StringResource142()}{f.PhraseBeat}{StringTable.StringResource143()}{f.EffectIntensity.ToString(StringTable.StringResource6())}"); c.Add(cYel);
         l.Add($"{StringTable.StringResource144()}{f.MovementIntensity.ToString(StringTable.StringResource6())}{StringTable.StringResource145()}{f.BaseHue.ToString(StringTable.StringResource111())}{StringTable.StringResource146()}{f.ColorPulse.ToString(StringTable.StringResource6())}"); c.Add(cCy);
         l.Add($"{StringTable.StringResource147()}{f.ColorR.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorG.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.ColorB.ToString(StringTable.StringResource6())}{StringTable.StringResource149()}{f.Color2R.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2G.ToString(StringTable.StringResource6())}{StringTable.StringResource148()}{f.Color2B.ToString(StringTable.StringResource6())}{StringTable.StringResource12()}");
         // This line is drawn in the frame's primary colour, with each 0..1 component scaled to
@@ -192,7 +192,7 @@ public class BrainHUD : IDisposable
         l.Add($"{StringTable.StringResource174()}{f.LatTotalPipelineMs.ToString(StringTable.StringResource111())}{StringTable.StringResource175()}");
         // Total latency above 20 ms turns red, above 10 ms turns amber, and anything else is
         // green. For example, 12.3 ms shows amber.
-        c.Add(f.LatTotalPipelineMs > 20 ? cOff : f.LatTotalPipelineMs > 10 ? cYел : cOn);
+        c.Add(f.LatTotalPipelineMs > 20 ? cOff : f.LatTotalPipelineMs > 10 ? cYel : cOn);
 
         lines = l.ToArray();
         colors = c.ToArray();
@@ -255,10 +255,10 @@ public class BrainHUD : IDisposable
                 int copyW = Math.Min(srcS, _overlayW * 4);
                 int copyH = _bitmap.Height;
                 byte[] row = new byte[copyW];
-                for (int row2 = 0; row2 < copyH; row2++)
+                for (int rowIndex = 0; rowIndex < copyH; rowIndex++)
                 {
-                    Marshal.Copy(bd.Scan0 + row2 * srcS, row, 0, copyW);
-                    Marshal.Copy(row, 0, mapped.DataPointer + row2 * dstS, copyW);
+                    Marshal.Copy(bd.Scan0 + rowIndex * srcS, row, 0, copyW);
+                    Marshal.Copy(row, 0, mapped.DataPointer + rowIndex * dstS, copyW);
                 }
             }
             finally { _bitmap.UnlockBits(bd); }

@@ -17,7 +17,7 @@ public sealed class HudComposer : IDisposable
     const int Margin = 8;
 
     public bool Visible { get; set; } = true;
-    public int ContentHeight => actual;
+    public int ContentHeight => contentHeight;
 
     string[] lines = Array.Empty<string>();
     Color[] colors = Array.Empty<Color>();
@@ -27,8 +27,8 @@ public sealed class HudComposer : IDisposable
     bool vsync = true;
     float fps;
     bool vr;
-    int actual;
-    float interval;
+    int contentHeight;
+    float updateTimer;
 
     public string CurrentModeName { get => mode; set => mode = value; }
     public int CurrentModeIndex { get => modeIdx; set => modeIdx = value; }
@@ -60,7 +60,7 @@ public sealed class HudComposer : IDisposable
     {
         valLine  = line;
         // Green means a passing outcome and amber a failing one.
-        valColor = ok ? Color.FromArgb(80,255,80) : Color.FromArgb(255,200,80);
+        valColor = ok ? green : Color.FromArgb(255,200,80);
     }
 
     /// <summary>Replaces the generative lines and their colors.</summary>
@@ -103,7 +103,7 @@ public sealed class HudComposer : IDisposable
         g.SmoothingMode = SmoothingMode.AntiAlias;
         font = new Font(StringTable.StringResource104(), 11f, FontStyle.Regular);
         // This is the reported content height before the first Compose call.
-        actual = 16;
+        contentHeight = 16;
     }
 
     /// <summary>
@@ -112,13 +112,13 @@ public sealed class HudComposer : IDisposable
     public void Compose(StageSimWASAPI.QuadBufferedVisuals.VisualFrame frame, float dt)
     {
         // Rebuild text lines every 50ms
-        interval -= dt;
+        updateTimer -= dt;
         // An empty cache forces a rebuild on the first call, whatever the timer says.
-        if (interval <= 0 || lines.Length == 0)
+        if (updateTimer <= 0 || lines.Length == 0)
         {
             // The timer is reset rather than decremented by 0.05. After a long frame, this gives
             // one rebuild instead of a burst of catch-up rebuilds.
-            interval = 0.05f; // 50ms = 20 updates per second
+            updateTimer = 0.05f; // 50ms = 20 updates per second
             BuildLinesFrame(frame, out lines, out colors);
         }
         // Draw cached text lines + visualizer
@@ -162,7 +162,7 @@ public sealed class HudComposer : IDisposable
         tl.Add($"{StringTable.StringResource449()}{(VSyncEnabled ? StringTable.StringResource107() : StringTable.StringResource108())}{StringTable.StringResource450()}{FPS.ToString(StringTable.StringResource451())}{StringTable.StringResource452()}{(VRMode ? StringTable.StringResource107() : StringTable.StringResource108())}{StringTable.StringResource453()}"); tc.Add(VSyncEnabled ? Color.FromArgb(120,120,120) : Color.FromArgb(255,200,80));
 
         // Separator
-        tl.Add(StringTable.StringResource109()); tc.Add(Color.FromArgb(80,255,80));
+        tl.Add(StringTable.StringResource109()); tc.Add(green);
 
         // Audio data
         tl.Add(StringTable.StringResource94()); tc.Add(white);
@@ -193,9 +193,9 @@ public sealed class HudComposer : IDisposable
         // Burst details are listed only while the trigger flag exceeds 0.5.
         if (f.TriggerEffectBurst > 0.5f)
         {
-            string[] bt = { StringTable.StringResource155(), StringTable.StringResource156(), StringTable.StringResource157(), StringTable.StringResource158() };
+            string[] burstNames = { StringTable.StringResource155(), StringTable.StringResource156(), StringTable.StringResource157(), StringTable.StringResource158() };
             // A burst type outside 0..3 shows the fallback name.
-            string burst = f.EffectBurstType >= 0 && f.EffectBurstType < 4 ? bt[f.EffectBurstType] : StringTable.StringResource105();
+            string burst = f.EffectBurstType >= 0 && f.EffectBurstType < 4 ? burstNames[f.EffectBurstType] : StringTable.StringResource105();
             bursts.Add($"{StringTable.StringResource159()}{burst}{StringTable.StringResource160()}{f.EffectBurstIntensity.ToString(StringTable.StringResource129())}{StringTable.StringResource12()}");
         }
         tl.Add($"{StringTable.StringResource161()}{(bursts.Count > 0 ? string.Join(StringTable.StringResource62(), bursts) : StringTable.StringResource11())}"); tc.Add(bursts.Count > 0 ? Color.FromArgb(255,140,60) : Color.FromArgb(120,120,120));
@@ -205,7 +205,7 @@ public sealed class HudComposer : IDisposable
         tl.Add($"{StringTable.StringResource166()}{f.LatBufferDwellMs.ToString(StringTable.StringResource111())}{StringTable.StringResource167()}{f.LatDeinterleaveMs.ToString(StringTable.StringResource111())}{StringTable.StringResource168()}{f.LatFFTComputeMs.ToString(StringTable.StringResource111())}{StringTable.StringResource169()}{f.LatTripleDwellMs.ToString(StringTable.StringResource111())}"); tc.Add(Color.FromArgb(120,120,120));
         tl.Add($"{StringTable.StringResource170()}{f.LatBrainProcessMs.ToString(StringTable.StringResource111())}{StringTable.StringResource171()}{f.LatBrainUpdateMs.ToString(StringTable.StringResource111())}{StringTable.StringResource172()}{f.LatFrameBuildMs.ToString(StringTable.StringResource111())}{StringTable.StringResource173()}{f.LatRenderMs.ToString(StringTable.StringResource111())}"); tc.Add(Color.FromArgb(120,120,120));
         // Total latency is coloured green up to 10 ms, amber up to 20 ms, and red above that.
-        tl.Add($"{StringTable.StringResource174()}{f.LatTotalPipelineMs.ToString(StringTable.StringResource111())}{StringTable.StringResource175()}"); tc.Add(f.LatTotalPipelineMs > 20 ? Color.FromArgb(255,80,80) : f.LatTotalPipelineMs > 10 ? Color.FromArgb(255,200,80) : Color.FromArgb(80,255,80));
+        tl.Add($"{StringTable.StringResource174()}{f.LatTotalPipelineMs.ToString(StringTable.StringResource111())}{StringTable.StringResource175()}"); tc.Add(f.LatTotalPipelineMs > 20 ? red : f.LatTotalPipelineMs > 10 ? Color.FromArgb(255,200,80) : green);
         tl.Add(StringTable.StringResource94()); tc.Add(Color.FromArgb(120,120,120));
         tl.Add(StringTable.StringResource454()); tc.Add(Color.FromArgb(120,200,255));
 
@@ -264,27 +264,27 @@ public sealed class HudComposer : IDisposable
 
         // ContentHeight reports this value, which can be smaller than bmp.Height once the bitmap
         // has grown.
-        actual = hudHeight;
+        contentHeight = hudHeight;
         // The background is black at alpha 140, so the HUD stays translucent over the scene. The
         // whole bitmap is cleared, including rows beyond the current content height.
         g.Clear(Color.FromArgb(140, 0, 0, 0));
 
-        int yy = Margin;
+        int y = Margin;
         for (int i = 0; i < l.Length; i++)
         {
             // Empty lines are spacers: nothing is drawn, but the row height is still consumed so
             // the layout stays aligned.
-            if (string.IsNullOrEmpty(l[i])) { yy += LineHeight; continue; }
+            if (string.IsNullOrEmpty(l[i])) { y += LineHeight; continue; }
             // c[i] is indexed in step with l[i], so the colour array must be at least as long as
             // the line array.
             using var brush = new SolidBrush(c[i]);
-            g.DrawString(l[i], font, brush, Margin, yy);
-            yy += LineHeight;
+            g.DrawString(l[i], font, brush, Margin, y);
+            y += LineHeight;
         }
 
         // The band frames sit directly below the text block. The percept panel, if present,
         // follows below them.
-        DrawVRFrame(frame, textHeight, 88);
+        DrawBandFrames(frame, textHeight, 88);
         if (Percept != null)
             DrawPerceptPanel(Percept, frame, textHeight + 88, 78);
     }
@@ -312,14 +312,14 @@ public sealed class HudComposer : IDisposable
         using var pred = new Pen(cPred, 1.5f);
         using var lbl  = new SolidBrush(Color.FromArgb(120, 200, 255));
         using var dim  = new SolidBrush(Color.FromArgb(50,50,50));
-        using var f    = new Font(StringTable.StringResource104(), 7.5f);
-        using var gp   = new Pen(Color.FromArgb(70,255,255,255), 1f);
+        using var lblFont = new Font(StringTable.StringResource104(), 7.5f);
+        using var gridPen = new Pen(Color.FromArgb(70,255,255,255), 1f);
 
         // The label is vertically centred in the bar area, assuming text about 10 pixels tall.
-        g.DrawString(StringTable.StringResource470(), f, lbl, Margin, yOff + (barH - 10) / 2);
+        g.DrawString(StringTable.StringResource470(), lblFont, lbl, Margin, yOff + (barH - 10) / 2);
 
         // Baseline
-        g.DrawLine(gp, DLeft, midY, HudWidth - Margin, midY);
+        g.DrawLine(gridPen, DLeft, midY, HudWidth - Margin, midY);
 
         // Band bars + second-band line
         var ePts = new PointF[24];
@@ -349,14 +349,14 @@ public sealed class HudComposer : IDisposable
         }
         // DrawLines needs at least two points, and there are always 24 here.
         g.DrawLines(pred, ePts);
-        g.DrawString(StringTable.StringResource471(), f, lbl, HudWidth - 38, yOff);
+        g.DrawString(StringTable.StringResource471(), lblFont, lbl, HudWidth - 38, yOff);
     }
 
-    void DrawVRFrame(StageSimWASAPI.QuadBufferedVisuals.VisualFrame fv, int yOff, int panelH)
+    void DrawBandFrames(StageSimWASAPI.QuadBufferedVisuals.VisualFrame fv, int yOff, int panelH)
     {
         float[] EQ = { fv.Band0, fv.Band1, fv.Band2, fv.Band3, fv.Band4, fv.Band5, fv.Band6, fv.Band7 };
         float[] DSP = { fv.DspBand0, fv.DspBand1, fv.DspBand2, fv.DspBand3, fv.DspBand4, fv.DspBand5, fv.DspBand6, fv.DspBand7 };
-        string[] RL = [
+        string[] bandLabels = [
             StringTable.StringResource472(), StringTable.StringResource473(), StringTable.StringResource474(), StringTable.StringResource475(), StringTable.StringResource476(), StringTable.StringResource477(), StringTable.StringResource478(), StringTable.StringResource479()
         ];
 
@@ -396,7 +396,7 @@ public sealed class HudComposer : IDisposable
         int sepY = dspY + halfH + 2;
         // The band labels are aligned to the left edge of each grid column, under both frames.
         for (int b = 0; b < 8; b++)
-            g.DrawString(RL[b], lblFont, lblBr, Margin + LogLeft + b * gridW, sepY);
+            g.DrawString(bandLabels[b], lblFont, lblBr, Margin + LogLeft + b * gridW, sepY);
 
     }
 
@@ -425,11 +425,11 @@ public sealed class HudComposer : IDisposable
     /// <summary>Map float genre value to human-readable name.</summary>
     public static string GenreNameFromEnum(float genre)
     {
-        int g = (int)genre;
+        int index = (int)genre;
         string[] names = [StringTable.StringResource95(), StringTable.StringResource481(), StringTable.StringResource482(), StringTable.StringResource483(), StringTable.StringResource484(), StringTable.StringResource485(), StringTable.StringResource486(), StringTable.StringResource487(), StringTable.StringResource488(), StringTable.StringResource489(), StringTable.StringResource490(), StringTable.StringResource491(), StringTable.StringResource492(), StringTable.StringResource493(), StringTable.StringResource494(), StringTable.StringResource495()];
         // The float is truncated toward zero, so 3.7 maps to entry 3. Out-of-range values return
         // the same string as entry 0.
-        return (g >= 0 && g < names.Length) ? names[g] : StringTable.StringResource95();
+        return (index >= 0 && index < names.Length) ? names[index] : StringTable.StringResource95();
     }
 
     public void Dispose()

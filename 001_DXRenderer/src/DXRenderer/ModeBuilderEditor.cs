@@ -304,10 +304,10 @@ namespace DXRenderer
             // A timer tick while a load is underway or edits are unsaved would move the selection
             // and open another mode, so syncing waits until the editor is clean.
             if (loading || dirty) return;
-            var effective = renderer.CurrentModeKey;
+            var currentKey = renderer.CurrentModeKey;
             // Matches on the bare mode name, so the renderer's current key must equal a definition
             // name; a key with no matching definition leaves the selection alone.
-            int target = defs.FindIndex(d => d.name == effective);
+            int target = defs.FindIndex(d => d.name == currentKey);
             if (target >= 0 && modeList.SelectedIndex != target)
                 modeList.SelectedIndex = target;
         }
@@ -421,8 +421,8 @@ namespace DXRenderer
                 var o = def.Objects[i];
                 // A count expression takes precedence over the numeric count; the same rule is
                 // used when filling the count box and when reading it back.
-                string ratio = !string.IsNullOrWhiteSpace(o.CountExpr) ? o.CountExpr : o.Count.ToString();
-                objList.Items.Add($"{i} {o.Shape} x {ratio} -> {o.Source}{StringTable.StringResource422()}");
+                string count = !string.IsNullOrWhiteSpace(o.CountExpr) ? o.CountExpr : o.Count.ToString();
+                objList.Items.Add($"{i} {o.Shape} x {count} -> {o.Source}{StringTable.StringResource422()}");
             }
             if (objList.Items.Count > 0)
                 objList.SelectedIndex = Math.Clamp(prev < 0 ? 0 : prev, 0, objList.Items.Count - 1);
