@@ -311,7 +311,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
             _hudTexture = _device.CreateTexture2D(new Texture2DDescription
             {
                 Format = Format.B8G8R8A8_UNorm,
-                Width = 480,
+                Width = HudComposer.HudWidth,
                 Height = 1024,
                 MipLevels = 1,
                 ArraySize = 1,
@@ -576,7 +576,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
 
                 // The lock asks for 32bpp ARGB, which is BGRA in memory and matches the B8G8R8A8
                 // HUD texture, so the bytes are copied without swizzling.
-                var lockRect = hudBitmap.LockBits(new System.Drawing.Rectangle(0, 0, 480, contentH),
+                var lockRect = hudBitmap.LockBits(new System.Drawing.Rectangle(0, 0, HudComposer.HudWidth, contentH),
                     System.Drawing.Imaging.ImageLockMode.ReadOnly,
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
@@ -587,7 +587,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                         var map = _context.Map(_hudTexture, 0, MapMode.WriteDiscard);
                         byte* src = (byte*)lockRect.Scan0;
                         byte* dst = (byte*)map.DataPointer;
-                        int srcRowBytes = 480 * 4;
+                        int srcRowBytes = HudComposer.HudWidth * 4;
                         for (int y = 0; y < contentH; y++)
                             System.Buffer.MemoryCopy(src + y * lockRect.Stride, dst + y * (long)map.RowPitch, (long)map.RowPitch, srcRowBytes);
                         _context.Unmap(_hudTexture, 0);
@@ -603,7 +603,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 int cH = _hud.ContentHeight;
                 // The HUD is drawn at its native 480 pixels wide, anchored top-left. At a 1920 px
                 // width this is 480/1920*2 = 0.5 NDC, so it spans -1 to -0.5.
-                float ndcW = 480f / _width * 2f;
+                float ndcW = HudComposer.HudWidth / (float)_width * 2f;
                 float ndcH = (float)cH / _height * 2f;
                 float ndcL = -1f;
                 float ndcR = ndcL + ndcW;
