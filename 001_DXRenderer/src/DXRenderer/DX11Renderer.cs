@@ -607,17 +607,17 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 float ndcH = (float)cH / _height * 2f;
                 float ndcL = -1f;
                 float ndcR = ndcL + ndcW;
-                float ndcT = 1f - ndcH;
-                float ndcB = 1f;
+                float ndcB = 1f - ndcH;
+                float ndcT = 1f;
                 // Only the filled part of the texture is sampled. With a ContentHeight of 512, v
                 // runs 0 to 0.5, so the texture is not stretched.
                 float vMax = cH / 1024f;
                 float[] hudVerts =
                 [
-                    ndcL, ndcT, 0f, 0f, vMax,
-                    ndcR, ndcT, 0f, 1f, vMax,
-                    ndcL, ndcB, 0f, 0f, 0f,
-                    ndcR, ndcB, 0f, 1f, 0f,
+                    ndcL, ndcB, 0f, 0f, vMax,
+                    ndcR, ndcB, 0f, 1f, vMax,
+                    ndcL, ndcT, 0f, 0f, 0f,
+                    ndcR, ndcT, 0f, 1f, 0f,
                 ];
                 var hudMap = _context.Map(_hudQuadBuffer!, 0, MapMode.WriteDiscard);
                 System.Runtime.InteropServices.Marshal.Copy(hudVerts, 0, hudMap.DataPointer, hudVerts.Length);
