@@ -465,7 +465,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
     public void Render(float time)
     {
         // Frame time probe: the Stopwatch brackets the entire Render() body.
-        long hudStart = System.Diagnostics.Stopwatch.GetTimestamp();
+        long frameStart = System.Diagnostics.Stopwatch.GetTimestamp();
         // _previousTime keeps the last value passed in, so dt comes from the caller's clock and
         // not from wall time.
         _previousTime = _time;
@@ -651,7 +651,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         DrainInfoQueue();
 
         _renderFrameCount++;
-        _renderLatencyMs = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - hudStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+        _renderLatencyMs = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - frameStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
         // Exponential average with weight 0.1 on the newest frame. It is based on this call's own
         // elapsed time, not on the interval between presents, so a 4 ms body counts as 250 FPS.
         // The 0.1 ms floor keeps a near-zero timing from dividing to infinity.
