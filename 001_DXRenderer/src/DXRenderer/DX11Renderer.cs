@@ -572,11 +572,11 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 var hudBitmap = _hud.Bitmap;
                 // The texture has 1024 rows, so no more than that are copied even if the bitmap is
                 // taller.
-                int contentH = Math.Min(hudBitmap.Height, 1024);
+                int rows = Math.Min(hudBitmap.Height, 1024);
 
                 // The lock asks for 32bpp ARGB, which is BGRA in memory and matches the B8G8R8A8
                 // HUD texture, so the bytes are copied without swizzling.
-                var lockRect = hudBitmap.LockBits(new System.Drawing.Rectangle(0, 0, HudComposer.HudWidth, contentH),
+                var hudBits = hudBitmap.LockBits(new System.Drawing.Rectangle(0, 0, HudComposer.HudWidth, rows),
                     System.Drawing.Imaging.ImageLockMode.ReadOnly,
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
@@ -585,11 +585,11 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                     unsafe
                     {
                         var map = _context.Map(_hudTexture, 0, MapMode.WriteDiscard);
-                        byte* src = (byte*)lockRect.Scan0;
+                        byte* src = (byte*)hudBits.Scan0;
                         byte* dst = (byte*)map.DataPointer;
                         int srcRowBytes = HudComposer.HudWidth * 4;
-                        for (int y = 0; y < contentH; y++)
-                            System.Buffer.MemoryCopy(src + y * lockRect.Stride, dst + y * (long)map.RowPitch, (long)map.RowPitch, srcRowBytes);
+                        for (int y = 0; y < rows; y++)
+                            System.Buffer.MemoryCopy(src + y * hudBits.Stride, dst + y * (long)map.RowPitch, (long)map.RowPitch, srcRowBytes);
                         _context.Unmap(_hudTexture, 0);
                     }
                 }
@@ -597,21 +597,21 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 {
                     // UnlockBits is in a finally block so a failed Map or copy still releases the
                     // bitmap lock.
-                    hudBitmap.UnlockBits(lockRect);
+                    hudBitmap.UnlockBits(hudBits);
                 }
 
-                int cH = _hud.ContentHeight;
+                int contentHeight = _hud.ContentHeight;
                 // The HUD is drawn at its native 480 pixels wide, anchored top-left. At a 1920 px
                 // width this is 480/1920*2 = 0.5 NDC, so it spans -1 to -0.5.
                 float ndcW = HudComposer.HudWidth / (float)_width * 2f;
-                float ndcH = (float)cH / _height * 2f;
+                float ndcH = (float)contentHeight / _height * 2f;
                 float ndcL = -1f;
                 float ndcR = ndcL + ndcW;
                 float ndcB = 1f - ndcH;
                 float ndcT = 1f;
                 // Only the filled part of the texture is sampled. With a ContentHeight of 512, v
                 // runs 0 to 0.5, so the texture is not stretched.
-                float vMax = cH / 1024f;
+                float vMax = contentHeight / 1024f;
                 float[] hudVerts =
                 [
                     ndcL, ndcB, 0f, 0f, vMax,
