@@ -484,7 +484,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         // Clamp DeltaTime to prevent a spike on the first frame after init / pause.
         float dt = Math.Min(time - _previousTime, 0.05f);
 
-        TimeCB timeData = new() { GlobalTime = time, DeltaTime = dt, RenderResolution = new Vector2((float)_width, (float)_height) };
+        TimeCB timeData = new() { GlobalTime = time, DeltaTime = dt, RenderResolution = new Vector2(_width, _height) };
 
         _context.UpdateSubresource(ref _pendingAudio, _audioBuffer);
         _context.UpdateSubresource(ref timeData, _timeBuffer);
@@ -589,7 +589,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                         byte* dst = (byte*)map.DataPointer;
                         int srcRowBytes = HudComposer.HudWidth * 4;
                         for (int y = 0; y < rows; y++)
-                            System.Buffer.MemoryCopy(src + y * hudBits.Stride, dst + y * (long)map.RowPitch, (long)map.RowPitch, srcRowBytes);
+                            System.Buffer.MemoryCopy(src + y * hudBits.Stride, dst + y * map.RowPitch, map.RowPitch, srcRowBytes);
                         _context.Unmap(_hudTexture, 0);
                     }
                 }
