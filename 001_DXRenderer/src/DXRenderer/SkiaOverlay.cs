@@ -11,7 +11,7 @@ public class SkiaOverlay : IDisposable
     private SKCanvas? canvas;
     private SKPaint? paint;
     private float _currentLoopSeconds = 0f;
-    private float frameDt = 0f;
+    private float frameTime = 0f;
 
     public SkiaOverlay(int width, int height)
     {
@@ -43,7 +43,7 @@ public class SkiaOverlay : IDisposable
     /// </summary>
     public ReadOnlySpan<byte> Render(float time, ref AudioUBO audio)
     {
-        frameDt = time;
+        frameTime = time;
         _currentLoopSeconds = time;
 
         // Cleared to transparent so only the text covers the scene when composited.
