@@ -783,15 +783,15 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 modeShaderBytes[mode] = compiledBytes;
                 continue;
             }
-            var compiledPath = Path.Combine(_shaderBasePath ?? "", $"Mode_{mode}.cs");
-            if (!File.Exists(compiledPath))
+            var sourcePath = Path.Combine(_shaderBasePath ?? "", $"Mode_{mode}.cs");
+            if (!File.Exists(sourcePath))
             {
                 var generated = ModeBuilder.GeneratedFileFor(mode);
-                if (generated != null) compiledPath = generated;
+                if (generated != null) sourcePath = generated;
             }
-            if (File.Exists(compiledPath))
+            if (File.Exists(sourcePath))
             {
-                diskShadersToCompile.Add((mode, compiledPath));
+                diskShadersToCompile.Add((mode, sourcePath));
             }
             else
             {
