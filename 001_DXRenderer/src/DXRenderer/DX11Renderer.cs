@@ -311,7 +311,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
             _hudTexture = _device.CreateTexture2D(new Texture2DDescription
             {
                 Format = Format.B8G8R8A8_UNorm,
-                Width = 480,
+                Width = HudComposer.HudWidth,
                 Height = 1024,
                 MipLevels = 1,
                 ArraySize = 1,
@@ -465,7 +465,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
     public void Render(float time)
     {
         // Frame time probe: the Stopwatch brackets the entire Render() body.
-        long hudStart = System.Diagnostics.Stopwatch.GetTimestamp();
+        long frameStart = System.Diagnostics.Stopwatch.GetTimestamp();
         // _previousTime keeps the last value passed in, so dt comes from the caller's clock and
         // not from wall time.
         _previousTime = _time;
@@ -484,7 +484,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         // Clamp DeltaTime to prevent a spike on the first frame after init / pause.
         float dt = Math.Min(time - _previousTime, 0.05f);
 
-        TimeCB timeData = new() { GlobalTime = time, DeltaTime = dt, RenderResolution = new Vector2((float)_width, (float)_height) };
+        TimeCB timeData = new() { GlobalTime = time, DeltaTime = dt, RenderResolution = new Vector2(_width, _height) };
 
         _context.UpdateSubresource(ref _pendingAudio, _audioBuffer);
         _context.UpdateSubresource(ref timeData, _timeBuffer);
@@ -572,11 +572,11 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 var hudBitmap = _hud.Bitmap;
                 // The texture has 1024 rows, so no more than that are copied even if the bitmap is
                 // taller.
-                int contentH = Math.Min(hudBitmap.Height, 1024);
+                int rows = Math.Min(hudBitmap.Height, 1024);
 
                 // The lock asks for 32bpp ARGB, which is BGRA in memory and matches the B8G8R8A8
                 // HUD texture, so the bytes are copied without swizzling.
-                var lockRect = hudBitmap.LockBits(new System.Drawing.Rectangle(0, 0, 480, contentH),
+                var hudBits = hudBitmap.LockBits(new System.Drawing.Rectangle(0, 0, HudComposer.HudWidth, rows),
                     System.Drawing.Imaging.ImageLockMode.ReadOnly,
                     System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
@@ -585,11 +585,11 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                     unsafe
                     {
                         var map = _context.Map(_hudTexture, 0, MapMode.WriteDiscard);
-                        byte* src = (byte*)lockRect.Scan0;
+                        byte* src = (byte*)hudBits.Scan0;
                         byte* dst = (byte*)map.DataPointer;
-                        int srcRowBytes = 480 * 4;
-                        for (int y = 0; y < contentH; y++)
-                            System.Buffer.MemoryCopy(src + y * lockRect.Stride, dst + y * (long)map.RowPitch, (long)map.RowPitch, srcRowBytes);
+                        int srcRowBytes = HudComposer.HudWidth * 4;
+                        for (int y = 0; y < rows; y++)
+                            System.Buffer.MemoryCopy(src + y * hudBits.Stride, dst + y * map.RowPitch, map.RowPitch, srcRowBytes);
                         _context.Unmap(_hudTexture, 0);
                     }
                 }
@@ -597,27 +597,27 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 {
                     // UnlockBits is in a finally block so a failed Map or copy still releases the
                     // bitmap lock.
-                    hudBitmap.UnlockBits(lockRect);
+                    hudBitmap.UnlockBits(hudBits);
                 }
 
-                int cH = _hud.ContentHeight;
+                int contentHeight = _hud.ContentHeight;
                 // The HUD is drawn at its native 480 pixels wide, anchored top-left. At a 1920 px
                 // width this is 480/1920*2 = 0.5 NDC, so it spans -1 to -0.5.
-                float ndcW = 480f / _width * 2f;
-                float ndcH = (float)cH / _height * 2f;
+                float ndcW = HudComposer.HudWidth / (float)_width * 2f;
+                float ndcH = (float)contentHeight / _height * 2f;
                 float ndcL = -1f;
                 float ndcR = ndcL + ndcW;
-                float ndcT = 1f - ndcH;
-                float ndcB = 1f;
+                float ndcB = 1f - ndcH;
+                float ndcT = 1f;
                 // Only the filled part of the texture is sampled. With a ContentHeight of 512, v
                 // runs 0 to 0.5, so the texture is not stretched.
-                float vMax = cH / 1024f;
+                float vMax = contentHeight / 1024f;
                 float[] hudVerts =
                 [
-                    ndcL, ndcT, 0f, 0f, vMax,
-                    ndcR, ndcT, 0f, 1f, vMax,
-                    ndcL, ndcB, 0f, 0f, 0f,
-                    ndcR, ndcB, 0f, 1f, 0f,
+                    ndcL, ndcB, 0f, 0f, vMax,
+                    ndcR, ndcB, 0f, 1f, vMax,
+                    ndcL, ndcT, 0f, 0f, 0f,
+                    ndcR, ndcT, 0f, 1f, 0f,
                 ];
                 var hudMap = _context.Map(_hudQuadBuffer!, 0, MapMode.WriteDiscard);
                 System.Runtime.InteropServices.Marshal.Copy(hudVerts, 0, hudMap.DataPointer, hudVerts.Length);
@@ -651,7 +651,7 @@ public sealed class DX11Renderer : IRenderer, IDisposable
         DrainInfoQueue();
 
         _renderFrameCount++;
-        _renderLatencyMs = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - hudStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
+        _renderLatencyMs = (float)((System.Diagnostics.Stopwatch.GetTimestamp() - frameStart) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
         // Exponential average with weight 0.1 on the newest frame. It is based on this call's own
         // elapsed time, not on the interval between presents, so a 4 ms body counts as 250 FPS.
         // The 0.1 ms floor keeps a near-zero timing from dividing to infinity.
@@ -783,15 +783,15 @@ public sealed class DX11Renderer : IRenderer, IDisposable
                 modeShaderBytes[mode] = compiledBytes;
                 continue;
             }
-            var compiledPath = Path.Combine(_shaderBasePath ?? "", $"Mode_{mode}.cs");
-            if (!File.Exists(compiledPath))
+            var sourcePath = Path.Combine(_shaderBasePath ?? "", $"Mode_{mode}.cs");
+            if (!File.Exists(sourcePath))
             {
                 var generated = ModeBuilder.GeneratedFileFor(mode);
-                if (generated != null) compiledPath = generated;
+                if (generated != null) sourcePath = generated;
             }
-            if (File.Exists(compiledPath))
+            if (File.Exists(sourcePath))
             {
-                diskShadersToCompile.Add((mode, compiledPath));
+                diskShadersToCompile.Add((mode, sourcePath));
             }
             else
             {
