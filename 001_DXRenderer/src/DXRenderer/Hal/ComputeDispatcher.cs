@@ -53,7 +53,7 @@ public sealed class ComputeDispatcher
                 bool involvesGpuTexture = payload.ResidentKey != null || payload.OutputKey != null || !payload.Readback;
                 // Below 128 x 128 = 16384 cells a non-resident payload skips the GPU; a blown
                 // budget skips it for every payload.
-                if ((cells < 128 * 128 && !involvesGpuTexture) || _gpuBudgetBlown) continue;
+                if ((cells < HalThresholds.GpuMinCells && !involvesGpuTexture) || _gpuBudgetBlown) continue;
             }
             if (!_backends.TryGetValue(kind, out var be)) continue;
             if (!be.CanRun(task)) continue;
@@ -64,7 +64,7 @@ public sealed class ComputeDispatcher
                 _frameGpuMs += result.DurationMs;
                 // The check runs after the GPU call, so the dispatch that crosses 8 ms still
                 // returns its result; only later dispatches this frame fall to CPU.
-                if (_frameGpuMs > 8) _gpuBudgetBlown = true;
+                if (_frameGpuMs > HalThresholds.GpuFrameBudgetMs) _gpuBudgetBlown = true;
             }
             Record(new ComputeStats
             {
