@@ -25,7 +25,6 @@ public sealed class Dx12ComputeBackend : IComputeBackend
     {
         // Throws when no dispatch function was given; the dispatcher only calls Run after CanRun,
         // which rules this out.
-        var result = _dispatch?.Invoke(task, payload) ?? throw new NotSupportedException("DX12 dispatch unavailable: " + task);
-        return result;
+        return _dispatch?.Invoke(task, payload) ?? throw new NotSupportedException("DX12 dispatch unavailable: " + task);
     }
 }
