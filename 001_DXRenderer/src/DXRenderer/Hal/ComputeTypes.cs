@@ -1,4 +1,3 @@
-// HAL/ComputeTypes.cs
 // Core enumerations for the compute HAL layer.
 
 namespace DXRenderer.Hal;
@@ -6,7 +5,6 @@ namespace DXRenderer.Hal;
 ///<summary>
 ///All compute task types dispatched through the HAL.
 ///Each value corresponds to a distinct shader dispatch or CPU loop site.
-///Ordering matches DESIGN_GPU_COMPUTE_ABSTRACTION.md Section 6.1.
 ///</summary>
 public enum ComputeTask
 {
@@ -41,7 +39,7 @@ public enum ComputeTask
 
 ///<summary>
 /// Hardware backend available for a given task.
-/// Chosen at selection time via cost estimation (DESIGN_GPU_COMPUTE_ABSTRACTION.md Section 3.1).
+/// Chosen at dispatch time down the capability ladder (HalCapabilities.Ladder).
 ///</summary>
 public enum ComputeBackend
 {
@@ -51,7 +49,7 @@ public enum ComputeBackend
     Dx12Compute,
 
     ///<summary>
-    /// CPU with AVX2 SIMD (runtime-dispatched via Avx.IsSupported).
+    /// CPU with AVX2 SIMD (on the ladder when Avx2.IsSupported).
     ///</summary>
     CpuAvx,
 

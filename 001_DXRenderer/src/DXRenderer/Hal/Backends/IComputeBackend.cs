@@ -1,8 +1,4 @@
-// HAL/IComputeBackend.cs
 // Unified interface for all compute execution backends.
-// See DESIGN_GPU_COMPUTE_ABSTRACTION.md Sections 3.1 and 4.1.
-
-using DXRenderer.Hal.Backends;
 
 namespace DXRenderer.Hal.Backends;
 
@@ -25,7 +21,7 @@ public interface IComputeBackend
 
     /// <summary>
     /// Execute the compute task with the given payload.
-    /// Returns a ComputeResult whose Outputs reflect the semantic contract of the task.
+    /// Returns a ComputeResult whose Output reflects the semantic contract of the task.
     ///</summary>
     ComputeResult Run(ComputeTask task, ComputePayload payload);
 }
