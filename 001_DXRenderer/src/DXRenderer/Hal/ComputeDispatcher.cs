@@ -55,10 +55,10 @@ public sealed class ComputeDispatcher
                 // budget skips it for every payload.
                 if ((cells < HalThresholds.GpuMinCells && !involvesGpuTexture) || _gpuBudgetBlown) continue;
             }
-            if (!_backends.TryGetValue(kind, out var be)) continue;
-            if (!be.CanRun(task)) continue;
+            if (!_backends.TryGetValue(kind, out var backend)) continue;
+            if (!backend.CanRun(task)) continue;
 
-            var result = be.Run(task, payload);
+            var result = backend.Run(task, payload);
             if (kind == ComputeBackend.Dx12Compute)
             {
                 _frameGpuMs += result.DurationMs;
