@@ -38,23 +38,21 @@ internal static class Launcher
             windowHeight = 1080,
             modeToLoad = null
         };
-        string[] array = args;
-        foreach (string text in array)
+        foreach (string arg in args)
         {
-            if (text.StartsWith(StringTable.StringResource1165(), StringComparison.OrdinalIgnoreCase))
+            if (arg.StartsWith(StringTable.StringResource1165(), StringComparison.OrdinalIgnoreCase))
             {
-                state.modeToLoad = text.Substring(StringTable.StringResource1165().Length);
+                state.modeToLoad = arg.Substring(StringTable.StringResource1165().Length);
             }
         }
 
-        ShellState owner = state;
         Form form = new Form();
         form.Text = StringTable.StringResource1166();
         form.Width = state.windowWidth;
         form.Height = state.windowHeight;
         form.StartPosition = FormStartPosition.CenterScreen;
         form.KeyPreview = true;
-        owner.mainForm = form;
+        state.mainForm = form;
         state.renderer = null;
         state.audioBridge = null;
         state.visualSmoother = null;
