@@ -394,8 +394,7 @@ internal static class Launcher
                 e.Handled = true;
                 return;
             }
-            Keys keyCode = e.KeyCode;
-            switch (keyCode)
+            switch (e.KeyCode)
             {
             case Keys.Escape:
                 mainForm.Close();
@@ -436,8 +435,7 @@ internal static class Launcher
                 }
                 else
                 {
-                    bool visible = !modeBuilderEditor.Visible;
-                    modeBuilderEditor.Visible = visible;
+                    modeBuilderEditor.Visible = !modeBuilderEditor.Visible;
                     if (modeBuilderEditor.Visible)
                     {
                         modeBuilderEditor.BringToFront();
@@ -466,8 +464,7 @@ internal static class Launcher
                     DebugLogger.Info(StringTable.StringResource1823());
                     return;
                 }
-                bool panelVisible = !generativeSettingsPanel.Visible;
-                generativeSettingsPanel.Visible = panelVisible;
+                generativeSettingsPanel.Visible = !generativeSettingsPanel.Visible;
                 if (generativeSettingsPanel.Visible)
                 {
                     generativeSettingsPanel.BringToFront();
@@ -495,16 +492,14 @@ internal static class Launcher
                 {
                     break;
                 }
-                VisualDirectorBot bot = director;
                 // D cycles the director through Auto, then Observe, then Off, then back to Auto.
                 // Any mode not named in the switch, Off included, goes to Auto.
-                VisualDirectorBot.DirectorMode directorMode = director.Mode switch
+                director.Mode = director.Mode switch
                 {
                     VisualDirectorBot.DirectorMode.Observe => VisualDirectorBot.DirectorMode.Off,
                     VisualDirectorBot.DirectorMode.Auto => VisualDirectorBot.DirectorMode.Observe,
                     _ => VisualDirectorBot.DirectorMode.Auto
                 };
-                bot.Mode = directorMode;
                 DebugLogger.Info(StringTable.StringResource1826() + director.ModeLabel);
                 return;
             }
@@ -523,10 +518,9 @@ internal static class Launcher
                 return;
             case Keys.G:
             {
-                MusicBrainAI brain = musicBrain;
-                if (brain != null)
+                if (musicBrain != null)
                 {
-                    brain.Enabled = !brain.Enabled;
+                    musicBrain.Enabled = !musicBrain.Enabled;
                 }
                 DebugLogger.Info(StringTable.StringResource1829() + ((musicBrain?.Enabled ?? false) ? StringTable.StringResource107() : StringTable.StringResource108()));
                 return;
