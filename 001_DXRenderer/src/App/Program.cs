@@ -620,8 +620,7 @@ internal static class Launcher
                 // The frame counter is a plain int that goes up once per frame. The checks that
                 // use frameCounter % 60 assume it stays positive, and it would take about a year
                 // at 60 fps to wrap.
-                int previousFrame = frameCounter;
-                frameCounter = previousFrame + 1;
+                frameCounter++;
                 try
                 {
                     audioBridge.PollFrame();
@@ -639,10 +638,7 @@ internal static class Launcher
                         }
                         if (visionFeedback != null && renderer != null)
                         {
-                            OllamaVisionFeedback feedback = visionFeedback;
-                            string currentMode = renderer.CurrentMode;
-                            VisualDirectorBot bot = director;
-                            feedback.UpdatePipelineContext(currentMode, ((bot == null) ? null : bot.Mood.ToString()) ?? StringTable.StringResource94(), latestFrame.BPM, latestFrame.Overall, latestFrame.Section);
+                            visionFeedback.UpdatePipelineContext(renderer.CurrentMode, director?.Mood.ToString() ?? StringTable.StringResource94(), latestFrame.BPM, latestFrame.Overall, latestFrame.Section);
                         }
                         if (director != null && renderer != null)
                         {
