@@ -131,11 +131,10 @@ internal static class Launcher
 
     private static bool IsApplicationIdle()
     {
-        NativeMessage message;
         // PeekMessage with remove flag 0 only looks at the queue and takes nothing off it. A hwnd
         // of zero and a 0..0 filter range mean any message for this thread counts, so the app is
         // idle only while nothing at all is pending.
-        return !PeekMessage(out message, IntPtr.Zero, 0u, 0u, 0u);
+        return !PeekMessage(out NativeMessage message, IntPtr.Zero, 0u, 0u, 0u);
     }
 
     private sealed class ShellState
