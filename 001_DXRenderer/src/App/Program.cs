@@ -35,8 +35,7 @@ internal static class Launcher
         ShellState state = new ShellState
         {
             windowWidth = 1920,
-            windowHeight = 1080,
-            modeToLoad = null
+            windowHeight = 1080
         };
         foreach (string arg in args)
         {
@@ -53,31 +52,10 @@ internal static class Launcher
         form.StartPosition = FormStartPosition.CenterScreen;
         form.KeyPreview = true;
         state.mainForm = form;
-        state.renderer = null;
-        state.audioBridge = null;
-        state.visualSmoother = null;
-        state.director = null;
-        state.visionFeedback = null;
-        state.directorHud = null;
-        state.lightingBrain = null;
-        state.lastCpuLogTick = 0L;
         state.spectrumBuffer = new float[1024];
         state.leftBuffer = new float[1024];
         state.rightBuffer = new float[1024];
-        state.musicBrain = null;
-        state.openXr = null;
-        state.dx12Renderer = null;
-        state.generativeSettingsPanel = null;
-        state.modeBuilderEditor = null;
-        state.vrSessionActive = false;
-        state.elapsedSeconds = 0f;
-        state.previousElapsed = 0f;
         state.frameTimer = Stopwatch.StartNew();
-        state.initialized = false;
-        state.frameCounter = 0;
-        state.suppressModeEvents = false;
-        state.computeDispatcher = null;
-        state.lastGpuLogTick = 0L;
         state.modeSelector = new ComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
