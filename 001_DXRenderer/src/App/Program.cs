@@ -177,14 +177,6 @@ internal static class Launcher
 
         public long lastCpuLogTick;
 
-        public Func<ComputeTask, ComputePayload, ComputeResult> computeDelegate;
-
-        public Func<bool> analysisActiveDelegate;
-
-        public Action<string> addModeCallback;
-
-        public Action selectCurrentModeCallback;
-
         public void OnModeSelected(object sender, EventArgs e)
         {
             if (suppressModeEvents)
@@ -227,11 +219,10 @@ internal static class Launcher
                 dx12Renderer = renderer as DX12Renderer;
                 HalCapabilities capabilities = HalCapabilities.Probe(dx12Renderer != null);
                 // The compute backends are listed roughly from most to least capable, with the GPU
-                // path first and a CPU inline path last. The delegates are cached in fields so
-                // each is created once and the same instances are reused.
+                // path first and a CPU inline path last.
                 computeDispatcher = new ComputeDispatcher(capabilities, new IComputeBackend[]
                 {
-                    new Dx12ComputeBackend(computeDelegate ?? (computeDelegate = ComputeSpectrum), analysisActiveDelegate ?? (analysisActiveDelegate = IsAnalysisActive)),
+                    new Dx12ComputeBackend(ComputeSpectrum, IsAnalysisActive),
                     new CpuAvxBackend(),
                     new CpuPoolBackend(capabilities.WorkerThreads),
                     new CpuInlineBackend()
@@ -407,7 +398,7 @@ internal static class Launcher
                 }
                 if (modeBuilderEditor == null || modeBuilderEditor.IsDisposed)
                 {
-                    modeBuilderEditor = new ModeBuilderEditor(dx12Renderer, addModeCallback ?? (addModeCallback = AddModeItem), selectCurrentModeCallback ?? (selectCurrentModeCallback = SyncModeSelection));
+                    modeBuilderEditor = new ModeBuilderEditor(dx12Renderer, AddModeItem, SyncModeSelection);
                     modeBuilderEditor.Show();
                 }
                 else
