@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using App.Text;
