@@ -15,7 +15,7 @@ public sealed class CpuPoolBackend : CpuInlineBackend
 
     protected override float[] SpectrumProcess(ComputePayload p)
     {
-        float scale = p.Params is { Length: > 0 } ? p.Params[0] : 1f;
+        float slope = p.Params is { Length: > 0 } ? p.Params[0] : 1f;
         var output = new float[p.Input.Length];
         // Ceiling division so every element is covered; e.g. 10 items over 4 workers gives chunks
         // of 3, the last holding 1.
@@ -25,9 +25,9 @@ public sealed class CpuPoolBackend : CpuInlineBackend
         {
             // Chunks never overlap, so workers write output without locking; trailing workers may
             // get an empty range.
-            int s = w * chunkSize, e = Math.Min(s + chunkSize, p.Input.Length);
-            for (int i = s; i < e; i++)
-                output[i] = MathF.Log10(p.Input[i] * scale + 1f);
+            int start = w * chunkSize, end = Math.Min(start + chunkSize, p.Input.Length);
+            for (int i = start; i < end; i++)
+                output[i] = MathF.Log10(p.Input[i] * slope + 1f);
         });
         return output;
     }
