@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using App.Text;
@@ -35,51 +34,27 @@ internal static class Launcher
         ShellState state = new ShellState
         {
             windowWidth = 1920,
-            windowHeight = 1080,
-            modeToLoad = null
+            windowHeight = 1080
         };
-        string[] array = args;
-        foreach (string text in array)
+        foreach (string arg in args)
         {
-            if (text.StartsWith(StringTable.StringResource1165(), StringComparison.OrdinalIgnoreCase))
+            if (arg.StartsWith(StringTable.StringResource1165(), StringComparison.OrdinalIgnoreCase))
             {
-                state.modeToLoad = text.Substring(StringTable.StringResource1165().Length);
+                state.modeToLoad = arg.Substring(StringTable.StringResource1165().Length);
             }
         }
 
-        ShellState owner = state;
         Form form = new Form();
         form.Text = StringTable.StringResource1166();
         form.Width = state.windowWidth;
         form.Height = state.windowHeight;
         form.StartPosition = FormStartPosition.CenterScreen;
         form.KeyPreview = true;
-        owner.mainForm = form;
-        state.renderer = null;
-        state.audioBridge = null;
-        state.visualSmoother = null;
-        state.director = null;
-        state.visionFeedback = null;
-        state.directorHud = null;
-        state.lightingBrain = null;
-        state.lastCpuLogTick = 0L;
+        state.mainForm = form;
         state.spectrumBuffer = new float[1024];
         state.leftBuffer = new float[1024];
         state.rightBuffer = new float[1024];
-        state.musicBrain = null;
-        state.openXr = null;
-        state.dx12Renderer = null;
-        state.generativeSettingsPanel = null;
-        state.modeBuilderEditor = null;
-        state.vrSessionActive = false;
-        state.elapsedSeconds = 0f;
-        state.previousElapsed = 0f;
         state.frameTimer = Stopwatch.StartNew();
-        state.initialized = false;
-        state.frameCounter = 0;
-        state.suppressModeEvents = false;
-        state.computeDispatcher = null;
-        state.lastGpuLogTick = 0L;
         state.modeSelector = new ComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -133,11 +108,10 @@ internal static class Launcher
 
     private static bool IsApplicationIdle()
     {
-        NativeMessage message;
         // PeekMessage with remove flag 0 only looks at the queue and takes nothing off it. A hwnd
         // of zero and a 0..0 filter range mean any message for this thread counts, so the app is
         // idle only while nothing at all is pending.
-        return !PeekMessage(out message, IntPtr.Zero, 0u, 0u, 0u);
+        return !PeekMessage(out NativeMessage message, IntPtr.Zero, 0u, 0u, 0u);
     }
 
     private sealed class ShellState
@@ -202,14 +176,6 @@ internal static class Launcher
 
         public long lastCpuLogTick;
 
-        public Func<ComputeTask, ComputePayload, ComputeResult> computeDelegate;
-
-        public Func<bool> analysisActiveDelegate;
-
-        public Action<string> addModeCallback;
-
-        public Action selectCurrentModeCallback;
-
         public void OnModeSelected(object sender, EventArgs e)
         {
             if (suppressModeEvents)
@@ -252,11 +218,10 @@ internal static class Launcher
                 dx12Renderer = renderer as DX12Renderer;
                 HalCapabilities capabilities = HalCapabilities.Probe(dx12Renderer != null);
                 // The compute backends are listed roughly from most to least capable, with the GPU
-                // path first and a CPU inline path last. The delegates are cached in fields so
-                // each is created once and the same instances are reused.
+                // path first and a CPU inline path last.
                 computeDispatcher = new ComputeDispatcher(capabilities, new IComputeBackend[]
                 {
-                    new Dx12ComputeBackend(computeDelegate ?? (computeDelegate = ComputeSpectrum), analysisActiveDelegate ?? (analysisActiveDelegate = IsAnalysisActive)),
+                    new Dx12ComputeBackend(ComputeSpectrum, IsAnalysisActive),
                     new CpuAvxBackend(),
                     new CpuPoolBackend(capabilities.WorkerThreads),
                     new CpuInlineBackend()
@@ -396,8 +361,7 @@ internal static class Launcher
                 e.Handled = true;
                 return;
             }
-            Keys keyCode = e.KeyCode;
-            switch (keyCode)
+            switch (e.KeyCode)
             {
             case Keys.Escape:
                 mainForm.Close();
@@ -433,13 +397,12 @@ internal static class Launcher
                 }
                 if (modeBuilderEditor == null || modeBuilderEditor.IsDisposed)
                 {
-                    modeBuilderEditor = new ModeBuilderEditor(dx12Renderer, addModeCallback ?? (addModeCallback = AddModeItem), selectCurrentModeCallback ?? (selectCurrentModeCallback = SyncModeSelection));
+                    modeBuilderEditor = new ModeBuilderEditor(dx12Renderer, AddModeItem, SyncModeSelection);
                     modeBuilderEditor.Show();
                 }
                 else
                 {
-                    bool visible = !modeBuilderEditor.Visible;
-                    modeBuilderEditor.Visible = visible;
+                    modeBuilderEditor.Visible = !modeBuilderEditor.Visible;
                     if (modeBuilderEditor.Visible)
                     {
                         modeBuilderEditor.BringToFront();
@@ -468,8 +431,7 @@ internal static class Launcher
                     DebugLogger.Info(StringTable.StringResource1823());
                     return;
                 }
-                bool panelVisible = !generativeSettingsPanel.Visible;
-                generativeSettingsPanel.Visible = panelVisible;
+                generativeSettingsPanel.Visible = !generativeSettingsPanel.Visible;
                 if (generativeSettingsPanel.Visible)
                 {
                     generativeSettingsPanel.BringToFront();
@@ -497,16 +459,14 @@ internal static class Launcher
                 {
                     break;
                 }
-                VisualDirectorBot bot = director;
                 // D cycles the director through Auto, then Observe, then Off, then back to Auto.
                 // Any mode not named in the switch, Off included, goes to Auto.
-                VisualDirectorBot.DirectorMode directorMode = director.Mode switch
+                director.Mode = director.Mode switch
                 {
                     VisualDirectorBot.DirectorMode.Observe => VisualDirectorBot.DirectorMode.Off,
                     VisualDirectorBot.DirectorMode.Auto => VisualDirectorBot.DirectorMode.Observe,
                     _ => VisualDirectorBot.DirectorMode.Auto
                 };
-                bot.Mode = directorMode;
                 DebugLogger.Info(StringTable.StringResource1826() + director.ModeLabel);
                 return;
             }
@@ -525,10 +485,9 @@ internal static class Launcher
                 return;
             case Keys.G:
             {
-                MusicBrainAI brain = musicBrain;
-                if (brain != null)
+                if (musicBrain != null)
                 {
-                    brain.Enabled = !brain.Enabled;
+                    musicBrain.Enabled = !musicBrain.Enabled;
                 }
                 DebugLogger.Info(StringTable.StringResource1829() + ((musicBrain?.Enabled ?? false) ? StringTable.StringResource107() : StringTable.StringResource108()));
                 return;
@@ -628,8 +587,7 @@ internal static class Launcher
                 // The frame counter is a plain int that goes up once per frame. The checks that
                 // use frameCounter % 60 assume it stays positive, and it would take about a year
                 // at 60 fps to wrap.
-                int previousFrame = frameCounter;
-                frameCounter = previousFrame + 1;
+                frameCounter++;
                 try
                 {
                     audioBridge.PollFrame();
@@ -647,10 +605,7 @@ internal static class Launcher
                         }
                         if (visionFeedback != null && renderer != null)
                         {
-                            OllamaVisionFeedback feedback = visionFeedback;
-                            string currentMode = renderer.CurrentMode;
-                            VisualDirectorBot bot = director;
-                            feedback.UpdatePipelineContext(currentMode, ((bot == null) ? null : bot.Mood.ToString()) ?? StringTable.StringResource94(), latestFrame.BPM, latestFrame.Overall, latestFrame.Section);
+                            visionFeedback.UpdatePipelineContext(renderer.CurrentMode, director?.Mood.ToString() ?? StringTable.StringResource94(), latestFrame.BPM, latestFrame.Overall, latestFrame.Section);
                         }
                         if (director != null && renderer != null)
                         {

@@ -53,18 +53,18 @@ public sealed class ComputeDispatcher
                 bool involvesGpuTexture = payload.ResidentKey != null || payload.OutputKey != null || !payload.Readback;
                 // Below 128 x 128 = 16384 cells a non-resident payload skips the GPU; a blown
                 // budget skips it for every payload.
-                if ((cells < 128 * 128 && !involvesGpuTexture) || _gpuBudgetBlown) continue;
+                if ((cells < HalThresholds.GpuMinCells && !involvesGpuTexture) || _gpuBudgetBlown) continue;
             }
-            if (!_backends.TryGetValue(kind, out var be)) continue;
-            if (!be.CanRun(task)) continue;
+            if (!_backends.TryGetValue(kind, out var backend)) continue;
+            if (!backend.CanRun(task)) continue;
 
-            var result = be.Run(task, payload);
+            var result = backend.Run(task, payload);
             if (kind == ComputeBackend.Dx12Compute)
             {
                 _frameGpuMs += result.DurationMs;
                 // The check runs after the GPU call, so the dispatch that crosses 8 ms still
                 // returns its result; only later dispatches this frame fall to CPU.
-                if (_frameGpuMs > 8) _gpuBudgetBlown = true;
+                if (_frameGpuMs > HalThresholds.GpuFrameBudgetMs) _gpuBudgetBlown = true;
             }
             Record(new ComputeStats
             {
