@@ -1,6 +1,6 @@
 /*
  * Stand-in for the OpenXR runtime and its loader (openxr_loader) on a machine without a headset.
- * It exports the functions App/DXRender.cs imports, with that code's own struct layouts,
+ * It exports the functions App/OpenXrNative.cs imports, with that code's own struct layouts,
  * structure tags (App.StructureType and the raw tags OpenXRManager writes) and result codes, and
  * answers as one stereo headset at 90 Hz would. Setting XR_STANDIN_FAIL to a function's name (read
  * at each call) makes that function fail, as a runtime that has lost its headset would.
