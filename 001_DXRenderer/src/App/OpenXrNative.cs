@@ -35,14 +35,14 @@ namespace App
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrCreateInstance", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue CreateInstance(
-            ref InstanceCreateInfo p0, out nint p1);
+            ref InstanceCreateInfo createInfo, out nint instance);
 
         [DllImport(LibraryName, EntryPoint = "xrDestroyInstance", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue DestroyInstance(nint p0);
+        internal static extern ResultCodeValue DestroyInstance(nint instance);
 
         [DllImport(LibraryName, EntryPoint = "xrGetInstanceProperties", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue GetInstanceProperties(
-            nint p0, ref InstanceProperties p1);
+            nint instance, ref InstanceProperties instanceProperties);
 
         /// <summary>
         /// The ulong system id returned here is what GetSystemProperties,
@@ -51,58 +51,59 @@ namespace App
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrGetSystem", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue GetSystem(
-            nint p0, ref SystemGetInfoData p1, out ulong p2);
+            nint instance, ref SystemGetInfoData getInfo, out ulong systemId);
 
         [DllImport(LibraryName, EntryPoint = "xrGetSystemProperties", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue GetSystemProperties(
-            nint p0, ulong p1, ref SystemProperties p2);
+            nint instance, ulong systemId, ref SystemProperties properties);
 
         [DllImport(LibraryName, EntryPoint = "xrCreateSession", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue CreateSession(
-            nint p0, ref SessionCreateInfo p1, out nint p2);
+            nint instance, ref SessionCreateInfo createInfo, out nint session);
 
         [DllImport(LibraryName, EntryPoint = "xrDestroySession", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue DestroySession(nint p0);
+        internal static extern ResultCodeValue DestroySession(nint session);
 
         [DllImport(LibraryName, EntryPoint = "xrBeginSession", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue BeginSession(
-            nint p0, ref SessionBeginInfo p1);
+            nint session, ref SessionBeginInfo beginInfo);
 
         [DllImport(LibraryName, EntryPoint = "xrEndSession", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue EndSession(nint p0);
+        internal static extern ResultCodeValue EndSession(nint session);
 
         [DllImport(LibraryName, EntryPoint = "xrCreateReferenceSpace", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue CreateReferenceSpace(
-            nint p0, ref ReferenceSpaceCreateInfo p1, out nint p2);
+            nint session, ref ReferenceSpaceCreateInfo createInfo, out nint space);
 
         [DllImport(LibraryName, EntryPoint = "xrDestroySpace", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue DestroySpace(nint p0);
+        internal static extern ResultCodeValue DestroySpace(nint space);
 
         /// <summary>
-        /// This uses the two-call idiom. Call first with capacity p3 = 0 and p5 = 0 to read the
-        /// count into p4. Then allocate that many elements and call again with p3 set to it.
+        /// This uses the two-call idiom. Call first with viewCapacityInput = 0 and views = 0 to read
+        /// the count into viewCountOutput. Then allocate that many elements and call again with
+        /// viewCapacityInput set to it.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrEnumerateViewConfigurationViews", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue EnumerateViewConfigurationViews(
-            nint p0, ulong p1,
-            ViewConfigurationType p2,
-            uint p3, ref uint p4,
-            nint p5);
+            nint instance, ulong systemId,
+            ViewConfigurationType viewConfigurationType,
+            uint viewCapacityInput, ref uint viewCountOutput,
+            nint views);
 
         [DllImport(LibraryName, EntryPoint = "xrCreateSwapchain", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue CreateSwapchain(
-            nint p0, ref SwapchainCreateInfoExt p1, out nint p2);
+            nint session, ref SwapchainCreateInfoExt createInfo, out nint swapchain);
 
         [DllImport(LibraryName, EntryPoint = "xrDestroySwapchain", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue DestroySwapchain(nint p0);
+        internal static extern ResultCodeValue DestroySwapchain(nint swapchain);
 
         /// <summary>
         /// Uses the same two-call idiom: capacity 0 and a zero buffer first to get the image count.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrEnumerateSwapchainImages", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue EnumerateSwapchainImages(
-            nint p0, uint p1,
-            ref uint p2, nint p3);
+            nint swapchain, uint imageCapacityInput,
+            ref uint imageCountOutput, nint images);
 
         /// <summary>
         /// Per frame, the order is acquire for an index, wait before writing to that image, then
@@ -110,13 +111,13 @@ namespace App
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrAcquireSwapchainImage", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue AcquireSwapchainImage(
-            nint p0, nint p1, out uint p2);
+            nint swapchain, nint acquireInfo, out uint index);
 
         [DllImport(LibraryName, EntryPoint = "xrWaitSwapchainImage", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue WaitSwapchainImage(nint p0, nint p1);
+        internal static extern ResultCodeValue WaitSwapchainImage(nint swapchain, nint waitInfo);
 
         [DllImport(LibraryName, EntryPoint = "xrReleaseSwapchainImage", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern ResultCodeValue ReleaseSwapchainImage(nint p0, nint p1);
+        internal static extern ResultCodeValue ReleaseSwapchainImage(nint swapchain, nint releaseInfo);
 
         /// <summary>
         /// WaitFrame, BeginFrame and EndFrame are called in that order every frame. EndFrame's
@@ -124,41 +125,41 @@ namespace App
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrWaitFrame", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue WaitFrame(
-            nint p0, nint p1, ref FrameState p2);
+            nint session, nint frameWaitInfo, ref FrameState frameState);
 
         [DllImport(LibraryName, EntryPoint = "xrBeginFrame", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue BeginFrame(
-            nint p0, ref FrameBeginInfo p1);
+            nint session, ref FrameBeginInfo frameBeginInfo);
 
         [DllImport(LibraryName, EntryPoint = "xrEndFrame", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue EndFrame(
-            nint p0, ref FrameEndInfo p1);
+            nint session, ref FrameEndInfo frameEndInfo);
 
         /// <summary>
-        /// Uses the same two-call idiom for the view count. p2 is filled alongside the views.
+        /// Uses the same two-call idiom for the view count. viewState is filled alongside the views.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrLocateViews", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue LocateViews(
-            nint p0, ref ViewLocateInfoExt p1,
-            out ViewState p2,
-            uint p3, ref uint p4,
-            nint p5);
+            nint session, ref ViewLocateInfoExt viewLocateInfo,
+            out ViewState viewState,
+            uint viewCapacityInput, ref uint viewCountOutput,
+            nint views);
 
         /// <summary>
         /// Loop until the result is not Code0, which drains every queued event each frame.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrPollEvent", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue PollEvent(
-            nint p0, ref EventDataBuffer p1);
+            nint instance, ref EventDataBuffer eventData);
 
         [DllImport(LibraryName, EntryPoint = "xrEnumerateInstanceExtensionProperties", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue EnumerateInstanceExtensionProperties(
-            nint p0, uint p1,
-            ref uint p2, nint p3);
+            nint layerName, uint propertyCapacityInput,
+            ref uint propertyCountOutput, nint properties);
 
         [DllImport(LibraryName, EntryPoint = "xrGetInstanceProcAddr", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue GetInstanceProcAddr(
-            nint p0, string p1, out nint p2);
+            nint instance, string name, out nint function);
 
         /// <summary>
         /// Under the OpenXR rules this must be called before CreateSession with a D3D12 binding.
@@ -167,7 +168,7 @@ namespace App
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate ResultCodeValue GetD3D12GraphicsRequirementsKHR(
-            nint p0, ulong p1, nint p2);
+            nint instance, ulong systemId, nint graphicsRequirements);
 
     }
     #endregion
