@@ -30,7 +30,7 @@ namespace App
         const string LibraryName = "openxr_loader";
 
         /// <summary>
-        /// The out handle is meaningful only when the result is Code0. Destroy spaces, swapchains
+        /// The out handle is meaningful only when the result is Success. Destroy spaces, swapchains
         /// and the session before the instance they were created from.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrCreateInstance", CallingConvention = CallingConvention.Cdecl)]
@@ -146,7 +146,7 @@ namespace App
             nint views);
 
         /// <summary>
-        /// Loop until the result is not Code0, which drains every queued event each frame.
+        /// Loop until the result is not Success, which drains every queued event each frame.
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrPollEvent", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue PollEvent(

@@ -24,7 +24,7 @@ namespace App
     /// </summary>
     internal enum ResultCodeValue : uint
     {
-        Code0       = 0,
+        Success     = 0,
 
         Code1    = 1,
 
