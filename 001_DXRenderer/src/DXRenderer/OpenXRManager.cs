@@ -165,7 +165,7 @@ namespace DXRenderer
         {
             uint count = 0;
             var result = App.OpenXrNative.EnumerateInstanceExtensionProperties(IntPtr.Zero, 0, ref count, IntPtr.Zero);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Warn(StringTable.kF() + result);
                 return false;
@@ -189,7 +189,7 @@ namespace DXRenderer
                 // The runtime can lower count here, so the scan only covers the entries it
                 // actually wrote.
                 result = App.OpenXrNative.EnumerateInstanceExtensionProperties(IntPtr.Zero, count, ref count, ptr);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Warn(StringTable.kf() + result);
                     return false;
@@ -261,7 +261,7 @@ namespace DXRenderer
                 };
 
                 var result = App.OpenXrNative.CreateInstance(ref instanceInfo, out instance);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kH() + result);
                     return false;
@@ -304,7 +304,7 @@ namespace DXRenderer
             // Fails when no head-mounted system is available, for example when no headset is
             // connected.
             var result = App.OpenXrNative.GetSystem(instance, ref systemGetInfo, out systemId);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.ki() + result);
                 return false;
@@ -349,7 +349,7 @@ namespace DXRenderer
                 };
 
                 var result = App.OpenXrNative.CreateSession(instance, ref createInfo, out session);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kK() + result);
                     return false;
@@ -379,7 +379,7 @@ namespace DXRenderer
             };
 
             var result = App.OpenXrNative.CreateReferenceSpace(session, ref spaceCreate, out space);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kk() + result);
                 return false;
@@ -403,7 +403,7 @@ namespace DXRenderer
 
             // Stereo rendering needs at least two views. A smaller count is reported as an error,
             // even though the result code was zero.
-            if (result != 0 || viewCount < 2)
+            if (result != App.ResultCodeValue.Success || viewCount < 2)
             {
                 DebugLogger.Error(StringTable.kL() + result);
                 return false;
@@ -430,7 +430,7 @@ namespace DXRenderer
                     ptr
                 );
 
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kl() + result);
                     return false;
@@ -486,7 +486,7 @@ namespace DXRenderer
             };
 
             var result = App.OpenXrNative.CreateSwapchain(session, ref createInfo, out var swapchainPtr);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kN() + eyeIndex + StringTable.EO() + (isDepth ? StringTable.kO() : StringTable.kn()) + StringTable.ko() + result);
                 return false;
@@ -501,7 +501,7 @@ namespace DXRenderer
                 IntPtr.Zero
             );
 
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kP() + result);
                 return false;
@@ -529,7 +529,7 @@ namespace DXRenderer
                     imagesPtr
                 );
 
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kp() + result);
                     return false;
@@ -579,7 +579,7 @@ namespace DXRenderer
                 Varying = 0
             };
 
-            while (App.OpenXrNative.PollEvent(instance, ref evt) == 0)
+            while (App.OpenXrNative.PollEvent(instance, ref evt) == App.ResultCodeValue.Success)
             {
                 evt.Type = App.StructureType.EventDataType;
             }
@@ -600,7 +600,7 @@ namespace DXRenderer
             // On failure the frame state keeps what the runtime left in it, and the failure is
             // only logged.
             var result = App.OpenXrNative.WaitFrame(session, IntPtr.Zero, ref frameState);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kQ() + result);
             }
@@ -656,7 +656,7 @@ namespace DXRenderer
                 }
 
                 var result = App.OpenXrNative.LocateViews(session, ref locateInfo, out App.ViewState viewState, viewCount, ref viewCount, ptr);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kR() + result);
                     return new EyePose[2];
@@ -706,7 +706,7 @@ namespace DXRenderer
                 out colorImageIndices[eyeIndex]
             );
 
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kr() + eyeIndex + StringTable.StringResource46() + result);
                 return IntPtr.Zero;
@@ -714,7 +714,7 @@ namespace DXRenderer
 
             result = App.OpenXrNative.WaitSwapchainImage(swapchains[eyeIndex], IntPtr.Zero);
 
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kS() + eyeIndex + StringTable.StringResource46() + result);
                 return IntPtr.Zero;
@@ -732,7 +732,7 @@ namespace DXRenderer
             if (!swapchainAcquired[eyeIndex]) return;
 
             var result = App.OpenXrNative.ReleaseSwapchainImage(swapchains[eyeIndex], IntPtr.Zero);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.ks() + eyeIndex + StringTable.StringResource46() + result);
             }
@@ -845,7 +845,7 @@ namespace DXRenderer
                         };
 
                         var result = App.OpenXrNative.EndFrame(session, ref submitInfo);
-                        if (result != 0)
+                        if (result != App.ResultCodeValue.Success)
                         {
                             DebugLogger.Error(StringTable.kT() + result);
                         }
@@ -895,7 +895,7 @@ namespace DXRenderer
             };
 
             var result = App.OpenXrNative.BeginSession(session, ref beginInfo);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kt() + result);
                 return false;
