@@ -78,7 +78,7 @@ namespace App
     /// </summary>
     internal struct Posef
     {
-        public Quaternion2 Orientation;
+        public Quaternionf Orientation;
         public Vector3f Position;
     }
 

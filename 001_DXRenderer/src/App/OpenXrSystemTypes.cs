@@ -74,7 +74,7 @@ namespace App
     /// <summary>
     /// Field order is X, Y, Z, W, and identity is (0, 0, 0, 1).
     /// </summary>
-    internal struct Quaternion2
+    internal struct Quaternionf
     {
         public float X;
         public float Y;

@@ -373,7 +373,7 @@ namespace DXRenderer
                 ReferenceSpaceType = App.ReferenceSpaceType.Local,
                 PoseInReferenceSpace = new App.Posef
                 {
-                    Orientation = new App.Quaternion2 { X = 0, Y = 0, Z = 0, W = 1 },
+                    Orientation = new App.Quaternionf { X = 0, Y = 0, Z = 0, W = 1 },
                     Position = new App.Vector3f { X = 0, Y = 0, Z = 0 }
                 }
             };
