@@ -52,15 +52,15 @@ namespace App
     }
 
     
-    internal struct SwapchainImageWaitInfo
+    internal struct GraphicsBindingD3D12KHR
     {
         public StructureType Type;
         
         public nint Next;
         
-        public nint Timeout;
+        public nint Device;
         
-        public nint Reserved;
+        public nint Queue;
     }
 
     

@@ -96,11 +96,11 @@ namespace App
     }
 
     
-    internal struct SpaceQueryInfo
+    internal struct SwapchainImageD3D12KHR
     {
         public StructureType Type;
         public nint Next;
-        public nint Space;
+        public nint Texture;
     }
 
 

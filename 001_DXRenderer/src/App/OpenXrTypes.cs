@@ -224,15 +224,15 @@ namespace App
     }
 
     
-    internal struct SpaceVelocity
+    internal struct ExtensionProperties
     {
         public StructureType Type;
         public nint Next;
         
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string Name;
+        public string ExtensionName;
         
-        public uint Flags;
+        public uint ExtensionVersion;
     }
 
 

@@ -171,7 +171,7 @@ namespace DXRenderer
                 return false;
             }
 
-            int size = Marshal.SizeOf<App.SpaceVelocity>();
+            int size = Marshal.SizeOf<App.ExtensionProperties>();
             // With a count of zero the buffer is empty, the loops do nothing and the method
             // returns false.
             IntPtr ptr = Marshal.AllocHGlobal((int)(count * size));
@@ -326,16 +326,16 @@ namespace DXRenderer
         private bool CreateSession(IntPtr device, IntPtr commandQueue)
         {
             // Marshal the graphics binding to unmanaged memory
-            IntPtr bindingPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainImageWaitInfo>());
+            IntPtr bindingPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.GraphicsBindingD3D12KHR>());
             try
             {
                 // Use Marshal.StructureToPtr for proper alignment
-                var graphicsBinding = new App.SwapchainImageWaitInfo
+                var graphicsBinding = new App.GraphicsBindingD3D12KHR
                 {
                     Type = App.StructureType.GraphicsBindingType,
                     Next = IntPtr.Zero,
-                    Timeout = device,
-                    Reserved = commandQueue
+                    Device = device,
+                    Queue = commandQueue
                 };
                 Marshal.StructureToPtr(graphicsBinding, bindingPtr, fDeleteOld: false);
 
@@ -507,7 +507,7 @@ namespace DXRenderer
                 return false;
             }
 
-            int imageSize = Marshal.SizeOf<App.SpaceQueryInfo>();
+            int imageSize = Marshal.SizeOf<App.SwapchainImageD3D12KHR>();
             IntPtr imagesPtr = Marshal.AllocHGlobal((int)(imageCount * imageSize));
             try
             {
@@ -538,10 +538,10 @@ namespace DXRenderer
                 var imagePtrs = new IntPtr[imageCount];
                 for (uint i = 0; i < imageCount; i++)
                 {
-                    var imgStruct = Marshal.PtrToStructure<App.SpaceQueryInfo>(imagesPtr + (int)(i * imageSize));
+                    var imgStruct = Marshal.PtrToStructure<App.SwapchainImageD3D12KHR>(imagesPtr + (int)(i * imageSize));
                     // Only the native texture pointer is kept. The image index from acquire
                     // selects one of these.
-                    imagePtrs[i] = imgStruct.Space;
+                    imagePtrs[i] = imgStruct.Texture;
                 }
 
                 if (isDepth)
