@@ -4,7 +4,7 @@ namespace App
 {
     /// <summary>
     /// Filled by WaitFrame, so Type must be FrameStateType before the call. PredictedDisplayTime is
-    /// a long, the same width as FrameEndInfo.DisplayTime and ViewLocateInfoExt.DisplayTime it
+    /// a long, the same width as FrameEndInfo.DisplayTime and ViewLocateInfo.DisplayTime it
     /// feeds.
     /// </summary>
     internal struct FrameState

@@ -140,7 +140,7 @@ namespace App
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrLocateViews", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue LocateViews(
-            nint session, ref ViewLocateInfoExt viewLocateInfo,
+            nint session, ref ViewLocateInfo viewLocateInfo,
             out ViewState viewState,
             uint viewCapacityInput, ref uint viewCountOutput,
             nint views);

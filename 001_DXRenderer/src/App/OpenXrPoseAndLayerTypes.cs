@@ -119,7 +119,7 @@ namespace App
     }
 
     
-    internal struct ViewLocateInfoExt
+    internal struct ViewLocateInfo
     {
         public StructureType Type;
         public nint Next;

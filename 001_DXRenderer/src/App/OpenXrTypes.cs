@@ -171,16 +171,16 @@ namespace App
 
 
     
-    internal struct ViewLocateInfo 
+    internal struct SwapchainSubImage 
     {
-        public nint Space;
-        public ViewFov ViewConfigurationType; 
-        public uint DisplayTime;
+        public nint Swapchain;
+        public Rect2Di ImageRect; 
+        public uint ImageArrayIndex;
     }
 
 
     
-    internal struct ViewFov 
+    internal struct Rect2Di 
     {
         public Offset2Di Offset;
         public Extent2Di Extent;

@@ -632,7 +632,7 @@ namespace DXRenderer
         /// </summary>
         public EyePose[] LocateViews()
         {
-            var locateInfo = new App.ViewLocateInfoExt
+            var locateInfo = new App.ViewLocateInfo
             {
                 Type = App.StructureType.ViewLocateType,
                 Next = IntPtr.Zero,
@@ -755,33 +755,33 @@ namespace DXRenderer
             {
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var colorSubImage = new App.ViewLocateInfo
+                    var colorSubImage = new App.SwapchainSubImage
                     {
-                        Space = swapchains[eye],
-                        ViewConfigurationType = new App.ViewFov
+                        Swapchain = swapchains[eye],
+                        ImageRect = new App.Rect2Di
                         {
                             Offset = new App.Offset2Di { X = 0, Y = 0 },
                             Extent = new App.Extent2Di { Width = EyeWidth, Height = EyeHeight }
                         },
-                        DisplayTime = 0
+                        ImageArrayIndex = 0
                     };
-                    IntPtr colorSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ViewLocateInfo>());
+                    IntPtr colorSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
                     Marshal.StructureToPtr(colorSubImage, colorSubImagePtr, fDeleteOld: false);
 
                     IntPtr depthExtPtr = IntPtr.Zero;
                     if (depthSupported && depthSwapchains[eye] != IntPtr.Zero)
                     {
-                        var depthSubImage = new App.ViewLocateInfo
+                        var depthSubImage = new App.SwapchainSubImage
                         {
-                            Space = depthSwapchains[eye],
-                            ViewConfigurationType = new App.ViewFov
+                            Swapchain = depthSwapchains[eye],
+                            ImageRect = new App.Rect2Di
                             {
                                 Offset = new App.Offset2Di { X = 0, Y = 0 },
                                 Extent = new App.Extent2Di { Width = EyeWidth, Height = EyeHeight }
                             },
-                            DisplayTime = 0
+                            ImageArrayIndex = 0
                         };
-                        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ViewLocateInfo>());
+                        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
                         Marshal.StructureToPtr(depthSubImage, ptr, fDeleteOld: false);
 
                         var depthExt = new App.ActionSpaceCreateInfo
