@@ -51,7 +51,7 @@ namespace App
         /// </summary>
         [DllImport(LibraryName, EntryPoint = "xrGetSystem", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue GetSystem(
-            nint instance, ref SystemGetInfoData getInfo, out ulong systemId);
+            nint instance, ref SystemGetInfo getInfo, out ulong systemId);
 
         [DllImport(LibraryName, EntryPoint = "xrGetSystemProperties", CallingConvention = CallingConvention.Cdecl)]
         internal static extern ResultCodeValue GetSystemProperties(

@@ -110,7 +110,7 @@ namespace App
     }
 
     
-    internal struct CompositionLayerProjection
+    internal struct View
     {
         public StructureType Type;
         public nint Next;
@@ -144,13 +144,13 @@ namespace App
     }
 
     
-    internal struct CompositionLayerQuad
+    internal struct CompositionLayerProjectionView
     {
         public StructureType Type;
         public nint Next;
         public Posef Pose;
         public FovF Fov;
-        public nint Space;
+        public nint SubImage;
     }
 
     #endregion

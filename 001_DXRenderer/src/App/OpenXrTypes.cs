@@ -162,7 +162,7 @@ namespace App
     /// <summary>
     /// Passed by ref to GetSystem, so Type must be SystemGetType.
     /// </summary>
-    internal struct SystemGetInfoData 
+    internal struct SystemGetInfo 
     {
         public StructureType Type;
         public nint Next;
@@ -201,26 +201,26 @@ namespace App
     }
 
     
-    internal struct SystemGetInfo
+    internal struct CompositionLayerProjection
     {
         public StructureType Type;
         public nint Next;
-        public uint FormFactor;
-        public nint ViewConfigurationType;
-        public uint ReservedPadding;
-        public nint NextUnused;
+        public uint LayerFlags;
+        public nint Space;
+        public uint ViewCount;
+        public nint Views;
     }
 
     
-    internal struct ActionSpaceCreateInfo 
+    internal struct CompositionLayerDepthInfoKHR 
     {
         public StructureType Type;
         public nint Next;
-        public nint Action;
-        public float PoseX;
-        public float PoseY;
-        public float PositionZ;
-        public float PositionW;
+        public nint SubImage;
+        public float MinDepth;
+        public float MaxDepth;
+        public float NearZ;
+        public float FarZ;
     }
 
     

@@ -45,7 +45,7 @@ namespace DXRenderer
         /// The poses and fields of view from the latest LocateViews; EndFrame submits these, so it
         /// has to run after LocateViews in the same frame.
         /// </summary>
-        private App.CompositionLayerProjection[] views = new App.CompositionLayerProjection[2];
+        private App.View[] views = new App.View[2];
 
         public bool IsInitialized
         {
@@ -294,7 +294,7 @@ namespace DXRenderer
 
         private bool GetSystem()
         {
-            var systemGetInfo = new App.SystemGetInfoData
+            var systemGetInfo = new App.SystemGetInfo
             {
                 Type = App.StructureType.SystemGetType,
                 Next = IntPtr.Zero,
@@ -643,7 +643,7 @@ namespace DXRenderer
 
             // The array is fixed at two stereo views, and the runtime may lower viewCount.
             uint viewCount = 2;
-            int size = Marshal.SizeOf<App.CompositionLayerProjection>();
+            int size = Marshal.SizeOf<App.View>();
             IntPtr ptr = Marshal.AllocHGlobal((int)viewCount * size);
             try
             {
@@ -666,7 +666,7 @@ namespace DXRenderer
                 for (int i = 0; i < 2; i++)
                 {
                     IntPtr viewPtr = ptr + i * size;
-                    views[i] = Marshal.PtrToStructure<App.CompositionLayerProjection>(viewPtr);
+                    views[i] = Marshal.PtrToStructure<App.View>(viewPtr);
                     eyePoses[i] = new EyePose
                     {
                         Position = new Vector3(views[i].Pose.Position.X, views[i].Pose.Position.Y, views[i].Pose.Position.Z),
@@ -749,7 +749,7 @@ namespace DXRenderer
         {
             if (!frameBegun) return;
 
-            int projectionLayerSize = Marshal.SizeOf<App.CompositionLayerQuad>();
+            int projectionLayerSize = Marshal.SizeOf<App.CompositionLayerProjectionView>();
             IntPtr projectionLayersPtr = Marshal.AllocHGlobal(2 * projectionLayerSize);
             try
             {
@@ -784,27 +784,27 @@ namespace DXRenderer
                         IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
                         Marshal.StructureToPtr(depthSubImage, ptr, fDeleteOld: false);
 
-                        var depthExt = new App.ActionSpaceCreateInfo
+                        var depthExt = new App.CompositionLayerDepthInfoKHR
                         {
                             Type = App.StructureType.DepthInfoType,
                             Next = IntPtr.Zero,
-                            Action = ptr,
-                            PoseX = 1.0f,
-                            PoseY = 0.0f,
-                            PositionZ = 0.1f,
-                            PositionW = 100.0f
+                            SubImage = ptr,
+                            MinDepth = 1.0f,
+                            MaxDepth = 0.0f,
+                            NearZ = 0.1f,
+                            FarZ = 100.0f
                         };
-                        depthExtPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ActionSpaceCreateInfo>());
+                        depthExtPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.CompositionLayerDepthInfoKHR>());
                         Marshal.StructureToPtr(depthExt, depthExtPtr, fDeleteOld: false);
                     }
 
-                    var projLayer = new App.CompositionLayerQuad
+                    var projLayer = new App.CompositionLayerProjectionView
                     {
                         Type = App.StructureType.ProjectionViewType,
                         Next = depthExtPtr,
                         Pose = views[eye].Pose,
                         Fov = views[eye].Fov,
-                        Space = colorSubImagePtr
+                        SubImage = colorSubImagePtr
                     };
 
                     Marshal.StructureToPtr(projLayer,
@@ -812,19 +812,19 @@ namespace DXRenderer
                         fDeleteOld: false);
                 }
 
-                var frameEndInfo = new App.SystemGetInfo
+                var frameEndInfo = new App.CompositionLayerProjection
                 {
                     Type = App.StructureType.CompositionLayerType,
                     Next = IntPtr.Zero,
-                    FormFactor = 2,
-                    ViewConfigurationType = space,
-                    ReservedPadding = 2,
-                    NextUnused = projectionLayersPtr
+                    LayerFlags = 2,
+                    Space = space,
+                    ViewCount = 2,
+                    Views = projectionLayersPtr
                 };
 
                 // The frame end structure is passed through a one-element pointer array that the
                 // submit structure refers to.
-                IntPtr frameEndInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SystemGetInfo>());
+                IntPtr frameEndInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.CompositionLayerProjection>());
                 try
                 {
                     Marshal.StructureToPtr(frameEndInfo, frameEndInfoPtr, fDeleteOld: false);
@@ -865,12 +865,12 @@ namespace DXRenderer
                 // the depth struct itself.
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var layer = Marshal.PtrToStructure<App.CompositionLayerQuad>(projectionLayersPtr + eye * projectionLayerSize);
-                    if (layer.Space != IntPtr.Zero) Marshal.FreeHGlobal(layer.Space);
+                    var layer = Marshal.PtrToStructure<App.CompositionLayerProjectionView>(projectionLayersPtr + eye * projectionLayerSize);
+                    if (layer.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(layer.SubImage);
                     if (layer.Next != IntPtr.Zero)
                     {
-                        var depthLayer = Marshal.PtrToStructure<App.ActionSpaceCreateInfo>(layer.Next);
-                        if (depthLayer.Action != IntPtr.Zero) Marshal.FreeHGlobal(depthLayer.Action);
+                        var depthLayer = Marshal.PtrToStructure<App.CompositionLayerDepthInfoKHR>(layer.Next);
+                        if (depthLayer.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(depthLayer.SubImage);
                         Marshal.FreeHGlobal(layer.Next);
                     }
                 }
