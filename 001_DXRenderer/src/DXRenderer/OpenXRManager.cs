@@ -741,7 +741,7 @@ namespace DXRenderer
         }
 
         /// <summary>
-        /// Builds one projection layer per eye in unmanaged memory with nested pointers for
+        /// Builds one projection view per eye in unmanaged memory with nested pointers for
         /// sub-images and the optional depth data. It submits them as one frame at the predicted
         /// display time and then frees every allocation, whether or not submission succeeded.
         /// </summary>
@@ -749,8 +749,8 @@ namespace DXRenderer
         {
             if (!frameBegun) return;
 
-            int projectionLayerSize = Marshal.SizeOf<App.CompositionLayerProjectionView>();
-            IntPtr projectionLayersPtr = Marshal.AllocHGlobal(2 * projectionLayerSize);
+            int projectionViewSize = Marshal.SizeOf<App.CompositionLayerProjectionView>();
+            IntPtr projectionViewsPtr = Marshal.AllocHGlobal(2 * projectionViewSize);
             try
             {
                 for (int eye = 0; eye < 2; eye++)
@@ -781,14 +781,14 @@ namespace DXRenderer
                             },
                             ImageArrayIndex = 0
                         };
-                        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
-                        Marshal.StructureToPtr(depthSubImage, ptr, fDeleteOld: false);
+                        IntPtr depthSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
+                        Marshal.StructureToPtr(depthSubImage, depthSubImagePtr, fDeleteOld: false);
 
                         var depthExt = new App.CompositionLayerDepthInfoKHR
                         {
                             Type = App.StructureType.DepthInfoType,
                             Next = IntPtr.Zero,
-                            SubImage = ptr,
+                            SubImage = depthSubImagePtr,
                             MinDepth = 1.0f,
                             MaxDepth = 0.0f,
                             NearZ = 0.1f,
@@ -798,7 +798,7 @@ namespace DXRenderer
                         Marshal.StructureToPtr(depthExt, depthExtPtr, fDeleteOld: false);
                     }
 
-                    var projLayer = new App.CompositionLayerProjectionView
+                    var projectionView = new App.CompositionLayerProjectionView
                     {
                         Type = App.StructureType.ProjectionViewType,
                         Next = depthExtPtr,
@@ -807,34 +807,34 @@ namespace DXRenderer
                         SubImage = colorSubImagePtr
                     };
 
-                    Marshal.StructureToPtr(projLayer,
-                        projectionLayersPtr + eye * projectionLayerSize,
+                    Marshal.StructureToPtr(projectionView,
+                        projectionViewsPtr + eye * projectionViewSize,
                         fDeleteOld: false);
                 }
 
-                var frameEndInfo = new App.CompositionLayerProjection
+                var projectionLayer = new App.CompositionLayerProjection
                 {
                     Type = App.StructureType.CompositionLayerType,
                     Next = IntPtr.Zero,
                     LayerFlags = 2,
                     Space = space,
                     ViewCount = 2,
-                    Views = projectionLayersPtr
+                    Views = projectionViewsPtr
                 };
 
-                // The frame end structure is passed through a one-element pointer array that the
-                // submit structure refers to.
-                IntPtr frameEndInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.CompositionLayerProjection>());
+                // The projection layer is passed through a one-element pointer array that the
+                // frame end info refers to.
+                IntPtr projectionLayerPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.CompositionLayerProjection>());
                 try
                 {
-                    Marshal.StructureToPtr(frameEndInfo, frameEndInfoPtr, fDeleteOld: false);
+                    Marshal.StructureToPtr(projectionLayer, projectionLayerPtr, fDeleteOld: false);
 
                     IntPtr arrayPtr = Marshal.AllocHGlobal(IntPtr.Size);
-                    Marshal.WriteIntPtr(arrayPtr, frameEndInfoPtr);
+                    Marshal.WriteIntPtr(arrayPtr, projectionLayerPtr);
 
                     try
                     {
-                        var submitInfo = new App.FrameEndInfo
+                        var frameEndInfo = new App.FrameEndInfo
                         {
                             Type = App.StructureType.FrameEndType,
                             Next = IntPtr.Zero,
@@ -844,7 +844,7 @@ namespace DXRenderer
                             Layers = arrayPtr
                         };
 
-                        var result = App.OpenXrNative.EndFrame(session, ref submitInfo);
+                        var result = App.OpenXrNative.EndFrame(session, ref frameEndInfo);
                         if (result != App.ResultCodeValue.Success)
                         {
                             DebugLogger.Error(StringTable.kT() + result);
@@ -857,27 +857,27 @@ namespace DXRenderer
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(frameEndInfoPtr);
+                    Marshal.FreeHGlobal(projectionLayerPtr);
                 }
 
-                // The child allocations are found again by reading each layer back from unmanaged
+                // The child allocations are found again by reading each view back from unmanaged
                 // memory. The depth data is read first so its sub-image pointer is freed before
                 // the depth struct itself.
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var layer = Marshal.PtrToStructure<App.CompositionLayerProjectionView>(projectionLayersPtr + eye * projectionLayerSize);
-                    if (layer.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(layer.SubImage);
-                    if (layer.Next != IntPtr.Zero)
+                    var projectionView = Marshal.PtrToStructure<App.CompositionLayerProjectionView>(projectionViewsPtr + eye * projectionViewSize);
+                    if (projectionView.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(projectionView.SubImage);
+                    if (projectionView.Next != IntPtr.Zero)
                     {
-                        var depthLayer = Marshal.PtrToStructure<App.CompositionLayerDepthInfoKHR>(layer.Next);
-                        if (depthLayer.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(depthLayer.SubImage);
-                        Marshal.FreeHGlobal(layer.Next);
+                        var depthInfo = Marshal.PtrToStructure<App.CompositionLayerDepthInfoKHR>(projectionView.Next);
+                        if (depthInfo.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(depthInfo.SubImage);
+                        Marshal.FreeHGlobal(projectionView.Next);
                     }
                 }
             }
             finally
             {
-                Marshal.FreeHGlobal(projectionLayersPtr);
+                Marshal.FreeHGlobal(projectionViewsPtr);
             }
             // Cleared even when submission fails, so the next frame must call BeginFrame again.
             frameBegun = false;
