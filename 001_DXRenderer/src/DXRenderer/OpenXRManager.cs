@@ -216,17 +216,15 @@ namespace DXRenderer
 
         private bool CreateInstance()
         {
-            // The version is packed with the major number in the high bits, so 65536 is 1 << 16
-            // with a minor of 0.
-            uint loaderVersion = 65536u;
-
-            var loaderInfo = new App.ApplicationInfo
+            // The API version is packed with the major number in the high bits, so 65536 is
+            // 1 << 16 with a minor of 0.
+            var appInfo = new App.ApplicationInfo
             {
                 ApplicationName = StringTable.kG(),
                 ApplicationVersion = 1,
                 EngineName = StringTable.kg(),
                 EngineVersion = 1,
-                ApiVersion = loaderVersion
+                ApiVersion = 65536u
             };
 
             // The graphics extension is always requested. The depth extension is added only when
@@ -253,7 +251,7 @@ namespace DXRenderer
                     Type = App.StructureType.InstanceCreateType,
                     Next = IntPtr.Zero,
                     CreateFlags = 0,
-                    ApplicationInfo = loaderInfo,
+                    ApplicationInfo = appInfo,
                     EnabledApiLayerCount = 0,
                     EnabledApiLayerNames = IntPtr.Zero,
                     EnabledExtensionCount = (uint)extensions.Length,
