@@ -45,7 +45,7 @@ namespace DXRenderer
         /// The poses and fields of view from the latest LocateViews; EndFrame submits these, so it
         /// has to run after LocateViews in the same frame.
         /// </summary>
-        private App.CompositionLayerProjection[] views = new App.CompositionLayerProjection[2];
+        private App.View[] views = new App.View[2];
 
         public bool IsInitialized
         {
@@ -165,13 +165,13 @@ namespace DXRenderer
         {
             uint count = 0;
             var result = App.OpenXrNative.EnumerateInstanceExtensionProperties(IntPtr.Zero, 0, ref count, IntPtr.Zero);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Warn(StringTable.kF() + result);
                 return false;
             }
 
-            int size = Marshal.SizeOf<App.SpaceVelocity>();
+            int size = Marshal.SizeOf<App.ExtensionProperties>();
             // With a count of zero the buffer is empty, the loops do nothing and the method
             // returns false.
             IntPtr ptr = Marshal.AllocHGlobal((int)(count * size));
@@ -189,7 +189,7 @@ namespace DXRenderer
                 // The runtime can lower count here, so the scan only covers the entries it
                 // actually wrote.
                 result = App.OpenXrNative.EnumerateInstanceExtensionProperties(IntPtr.Zero, count, ref count, ptr);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Warn(StringTable.kf() + result);
                     return false;
@@ -216,17 +216,15 @@ namespace DXRenderer
 
         private bool CreateInstance()
         {
-            // The version is packed with the major number in the high bits, so 65536 is 1 << 16
-            // with a minor of 0.
-            uint loaderVersion = 65536u;
-
-            var loaderInfo = new App.ApplicationInfo
+            // The API version is packed with the major number in the high bits, so 65536 is
+            // 1 << 16 with a minor of 0.
+            var appInfo = new App.ApplicationInfo
             {
                 ApplicationName = StringTable.kG(),
                 ApplicationVersion = 1,
                 EngineName = StringTable.kg(),
                 EngineVersion = 1,
-                ApiVersion = loaderVersion
+                ApiVersion = 65536u
             };
 
             // The graphics extension is always requested. The depth extension is added only when
@@ -253,7 +251,7 @@ namespace DXRenderer
                     Type = App.StructureType.InstanceCreateType,
                     Next = IntPtr.Zero,
                     CreateFlags = 0,
-                    ApplicationInfo = loaderInfo,
+                    ApplicationInfo = appInfo,
                     EnabledApiLayerCount = 0,
                     EnabledApiLayerNames = IntPtr.Zero,
                     EnabledExtensionCount = (uint)extensions.Length,
@@ -261,7 +259,7 @@ namespace DXRenderer
                 };
 
                 var result = App.OpenXrNative.CreateInstance(ref instanceInfo, out instance);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kH() + result);
                     return false;
@@ -294,7 +292,7 @@ namespace DXRenderer
 
         private bool GetSystem()
         {
-            var systemGetInfo = new App.SystemGetInfoData
+            var systemGetInfo = new App.SystemGetInfo
             {
                 Type = App.StructureType.SystemGetType,
                 Next = IntPtr.Zero,
@@ -304,7 +302,7 @@ namespace DXRenderer
             // Fails when no head-mounted system is available, for example when no headset is
             // connected.
             var result = App.OpenXrNative.GetSystem(instance, ref systemGetInfo, out systemId);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.ki() + result);
                 return false;
@@ -326,16 +324,16 @@ namespace DXRenderer
         private bool CreateSession(IntPtr device, IntPtr commandQueue)
         {
             // Marshal the graphics binding to unmanaged memory
-            IntPtr bindingPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainImageWaitInfo>());
+            IntPtr bindingPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.GraphicsBindingD3D12KHR>());
             try
             {
                 // Use Marshal.StructureToPtr for proper alignment
-                var graphicsBinding = new App.SwapchainImageWaitInfo
+                var graphicsBinding = new App.GraphicsBindingD3D12KHR
                 {
                     Type = App.StructureType.GraphicsBindingType,
                     Next = IntPtr.Zero,
-                    Timeout = device,
-                    Reserved = commandQueue
+                    Device = device,
+                    Queue = commandQueue
                 };
                 Marshal.StructureToPtr(graphicsBinding, bindingPtr, fDeleteOld: false);
 
@@ -349,7 +347,7 @@ namespace DXRenderer
                 };
 
                 var result = App.OpenXrNative.CreateSession(instance, ref createInfo, out session);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kK() + result);
                     return false;
@@ -373,13 +371,13 @@ namespace DXRenderer
                 ReferenceSpaceType = App.ReferenceSpaceType.Local,
                 PoseInReferenceSpace = new App.Posef
                 {
-                    Orientation = new App.Quaternion2 { X = 0, Y = 0, Z = 0, W = 1 },
+                    Orientation = new App.Quaternionf { X = 0, Y = 0, Z = 0, W = 1 },
                     Position = new App.Vector3f { X = 0, Y = 0, Z = 0 }
                 }
             };
 
             var result = App.OpenXrNative.CreateReferenceSpace(session, ref spaceCreate, out space);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kk() + result);
                 return false;
@@ -403,7 +401,7 @@ namespace DXRenderer
 
             // Stereo rendering needs at least two views. A smaller count is reported as an error,
             // even though the result code was zero.
-            if (result != 0 || viewCount < 2)
+            if (result != App.ResultCodeValue.Success || viewCount < 2)
             {
                 DebugLogger.Error(StringTable.kL() + result);
                 return false;
@@ -430,7 +428,7 @@ namespace DXRenderer
                     ptr
                 );
 
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kl() + result);
                     return false;
@@ -486,7 +484,7 @@ namespace DXRenderer
             };
 
             var result = App.OpenXrNative.CreateSwapchain(session, ref createInfo, out var swapchainPtr);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kN() + eyeIndex + StringTable.EO() + (isDepth ? StringTable.kO() : StringTable.kn()) + StringTable.ko() + result);
                 return false;
@@ -501,13 +499,13 @@ namespace DXRenderer
                 IntPtr.Zero
             );
 
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kP() + result);
                 return false;
             }
 
-            int imageSize = Marshal.SizeOf<App.SpaceQueryInfo>();
+            int imageSize = Marshal.SizeOf<App.SwapchainImageD3D12KHR>();
             IntPtr imagesPtr = Marshal.AllocHGlobal((int)(imageCount * imageSize));
             try
             {
@@ -529,7 +527,7 @@ namespace DXRenderer
                     imagesPtr
                 );
 
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kp() + result);
                     return false;
@@ -538,10 +536,10 @@ namespace DXRenderer
                 var imagePtrs = new IntPtr[imageCount];
                 for (uint i = 0; i < imageCount; i++)
                 {
-                    var imgStruct = Marshal.PtrToStructure<App.SpaceQueryInfo>(imagesPtr + (int)(i * imageSize));
+                    var imgStruct = Marshal.PtrToStructure<App.SwapchainImageD3D12KHR>(imagesPtr + (int)(i * imageSize));
                     // Only the native texture pointer is kept. The image index from acquire
                     // selects one of these.
-                    imagePtrs[i] = imgStruct.Space;
+                    imagePtrs[i] = imgStruct.Texture;
                 }
 
                 if (isDepth)
@@ -579,7 +577,7 @@ namespace DXRenderer
                 Varying = 0
             };
 
-            while (App.OpenXrNative.PollEvent(instance, ref evt) == 0)
+            while (App.OpenXrNative.PollEvent(instance, ref evt) == App.ResultCodeValue.Success)
             {
                 evt.Type = App.StructureType.EventDataType;
             }
@@ -600,7 +598,7 @@ namespace DXRenderer
             // On failure the frame state keeps what the runtime left in it, and the failure is
             // only logged.
             var result = App.OpenXrNative.WaitFrame(session, IntPtr.Zero, ref frameState);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kQ() + result);
             }
@@ -632,7 +630,7 @@ namespace DXRenderer
         /// </summary>
         public EyePose[] LocateViews()
         {
-            var locateInfo = new App.ViewLocateInfoExt
+            var locateInfo = new App.ViewLocateInfo
             {
                 Type = App.StructureType.ViewLocateType,
                 Next = IntPtr.Zero,
@@ -643,7 +641,7 @@ namespace DXRenderer
 
             // The array is fixed at two stereo views, and the runtime may lower viewCount.
             uint viewCount = 2;
-            int size = Marshal.SizeOf<App.CompositionLayerProjection>();
+            int size = Marshal.SizeOf<App.View>();
             IntPtr ptr = Marshal.AllocHGlobal((int)viewCount * size);
             try
             {
@@ -656,7 +654,7 @@ namespace DXRenderer
                 }
 
                 var result = App.OpenXrNative.LocateViews(session, ref locateInfo, out App.ViewState viewState, viewCount, ref viewCount, ptr);
-                if (result != 0)
+                if (result != App.ResultCodeValue.Success)
                 {
                     DebugLogger.Error(StringTable.kR() + result);
                     return new EyePose[2];
@@ -666,7 +664,7 @@ namespace DXRenderer
                 for (int i = 0; i < 2; i++)
                 {
                     IntPtr viewPtr = ptr + i * size;
-                    views[i] = Marshal.PtrToStructure<App.CompositionLayerProjection>(viewPtr);
+                    views[i] = Marshal.PtrToStructure<App.View>(viewPtr);
                     eyePoses[i] = new EyePose
                     {
                         Position = new Vector3(views[i].Pose.Position.X, views[i].Pose.Position.Y, views[i].Pose.Position.Z),
@@ -706,7 +704,7 @@ namespace DXRenderer
                 out colorImageIndices[eyeIndex]
             );
 
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kr() + eyeIndex + StringTable.StringResource46() + result);
                 return IntPtr.Zero;
@@ -714,7 +712,7 @@ namespace DXRenderer
 
             result = App.OpenXrNative.WaitSwapchainImage(swapchains[eyeIndex], IntPtr.Zero);
 
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kS() + eyeIndex + StringTable.StringResource46() + result);
                 return IntPtr.Zero;
@@ -732,7 +730,7 @@ namespace DXRenderer
             if (!swapchainAcquired[eyeIndex]) return;
 
             var result = App.OpenXrNative.ReleaseSwapchainImage(swapchains[eyeIndex], IntPtr.Zero);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.ks() + eyeIndex + StringTable.StringResource46() + result);
             }
@@ -741,7 +739,7 @@ namespace DXRenderer
         }
 
         /// <summary>
-        /// Builds one projection layer per eye in unmanaged memory with nested pointers for
+        /// Builds one projection view per eye in unmanaged memory with nested pointers for
         /// sub-images and the optional depth data. It submits them as one frame at the predicted
         /// display time and then frees every allocation, whether or not submission succeeded.
         /// </summary>
@@ -749,92 +747,92 @@ namespace DXRenderer
         {
             if (!frameBegun) return;
 
-            int projectionLayerSize = Marshal.SizeOf<App.CompositionLayerQuad>();
-            IntPtr projectionLayersPtr = Marshal.AllocHGlobal(2 * projectionLayerSize);
+            int projectionViewSize = Marshal.SizeOf<App.CompositionLayerProjectionView>();
+            IntPtr projectionViewsPtr = Marshal.AllocHGlobal(2 * projectionViewSize);
             try
             {
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var colorSubImage = new App.ViewLocateInfo
+                    var colorSubImage = new App.SwapchainSubImage
                     {
-                        Space = swapchains[eye],
-                        ViewConfigurationType = new App.ViewFov
+                        Swapchain = swapchains[eye],
+                        ImageRect = new App.Rect2Di
                         {
                             Offset = new App.Offset2Di { X = 0, Y = 0 },
                             Extent = new App.Extent2Di { Width = EyeWidth, Height = EyeHeight }
                         },
-                        DisplayTime = 0
+                        ImageArrayIndex = 0
                     };
-                    IntPtr colorSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ViewLocateInfo>());
+                    IntPtr colorSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
                     Marshal.StructureToPtr(colorSubImage, colorSubImagePtr, fDeleteOld: false);
 
                     IntPtr depthExtPtr = IntPtr.Zero;
                     if (depthSupported && depthSwapchains[eye] != IntPtr.Zero)
                     {
-                        var depthSubImage = new App.ViewLocateInfo
+                        var depthSubImage = new App.SwapchainSubImage
                         {
-                            Space = depthSwapchains[eye],
-                            ViewConfigurationType = new App.ViewFov
+                            Swapchain = depthSwapchains[eye],
+                            ImageRect = new App.Rect2Di
                             {
                                 Offset = new App.Offset2Di { X = 0, Y = 0 },
                                 Extent = new App.Extent2Di { Width = EyeWidth, Height = EyeHeight }
                             },
-                            DisplayTime = 0
+                            ImageArrayIndex = 0
                         };
-                        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ViewLocateInfo>());
-                        Marshal.StructureToPtr(depthSubImage, ptr, fDeleteOld: false);
+                        IntPtr depthSubImagePtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SwapchainSubImage>());
+                        Marshal.StructureToPtr(depthSubImage, depthSubImagePtr, fDeleteOld: false);
 
-                        var depthExt = new App.ActionSpaceCreateInfo
+                        var depthExt = new App.CompositionLayerDepthInfoKHR
                         {
                             Type = App.StructureType.DepthInfoType,
                             Next = IntPtr.Zero,
-                            Action = ptr,
-                            PoseX = 1.0f,
-                            PoseY = 0.0f,
-                            PositionZ = 0.1f,
-                            PositionW = 100.0f
+                            SubImage = depthSubImagePtr,
+                            MinDepth = 1.0f,
+                            MaxDepth = 0.0f,
+                            NearZ = 0.1f,
+                            FarZ = 100.0f
                         };
-                        depthExtPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.ActionSpaceCreateInfo>());
+                        depthExtPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.CompositionLayerDepthInfoKHR>());
                         Marshal.StructureToPtr(depthExt, depthExtPtr, fDeleteOld: false);
                     }
 
-                    var projLayer = new App.CompositionLayerQuad
+                    var projectionView = new App.CompositionLayerProjectionView
                     {
                         Type = App.StructureType.ProjectionViewType,
                         Next = depthExtPtr,
                         Pose = views[eye].Pose,
                         Fov = views[eye].Fov,
-                        Space = colorSubImagePtr
+                        SubImage = colorSubImagePtr
                     };
 
-                    Marshal.StructureToPtr(projLayer,
-                        projectionLayersPtr + eye * projectionLayerSize,
+                    Marshal.StructureToPtr(projectionView,
+                        projectionViewsPtr + eye * projectionViewSize,
                         fDeleteOld: false);
                 }
 
-                var frameEndInfo = new App.SystemGetInfo
+                var projectionLayer = new App.CompositionLayerProjection
                 {
                     Type = App.StructureType.CompositionLayerType,
                     Next = IntPtr.Zero,
-                    FormFactor = 2,
-                    ViewConfigurationType = space,
-                    ReservedPadding = 2,
-                    NextUnused = projectionLayersPtr
+                    LayerFlags = 2,
+                    Space = space,
+                    ViewCount = 2,
+                    Views = projectionViewsPtr
                 };
 
-                // The frame end structure is passed through a one-element pointer array that the
-                // submit structure refers to.
-                IntPtr frameEndInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.SystemGetInfo>());
+                // The projection layer is passed through a one-element pointer array that the
+                // frame end info refers to.
+                IntPtr projectionLayerPtr = Marshal.AllocHGlobal(Marshal.SizeOf<App.CompositionLayerProjection>());
                 try
                 {
-                    Marshal.StructureToPtr(frameEndInfo, frameEndInfoPtr, fDeleteOld: false);
+                    Marshal.StructureToPtr(projectionLayer, projectionLayerPtr, fDeleteOld: false);
 
                     IntPtr arrayPtr = Marshal.AllocHGlobal(IntPtr.Size);
-                    Marshal.WriteIntPtr(arrayPtr, frameEndInfoPtr);
+                    Marshal.WriteIntPtr(arrayPtr, projectionLayerPtr);
 
                     try
                     {
-                        var submitInfo = new App.FrameEndInfo
+                        var frameEndInfo = new App.FrameEndInfo
                         {
                             Type = App.StructureType.FrameEndType,
                             Next = IntPtr.Zero,
@@ -844,8 +842,8 @@ namespace DXRenderer
                             Layers = arrayPtr
                         };
 
-                        var result = App.OpenXrNative.EndFrame(session, ref submitInfo);
-                        if (result != 0)
+                        var result = App.OpenXrNative.EndFrame(session, ref frameEndInfo);
+                        if (result != App.ResultCodeValue.Success)
                         {
                             DebugLogger.Error(StringTable.kT() + result);
                         }
@@ -857,27 +855,27 @@ namespace DXRenderer
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(frameEndInfoPtr);
+                    Marshal.FreeHGlobal(projectionLayerPtr);
                 }
 
-                // The child allocations are found again by reading each layer back from unmanaged
+                // The child allocations are found again by reading each view back from unmanaged
                 // memory. The depth data is read first so its sub-image pointer is freed before
                 // the depth struct itself.
                 for (int eye = 0; eye < 2; eye++)
                 {
-                    var layer = Marshal.PtrToStructure<App.CompositionLayerQuad>(projectionLayersPtr + eye * projectionLayerSize);
-                    if (layer.Space != IntPtr.Zero) Marshal.FreeHGlobal(layer.Space);
-                    if (layer.Next != IntPtr.Zero)
+                    var projectionView = Marshal.PtrToStructure<App.CompositionLayerProjectionView>(projectionViewsPtr + eye * projectionViewSize);
+                    if (projectionView.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(projectionView.SubImage);
+                    if (projectionView.Next != IntPtr.Zero)
                     {
-                        var depthLayer = Marshal.PtrToStructure<App.ActionSpaceCreateInfo>(layer.Next);
-                        if (depthLayer.Action != IntPtr.Zero) Marshal.FreeHGlobal(depthLayer.Action);
-                        Marshal.FreeHGlobal(layer.Next);
+                        var depthInfo = Marshal.PtrToStructure<App.CompositionLayerDepthInfoKHR>(projectionView.Next);
+                        if (depthInfo.SubImage != IntPtr.Zero) Marshal.FreeHGlobal(depthInfo.SubImage);
+                        Marshal.FreeHGlobal(projectionView.Next);
                     }
                 }
             }
             finally
             {
-                Marshal.FreeHGlobal(projectionLayersPtr);
+                Marshal.FreeHGlobal(projectionViewsPtr);
             }
             // Cleared even when submission fails, so the next frame must call BeginFrame again.
             frameBegun = false;
@@ -895,7 +893,7 @@ namespace DXRenderer
             };
 
             var result = App.OpenXrNative.BeginSession(session, ref beginInfo);
-            if (result != 0)
+            if (result != App.ResultCodeValue.Success)
             {
                 DebugLogger.Error(StringTable.kt() + result);
                 return false;

@@ -74,7 +74,7 @@ namespace App
     /// <summary>
     /// Field order is X, Y, Z, W, and identity is (0, 0, 0, 1).
     /// </summary>
-    internal struct Quaternion2
+    internal struct Quaternionf
     {
         public float X;
         public float Y;
@@ -96,11 +96,11 @@ namespace App
     }
 
     
-    internal struct SpaceQueryInfo
+    internal struct SwapchainImageD3D12KHR
     {
         public StructureType Type;
         public nint Next;
-        public nint Space;
+        public nint Texture;
     }
 
 

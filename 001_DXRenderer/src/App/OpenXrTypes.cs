@@ -24,7 +24,7 @@ namespace App
     /// </summary>
     internal enum ResultCodeValue : uint
     {
-        Code0       = 0,
+        Success     = 0,
 
         Code1    = 1,
 
@@ -162,7 +162,7 @@ namespace App
     /// <summary>
     /// Passed by ref to GetSystem, so Type must be SystemGetType.
     /// </summary>
-    internal struct SystemGetInfoData 
+    internal struct SystemGetInfo 
     {
         public StructureType Type;
         public nint Next;
@@ -171,16 +171,16 @@ namespace App
 
 
     
-    internal struct ViewLocateInfo 
+    internal struct SwapchainSubImage 
     {
-        public nint Space;
-        public ViewFov ViewConfigurationType; 
-        public uint DisplayTime;
+        public nint Swapchain;
+        public Rect2Di ImageRect; 
+        public uint ImageArrayIndex;
     }
 
 
     
-    internal struct ViewFov 
+    internal struct Rect2Di 
     {
         public Offset2Di Offset;
         public Extent2Di Extent;
@@ -201,38 +201,38 @@ namespace App
     }
 
     
-    internal struct SystemGetInfo
+    internal struct CompositionLayerProjection
     {
         public StructureType Type;
         public nint Next;
-        public uint FormFactor;
-        public nint ViewConfigurationType;
-        public uint ReservedPadding;
-        public nint NextUnused;
+        public uint LayerFlags;
+        public nint Space;
+        public uint ViewCount;
+        public nint Views;
     }
 
     
-    internal struct ActionSpaceCreateInfo 
+    internal struct CompositionLayerDepthInfoKHR 
     {
         public StructureType Type;
         public nint Next;
-        public nint Action;
-        public float PoseX;
-        public float PoseY;
-        public float PositionZ;
-        public float PositionW;
+        public nint SubImage;
+        public float MinDepth;
+        public float MaxDepth;
+        public float NearZ;
+        public float FarZ;
     }
 
     
-    internal struct SpaceVelocity
+    internal struct ExtensionProperties
     {
         public StructureType Type;
         public nint Next;
         
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string Name;
+        public string ExtensionName;
         
-        public uint Flags;
+        public uint ExtensionVersion;
     }
 
 

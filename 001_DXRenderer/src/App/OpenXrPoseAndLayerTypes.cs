@@ -52,15 +52,15 @@ namespace App
     }
 
     
-    internal struct SwapchainImageWaitInfo
+    internal struct GraphicsBindingD3D12KHR
     {
         public StructureType Type;
         
         public nint Next;
         
-        public nint Timeout;
+        public nint Device;
         
-        public nint Reserved;
+        public nint Queue;
     }
 
     
@@ -78,7 +78,7 @@ namespace App
     /// </summary>
     internal struct Posef
     {
-        public Quaternion2 Orientation;
+        public Quaternionf Orientation;
         public Vector3f Position;
     }
 
@@ -110,7 +110,7 @@ namespace App
     }
 
     
-    internal struct CompositionLayerProjection
+    internal struct View
     {
         public StructureType Type;
         public nint Next;
@@ -119,7 +119,7 @@ namespace App
     }
 
     
-    internal struct ViewLocateInfoExt
+    internal struct ViewLocateInfo
     {
         public StructureType Type;
         public nint Next;
@@ -144,13 +144,13 @@ namespace App
     }
 
     
-    internal struct CompositionLayerQuad
+    internal struct CompositionLayerProjectionView
     {
         public StructureType Type;
         public nint Next;
         public Posef Pose;
         public FovF Fov;
-        public nint Space;
+        public nint SubImage;
     }
 
     #endregion
