@@ -174,9 +174,9 @@ namespace DXRenderer {
                     }
 
                     DebugLogger.Info(StringTable.StringResource1543() + DxrSupported
-                        + StringTable.StringResource1544() + isFenceReady
+                        + StringTable.StringResource1544() + MeshShadersSupported
                         + StringTable.StringResource1545() + VrsSupported
-                        + StringTable.StringResource1546() + isCommandAllocatorReady);
+                        + StringTable.StringResource1546() + WorkGraphsSupported);
                     DebugLogger.Info(StringTable.StringResource1547());
                     DebugLogger.Info(StringTable.StringResource1548());
                 } else {

@@ -219,7 +219,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             statusLine += $"{StringTable.oy()}{GenerativeSettings.VRSRateNames[GenSettings.VRSRate]}{StringTable.StringResource62()}";
         if (GenSettings.DXREnabled && DxrSupported)
             statusLine += StringTable.oZ();
-        if (GenSettings.MeshShaderEnabled && isFenceReady)
+        if (GenSettings.MeshShaderEnabled && MeshShadersSupported)
             statusLine += StringTable.oz();
         if (GenSettings.AsyncCompute)
             statusLine += StringTable.PA();

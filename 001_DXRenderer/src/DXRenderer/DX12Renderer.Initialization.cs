@@ -93,15 +93,15 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         // Check feature support (D3D12_FEATURE_D3D12_OPTIONS21 for WorkGraphs)
-        isCommandAllocatorReady = false;
+        WorkGraphsSupported = false;
         // Work-graph support is queried only on a 12_2 device; if the query throws,
-        // isCommandAllocatorReady stays false.
+        // WorkGraphsSupported stays false.
         if (wasInitialized)
         {
             try
             {
                 var options21 = device.CheckFeatureSupport<FeatureDataD3D12Options21>(Vortice.Direct3D12.Feature.Options21);
-                isCommandAllocatorReady = options21.WorkGraphsTier != WorkGraphsTier.NotSupported;
+                WorkGraphsSupported = options21.WorkGraphsTier != WorkGraphsTier.NotSupported;
                 DebugLogger.Info($"{StringTable.StringResource1580()}{options21.WorkGraphsTier}");
             }
             catch
@@ -129,12 +129,12 @@ public partial class DX12Renderer : IRenderer, IDisposable
         try
         {
             var options7 = device.CheckFeatureSupport<FeatureDataD3D12Options7>(Vortice.Direct3D12.Feature.Options7);
-            isFenceReady = options7.MeshShaderTier != Vortice.Direct3D12.MeshShaderTier.NotSupported;
+            MeshShadersSupported = options7.MeshShaderTier != Vortice.Direct3D12.MeshShaderTier.NotSupported;
             DebugLogger.Info($"{StringTable.StringResource1584()}{options7.MeshShaderTier}");
         }
         catch
         {
-            isFenceReady = false;
+            MeshShadersSupported = false;
             DebugLogger.Info(StringTable.StringResource1585());
         }
 
@@ -153,7 +153,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             DebugLogger.Info(StringTable.StringResource1587());
         }
 
-        DebugLogger.Info($"{StringTable.StringResource1588()}{isCommandAllocatorReady}");
+        DebugLogger.Info($"{StringTable.StringResource1588()}{WorkGraphsSupported}");
 
         commandQueue = device.CreateCommandQueue(CommandListType.Direct);
         commandQueue.Name = StringTable.StringResource1589();
@@ -467,6 +467,6 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         DebugLogger.Info(
             $"{StringTable.StringResource1519()}{renderWidth}{StringTable.StringResource1099()}{renderHeight}" +
-            $"{StringTable.StringResource193()}{ModeNames.Count}{StringTable.StringResource1520()}{isCommandAllocatorReady}");
+            $"{StringTable.StringResource193()}{ModeNames.Count}{StringTable.StringResource1520()}{WorkGraphsSupported}");
     }
 }

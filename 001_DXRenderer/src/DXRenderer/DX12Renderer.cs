@@ -566,9 +566,9 @@ namespace DXRenderer
         int renderHeight => windowHeight;
         bool headless => _headless;
         bool DxrSupported { get => supportsDXR; set => supportsDXR = value; }
-        bool isFenceReady { get => supportsMeshShaders; set => supportsMeshShaders = value; }
+        bool MeshShadersSupported { get => supportsMeshShaders; set => supportsMeshShaders = value; }
         bool VrsSupported { get => supportsVRS; set => supportsVRS = value; }
-        bool isCommandAllocatorReady { get => supportsWorkGraphs; set => supportsWorkGraphs = value; }
+        bool WorkGraphsSupported { get => supportsWorkGraphs; set => supportsWorkGraphs = value; }
         ID3D12PipelineState? analysisPipeline { get => analysisPipelineState; set => analysisPipelineState = value; }
         ID3D12InfoQueue? infoQueue { get => _infoQueue; set => _infoQueue = value; }
         HashSet<string> registeredNames => loggedMessages;
