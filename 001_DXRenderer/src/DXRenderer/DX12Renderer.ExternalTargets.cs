@@ -351,8 +351,8 @@ namespace DXRenderer
         public void Dispose()
         {
             // Makes Dispose run only once. A second call returns at once.
-            if (isAnalysisRunning) return;
-            isAnalysisRunning = true;
+            if (isDisposed) return;
+            isDisposed = true;
 
             // The GPU must be idle before any resource it may still reference is released.
             this.WaitForGpu();

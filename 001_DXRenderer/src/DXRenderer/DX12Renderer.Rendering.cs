@@ -447,9 +447,9 @@ public partial class DX12Renderer
                 for (int row = 0; row < renderHeight; row++)
                     Buffer.MemoryCopy(overlaySource + row * renderWidth * 4, (void*)(outputPointer + row * rowPitch), rowPitch, renderWidth * 4);
             }
-            // isDisposed tracks outputBuffer's state: while it is false the texture is treated as
+            // overlayUploaded tracks outputBuffer's state: while it is false the texture is treated as
             // still in CopyDest, so no transition is recorded.
-            if (isDisposed)
+            if (overlayUploaded)
             {
                 commandList.ResourceBarrierTransition(outputBuffer,
                     ResourceStates.PixelShaderResource,
@@ -473,7 +473,7 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(outputBuffer,
                 ResourceStates.CopyDest,
                 ResourceStates.PixelShaderResource);
-            isDisposed = true;
+            overlayUploaded = true;
             // The blend pass samples descriptor 7, the overlay texture just uploaded.
             var blendSrvHandle = gpuHandle + (int)descriptorIncrement * 7;
             commandList.SetGraphicsRootDescriptorTable(4, blendSrvHandle);
