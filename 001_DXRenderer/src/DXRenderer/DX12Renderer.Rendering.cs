@@ -261,7 +261,7 @@ public partial class DX12Renderer
         commandList.OMSetRenderTargets(rtHandle);
 
         // Warm up every pipeline once with a 1x1 scissor
-        if (!isResizing && ModeNames.Count > 0)
+        if (!pipelinesWarmed && ModeNames.Count > 0)
         {
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, 1, 1));
             foreach (var warmPso in Pipelines.Values)
@@ -270,7 +270,7 @@ public partial class DX12Renderer
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, renderWidth, renderHeight));
-            isResizing = true;
+            pipelinesWarmed = true;
             DebugLogger.Info($"{StringTable.StringResource1716()}{Pipelines.Count}{StringTable.StringResource1717()}");
         }
 

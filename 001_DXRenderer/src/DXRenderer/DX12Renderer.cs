@@ -609,7 +609,7 @@ namespace DXRenderer
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, attackRate, fov, smoothedLevel;
         float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
         bool IsReady, IsInitialized, IsModeDirty, fluxEnabled, hudVisible2, hudDetailsVisible, debugLayerActive, wasInitialized, analysisDirty,
-            analysisEnabled, spectrumDirty, needsResize, usesAudioInput, isResizing, overlayUploaded, isDisposed, presentEnabled, gpuReady,
+            analysisEnabled, spectrumDirty, needsResize, usesAudioInput, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
             audioReady, statsReady;
         readonly float[] bandValues = new float[16], bandWeights = new float[12];
         Vector3 headPosition;
