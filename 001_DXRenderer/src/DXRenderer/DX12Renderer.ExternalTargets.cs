@@ -86,8 +86,8 @@ namespace DXRenderer
             commandList.SetGraphicsRootConstantBufferView(1, this.OutputBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(2, this.audioBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(3, this.audioBufferAlt.GPUVirtualAddress);
-            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.analysisBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
-            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.analysisReadback.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
+            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
+            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
             // Descriptor table at the start of the heap
             var gpuHandle = this.descriptorHeap.GetGPUDescriptorHandleForHeapStart();
@@ -264,8 +264,8 @@ namespace DXRenderer
             commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
-            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = analysisBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
-            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = analysisReadback.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
+            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
+            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
 
             // Draw the current mode into renderTargetA
@@ -366,8 +366,8 @@ namespace DXRenderer
             foreach (var state in this.pipelines) state.Dispose();
             this.WidePipelineState?.Dispose();
             this.RootSignature?.Dispose();
-            this.analysisBuffer?.Dispose();
-            this.analysisReadback?.Dispose();
+            this.quadVertexBuffer?.Dispose();
+            this.quadIndexBuffer?.Dispose();
             this.ScratchBuffer?.Dispose();
             this.OutputBuffer?.Dispose();
             this.audioBuffer?.Dispose();

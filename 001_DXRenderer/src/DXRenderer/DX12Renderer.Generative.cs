@@ -102,7 +102,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // Set quad vertices and indices
         commandList.IASetVertexBuffers(0, new VertexBufferView
         {
-            BufferLocation = analysisBuffer.GPUVirtualAddress,
+            BufferLocation = quadVertexBuffer.GPUVirtualAddress,
             SizeInBytes = 4 * 20,  // 4 verts × 20 bytes
             StrideInBytes = 20
         });
@@ -110,7 +110,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // vertices.
         commandList.IASetIndexBuffer(new IndexBufferView
         {
-            BufferLocation = analysisReadback.GPUVirtualAddress,
+            BufferLocation = quadIndexBuffer.GPUVirtualAddress,
             SizeInBytes = 6 * sizeof(uint),
             Format = Format.R32_UInt
         });

@@ -349,11 +349,11 @@ public partial class DX12Renderer : IRenderer, IDisposable
         float[] qv = { -1f, -1f, 0f, 0f, 0f, 1f, -1f, 0f, 1f, 0f, -1f, 1f, 0f, 0f, 1f, 1f, 1f, 0f, 1f, 1f };
         uint[] qi = { 0, 1, 2, 2, 1, 3 };
         uint vbSize = (uint)(qv.Length * sizeof(float));
-        analysisBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(vbSize), ResourceStates.GenericRead);
-        analysisBuffer.SetData(qv, 0);
+        quadVertexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(vbSize), ResourceStates.GenericRead);
+        quadVertexBuffer.SetData(qv, 0);
         uint ibSize = (uint)(qi.Length * sizeof(uint));
-        analysisReadback = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(ibSize), ResourceStates.GenericRead);
-        analysisReadback.SetData(qi, 0);
+        quadIndexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(ibSize), ResourceStates.GenericRead);
+        quadIndexBuffer.SetData(qi, 0);
 
         CreateRootSignature2();
         string shaderSource = StringTable.StringResource369();

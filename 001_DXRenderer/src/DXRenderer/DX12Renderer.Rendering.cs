@@ -140,13 +140,13 @@ public partial class DX12Renderer
 
         commandList.IASetVertexBuffers(0, new VertexBufferView
         {
-            BufferLocation = analysisBuffer.GPUVirtualAddress,
+            BufferLocation = quadVertexBuffer.GPUVirtualAddress,
             SizeInBytes = 4 * 20, // 4 vertices * (pos[3] + tex[2]) * sizeof(float)
             StrideInBytes = 5 * sizeof(float)
         });
         commandList.IASetIndexBuffer(new IndexBufferView
         {
-            BufferLocation = analysisReadback.GPUVirtualAddress,
+            BufferLocation = quadIndexBuffer.GPUVirtualAddress,
             SizeInBytes = 6 * sizeof(uint),
             Format = Format.R32_UInt
         });

@@ -590,7 +590,7 @@ namespace DXRenderer
         static string? ShaderDirectory;
 
         ID3D12Resource? renderTargetA, renderTargetB, renderTargetC, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
-            ScratchBuffer, OutputBuffer, audioBufferAlt, indexBuffer, HistoryResource, analysisBuffer, analysisReadback, cameraUploadBuffer,
+            ScratchBuffer, OutputBuffer, audioBufferAlt, indexBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, cameraUploadBuffer,
             constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, statsBuffer;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
