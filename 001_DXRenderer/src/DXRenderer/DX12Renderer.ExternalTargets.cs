@@ -392,7 +392,7 @@ namespace DXRenderer
             this.passBuffer?.Dispose();
             this.postDescriptorHeap?.Dispose();
             this.TexturedPipelineState?.Dispose();
-            this.indexBuffer?.Dispose();
+            this.paletteBuffer?.Dispose();
             this.DepthPipelineState?.Dispose();
             this.scratchBuffer2?.Dispose();
             this.constantBuffer?.Dispose();

@@ -97,7 +97,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         if (constantBuffer2 != null) commandList.SetGraphicsRootConstantBufferView(7, constantBuffer2.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetGraphicsRootConstantBufferView(8, brainExtBuffer.GPUVirtualAddress);  // Brain extension data
         // The palette is bound only for the blend pass; the compute graphs do not receive it.
-        if (indexBuffer != null) commandList.SetGraphicsRootConstantBufferView(9, indexBuffer.GPUVirtualAddress);   // Palette
+        if (paletteBuffer != null) commandList.SetGraphicsRootConstantBufferView(9, paletteBuffer.GPUVirtualAddress);   // Palette
 
         // Set quad vertices and indices
         commandList.IASetVertexBuffers(0, new VertexBufferView
@@ -142,14 +142,14 @@ public partial class DX12Renderer : IRenderer, IDisposable
     /// </summary>
     private void UploadPalette()
     {
-        if (indexBuffer == null) return;
+        if (paletteBuffer == null) return;
         float[] u;
         // Falls back to the default palette when there are no modes or the current mode has no
         // palette of its own. CurrentIndex must be a valid index into ModeNames whenever the list
         // is non-empty.
         u = ModeNames.Count > 0 && palettesByName.TryGetValue(ModeNames[CurrentIndex], out float[] palette) ? palette : defaultPalette;
         // Copies the whole palette, so every palette must fit within the mapped buffer.
-        Marshal.Copy(u, 0, indexBufferPointer, u.Length);
+        Marshal.Copy(u, 0, palettePointer, u.Length);
     }
 
     /// <summary>

@@ -275,8 +275,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // left unwritten here.
         Marshal.Copy(renderModelUBOInit, 0, (IntPtr)audioAltPointer, 12);
 
-        indexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
-        unsafe { indexBufferPointer = (nint)indexBuffer.Map<byte>(0); }
+        paletteBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
+        unsafe { palettePointer = (nint)paletteBuffer.Map<byte>(0); }
 
         UploadPalette();
 

@@ -133,9 +133,9 @@ public partial class DX12Renderer
         {
             commandList.SetGraphicsRootConstantBufferView(7, constantBuffer2.GPUVirtualAddress);
         }
-        if (indexBuffer != null)
+        if (paletteBuffer != null)
         {
-            commandList.SetGraphicsRootConstantBufferView(9, indexBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(9, paletteBuffer.GPUVirtualAddress);
         }
 
         commandList.IASetVertexBuffers(0, new VertexBufferView

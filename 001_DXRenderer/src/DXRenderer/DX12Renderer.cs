@@ -590,7 +590,7 @@ namespace DXRenderer
         static string? ShaderDirectory;
 
         ID3D12Resource? renderTargetA, renderTargetB, renderTargetC, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
-            ScratchBuffer, OutputBuffer, audioBufferAlt, indexBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, cameraUploadBuffer,
+            ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, cameraUploadBuffer,
             constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, statsBuffer;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
@@ -601,7 +601,7 @@ namespace DXRenderer
         ID3D12CommandQueue? commandQueue2;
         ID3D12CommandAllocator? commandAllocator;
         ID3D12GraphicsCommandList6? commandList2;
-        nint audioAltPointer, audioBufferPointer, indexBufferPointer, outputPointer, pongPointer, cameraUploadPointer, constantBufferPointer,
+        nint audioAltPointer, audioBufferPointer, palettePointer, outputPointer, pongPointer, cameraUploadPointer, constantBufferPointer,
             brainExtPtr, analysisPtr, constantUploadPointer;
         uint descriptorIncrement, spectrumStride, outputStride;
         int raytracingTier, frameTimeCounter, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
