@@ -215,17 +215,17 @@ namespace DXRenderer
             commandList.Reset(cmd);
 
             // Persistent RTV heap for the destination texture, created once.
-            if (!statsReady)
+            if (!vrRtvHeapCreated)
             {
                 // The heap is created once and reused. Only the RTV inside it is rewritten per
                 // frame.
-                statsSamplerHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription
+                vrRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription
                 {
                     DescriptorCount = 1,
                     Type = DescriptorHeapType.RenderTargetView,
                     Flags = DescriptorHeapFlags.None
                 });
-                statsReady = true;
+                vrRtvHeapCreated = true;
             }
 
             // The destination is wrapped fresh each call because the pointer can change between
@@ -233,7 +233,7 @@ namespace DXRenderer
             var destCopy = new ID3D12Resource(destNativePtr);
             // The RTV is rewritten every frame into the one persistent slot, since the destination
             // resource may differ between calls.
-            device.CreateRenderTargetView(destCopy, null, statsSamplerHeap.GetCPUDescriptorHandleForHeapStart());
+            device.CreateRenderTargetView(destCopy, null, vrRtvHeap.GetCPUDescriptorHandleForHeapStart());
 
             // Upload latest audio spectrum
             if (spectrumDirty)
@@ -286,7 +286,7 @@ namespace DXRenderer
 
             // Present into the destination texture.
             commandList.ResourceBarrierTransition(destCopy, ResourceStates.Common, ResourceStates.RenderTarget);
-            var presentRtv = statsSamplerHeap.GetCPUDescriptorHandleForHeapStart();
+            var presentRtv = vrRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(presentRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(presentRtv);
             var presentTable = gpuHandle;
@@ -372,7 +372,7 @@ namespace DXRenderer
             this.OutputBuffer?.Dispose();
             this.audioBuffer?.Dispose();
             this.audioBufferAlt?.Dispose();
-            this.statsSamplerHeap?.Dispose();
+            this.vrRtvHeap?.Dispose();
             this.scratchBuffer?.Dispose();
             this.HistoryResource?.Dispose();
             this.renderTargetA?.Dispose();

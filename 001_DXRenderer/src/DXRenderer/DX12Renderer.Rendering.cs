@@ -496,7 +496,7 @@ public partial class DX12Renderer
             hud.TotalModes = ModeNames.Count;
             hud.VSyncEnabled = VSyncEnabled;
             hud.FPS = targetFps;
-            hud.VRMode = audioReady;
+            hud.VRMode = vrActive;
             hud.GenreName = GetIndexLabel(brainExtData.Genre);
             hud.GenreConfidence = brainExtData.GenreConfidence;
 

@@ -291,10 +291,10 @@ namespace DXRenderer
             uboExData[0] = headPosition.X; uboExData[1] = headPosition.Y; uboExData[2] = headPosition.Z;
             // Carries the VR-active flag, which is cleared by DisableVR and set by
             // UpdateVRHeadPose.
-            uboExData[3] = audioReady ? 1f : 0f;
+            uboExData[3] = vrActive ? 1f : 0f;
             uboExData[4] = headRotation.X; uboExData[5] = headRotation.Y; uboExData[6] = headRotation.Z; uboExData[7] = headRotation.W;
-            // The IPD is stored in the field named attackRate by UpdateVRHeadPose.
-            uboExData[8] = attackRate; uboExData[9] = eyeIndex; uboExData[10] = fov;
+            // ipd, eyeIndex and fov are the values UpdateVRHeadPose stored.
+            uboExData[8] = ipd; uboExData[9] = eyeIndex; uboExData[10] = fov;
             uboExData[11] = 0.1f;
             // Exactly 12 floats are copied, matching the slots filled above.
             Marshal.Copy(uboExData, 0, audioAltPointer, 12);
@@ -308,15 +308,15 @@ namespace DXRenderer
         {
             headPosition = headPos;
             headRotation = headQuat;
-            attackRate = ipd;
+            this.ipd = ipd;
             this.eyeIndex = eyeIndex;
             this.fov = fov;
-            audioReady = true;
+            vrActive = true;
         }
 
-        public void DisableVR() { audioReady = false; }
+        public void DisableVR() { vrActive = false; }
 
-        public bool VRActive => audioReady;
+        public bool VRActive => vrActive;
 
     }
 }

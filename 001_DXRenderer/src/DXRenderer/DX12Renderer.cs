@@ -594,7 +594,7 @@ namespace DXRenderer
             constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, statsBuffer;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
-        ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, statsDescriptorHeap, statsSamplerHeap;
+        ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, statsDescriptorHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
         ID3D12RootSignature? RootSignature;
@@ -606,11 +606,11 @@ namespace DXRenderer
         uint descriptorIncrement, spectrumStride, outputStride;
         int raytracingTier, frameTimeCounter, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
         long gpuTimestamp;
-        float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, attackRate, fov, smoothedLevel;
+        float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, smoothedLevel;
         float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
         bool IsReady, IsInitialized, IsModeDirty, fluxEnabled, hudVisible2, hudDetailsVisible, debugLayerActive, wasInitialized, analysisDirty,
             analysisEnabled, spectrumDirty, needsResize, usesAudioInput, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
-            audioReady, statsReady;
+            vrActive, vrRtvHeapCreated;
         readonly float[] bandValues = new float[16], bandWeights = new float[12];
         Vector3 headPosition;
         Quaternion headRotation;
