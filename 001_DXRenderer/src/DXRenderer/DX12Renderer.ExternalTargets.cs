@@ -22,13 +22,13 @@ namespace DXRenderer
         {
             // Display path: DX11 owns the frame, DX12 displays it. Open DX11's shared handle,
             // releasing the one opened before.
-            statsBuffer?.Dispose();
-            statsDescriptorHeap?.Dispose();
-            statsBuffer = device.OpenSharedHandle<ID3D12Resource>(sharedHandle);
+            sharedTexture?.Dispose();
+            sharedRtvHeap?.Dispose();
+            sharedTexture = device.OpenSharedHandle<ID3D12Resource>(sharedHandle);
 
             // Recreate RTV heap for the shared resource
-            statsDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTargetView, 1, DescriptorHeapFlags.None));
-            device.CreateRenderTargetView(statsBuffer, null, statsDescriptorHeap.GetCPUDescriptorHandleForHeapStart());
+            sharedRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTargetView, 1, DescriptorHeapFlags.None));
+            device.CreateRenderTargetView(sharedTexture, null, sharedRtvHeap.GetCPUDescriptorHandleForHeapStart());
 
             DebugLogger.Info(StringTable.SharedTextureOpened());
         }
@@ -36,7 +36,7 @@ namespace DXRenderer
         public void RenderToSharedTexture(float time)
         {
             // Requires a shared texture and its RTV heap.
-            if (this.statsBuffer == null || this.statsDescriptorHeap == null) return;
+            if (this.sharedTexture == null || this.sharedRtvHeap == null) return;
 
             this.gpuTimestamp = frameClock.ElapsedTicks;
             this.deltaSeconds = time - globalTime;
@@ -164,8 +164,8 @@ namespace DXRenderer
             commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             // Transition the shared output to render target for the present pass.
-            commandList.ResourceBarrierTransition(statsBuffer, ResourceStates.Common, ResourceStates.RenderTarget);
-            var backbufferRtv = statsDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ResourceBarrierTransition(sharedTexture, ResourceStates.Common, ResourceStates.RenderTarget);
+            var backbufferRtv = sharedRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(backbufferRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(backbufferRtv);
             var presentTable = gpuHandle;
@@ -180,7 +180,7 @@ namespace DXRenderer
             }
             // Returned to Common before the list closes, so the other side sees the expected
             // state.
-            commandList.ResourceBarrierTransition(statsBuffer, ResourceStates.RenderTarget, ResourceStates.Common);
+            commandList.ResourceBarrierTransition(sharedTexture, ResourceStates.RenderTarget, ResourceStates.Common);
 
             commandList.Close();
             commandQueue.ExecuteCommandList(this.commandList);
@@ -409,8 +409,8 @@ namespace DXRenderer
             this.descriptorHeap?.Dispose();
             this.uiSamplerHeap?.Dispose();
             foreach (var target in this.renderTargets) target?.Dispose();
-            this.statsDescriptorHeap?.Dispose();
-            this.statsBuffer?.Dispose();
+            this.sharedRtvHeap?.Dispose();
+            this.sharedTexture?.Dispose();
             this.swapChain?.Dispose();
             this.fence?.Dispose();
             this.commandQueue?.Dispose();

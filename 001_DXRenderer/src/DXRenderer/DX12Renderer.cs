@@ -591,10 +591,10 @@ namespace DXRenderer
 
         ID3D12Resource? renderTargetA, renderTargetB, renderTargetC, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
             ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, cameraUploadBuffer,
-            constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, statsBuffer;
+            constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
-        ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, statsDescriptorHeap, vrRtvHeap;
+        ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, sharedRtvHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
         ID3D12RootSignature? RootSignature;
