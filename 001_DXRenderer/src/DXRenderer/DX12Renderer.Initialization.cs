@@ -73,12 +73,12 @@ public partial class DX12Renderer : IRenderer, IDisposable
         {
             DebugLogger.Info(forceFL121 ? StringTable.StringResource1578() : StringTable.StringResource1577());
             D3D12.D3D12CreateDevice<ID3D12Device>(hardwareAdapter, Vortice.Direct3D.FeatureLevel.Level_12_0, out baseDevice).CheckError();
-            // wasInitialized records whether the device was created at 12_2; the Options21
+            // isFeatureLevel12_2 records whether the device was created at 12_2; the Options21
             // work-graph query further down runs only when it is true.
-            wasInitialized = false;
+            isFeatureLevel12_2 = false;
         }
         else
-            wasInitialized = true;
+            isFeatureLevel12_2 = true;
         // The device is used through the ID3D12Device10 interface; QueryInterface throws if the
         // runtime does not expose it, so initialization requires it. The base reference is
         // released once the query holds its own.
@@ -96,7 +96,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         WorkGraphsSupported = false;
         // Work-graph support is queried only on a 12_2 device; if the query throws,
         // WorkGraphsSupported stays false.
-        if (wasInitialized)
+        if (isFeatureLevel12_2)
         {
             try
             {
@@ -143,13 +143,13 @@ public partial class DX12Renderer : IRenderer, IDisposable
         {
             var options6 = device.CheckFeatureSupport<FeatureDataD3D12Options6>(Vortice.Direct3D12.Feature.Options6);
             VrsSupported = options6.VariableShadingRateTier != Vortice.Direct3D12.VariableShadingRateTier.NotSupported;
-            frameTimeCounter = (int)options6.VariableShadingRateTier;
+            shadingRateTier = (int)options6.VariableShadingRateTier;
             DebugLogger.Info($"{StringTable.StringResource1586()}{options6.VariableShadingRateTier}");
         }
         catch
         {
             VrsSupported = false;
-            frameTimeCounter = 0;
+            shadingRateTier = 0;
             DebugLogger.Info(StringTable.StringResource1587());
         }
 

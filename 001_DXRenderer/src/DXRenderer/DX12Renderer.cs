@@ -604,11 +604,11 @@ namespace DXRenderer
         nint audioAltPointer, audioBufferPointer, palettePointer, outputPointer, pongPointer, cameraUploadPointer, constantBufferPointer,
             brainExtPtr, analysisPtr, constantUploadPointer;
         uint descriptorIncrement, spectrumStride, outputStride;
-        int raytracingTier, frameTimeCounter, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
+        int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
         long gpuTimestamp;
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, smoothedLevel;
         float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
-        bool IsReady, IsInitialized, IsModeDirty, fluxEnabled, hudVisible2, hudDetailsVisible, debugLayerActive, wasInitialized, analysisDirty,
+        bool IsReady, IsInitialized, IsModeDirty, fluxEnabled, hudVisible2, hudDetailsVisible, debugLayerActive, isFeatureLevel12_2, analysisDirty,
             analysisEnabled, spectrumDirty, needsResize, usesAudioInput, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
             vrActive, vrRtvHeapCreated;
         readonly float[] bandValues = new float[16], bandWeights = new float[12];
