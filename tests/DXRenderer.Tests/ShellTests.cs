@@ -242,8 +242,8 @@ public class ShellTests : IDisposable
         bool vsync = Renderer.VSyncEnabled;
         Key(Keys.Y); Assert.NotEqual(vsync, Renderer.VSyncEnabled);
 
-        Key(Keys.H); Assert.True(MainWindowShell.Field<bool>(Renderer, "hudVisible2"));
-        Key(Keys.P); Assert.True(MainWindowShell.Field<bool>(Renderer, "fluxEnabled"));
+        Key(Keys.H); Assert.True(MainWindowShell.Field<bool>(Renderer, "hudVisible"));
+        Key(Keys.P); Assert.True(MainWindowShell.Field<bool>(Renderer, "skiaOverlayEnabled"));
         Key(Keys.K); Assert.NotNull(Renderer.GetValidatorHudLine());
         Frames(2);
         Assert.Contains("%", Renderer.GetValidatorHudLine());

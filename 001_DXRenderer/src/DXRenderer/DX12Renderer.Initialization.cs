@@ -413,7 +413,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             $"{StringTable.StringResource1509()}{(TexturedPipelineState != null ? StringTable.StringResource1508() : StringTable.StringResource1611())}" +
             $"{StringTable.StringResource1510()}{(DepthPipelineState != null ? StringTable.StringResource1508() : StringTable.StringResource1611())}" +
             $"{StringTable.StringResource1511()}{(NarrowPipelineState != null ? StringTable.StringResource1508() : StringTable.StringResource1512())}" +
-            $"{StringTable.StringResource1513()}{(BlendPipelineState != null && fluxEnabled ? StringTable.StringResource1508() : StringTable.StringResource1514())}" +
+            $"{StringTable.StringResource1513()}{(BlendPipelineState != null && skiaOverlayEnabled ? StringTable.StringResource1508() : StringTable.StringResource1514())}" +
             $"{StringTable.StringResource1515()}{pipelineStatus}");
 
         // The shader-visible heap order is fixed and is read by index from shaders: 0

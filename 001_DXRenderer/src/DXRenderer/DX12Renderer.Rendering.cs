@@ -436,7 +436,7 @@ public partial class DX12Renderer
         }
 
         // 2D overlay: upload the CPU-rendered pixels and blend them over the output
-        if (fluxEnabled && BlendPipelineState != null && skiaOverlay != null)
+        if (skiaOverlayEnabled && BlendPipelineState != null && skiaOverlay != null)
         {
             ReadOnlySpan<byte> overlayPixels = skiaOverlay.Render(globalTime, ref audioData);
             uint rowPitch = ((uint)renderWidth * 4 + 255U) & ~255U;
@@ -482,7 +482,7 @@ public partial class DX12Renderer
         }
 
         // HUD overlay
-        if (hud != null && hudVisible2)
+        if (hud != null && hudVisible)
         {
             // Clamping to 0..0.25 s keeps HUD animation stable across stalls or backward time
             // steps.

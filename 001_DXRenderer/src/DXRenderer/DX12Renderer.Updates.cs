@@ -131,11 +131,11 @@ namespace DXRenderer
 
         public void ToggleHUD()
         {
-            hudVisible2 = !hudVisible2;
+            hudVisible = !hudVisible;
             if (hud != null)
-                hud.Visible = hudVisible2;
+                hud.Visible = hudVisible;
             DebugLogger.Info(StringTable.StringResource1697()
-                + (hudVisible2 ? StringTable.StringResource107() : StringTable.StringResource108()));
+                + (hudVisible ? StringTable.StringResource107() : StringTable.StringResource108()));
         }
 
         public void ToggleGenHudDetails()
@@ -158,9 +158,9 @@ namespace DXRenderer
 
         public void ToggleSkiaOverlay()
         {
-            fluxEnabled = !fluxEnabled;
+            skiaOverlayEnabled = !skiaOverlayEnabled;
             DebugLogger.Info(StringTable.StringResource1700()
-                + (fluxEnabled ? StringTable.StringResource107() : StringTable.StringResource108()));
+                + (skiaOverlayEnabled ? StringTable.StringResource107() : StringTable.StringResource108()));
         }
 
         public void UpdateAudioData(ref AudioUBO ubo, float[] spectrum, float[] leftSpectrum = null, float[] rightSpectrum = null)

@@ -608,7 +608,7 @@ namespace DXRenderer
         long gpuTimestamp;
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, smoothedLevel;
         float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
-        bool IsReady, IsInitialized, IsModeDirty, fluxEnabled, hudVisible2, hudDetailsVisible, debugLayerActive, isFeatureLevel12_2, analysisDirty,
+        bool IsReady, IsInitialized, IsModeDirty, skiaOverlayEnabled, hudVisible, hudDetailsVisible, debugLayerActive, isFeatureLevel12_2, analysisDirty,
             analysisEnabled, spectrumDirty, needsResize, usesAudioInput, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
             vrActive, vrRtvHeapCreated;
         readonly float[] bandValues = new float[16], bandWeights = new float[12];
