@@ -58,10 +58,10 @@ namespace DXRenderer
                 {
                     Offset = 0, Footprint = new SubresourceFootPrint { Format = Format.R32_Float, Width = 1024, Height = 1, Depth = 1, RowPitch = this.spectrumStride }
                 });
-                // needsResize is false only before the first upload, when scratchBuffer has not
+                // spectrumTextureReadable is false only before the first upload, when scratchBuffer has not
                 // yet been moved to PixelShaderResource. After the copy below it is set true, so
                 // later uploads transition it back to CopyDest first.
-                if (this.needsResize)
+                if (this.spectrumTextureReadable)
                 {
                     commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
                 }
@@ -69,7 +69,7 @@ namespace DXRenderer
                 // whole footprint.
                 commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
                 commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
-                this.needsResize = true;
+                this.spectrumTextureReadable = true;
                 this.spectrumDirty = false;
             }
 
@@ -247,11 +247,11 @@ namespace DXRenderer
                         RowPitch = spectrumStride
                     }
                 });
-                if (needsResize)
+                if (spectrumTextureReadable)
                     commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
                 commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
                 commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
-                needsResize = true;
+                spectrumTextureReadable = true;
                 spectrumDirty = false;
             }
 

@@ -99,7 +99,7 @@ public partial class DX12Renderer
             var pcmDst = new TextureCopyLocation(scratchBuffer, 0);
 
             // Transition spectrum texture to COPY_DEST
-            if (needsResize)
+            if (spectrumTextureReadable)
             {
                 commandList.ResourceBarrierTransition(scratchBuffer,
                     ResourceStates.PixelShaderResource,
@@ -110,7 +110,7 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(scratchBuffer,
                 ResourceStates.CopyDest,
                 ResourceStates.PixelShaderResource);
-            needsResize = true;
+            spectrumTextureReadable = true;
             spectrumDirty = false;
         }
 
@@ -178,9 +178,9 @@ public partial class DX12Renderer
             // per request.
             analysisEnabled = false;
 
-            // This uses the same needsResize state rule as the spectrum upload. The texture must
+            // This uses the same spectrumTextureReadable state rule as the spectrum upload. The texture must
             // be in UnorderedAccess before the compute shader writes to it.
-            var fftBarrierBefore = needsResize
+            var fftBarrierBefore = spectrumTextureReadable
                 ? ResourceStates.PixelShaderResource
                 : ResourceStates.CopyDest;
             commandList.ResourceBarrierTransition(scratchBuffer,
@@ -211,7 +211,7 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(scratchBuffer,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
-            needsResize = true;
+            spectrumTextureReadable = true;
             commandList.ResourceBarrierTransition(bandReadbackAlt,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
