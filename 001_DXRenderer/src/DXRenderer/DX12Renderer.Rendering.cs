@@ -186,10 +186,10 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(scratchBuffer,
                 fftBarrierBefore,
                 ResourceStates.UnorderedAccess);
-            // usesAudioInput records whether bandReadbackAlt has left its initial Common state.
+            // bandTextureWritten records whether bandReadbackAlt has left its initial Common state.
             // After the first dispatch it is always in PixelShaderResource.
             commandList.ResourceBarrierTransition(bandReadbackAlt,
-                usesAudioInput ? ResourceStates.PixelShaderResource : ResourceStates.Common,
+                bandTextureWritten ? ResourceStates.PixelShaderResource : ResourceStates.Common,
                 ResourceStates.UnorderedAccess);
 
             // Bind compute resources
@@ -215,7 +215,7 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(bandReadbackAlt,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
-            usesAudioInput = true;
+            bandTextureWritten = true;
 
             // Copy compute outputs to per-frame readback buffers (read on a later frame)
             commandList.ResourceBarrierTransition(accumulationBuffer, ResourceStates.Common, ResourceStates.CopySource);

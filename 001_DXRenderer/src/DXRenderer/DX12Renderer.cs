@@ -609,7 +609,7 @@ namespace DXRenderer
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, smoothedLevel;
         float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
         bool IsReady, IsInitialized, IsModeDirty, skiaOverlayEnabled, hudVisible, hudDetailsVisible, debugLayerActive, isFeatureLevel12_2, analysisDirty,
-            analysisEnabled, spectrumDirty, spectrumTextureReadable, usesAudioInput, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
+            analysisEnabled, spectrumDirty, spectrumTextureReadable, bandTextureWritten, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
             vrActive, vrRtvHeapCreated;
         readonly float[] bandValues = new float[16], bandWeights = new float[12];
         Vector3 headPosition;
