@@ -144,12 +144,12 @@ namespace DXRenderer {
                     DebugLogger.Info(StringTable.StringResource1539() + pixelShaderBytecode.Length + StringTable.StringResource1540());
 
                     // Constant buffers in the upload heap, mapped once and kept mapped
-                    cameraUploadBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
+                    paramWeightsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
                     // The 64-byte and 256-byte upload buffers are mapped once and never unmapped
                     // here, so the pointers remain valid while the buffers live.
-                    cameraUploadPointer = new IntPtr(cameraUploadBuffer.Map<byte>(0));
-                    constantBuffer2 = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
-                    constantBufferPointer = new IntPtr(constantBuffer2.Map<byte>(0));
+                    paramWeightsPointer = new IntPtr(paramWeightsBuffer.Map<byte>(0));
+                    graphWeightsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
+                    graphWeightsPointer = new IntPtr(graphWeightsBuffer.Map<byte>(0));
                     brainExtBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
                     brainExtPtr = new IntPtr(brainExtBuffer.Map<byte>(0));
 

@@ -379,8 +379,8 @@ namespace DXRenderer
             for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
             this.rootSignature?.Dispose();
             this.graphicsPipelineState?.Dispose();
-            this.cameraUploadBuffer?.Dispose();
-            this.constantBuffer2?.Dispose();
+            this.paramWeightsBuffer?.Dispose();
+            this.graphWeightsBuffer?.Dispose();
             this.commandList2?.Dispose();
             this.commandAllocator?.Dispose();
             this.commandQueue2?.Dispose();

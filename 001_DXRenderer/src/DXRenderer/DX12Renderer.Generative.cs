@@ -23,8 +23,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
         commandList.SetComputeRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
-        if (cameraUploadBuffer != null) commandList.SetComputeRootConstantBufferView(4, cameraUploadBuffer.GPUVirtualAddress);  // Param weights
-        if (constantBuffer2 != null) commandList.SetComputeRootConstantBufferView(5, constantBuffer2.GPUVirtualAddress);  // Graph weights
+        if (paramWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(4, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
+        if (graphWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(5, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetComputeRootConstantBufferView(6, brainExtBuffer.GPUVirtualAddress);  // Brain extension data
 
         // Descriptor table offsets assume a fixed heap layout: graph i reads its inputs from slot
@@ -93,8 +93,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
         commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
-        if (cameraUploadBuffer != null) commandList.SetGraphicsRootConstantBufferView(6, cameraUploadBuffer.GPUVirtualAddress);  // Param weights
-        if (constantBuffer2 != null) commandList.SetGraphicsRootConstantBufferView(7, constantBuffer2.GPUVirtualAddress);  // Graph weights
+        if (paramWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(6, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
+        if (graphWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(7, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetGraphicsRootConstantBufferView(8, brainExtBuffer.GPUVirtualAddress);  // Brain extension data
         // The palette is bound only for the blend pass; the compute graphs do not receive it.
         if (paletteBuffer != null) commandList.SetGraphicsRootConstantBufferView(9, paletteBuffer.GPUVirtualAddress);   // Palette
@@ -124,17 +124,17 @@ public partial class DX12Renderer : IRenderer, IDisposable
     {
         // Both buffers must exist before anything is written; if either is missing, neither upload
         // happens.
-        if (cameraUploadBuffer == null || constantBuffer2 == null) return;
+        if (paramWeightsBuffer == null || graphWeightsBuffer == null) return;
 
         // Upload param weights
         var pw = GenSettings.PackForGPU();
         // Copies only the first 16 floats, so a packed array shorter than 16 would throw and any
         // extra values are dropped.
-        Marshal.Copy(pw, 0, cameraUploadPointer, 16);
+        Marshal.Copy(pw, 0, paramWeightsPointer, 16);
 
         // Upload graph blend weights
         var gw = GenSettings.PackGraphWeightsForGPU();
-        Marshal.Copy(gw, 0, constantBufferPointer, 16);
+        Marshal.Copy(gw, 0, graphWeightsPointer, 16);
     }
 
     /// <summary>

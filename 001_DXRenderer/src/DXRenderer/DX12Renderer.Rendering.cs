@@ -125,13 +125,13 @@ public partial class DX12Renderer
         commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
 
         // Optional constant buffers (slots 6, 7 and 9)
-        if (cameraUploadBuffer != null)
+        if (paramWeightsBuffer != null)
         {
-            commandList.SetGraphicsRootConstantBufferView(6, cameraUploadBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(6, paramWeightsBuffer.GPUVirtualAddress);
         }
-        if (constantBuffer2 != null)
+        if (graphWeightsBuffer != null)
         {
-            commandList.SetGraphicsRootConstantBufferView(7, constantBuffer2.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(7, graphWeightsBuffer.GPUVirtualAddress);
         }
         if (paletteBuffer != null)
         {

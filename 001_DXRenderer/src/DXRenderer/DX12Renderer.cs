@@ -590,8 +590,8 @@ namespace DXRenderer
         static string? ShaderDirectory;
 
         ID3D12Resource? renderTargetA, renderTargetB, renderTargetC, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
-            ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, cameraUploadBuffer,
-            constantBuffer2, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
+            ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
+            graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
         ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, sharedRtvHeap, vrRtvHeap;
@@ -601,7 +601,7 @@ namespace DXRenderer
         ID3D12CommandQueue? commandQueue2;
         ID3D12CommandAllocator? commandAllocator;
         ID3D12GraphicsCommandList6? commandList2;
-        nint audioAltPointer, audioBufferPointer, palettePointer, outputPointer, pongPointer, cameraUploadPointer, constantBufferPointer,
+        nint audioAltPointer, audioBufferPointer, palettePointer, outputPointer, pongPointer, paramWeightsPointer, graphWeightsPointer,
             brainExtPtr, analysisPtr, constantUploadPointer;
         uint descriptorIncrement, spectrumStride, outputStride;
         int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
