@@ -355,7 +355,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         quadIndexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(ibSize), ResourceStates.GenericRead);
         quadIndexBuffer.SetData(qi, 0);
 
-        CreateRootSignature2();
+        CreateGraphicsRootSignature();
         string shaderSource = StringTable.StringResource369();
         InitializeCompiler();
 

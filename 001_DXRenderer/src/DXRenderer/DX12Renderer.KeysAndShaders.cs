@@ -218,7 +218,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
 		return File.Exists(path) ? File.ReadAllText(path) : null;
 	}
 
-	private void CreateRootSignature2()
+	private void CreateGraphicsRootSignature()
 	{
 		// The order of this array defines the root parameter indices that the command list binds
 		// by number, so entries must not be reordered without updating those bind calls.
