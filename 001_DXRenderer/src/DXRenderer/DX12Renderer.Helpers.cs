@@ -81,7 +81,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
                 Writer.Write((byte)0);
         }
 
-        internal void WriteDevicePointer()
+        internal void WriteRootSignature()
         {
             // Writes the root signature's native pointer as a 64-bit value.
             Writer.Write(Renderer.RootSignature.NativePointer.ToInt64());
@@ -189,7 +189,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             Writer.Write(5);
         }
 
-        internal void WriteZeroPadding()
+        internal void WriteRenderTargetFormats()
         {
             Writer.Write(1);
             Writer.Write(10);
@@ -197,7 +197,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
                 Writer.Write(0);
         }
 
-        internal void WriteFlagPair()
+        internal void WriteSampleDescription()
         {
             Writer.Write(1);
             Writer.Write(0);

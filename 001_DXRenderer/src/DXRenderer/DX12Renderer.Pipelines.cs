@@ -215,7 +215,7 @@ namespace DXRenderer
                     // The calls run in order and each appends one record, so their order is the
                     // record order in the stream. Each call passes a numeric tag, a byte size and
                     // the delegate that writes that record's payload.
-                    builder.WriteRecord(0u, 8, builder.WriteDevicePointer, pointerBody: true);
+                    builder.WriteRecord(0u, 8, builder.WriteRootSignature, pointerBody: true);
                     builder.WriteRecord(20u, 16, builder.WriteGeometryRef, pointerBody: true);
                     builder.WriteRecord(21u, 16, builder.WriteIndexRef, pointerBody: true);
                     builder.WriteRecord(2u, 16, builder.WriteConstantRef, pointerBody: true);
@@ -224,8 +224,8 @@ namespace DXRenderer
                     builder.WriteRecord(9u, 0, builder.WriteRasterizerState);
                     builder.WriteRecord(10u, 0, builder.WriteDepthStencilState);
                     builder.WriteRecord(13u, 4, builder.WriteTopology);
-                    builder.WriteRecord(14u, 0, builder.WriteZeroPadding);
-                    builder.WriteRecord(16u, 8, builder.WriteFlagPair);
+                    builder.WriteRecord(14u, 0, builder.WriteRenderTargetFormats);
+                    builder.WriteRecord(16u, 8, builder.WriteSampleDescription);
 
                     byte[] data = builder.Stream.ToArray();
                     // The stream is copied into unmanaged memory because the description carries a
