@@ -197,7 +197,7 @@ namespace DXRenderer
             // Exponential moving average with weight 0.1 on the newest sample. The latency is
             // clamped to 0.1 ms so the rate never divides by zero; at 10 ms latency a prior 60
             // becomes 60*0.9 + 100*0.1 = 64.
-            targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+            smoothedFps = smoothedFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
         }
 
         public void RenderToVRTexture(nint destNativePtr, int width, int height, float time)
@@ -307,7 +307,7 @@ namespace DXRenderer
             presentEnabled = false;
 
             RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
-            targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+            smoothedFps = smoothedFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
         }
 
         private void WaitForGpu()

@@ -495,7 +495,7 @@ public partial class DX12Renderer
             hud.CurrentModeIndex = CurrentIndex;
             hud.TotalModes = ModeNames.Count;
             hud.VSyncEnabled = VSyncEnabled;
-            hud.FPS = targetFps;
+            hud.FPS = smoothedFps;
             hud.VRMode = vrActive;
             hud.GenreName = GetIndexLabel(brainExtData.Genre);
             hud.GenreConfidence = brainExtData.GenreConfidence;
@@ -555,10 +555,10 @@ public partial class DX12Renderer
         RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / Stopwatch.Frequency * 1000f;
         // This is a moving average with 0.1 weight. For example, at 60 fps with a 10 ms frame:
         // 60*0.9 + 100*0.1 = 64. The 0.1 ms floor caps a single sample at 10000 fps.
-        targetFps = targetFps * 0.9f + (1000.0f / Math.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+        smoothedFps = smoothedFps * 0.9f + (1000.0f / Math.Max(RenderLatencyMs, 0.1f)) * 0.1f;
 
         frameCounter++;
-        smoothedLevel += RenderLatencyMs;
+        latencySumMs += RenderLatencyMs;
         minLatencyMs = Math.Min(minLatencyMs, RenderLatencyMs);
         maxLatencyMs = Math.Max(maxLatencyMs, RenderLatencyMs);
 
@@ -566,10 +566,10 @@ public partial class DX12Renderer
         {
             // This is the average over all frames so far, not a window. frameCounter was already
             // incremented, so it is never zero here.
-            float averageLatency = smoothedLevel / frameCounter;
+            float averageLatency = latencySumMs / frameCounter;
             DebugLogger.Info($"{StringTable.StringResource1725()}{averageLatency.ToString(StringTable.StringResource6())}{StringTable.StringResource1726()}{minLatencyMs.ToString(StringTable.StringResource6())}{StringTable.StringResource1727()}{maxLatencyMs.ToString(StringTable.StringResource6())}{StringTable.StringResource1728()}{frameCounter}");
         }
 
-        Validator?.EndFrame(targetFps, RenderLatencyMs, currentFrame.LatTotalPipelineMs);
+        Validator?.EndFrame(smoothedFps, RenderLatencyMs, currentFrame.LatTotalPipelineMs);
     }
 }

@@ -606,8 +606,8 @@ namespace DXRenderer
         uint descriptorIncrement, spectrumStride, outputStride;
         int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
         long gpuTimestamp;
-        float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, smoothedLevel;
-        float targetFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
+        float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, latencySumMs;
+        float smoothedFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
         bool IsReady, IsInitialized, IsModeDirty, skiaOverlayEnabled, hudVisible, hudDetailsVisible, debugLayerActive, isFeatureLevel12_2, analysisDirty,
             analysisEnabled, spectrumDirty, spectrumTextureReadable, bandTextureWritten, pipelinesWarmed, overlayUploaded, isDisposed, presentEnabled, gpuReady,
             vrActive, vrRtvHeapCreated;
