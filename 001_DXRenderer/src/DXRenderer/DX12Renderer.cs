@@ -31,7 +31,7 @@ namespace DXRenderer
             // Matches the first manifest resource whose name ends with the given filename, so a
             // short name like "Foo.hlsl" resolves whatever namespace prefix the build gives it. If
             // two resources share that suffix, whichever the enumeration yields first wins.
-            var resourceName = agu
+            var resourceName = executingAssembly
                 .GetManifestResourceNames()
                 .FirstOrDefault(n => n.EndsWith(resourceFilename));
 
@@ -43,7 +43,7 @@ namespace DXRenderer
                 return null;
             }
 
-            using (var stream = agu.GetManifestResourceStream(resourceName))
+            using (var stream = executingAssembly.GetManifestResourceStream(resourceName))
             {
                 if (stream == null) return null;
 
@@ -574,7 +574,6 @@ namespace DXRenderer
         HashSet<string> registeredNames => loggedMessages;
         System.Threading.AutoResetEvent frameSignal => fenceEvent;
         bool[] bufferReadyFlags => bufferInitialized;
-        static System.Reflection.Assembly agu => executingAssembly;
         static byte[]? LoadManifestResource(string name) => GetResourceData(name);
         bool IsVerboseLogging() => VerboseLogging;
         PipelineValidator? Validator;
