@@ -334,7 +334,7 @@ namespace DXRenderer
             {
                 var message = infoQueue.GetMessage(i);
                 // Dedup by message ID + description hash
-                if (!this.registeredNames.Add($"{message.Id}|{message.Description?.GetHashCode()}"))
+                if (!this.loggedMessages.Add($"{message.Id}|{message.Description?.GetHashCode()}"))
                     continue;
                 var str = $"{p} [Sev={message.Severity} ID={message.Id} Category={message.Category}] {message.Description?.Trim()}";
                 // Severity values run from Corruption through Error downward, so this comparison

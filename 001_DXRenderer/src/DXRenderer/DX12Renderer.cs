@@ -571,7 +571,6 @@ namespace DXRenderer
         bool WorkGraphsSupported { get => supportsWorkGraphs; set => supportsWorkGraphs = value; }
         ID3D12PipelineState? analysisPipeline { get => analysisPipelineState; set => analysisPipelineState = value; }
         ID3D12InfoQueue? infoQueue { get => _infoQueue; set => _infoQueue = value; }
-        HashSet<string> registeredNames => loggedMessages;
         System.Threading.AutoResetEvent frameSignal => fenceEvent;
         bool[] bufferReadyFlags => bufferInitialized;
         static byte[]? LoadManifestResource(string name) => GetResourceData(name);
