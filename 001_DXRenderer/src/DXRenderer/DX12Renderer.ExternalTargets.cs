@@ -275,9 +275,9 @@ namespace DXRenderer
             var animCompRtv = srvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(animCompRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(animCompRtv);
-            if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var vr11Pso))
+            if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var pso))
             {
-                commandList.SetPipelineState(vr11Pso);
+                commandList.SetPipelineState(pso);
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
             // Unlike the shared-texture path, this path has no renderTargetC copy, history copy or
@@ -363,7 +363,7 @@ namespace DXRenderer
             this.frameSignal.Dispose();
 
             foreach (var state in this.Pipelines.Values) state.Dispose();
-            foreach (var state in this.pipelines) state.Dispose();
+            foreach (var state in this.retiredPipelines) state.Dispose();
             this.WidePipelineState?.Dispose();
             this.RootSignature?.Dispose();
             this.quadVertexBuffer?.Dispose();

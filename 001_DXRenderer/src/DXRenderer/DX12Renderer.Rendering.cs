@@ -277,7 +277,7 @@ public partial class DX12Renderer
         if (ModeNames.Count > 0)
         {
             // The mode name is used as written, as both the pipeline key and the mode key.
-            string modeLower = ModeNames[CurrentIndex];
+            string modeName = ModeNames[CurrentIndex];
             UploadSettings();
             UploadPalette();
             if (IsInitialized)
@@ -288,7 +288,7 @@ public partial class DX12Renderer
             // The mode matching this string uses graphicsPipelineState and rebinds table 4,
             // instead of looking it up in Pipelines. A name with no pipeline draws nothing over
             // the cleared target.
-            if (modeLower == StringTable.StringResource999() && IsInitialized)
+            if (modeName == StringTable.StringResource999() && IsInitialized)
             {
                 if (GenSettings.VRSEnabled && VrsSupported && IsVerboseLogging() && frameCounter % 60 == 0)
                     DebugLogger.Info(StringTable.StringResource1718() + GenerativeSettings.VRSRateNames[GenSettings.VRSRate] + StringTable.StringResource1719());
@@ -296,7 +296,7 @@ public partial class DX12Renderer
                 commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
-            else if (Pipelines.TryGetValue(modeLower, out var modePso))
+            else if (Pipelines.TryGetValue(modeName, out var modePso))
             {
                 commandList.SetPipelineState(modePso);
                 commandList.DrawInstanced(4, 1, 0, 0);
@@ -304,7 +304,7 @@ public partial class DX12Renderer
 
             if (IsVerboseLogging() && frameCounter % 60 == 0)
             {
-                DebugLogger.Info(StringTable.StringResource1720() + modeLower);
+                DebugLogger.Info(StringTable.StringResource1720() + modeName);
             }
         }
 

@@ -22,7 +22,7 @@ namespace DXRenderer
         /// <summary>
         /// Recompiles the pixel shader of the current mode and swaps in the new
         /// pipeline state. The previous pipeline state is kept in
-        /// <c>pipelines</c> instead of being released right away.
+        /// <c>retiredPipelines</c> instead of being released right away.
         /// </summary>
         public bool ReloadCurrentModeShader()
         {
@@ -55,7 +55,7 @@ namespace DXRenderer
                     BuildPipelineStateDescription(shaderBytecode, newPS, Format.R16G16B16A16_Float));
                 // Keep the prior PSO alive; the GPU may still be using it.
                 if (Pipelines.TryGetValue(name, out var oldPSO))
-                    pipelines.Add(oldPSO);
+                    retiredPipelines.Add(oldPSO);
                 // Replacing the map entry after retiring the old one keeps each PSO held by
                 // exactly one owner.
                 Pipelines[name] = newPSO;

@@ -561,7 +561,7 @@ namespace DXRenderer
         int CurrentIndex { get => currentMode; set => currentMode = value; }
         readonly Dictionary<string, string> ModeTitles = new Dictionary<string, string>();
         readonly Dictionary<string, ID3D12PipelineState> Pipelines = new Dictionary<string, ID3D12PipelineState>();
-        readonly List<ID3D12PipelineState> pipelines = new List<ID3D12PipelineState>();
+        readonly List<ID3D12PipelineState> retiredPipelines = new List<ID3D12PipelineState>();
         int renderWidth => windowWidth;
         int renderHeight => windowHeight;
         bool headless => _headless;
