@@ -313,11 +313,11 @@ namespace DXRenderer
         private void WaitForGpu()
         {
             // Wait until the GPU has reached the last signalled fence value
-            if (fence.CompletedValue < (ulong)fenceValue)
+            if (fence.CompletedValue < fenceValue)
             {
                 // The event is armed before waiting. If the fence has already passed the value,
                 // the event is signalled at once and WaitOne returns.
-                fence.SetEventOnCompletion((ulong)fenceValue, frameSignal);
+                fence.SetEventOnCompletion(fenceValue, frameSignal);
                 frameSignal.WaitOne();
             }
         }

@@ -172,7 +172,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
                 Format = Format.R8G8B8A8_UNorm,
                 BufferUsage = Usage.RenderTargetOutput,
                 SwapEffect = SwapEffect.FlipDiscard,
-                SampleDescription = new SampleDescription((uint)(1), (uint)(0))
+                SampleDescription = new SampleDescription(1, 0)
             };
             using var swapChain1 = dxgiFactory.CreateSwapChainForHwnd(commandQueue, p, scDesc);
 
@@ -273,7 +273,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         float[] renderModelUBOInit = { 0f,0f,0f,0f, 0f,0f,0f,1f, 0.063f,0f,0.75f,0.1f };
         // Copies 12 floats, 48 bytes, into the 256-byte mapped buffer; the rest of the buffer is
         // left unwritten here.
-        Marshal.Copy(renderModelUBOInit, 0, (IntPtr)audioAltPointer, 12);
+        Marshal.Copy(renderModelUBOInit, 0, audioAltPointer, 12);
 
         paletteBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
         unsafe { palettePointer = (nint)paletteBuffer.Map<byte>(0); }
