@@ -216,7 +216,7 @@ namespace DXRenderer {
                 lightBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(1152, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
 
                 // Double-buffered readback buffers
-                for (int v = 0; v < 2; v++) {
+                for (int v = 0; v < FrameCount; v++) {
                     // Two copies of each readback buffer let the CPU read one frame's results
                     // while the GPU copies into the other. Readback heaps must start in CopyDest,
                     // and the sizes match the 264-byte accumulation buffer and the 1152-byte light

@@ -189,7 +189,7 @@ namespace DXRenderer
             commandQueue.Signal(this.fence, this.fenceValue);
             // Two allocators alternate. Because WaitForGpu waits on the latest value, the one
             // being reset is always idle.
-            this.frameIndex = (this.frameIndex + 1) % 2;
+            this.frameIndex = (this.frameIndex + 1) % FrameCount;
             this.presentEnabled = false;
 
             // Latency is measured from gpuTimestamp, set at the start of this call.
@@ -303,7 +303,7 @@ namespace DXRenderer
             commandQueue.ExecuteCommandList(commandList);
             fenceValue++;
             commandQueue.Signal(fence, fenceValue);
-            frameIndex = (frameIndex + 1) % 2;
+            frameIndex = (frameIndex + 1) % FrameCount;
             presentEnabled = false;
 
             RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;

@@ -166,7 +166,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             // Two flip-discard buffers; the count must match the two RTV slots, the two
             // renderTargets entries and the two command allocators, all indexed by frameIndex.
             SwapChainDescription1 scDesc = new() {
-                BufferCount = 2,
+                BufferCount = FrameCount,
                 Width = (uint)renderWidth,
                 Height = (uint)renderHeight,
                 Format = Format.R8G8B8A8_UNorm,
@@ -185,12 +185,12 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         // The RTV heap is created even when headless, but it is filled only when a swap chain
         // exists.
-        rtvHeap = device.CreateDescriptorHeap(new(DescriptorHeapType.RenderTarget, 2));
+        rtvHeap = device.CreateDescriptorHeap(new(DescriptorHeapType.RenderTarget, FrameCount));
         rtvDescriptorSize = device.GetDescriptorHandleIncrementSize(DescriptorHeapType.RenderTarget);
         var rtvHandle = rtvHeap.GetCPUDescriptorHandleForHeapStart();
         if (!headless)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < FrameCount; i++)
             {
                 renderTargets[i] = swapChain.GetBuffer<ID3D12Resource>((uint)i);
                 device.CreateRenderTargetView(renderTargets[i], null, rtvHandle);
@@ -225,7 +225,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         device.CreateSampler(new SamplerDescription(Vortice.Direct3D12.Filter.MinMagLinearMipPoint, TextureAddressMode.Clamp, TextureAddressMode.Clamp, TextureAddressMode.Clamp, 0, 1, ComparisonFunction.Never, float.MinValue, float.MaxValue) { MaxLOD = 0 }, uiSamplerHeap.GetCPUDescriptorHandleForHeapStart());
         device.CreateSampler(new SamplerDescription(Vortice.Direct3D12.Filter.MinMagLinearMipPoint, TextureAddressMode.Wrap, TextureAddressMode.Wrap, TextureAddressMode.Wrap, 0, 1, ComparisonFunction.Never, float.MinValue, float.MaxValue) { MaxLOD = 0 }, uiSamplerHeap.GetCPUDescriptorHandleForHeapStart() + (int)device.GetDescriptorHandleIncrementSize(DescriptorHeapType.Sampler));
 
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < FrameCount; ++i)
         {
             commandAllocators[i] = device.CreateCommandAllocator(CommandListType.Direct);
             commandAllocators[i].Name = StringTable.StringResource1593() + i;
