@@ -206,14 +206,14 @@ namespace DXRenderer {
                 // GPU-side UAV buffers
                 accumulationBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(264, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 bandBufferAlt = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(12288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                bandReadback = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(192, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                bandReadback = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(BandBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 bandReadbackAlt = device.CreateCommittedResource(
                     HeapType.Default,
                     ResourceDescription.Texture2D(Format.R32_Float, 24, 12, 1, 0, 1, 0, ResourceFlags.AllowUnorderedAccess),
                     ResourceStates.Common);
                 bandReadbackAlt.Name = StringTable.StringResource1551();
                 perceptBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                lightBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(1152, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                lightBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(PerceptBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
 
                 // Double-buffered readback buffers
                 for (int v = 0; v < FrameCount; v++) {
@@ -222,7 +222,7 @@ namespace DXRenderer {
                     // and the sizes match the 264-byte accumulation buffer and the 1152-byte light
                     // buffer.
                     analysisBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(264), ResourceStates.CopyDest);
-                    computeBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(1152), ResourceStates.CopyDest);
+                    computeBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(PerceptBufferSize), ResourceStates.CopyDest);
                 }
 
                 var srvCpuHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();

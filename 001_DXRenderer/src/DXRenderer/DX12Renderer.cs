@@ -358,7 +358,7 @@ namespace DXRenderer
         const int PerceptBufferSize = 1152;
 
         // === GPU Percept ===
-        public readonly float[] GpuPercept = new float[288];
+        public readonly float[] GpuPercept = new float[PerceptCount];
         public float GpuFlux;
         public float GpuFluxTotal;
         public float GpuCentroid;
