@@ -138,7 +138,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             DebugLogger.Info(StringTable.StringResource1585());
         }
 
-        // Coverage: ShadingRate capability (D3D12_FEATURE_D3D12_OPTIONS6)
+        // Check ShadingRate capability (D3D12_FEATURE_D3D12_OPTIONS6)
         try
         {
             var options6 = device.CheckFeatureSupport<FeatureDataD3D12Options6>(Vortice.Direct3D12.Feature.Options6);

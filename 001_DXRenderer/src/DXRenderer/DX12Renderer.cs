@@ -555,8 +555,8 @@ namespace DXRenderer
         /// </summary>
         float currentFps = 60f;
 
-        // Members the partial files use. Where the older declarations above are what the
-        // IRenderer-facing properties read, these names point at them.
+        // Members used across the partial files. Where a declaration above backs an
+        // IRenderer-facing property, the name here points at it.
         List<string> ModeNames => availableModes;
         int CurrentIndex { get => currentMode; set => currentMode = value; }
         readonly Dictionary<string, string> ModeTitles = new Dictionary<string, string>();
