@@ -24,7 +24,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
     // ──────────────────────────────────────────────────────────────────────
     //  INITIALIZATION
     // ──────────────────────────────────────────────────────────────────────
-    unsafe void InitializeRenderer(nint p)
+    unsafe void InitializeRenderer(nint hwnd)
     {
         if (!D3D12.IsSupported(Vortice.Direct3D.FeatureLevel.Level_12_0))
             throw new InvalidOperationException(StringTable.StringResource1572());
@@ -174,10 +174,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
                 SwapEffect = SwapEffect.FlipDiscard,
                 SampleDescription = new SampleDescription(1, 0)
             };
-            using var swapChain1 = dxgiFactory.CreateSwapChainForHwnd(commandQueue, p, scDesc);
+            using var swapChain1 = dxgiFactory.CreateSwapChainForHwnd(commandQueue, hwnd, scDesc);
 
             // Stops DXGI from handling Alt+Enter fullscreen toggling for this window.
-            dxgiFactory.MakeWindowAssociation(p, WindowAssociationFlags.IgnoreAltEnter);
+            dxgiFactory.MakeWindowAssociation(hwnd, WindowAssociationFlags.IgnoreAltEnter);
 
             swapChain = swapChain1.QueryInterface<IDXGISwapChain3>();
             frameIndex = (int)swapChain.CurrentBackBufferIndex;
