@@ -99,7 +99,7 @@ public partial class DX12Renderer
             var pcmDst = new TextureCopyLocation(scratchBuffer, 0);
 
             // Transition spectrum texture to COPY_DEST
-            if (needsResize)
+            if (spectrumTextureReadable)
             {
                 commandList.ResourceBarrierTransition(scratchBuffer,
                     ResourceStates.PixelShaderResource,
@@ -110,7 +110,7 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(scratchBuffer,
                 ResourceStates.CopyDest,
                 ResourceStates.PixelShaderResource);
-            needsResize = true;
+            spectrumTextureReadable = true;
             spectrumDirty = false;
         }
 
@@ -125,28 +125,28 @@ public partial class DX12Renderer
         commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
 
         // Optional constant buffers (slots 6, 7 and 9)
-        if (cameraUploadBuffer != null)
+        if (paramWeightsBuffer != null)
         {
-            commandList.SetGraphicsRootConstantBufferView(6, cameraUploadBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(6, paramWeightsBuffer.GPUVirtualAddress);
         }
-        if (constantBuffer2 != null)
+        if (graphWeightsBuffer != null)
         {
-            commandList.SetGraphicsRootConstantBufferView(7, constantBuffer2.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(7, graphWeightsBuffer.GPUVirtualAddress);
         }
-        if (indexBuffer != null)
+        if (paletteBuffer != null)
         {
-            commandList.SetGraphicsRootConstantBufferView(9, indexBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(9, paletteBuffer.GPUVirtualAddress);
         }
 
         commandList.IASetVertexBuffers(0, new VertexBufferView
         {
-            BufferLocation = analysisBuffer.GPUVirtualAddress,
+            BufferLocation = quadVertexBuffer.GPUVirtualAddress,
             SizeInBytes = 4 * 20, // 4 vertices * (pos[3] + tex[2]) * sizeof(float)
             StrideInBytes = 5 * sizeof(float)
         });
         commandList.IASetIndexBuffer(new IndexBufferView
         {
-            BufferLocation = analysisReadback.GPUVirtualAddress,
+            BufferLocation = quadIndexBuffer.GPUVirtualAddress,
             SizeInBytes = 6 * sizeof(uint),
             Format = Format.R32_UInt
         });
@@ -178,18 +178,18 @@ public partial class DX12Renderer
             // per request.
             analysisEnabled = false;
 
-            // This uses the same needsResize state rule as the spectrum upload. The texture must
+            // This uses the same spectrumTextureReadable state rule as the spectrum upload. The texture must
             // be in UnorderedAccess before the compute shader writes to it.
-            var fftBarrierBefore = needsResize
+            var fftBarrierBefore = spectrumTextureReadable
                 ? ResourceStates.PixelShaderResource
                 : ResourceStates.CopyDest;
             commandList.ResourceBarrierTransition(scratchBuffer,
                 fftBarrierBefore,
                 ResourceStates.UnorderedAccess);
-            // usesAudioInput records whether bandReadbackAlt has left its initial Common state.
+            // bandTextureWritten records whether bandReadbackAlt has left its initial Common state.
             // After the first dispatch it is always in PixelShaderResource.
             commandList.ResourceBarrierTransition(bandReadbackAlt,
-                usesAudioInput ? ResourceStates.PixelShaderResource : ResourceStates.Common,
+                bandTextureWritten ? ResourceStates.PixelShaderResource : ResourceStates.Common,
                 ResourceStates.UnorderedAccess);
 
             // Bind compute resources
@@ -211,11 +211,11 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(scratchBuffer,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
-            needsResize = true;
+            spectrumTextureReadable = true;
             commandList.ResourceBarrierTransition(bandReadbackAlt,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
-            usesAudioInput = true;
+            bandTextureWritten = true;
 
             // Copy compute outputs to per-frame readback buffers (read on a later frame)
             commandList.ResourceBarrierTransition(accumulationBuffer, ResourceStates.Common, ResourceStates.CopySource);
@@ -261,7 +261,7 @@ public partial class DX12Renderer
         commandList.OMSetRenderTargets(rtHandle);
 
         // Warm up every pipeline once with a 1x1 scissor
-        if (!isResizing && ModeNames.Count > 0)
+        if (!pipelinesWarmed && ModeNames.Count > 0)
         {
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, 1, 1));
             foreach (var warmPso in Pipelines.Values)
@@ -270,14 +270,14 @@ public partial class DX12Renderer
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, renderWidth, renderHeight));
-            isResizing = true;
+            pipelinesWarmed = true;
             DebugLogger.Info($"{StringTable.StringResource1716()}{Pipelines.Count}{StringTable.StringResource1717()}");
         }
 
         if (ModeNames.Count > 0)
         {
             // The mode name is used as written, as both the pipeline key and the mode key.
-            string modeLower = ModeNames[CurrentIndex];
+            string modeName = ModeNames[CurrentIndex];
             UploadSettings();
             UploadPalette();
             if (IsInitialized)
@@ -288,7 +288,7 @@ public partial class DX12Renderer
             // The mode matching this string uses graphicsPipelineState and rebinds table 4,
             // instead of looking it up in Pipelines. A name with no pipeline draws nothing over
             // the cleared target.
-            if (modeLower == StringTable.StringResource999() && IsInitialized)
+            if (modeName == StringTable.StringResource999() && IsInitialized)
             {
                 if (GenSettings.VRSEnabled && VrsSupported && IsVerboseLogging() && frameCounter % 60 == 0)
                     DebugLogger.Info(StringTable.StringResource1718() + GenerativeSettings.VRSRateNames[GenSettings.VRSRate] + StringTable.StringResource1719());
@@ -296,7 +296,7 @@ public partial class DX12Renderer
                 commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
-            else if (Pipelines.TryGetValue(modeLower, out var modePso))
+            else if (Pipelines.TryGetValue(modeName, out var modePso))
             {
                 commandList.SetPipelineState(modePso);
                 commandList.DrawInstanced(4, 1, 0, 0);
@@ -304,7 +304,7 @@ public partial class DX12Renderer
 
             if (IsVerboseLogging() && frameCounter % 60 == 0)
             {
-                DebugLogger.Info(StringTable.StringResource1720() + modeLower);
+                DebugLogger.Info(StringTable.StringResource1720() + modeName);
             }
         }
 
@@ -436,7 +436,7 @@ public partial class DX12Renderer
         }
 
         // 2D overlay: upload the CPU-rendered pixels and blend them over the output
-        if (fluxEnabled && BlendPipelineState != null && skiaOverlay != null)
+        if (skiaOverlayEnabled && BlendPipelineState != null && skiaOverlay != null)
         {
             ReadOnlySpan<byte> overlayPixels = skiaOverlay.Render(globalTime, ref audioData);
             uint rowPitch = ((uint)renderWidth * 4 + 255U) & ~255U;
@@ -447,9 +447,9 @@ public partial class DX12Renderer
                 for (int row = 0; row < renderHeight; row++)
                     Buffer.MemoryCopy(overlaySource + row * renderWidth * 4, (void*)(outputPointer + row * rowPitch), rowPitch, renderWidth * 4);
             }
-            // isDisposed tracks outputBuffer's state: while it is false the texture is treated as
+            // overlayUploaded tracks outputBuffer's state: while it is false the texture is treated as
             // still in CopyDest, so no transition is recorded.
-            if (isDisposed)
+            if (overlayUploaded)
             {
                 commandList.ResourceBarrierTransition(outputBuffer,
                     ResourceStates.PixelShaderResource,
@@ -473,7 +473,7 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(outputBuffer,
                 ResourceStates.CopyDest,
                 ResourceStates.PixelShaderResource);
-            isDisposed = true;
+            overlayUploaded = true;
             // The blend pass samples descriptor 7, the overlay texture just uploaded.
             var blendSrvHandle = gpuHandle + (int)descriptorIncrement * 7;
             commandList.SetGraphicsRootDescriptorTable(4, blendSrvHandle);
@@ -482,7 +482,7 @@ public partial class DX12Renderer
         }
 
         // HUD overlay
-        if (hud != null && hudVisible2)
+        if (hud != null && hudVisible)
         {
             // Clamping to 0..0.25 s keeps HUD animation stable across stalls or backward time
             // steps.
@@ -495,8 +495,8 @@ public partial class DX12Renderer
             hud.CurrentModeIndex = CurrentIndex;
             hud.TotalModes = ModeNames.Count;
             hud.VSyncEnabled = VSyncEnabled;
-            hud.FPS = targetFps;
-            hud.VRMode = audioReady;
+            hud.FPS = smoothedFps;
+            hud.VRMode = vrActive;
             hud.GenreName = GetIndexLabel(brainExtData.Genre);
             hud.GenreConfidence = brainExtData.GenreConfidence;
 
@@ -555,10 +555,10 @@ public partial class DX12Renderer
         RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / Stopwatch.Frequency * 1000f;
         // This is a moving average with 0.1 weight. For example, at 60 fps with a 10 ms frame:
         // 60*0.9 + 100*0.1 = 64. The 0.1 ms floor caps a single sample at 10000 fps.
-        targetFps = targetFps * 0.9f + (1000.0f / Math.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+        smoothedFps = smoothedFps * 0.9f + (1000.0f / Math.Max(RenderLatencyMs, 0.1f)) * 0.1f;
 
         frameCounter++;
-        smoothedLevel += RenderLatencyMs;
+        latencySumMs += RenderLatencyMs;
         minLatencyMs = Math.Min(minLatencyMs, RenderLatencyMs);
         maxLatencyMs = Math.Max(maxLatencyMs, RenderLatencyMs);
 
@@ -566,10 +566,10 @@ public partial class DX12Renderer
         {
             // This is the average over all frames so far, not a window. frameCounter was already
             // incremented, so it is never zero here.
-            float averageLatency = smoothedLevel / frameCounter;
+            float averageLatency = latencySumMs / frameCounter;
             DebugLogger.Info($"{StringTable.StringResource1725()}{averageLatency.ToString(StringTable.StringResource6())}{StringTable.StringResource1726()}{minLatencyMs.ToString(StringTable.StringResource6())}{StringTable.StringResource1727()}{maxLatencyMs.ToString(StringTable.StringResource6())}{StringTable.StringResource1728()}{frameCounter}");
         }
 
-        Validator?.EndFrame(targetFps, RenderLatencyMs, currentFrame.LatTotalPipelineMs);
+        Validator?.EndFrame(smoothedFps, RenderLatencyMs, currentFrame.LatTotalPipelineMs);
     }
 }

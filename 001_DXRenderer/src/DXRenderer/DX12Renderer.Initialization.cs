@@ -24,7 +24,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
     // ──────────────────────────────────────────────────────────────────────
     //  INITIALIZATION
     // ──────────────────────────────────────────────────────────────────────
-    unsafe void InitializeRenderer(nint p)
+    unsafe void InitializeRenderer(nint hwnd)
     {
         if (!D3D12.IsSupported(Vortice.Direct3D.FeatureLevel.Level_12_0))
             throw new InvalidOperationException(StringTable.StringResource1572());
@@ -73,12 +73,12 @@ public partial class DX12Renderer : IRenderer, IDisposable
         {
             DebugLogger.Info(forceFL121 ? StringTable.StringResource1578() : StringTable.StringResource1577());
             D3D12.D3D12CreateDevice<ID3D12Device>(hardwareAdapter, Vortice.Direct3D.FeatureLevel.Level_12_0, out baseDevice).CheckError();
-            // wasInitialized records whether the device was created at 12_2; the Options21
+            // isFeatureLevel12_2 records whether the device was created at 12_2; the Options21
             // work-graph query further down runs only when it is true.
-            wasInitialized = false;
+            isFeatureLevel12_2 = false;
         }
         else
-            wasInitialized = true;
+            isFeatureLevel12_2 = true;
         // The device is used through the ID3D12Device10 interface; QueryInterface throws if the
         // runtime does not expose it, so initialization requires it. The base reference is
         // released once the query holds its own.
@@ -93,15 +93,15 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         // Check feature support (D3D12_FEATURE_D3D12_OPTIONS21 for WorkGraphs)
-        isCommandAllocatorReady = false;
+        WorkGraphsSupported = false;
         // Work-graph support is queried only on a 12_2 device; if the query throws,
-        // isCommandAllocatorReady stays false.
-        if (wasInitialized)
+        // WorkGraphsSupported stays false.
+        if (isFeatureLevel12_2)
         {
             try
             {
                 var options21 = device.CheckFeatureSupport<FeatureDataD3D12Options21>(Vortice.Direct3D12.Feature.Options21);
-                isCommandAllocatorReady = options21.WorkGraphsTier != WorkGraphsTier.NotSupported;
+                WorkGraphsSupported = options21.WorkGraphsTier != WorkGraphsTier.NotSupported;
                 DebugLogger.Info($"{StringTable.StringResource1580()}{options21.WorkGraphsTier}");
             }
             catch
@@ -129,31 +129,31 @@ public partial class DX12Renderer : IRenderer, IDisposable
         try
         {
             var options7 = device.CheckFeatureSupport<FeatureDataD3D12Options7>(Vortice.Direct3D12.Feature.Options7);
-            isFenceReady = options7.MeshShaderTier != Vortice.Direct3D12.MeshShaderTier.NotSupported;
+            MeshShadersSupported = options7.MeshShaderTier != Vortice.Direct3D12.MeshShaderTier.NotSupported;
             DebugLogger.Info($"{StringTable.StringResource1584()}{options7.MeshShaderTier}");
         }
         catch
         {
-            isFenceReady = false;
+            MeshShadersSupported = false;
             DebugLogger.Info(StringTable.StringResource1585());
         }
 
-        // Coverage: ShadingRate capability (D3D12_FEATURE_D3D12_OPTIONS6)
+        // Check ShadingRate capability (D3D12_FEATURE_D3D12_OPTIONS6)
         try
         {
             var options6 = device.CheckFeatureSupport<FeatureDataD3D12Options6>(Vortice.Direct3D12.Feature.Options6);
             VrsSupported = options6.VariableShadingRateTier != Vortice.Direct3D12.VariableShadingRateTier.NotSupported;
-            frameTimeCounter = (int)options6.VariableShadingRateTier;
+            shadingRateTier = (int)options6.VariableShadingRateTier;
             DebugLogger.Info($"{StringTable.StringResource1586()}{options6.VariableShadingRateTier}");
         }
         catch
         {
             VrsSupported = false;
-            frameTimeCounter = 0;
+            shadingRateTier = 0;
             DebugLogger.Info(StringTable.StringResource1587());
         }
 
-        DebugLogger.Info($"{StringTable.StringResource1588()}{isCommandAllocatorReady}");
+        DebugLogger.Info($"{StringTable.StringResource1588()}{WorkGraphsSupported}");
 
         commandQueue = device.CreateCommandQueue(CommandListType.Direct);
         commandQueue.Name = StringTable.StringResource1589();
@@ -166,18 +166,18 @@ public partial class DX12Renderer : IRenderer, IDisposable
             // Two flip-discard buffers; the count must match the two RTV slots, the two
             // renderTargets entries and the two command allocators, all indexed by frameIndex.
             SwapChainDescription1 scDesc = new() {
-                BufferCount = 2,
+                BufferCount = FrameCount,
                 Width = (uint)renderWidth,
                 Height = (uint)renderHeight,
                 Format = Format.R8G8B8A8_UNorm,
                 BufferUsage = Usage.RenderTargetOutput,
                 SwapEffect = SwapEffect.FlipDiscard,
-                SampleDescription = new SampleDescription((uint)(1), (uint)(0))
+                SampleDescription = new SampleDescription(1, 0)
             };
-            using var swapChain1 = dxgiFactory.CreateSwapChainForHwnd(commandQueue, p, scDesc);
+            using var swapChain1 = dxgiFactory.CreateSwapChainForHwnd(commandQueue, hwnd, scDesc);
 
             // Stops DXGI from handling Alt+Enter fullscreen toggling for this window.
-            dxgiFactory.MakeWindowAssociation(p, WindowAssociationFlags.IgnoreAltEnter);
+            dxgiFactory.MakeWindowAssociation(hwnd, WindowAssociationFlags.IgnoreAltEnter);
 
             swapChain = swapChain1.QueryInterface<IDXGISwapChain3>();
             frameIndex = (int)swapChain.CurrentBackBufferIndex;
@@ -185,12 +185,12 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         // The RTV heap is created even when headless, but it is filled only when a swap chain
         // exists.
-        rtvHeap = device.CreateDescriptorHeap(new(DescriptorHeapType.RenderTarget, 2));
+        rtvHeap = device.CreateDescriptorHeap(new(DescriptorHeapType.RenderTarget, FrameCount));
         rtvDescriptorSize = device.GetDescriptorHandleIncrementSize(DescriptorHeapType.RenderTarget);
         var rtvHandle = rtvHeap.GetCPUDescriptorHandleForHeapStart();
         if (!headless)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < FrameCount; i++)
             {
                 renderTargets[i] = swapChain.GetBuffer<ID3D12Resource>((uint)i);
                 device.CreateRenderTargetView(renderTargets[i], null, rtvHandle);
@@ -225,7 +225,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         device.CreateSampler(new SamplerDescription(Vortice.Direct3D12.Filter.MinMagLinearMipPoint, TextureAddressMode.Clamp, TextureAddressMode.Clamp, TextureAddressMode.Clamp, 0, 1, ComparisonFunction.Never, float.MinValue, float.MaxValue) { MaxLOD = 0 }, uiSamplerHeap.GetCPUDescriptorHandleForHeapStart());
         device.CreateSampler(new SamplerDescription(Vortice.Direct3D12.Filter.MinMagLinearMipPoint, TextureAddressMode.Wrap, TextureAddressMode.Wrap, TextureAddressMode.Wrap, 0, 1, ComparisonFunction.Never, float.MinValue, float.MaxValue) { MaxLOD = 0 }, uiSamplerHeap.GetCPUDescriptorHandleForHeapStart() + (int)device.GetDescriptorHandleIncrementSize(DescriptorHeapType.Sampler));
 
-        for (int i = 0; i < 2; ++i)
+        for (int i = 0; i < FrameCount; ++i)
         {
             commandAllocators[i] = device.CreateCommandAllocator(CommandListType.Direct);
             commandAllocators[i].Name = StringTable.StringResource1593() + i;
@@ -273,10 +273,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
         float[] renderModelUBOInit = { 0f,0f,0f,0f, 0f,0f,0f,1f, 0.063f,0f,0.75f,0.1f };
         // Copies 12 floats, 48 bytes, into the 256-byte mapped buffer; the rest of the buffer is
         // left unwritten here.
-        Marshal.Copy(renderModelUBOInit, 0, (IntPtr)audioAltPointer, 12);
+        Marshal.Copy(renderModelUBOInit, 0, audioAltPointer, 12);
 
-        indexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
-        unsafe { indexBufferPointer = (nint)indexBuffer.Map<byte>(0); }
+        paletteBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
+        unsafe { palettePointer = (nint)paletteBuffer.Map<byte>(0); }
 
         UploadPalette();
 
@@ -349,13 +349,13 @@ public partial class DX12Renderer : IRenderer, IDisposable
         float[] qv = { -1f, -1f, 0f, 0f, 0f, 1f, -1f, 0f, 1f, 0f, -1f, 1f, 0f, 0f, 1f, 1f, 1f, 0f, 1f, 1f };
         uint[] qi = { 0, 1, 2, 2, 1, 3 };
         uint vbSize = (uint)(qv.Length * sizeof(float));
-        analysisBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(vbSize), ResourceStates.GenericRead);
-        analysisBuffer.SetData(qv, 0);
+        quadVertexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(vbSize), ResourceStates.GenericRead);
+        quadVertexBuffer.SetData(qv, 0);
         uint ibSize = (uint)(qi.Length * sizeof(uint));
-        analysisReadback = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(ibSize), ResourceStates.GenericRead);
-        analysisReadback.SetData(qi, 0);
+        quadIndexBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(ibSize), ResourceStates.GenericRead);
+        quadIndexBuffer.SetData(qi, 0);
 
-        CreateRootSignature2();
+        CreateGraphicsRootSignature();
         string shaderSource = StringTable.StringResource369();
         InitializeCompiler();
 
@@ -413,7 +413,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             $"{StringTable.StringResource1509()}{(TexturedPipelineState != null ? StringTable.StringResource1508() : StringTable.StringResource1611())}" +
             $"{StringTable.StringResource1510()}{(DepthPipelineState != null ? StringTable.StringResource1508() : StringTable.StringResource1611())}" +
             $"{StringTable.StringResource1511()}{(NarrowPipelineState != null ? StringTable.StringResource1508() : StringTable.StringResource1512())}" +
-            $"{StringTable.StringResource1513()}{(BlendPipelineState != null && fluxEnabled ? StringTable.StringResource1508() : StringTable.StringResource1514())}" +
+            $"{StringTable.StringResource1513()}{(BlendPipelineState != null && skiaOverlayEnabled ? StringTable.StringResource1508() : StringTable.StringResource1514())}" +
             $"{StringTable.StringResource1515()}{pipelineStatus}");
 
         // The shader-visible heap order is fixed and is read by index from shaders: 0
@@ -467,6 +467,6 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         DebugLogger.Info(
             $"{StringTable.StringResource1519()}{renderWidth}{StringTable.StringResource1099()}{renderHeight}" +
-            $"{StringTable.StringResource193()}{ModeNames.Count}{StringTable.StringResource1520()}{isCommandAllocatorReady}");
+            $"{StringTable.StringResource193()}{ModeNames.Count}{StringTable.StringResource1520()}{WorkGraphsSupported}");
     }
 }

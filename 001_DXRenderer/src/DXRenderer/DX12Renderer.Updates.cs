@@ -22,7 +22,7 @@ namespace DXRenderer
         /// <summary>
         /// Recompiles the pixel shader of the current mode and swaps in the new
         /// pipeline state. The previous pipeline state is kept in
-        /// <c>pipelines</c> instead of being released right away.
+        /// <c>retiredPipelines</c> instead of being released right away.
         /// </summary>
         public bool ReloadCurrentModeShader()
         {
@@ -55,7 +55,7 @@ namespace DXRenderer
                     BuildPipelineStateDescription(shaderBytecode, newPS, Format.R16G16B16A16_Float));
                 // Keep the prior PSO alive; the GPU may still be using it.
                 if (Pipelines.TryGetValue(name, out var oldPSO))
-                    pipelines.Add(oldPSO);
+                    retiredPipelines.Add(oldPSO);
                 // Replacing the map entry after retiring the old one keeps each PSO held by
                 // exactly one owner.
                 Pipelines[name] = newPSO;
@@ -131,11 +131,11 @@ namespace DXRenderer
 
         public void ToggleHUD()
         {
-            hudVisible2 = !hudVisible2;
+            hudVisible = !hudVisible;
             if (hud != null)
-                hud.Visible = hudVisible2;
+                hud.Visible = hudVisible;
             DebugLogger.Info(StringTable.StringResource1697()
-                + (hudVisible2 ? StringTable.StringResource107() : StringTable.StringResource108()));
+                + (hudVisible ? StringTable.StringResource107() : StringTable.StringResource108()));
         }
 
         public void ToggleGenHudDetails()
@@ -158,9 +158,9 @@ namespace DXRenderer
 
         public void ToggleSkiaOverlay()
         {
-            fluxEnabled = !fluxEnabled;
+            skiaOverlayEnabled = !skiaOverlayEnabled;
             DebugLogger.Info(StringTable.StringResource1700()
-                + (fluxEnabled ? StringTable.StringResource107() : StringTable.StringResource108()));
+                + (skiaOverlayEnabled ? StringTable.StringResource107() : StringTable.StringResource108()));
         }
 
         public void UpdateAudioData(ref AudioUBO ubo, float[] spectrum, float[] leftSpectrum = null, float[] rightSpectrum = null)
@@ -291,10 +291,10 @@ namespace DXRenderer
             uboExData[0] = headPosition.X; uboExData[1] = headPosition.Y; uboExData[2] = headPosition.Z;
             // Carries the VR-active flag, which is cleared by DisableVR and set by
             // UpdateVRHeadPose.
-            uboExData[3] = audioReady ? 1f : 0f;
+            uboExData[3] = vrActive ? 1f : 0f;
             uboExData[4] = headRotation.X; uboExData[5] = headRotation.Y; uboExData[6] = headRotation.Z; uboExData[7] = headRotation.W;
-            // The IPD is stored in the field named attackRate by UpdateVRHeadPose.
-            uboExData[8] = attackRate; uboExData[9] = eyeIndex; uboExData[10] = fov;
+            // ipd, eyeIndex and fov are the values UpdateVRHeadPose stored.
+            uboExData[8] = ipd; uboExData[9] = eyeIndex; uboExData[10] = fov;
             uboExData[11] = 0.1f;
             // Exactly 12 floats are copied, matching the slots filled above.
             Marshal.Copy(uboExData, 0, audioAltPointer, 12);
@@ -308,15 +308,15 @@ namespace DXRenderer
         {
             headPosition = headPos;
             headRotation = headQuat;
-            attackRate = ipd;
+            this.ipd = ipd;
             this.eyeIndex = eyeIndex;
             this.fov = fov;
-            audioReady = true;
+            vrActive = true;
         }
 
-        public void DisableVR() { audioReady = false; }
+        public void DisableVR() { vrActive = false; }
 
-        public bool VRActive => audioReady;
+        public bool VRActive => vrActive;
 
     }
 }

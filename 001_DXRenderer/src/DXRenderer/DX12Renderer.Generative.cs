@@ -23,8 +23,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
         commandList.SetComputeRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
-        if (cameraUploadBuffer != null) commandList.SetComputeRootConstantBufferView(4, cameraUploadBuffer.GPUVirtualAddress);  // Param weights
-        if (constantBuffer2 != null) commandList.SetComputeRootConstantBufferView(5, constantBuffer2.GPUVirtualAddress);  // Graph weights
+        if (paramWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(4, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
+        if (graphWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(5, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetComputeRootConstantBufferView(6, brainExtBuffer.GPUVirtualAddress);  // Brain extension data
 
         // Descriptor table offsets assume a fixed heap layout: graph i reads its inputs from slot
@@ -93,16 +93,16 @@ public partial class DX12Renderer : IRenderer, IDisposable
         commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
-        if (cameraUploadBuffer != null) commandList.SetGraphicsRootConstantBufferView(6, cameraUploadBuffer.GPUVirtualAddress);  // Param weights
-        if (constantBuffer2 != null) commandList.SetGraphicsRootConstantBufferView(7, constantBuffer2.GPUVirtualAddress);  // Graph weights
+        if (paramWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(6, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
+        if (graphWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(7, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetGraphicsRootConstantBufferView(8, brainExtBuffer.GPUVirtualAddress);  // Brain extension data
         // The palette is bound only for the blend pass; the compute graphs do not receive it.
-        if (indexBuffer != null) commandList.SetGraphicsRootConstantBufferView(9, indexBuffer.GPUVirtualAddress);   // Palette
+        if (paletteBuffer != null) commandList.SetGraphicsRootConstantBufferView(9, paletteBuffer.GPUVirtualAddress);   // Palette
 
         // Set quad vertices and indices
         commandList.IASetVertexBuffers(0, new VertexBufferView
         {
-            BufferLocation = analysisBuffer.GPUVirtualAddress,
+            BufferLocation = quadVertexBuffer.GPUVirtualAddress,
             SizeInBytes = 4 * 20,  // 4 verts × 20 bytes
             StrideInBytes = 20
         });
@@ -110,7 +110,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // vertices.
         commandList.IASetIndexBuffer(new IndexBufferView
         {
-            BufferLocation = analysisReadback.GPUVirtualAddress,
+            BufferLocation = quadIndexBuffer.GPUVirtualAddress,
             SizeInBytes = 6 * sizeof(uint),
             Format = Format.R32_UInt
         });
@@ -124,17 +124,17 @@ public partial class DX12Renderer : IRenderer, IDisposable
     {
         // Both buffers must exist before anything is written; if either is missing, neither upload
         // happens.
-        if (cameraUploadBuffer == null || constantBuffer2 == null) return;
+        if (paramWeightsBuffer == null || graphWeightsBuffer == null) return;
 
         // Upload param weights
         var pw = GenSettings.PackForGPU();
         // Copies only the first 16 floats, so a packed array shorter than 16 would throw and any
         // extra values are dropped.
-        Marshal.Copy(pw, 0, cameraUploadPointer, 16);
+        Marshal.Copy(pw, 0, paramWeightsPointer, 16);
 
         // Upload graph blend weights
         var gw = GenSettings.PackGraphWeightsForGPU();
-        Marshal.Copy(gw, 0, constantBufferPointer, 16);
+        Marshal.Copy(gw, 0, graphWeightsPointer, 16);
     }
 
     /// <summary>
@@ -142,14 +142,14 @@ public partial class DX12Renderer : IRenderer, IDisposable
     /// </summary>
     private void UploadPalette()
     {
-        if (indexBuffer == null) return;
+        if (paletteBuffer == null) return;
         float[] u;
         // Falls back to the default palette when there are no modes or the current mode has no
         // palette of its own. CurrentIndex must be a valid index into ModeNames whenever the list
         // is non-empty.
         u = ModeNames.Count > 0 && palettesByName.TryGetValue(ModeNames[CurrentIndex], out float[] palette) ? palette : defaultPalette;
         // Copies the whole palette, so every palette must fit within the mapped buffer.
-        Marshal.Copy(u, 0, indexBufferPointer, u.Length);
+        Marshal.Copy(u, 0, palettePointer, u.Length);
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
             statusLine += $"{StringTable.oy()}{GenerativeSettings.VRSRateNames[GenSettings.VRSRate]}{StringTable.StringResource62()}";
         if (GenSettings.DXREnabled && DxrSupported)
             statusLine += StringTable.oZ();
-        if (GenSettings.MeshShaderEnabled && isFenceReady)
+        if (GenSettings.MeshShaderEnabled && MeshShadersSupported)
             statusLine += StringTable.oz();
         if (GenSettings.AsyncCompute)
             statusLine += StringTable.PA();

@@ -22,13 +22,13 @@ namespace DXRenderer
         {
             // Display path: DX11 owns the frame, DX12 displays it. Open DX11's shared handle,
             // releasing the one opened before.
-            statsBuffer?.Dispose();
-            statsDescriptorHeap?.Dispose();
-            statsBuffer = device.OpenSharedHandle<ID3D12Resource>(sharedHandle);
+            sharedTexture?.Dispose();
+            sharedRtvHeap?.Dispose();
+            sharedTexture = device.OpenSharedHandle<ID3D12Resource>(sharedHandle);
 
             // Recreate RTV heap for the shared resource
-            statsDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTargetView, 1, DescriptorHeapFlags.None));
-            device.CreateRenderTargetView(statsBuffer, null, statsDescriptorHeap.GetCPUDescriptorHandleForHeapStart());
+            sharedRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTargetView, 1, DescriptorHeapFlags.None));
+            device.CreateRenderTargetView(sharedTexture, null, sharedRtvHeap.GetCPUDescriptorHandleForHeapStart());
 
             DebugLogger.Info(StringTable.SharedTextureOpened());
         }
@@ -36,7 +36,7 @@ namespace DXRenderer
         public void RenderToSharedTexture(float time)
         {
             // Requires a shared texture and its RTV heap.
-            if (this.statsBuffer == null || this.statsDescriptorHeap == null) return;
+            if (this.sharedTexture == null || this.sharedRtvHeap == null) return;
 
             this.gpuTimestamp = frameClock.ElapsedTicks;
             this.deltaSeconds = time - globalTime;
@@ -58,10 +58,10 @@ namespace DXRenderer
                 {
                     Offset = 0, Footprint = new SubresourceFootPrint { Format = Format.R32_Float, Width = 1024, Height = 1, Depth = 1, RowPitch = this.spectrumStride }
                 });
-                // needsResize is false only before the first upload, when scratchBuffer has not
+                // spectrumTextureReadable is false only before the first upload, when scratchBuffer has not
                 // yet been moved to PixelShaderResource. After the copy below it is set true, so
                 // later uploads transition it back to CopyDest first.
-                if (this.needsResize)
+                if (this.spectrumTextureReadable)
                 {
                     commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
                 }
@@ -69,7 +69,7 @@ namespace DXRenderer
                 // whole footprint.
                 commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
                 commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
-                this.needsResize = true;
+                this.spectrumTextureReadable = true;
                 this.spectrumDirty = false;
             }
 
@@ -86,8 +86,8 @@ namespace DXRenderer
             commandList.SetGraphicsRootConstantBufferView(1, this.OutputBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(2, this.audioBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(3, this.audioBufferAlt.GPUVirtualAddress);
-            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.analysisBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
-            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.analysisReadback.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
+            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
+            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
             // Descriptor table at the start of the heap
             var gpuHandle = this.descriptorHeap.GetGPUDescriptorHandleForHeapStart();
@@ -164,8 +164,8 @@ namespace DXRenderer
             commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             // Transition the shared output to render target for the present pass.
-            commandList.ResourceBarrierTransition(statsBuffer, ResourceStates.Common, ResourceStates.RenderTarget);
-            var backbufferRtv = statsDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ResourceBarrierTransition(sharedTexture, ResourceStates.Common, ResourceStates.RenderTarget);
+            var backbufferRtv = sharedRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(backbufferRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(backbufferRtv);
             var presentTable = gpuHandle;
@@ -180,7 +180,7 @@ namespace DXRenderer
             }
             // Returned to Common before the list closes, so the other side sees the expected
             // state.
-            commandList.ResourceBarrierTransition(statsBuffer, ResourceStates.RenderTarget, ResourceStates.Common);
+            commandList.ResourceBarrierTransition(sharedTexture, ResourceStates.RenderTarget, ResourceStates.Common);
 
             commandList.Close();
             commandQueue.ExecuteCommandList(this.commandList);
@@ -189,7 +189,7 @@ namespace DXRenderer
             commandQueue.Signal(this.fence, this.fenceValue);
             // Two allocators alternate. Because WaitForGpu waits on the latest value, the one
             // being reset is always idle.
-            this.frameIndex = (this.frameIndex + 1) % 2;
+            this.frameIndex = (this.frameIndex + 1) % FrameCount;
             this.presentEnabled = false;
 
             // Latency is measured from gpuTimestamp, set at the start of this call.
@@ -197,7 +197,7 @@ namespace DXRenderer
             // Exponential moving average with weight 0.1 on the newest sample. The latency is
             // clamped to 0.1 ms so the rate never divides by zero; at 10 ms latency a prior 60
             // becomes 60*0.9 + 100*0.1 = 64.
-            targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+            smoothedFps = smoothedFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
         }
 
         public void RenderToVRTexture(nint destNativePtr, int width, int height, float time)
@@ -215,17 +215,17 @@ namespace DXRenderer
             commandList.Reset(cmd);
 
             // Persistent RTV heap for the destination texture, created once.
-            if (!statsReady)
+            if (!vrRtvHeapCreated)
             {
                 // The heap is created once and reused. Only the RTV inside it is rewritten per
                 // frame.
-                statsSamplerHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription
+                vrRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription
                 {
                     DescriptorCount = 1,
                     Type = DescriptorHeapType.RenderTargetView,
                     Flags = DescriptorHeapFlags.None
                 });
-                statsReady = true;
+                vrRtvHeapCreated = true;
             }
 
             // The destination is wrapped fresh each call because the pointer can change between
@@ -233,7 +233,7 @@ namespace DXRenderer
             var destCopy = new ID3D12Resource(destNativePtr);
             // The RTV is rewritten every frame into the one persistent slot, since the destination
             // resource may differ between calls.
-            device.CreateRenderTargetView(destCopy, null, statsSamplerHeap.GetCPUDescriptorHandleForHeapStart());
+            device.CreateRenderTargetView(destCopy, null, vrRtvHeap.GetCPUDescriptorHandleForHeapStart());
 
             // Upload latest audio spectrum
             if (spectrumDirty)
@@ -247,11 +247,11 @@ namespace DXRenderer
                         RowPitch = spectrumStride
                     }
                 });
-                if (needsResize)
+                if (spectrumTextureReadable)
                     commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
                 commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
                 commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
-                needsResize = true;
+                spectrumTextureReadable = true;
                 spectrumDirty = false;
             }
 
@@ -264,8 +264,8 @@ namespace DXRenderer
             commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
-            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = analysisBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
-            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = analysisReadback.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
+            commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
+            commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
 
             // Draw the current mode into renderTargetA
@@ -275,9 +275,9 @@ namespace DXRenderer
             var animCompRtv = srvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(animCompRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(animCompRtv);
-            if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var vr11Pso))
+            if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var pso))
             {
-                commandList.SetPipelineState(vr11Pso);
+                commandList.SetPipelineState(pso);
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
             // Unlike the shared-texture path, this path has no renderTargetC copy, history copy or
@@ -286,7 +286,7 @@ namespace DXRenderer
 
             // Present into the destination texture.
             commandList.ResourceBarrierTransition(destCopy, ResourceStates.Common, ResourceStates.RenderTarget);
-            var presentRtv = statsSamplerHeap.GetCPUDescriptorHandleForHeapStart();
+            var presentRtv = vrRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(presentRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(presentRtv);
             var presentTable = gpuHandle;
@@ -303,21 +303,21 @@ namespace DXRenderer
             commandQueue.ExecuteCommandList(commandList);
             fenceValue++;
             commandQueue.Signal(fence, fenceValue);
-            frameIndex = (frameIndex + 1) % 2;
+            frameIndex = (frameIndex + 1) % FrameCount;
             presentEnabled = false;
 
             RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
-            targetFps = targetFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
+            smoothedFps = smoothedFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
         }
 
         private void WaitForGpu()
         {
             // Wait until the GPU has reached the last signalled fence value
-            if (fence.CompletedValue < (ulong)fenceValue)
+            if (fence.CompletedValue < fenceValue)
             {
                 // The event is armed before waiting. If the fence has already passed the value,
                 // the event is signalled at once and WaitOne returns.
-                fence.SetEventOnCompletion((ulong)fenceValue, frameSignal);
+                fence.SetEventOnCompletion(fenceValue, frameSignal);
                 frameSignal.WaitOne();
             }
         }
@@ -334,7 +334,7 @@ namespace DXRenderer
             {
                 var message = infoQueue.GetMessage(i);
                 // Dedup by message ID + description hash
-                if (!this.registeredNames.Add($"{message.Id}|{message.Description?.GetHashCode()}"))
+                if (!this.loggedMessages.Add($"{message.Id}|{message.Description?.GetHashCode()}"))
                     continue;
                 var str = $"{p} [Sev={message.Severity} ID={message.Id} Category={message.Category}] {message.Description?.Trim()}";
                 // Severity values run from Corruption through Error downward, so this comparison
@@ -351,8 +351,8 @@ namespace DXRenderer
         public void Dispose()
         {
             // Makes Dispose run only once. A second call returns at once.
-            if (isAnalysisRunning) return;
-            isAnalysisRunning = true;
+            if (isDisposed) return;
+            isDisposed = true;
 
             // The GPU must be idle before any resource it may still reference is released.
             this.WaitForGpu();
@@ -363,24 +363,24 @@ namespace DXRenderer
             this.frameSignal.Dispose();
 
             foreach (var state in this.Pipelines.Values) state.Dispose();
-            foreach (var state in this.pipelines) state.Dispose();
+            foreach (var state in this.retiredPipelines) state.Dispose();
             this.WidePipelineState?.Dispose();
             this.RootSignature?.Dispose();
-            this.analysisBuffer?.Dispose();
-            this.analysisReadback?.Dispose();
+            this.quadVertexBuffer?.Dispose();
+            this.quadIndexBuffer?.Dispose();
             this.ScratchBuffer?.Dispose();
             this.OutputBuffer?.Dispose();
             this.audioBuffer?.Dispose();
             this.audioBufferAlt?.Dispose();
-            this.statsSamplerHeap?.Dispose();
+            this.vrRtvHeap?.Dispose();
             this.scratchBuffer?.Dispose();
             this.HistoryResource?.Dispose();
             this.renderTargetA?.Dispose();
             for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
             this.rootSignature?.Dispose();
             this.graphicsPipelineState?.Dispose();
-            this.cameraUploadBuffer?.Dispose();
-            this.constantBuffer2?.Dispose();
+            this.paramWeightsBuffer?.Dispose();
+            this.graphWeightsBuffer?.Dispose();
             this.commandList2?.Dispose();
             this.commandAllocator?.Dispose();
             this.commandQueue2?.Dispose();
@@ -392,7 +392,7 @@ namespace DXRenderer
             this.passBuffer?.Dispose();
             this.postDescriptorHeap?.Dispose();
             this.TexturedPipelineState?.Dispose();
-            this.indexBuffer?.Dispose();
+            this.paletteBuffer?.Dispose();
             this.DepthPipelineState?.Dispose();
             this.scratchBuffer2?.Dispose();
             this.constantBuffer?.Dispose();
@@ -409,8 +409,8 @@ namespace DXRenderer
             this.descriptorHeap?.Dispose();
             this.uiSamplerHeap?.Dispose();
             foreach (var target in this.renderTargets) target?.Dispose();
-            this.statsDescriptorHeap?.Dispose();
-            this.statsBuffer?.Dispose();
+            this.sharedRtvHeap?.Dispose();
+            this.sharedTexture?.Dispose();
             this.swapChain?.Dispose();
             this.fence?.Dispose();
             this.commandQueue?.Dispose();

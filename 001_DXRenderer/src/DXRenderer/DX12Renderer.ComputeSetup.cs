@@ -144,12 +144,12 @@ namespace DXRenderer {
                     DebugLogger.Info(StringTable.StringResource1539() + pixelShaderBytecode.Length + StringTable.StringResource1540());
 
                     // Constant buffers in the upload heap, mapped once and kept mapped
-                    cameraUploadBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
+                    paramWeightsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
                     // The 64-byte and 256-byte upload buffers are mapped once and never unmapped
                     // here, so the pointers remain valid while the buffers live.
-                    cameraUploadPointer = new IntPtr(cameraUploadBuffer.Map<byte>(0));
-                    constantBuffer2 = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
-                    constantBufferPointer = new IntPtr(constantBuffer2.Map<byte>(0));
+                    paramWeightsPointer = new IntPtr(paramWeightsBuffer.Map<byte>(0));
+                    graphWeightsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(64), ResourceStates.GenericRead);
+                    graphWeightsPointer = new IntPtr(graphWeightsBuffer.Map<byte>(0));
                     brainExtBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
                     brainExtPtr = new IntPtr(brainExtBuffer.Map<byte>(0));
 
@@ -174,9 +174,9 @@ namespace DXRenderer {
                     }
 
                     DebugLogger.Info(StringTable.StringResource1543() + DxrSupported
-                        + StringTable.StringResource1544() + isFenceReady
+                        + StringTable.StringResource1544() + MeshShadersSupported
                         + StringTable.StringResource1545() + VrsSupported
-                        + StringTable.StringResource1546() + isCommandAllocatorReady);
+                        + StringTable.StringResource1546() + WorkGraphsSupported);
                     DebugLogger.Info(StringTable.StringResource1547());
                     DebugLogger.Info(StringTable.StringResource1548());
                 } else {
@@ -206,23 +206,23 @@ namespace DXRenderer {
                 // GPU-side UAV buffers
                 accumulationBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(264, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 bandBufferAlt = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(12288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                bandReadback = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(192, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                bandReadback = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(BandBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 bandReadbackAlt = device.CreateCommittedResource(
                     HeapType.Default,
                     ResourceDescription.Texture2D(Format.R32_Float, 24, 12, 1, 0, 1, 0, ResourceFlags.AllowUnorderedAccess),
                     ResourceStates.Common);
                 bandReadbackAlt.Name = StringTable.StringResource1551();
                 perceptBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                lightBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(1152, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                lightBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(PerceptBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
 
                 // Double-buffered readback buffers
-                for (int v = 0; v < 2; v++) {
+                for (int v = 0; v < FrameCount; v++) {
                     // Two copies of each readback buffer let the CPU read one frame's results
                     // while the GPU copies into the other. Readback heaps must start in CopyDest,
                     // and the sizes match the 264-byte accumulation buffer and the 1152-byte light
                     // buffer.
                     analysisBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(264), ResourceStates.CopyDest);
-                    computeBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(1152), ResourceStates.CopyDest);
+                    computeBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(PerceptBufferSize), ResourceStates.CopyDest);
                 }
 
                 var srvCpuHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
