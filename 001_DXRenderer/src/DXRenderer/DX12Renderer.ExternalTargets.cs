@@ -101,15 +101,15 @@ namespace DXRenderer
                 // renderTargetC rests in PixelShaderResource between passes. It is moved to
                 // RenderTarget only long enough to clear, then returned.
                 commandList.ResourceBarrierTransition(this.renderTargetC, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-                commandList.OMSetRenderTargets(this.uavHeap.GetCPUDescriptorHandleForHeapStart());
-                commandList.ClearRenderTargetView(this.uavHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
+                commandList.OMSetRenderTargets(this.historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
+                commandList.ClearRenderTargetView(this.historyRtvHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
                 commandList.ResourceBarrierTransition(this.renderTargetC, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
                 this.IsModeDirty = false;
             }
 
             // Draw the current mode into renderTargetA
             commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-            var currentUavCopyRtv = srvHeap.GetCPUDescriptorHandleForHeapStart();
+            var currentUavCopyRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(currentUavCopyRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(currentUavCopyRtv);
             // Guards against an empty mode list or a mode with no compiled pipeline. In that case
@@ -150,7 +150,7 @@ namespace DXRenderer
             }
 
             // Draw the narrow pass into renderTargetB
-            var currentRtv = samplerHeap.GetCPUDescriptorHandleForHeapStart();
+            var currentRtv = narrowRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             commandList.ClearRenderTargetView(currentRtv, new Color4(0, 0, 0, 1));
             if (this.NarrowPipelineState != null)
@@ -272,7 +272,7 @@ namespace DXRenderer
             var gpuHandle = descriptorHeap.GetGPUDescriptorHandleForHeapStart();
             commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
             commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-            var animCompRtv = srvHeap.GetCPUDescriptorHandleForHeapStart();
+            var animCompRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(animCompRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(animCompRtv);
             if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var pso))
@@ -385,9 +385,9 @@ namespace DXRenderer
             this.commandAllocator?.Dispose();
             this.commandQueue2?.Dispose();
             this.computeFence?.Dispose();
-            this.srvHeap?.Dispose();
+            this.sceneRtvHeap?.Dispose();
             this.renderTargetB?.Dispose();
-            this.samplerHeap?.Dispose();
+            this.narrowRtvHeap?.Dispose();
             this.NarrowPipelineState?.Dispose();
             this.passBuffer?.Dispose();
             this.postDescriptorHeap?.Dispose();

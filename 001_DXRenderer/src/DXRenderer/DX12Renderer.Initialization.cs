@@ -198,25 +198,25 @@ public partial class DX12Renderer : IRenderer, IDisposable
             }
         }
 
-        srvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
+        sceneRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
         renderTargetA = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-        device.CreateRenderTargetView(renderTargetA, null, srvHeap.GetCPUDescriptorHandleForHeapStart());
-        samplerHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
+        device.CreateRenderTargetView(renderTargetA, null, sceneRtvHeap.GetCPUDescriptorHandleForHeapStart());
+        narrowRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
         renderTargetB = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-        device.CreateRenderTargetView(renderTargetB, null, samplerHeap.GetCPUDescriptorHandleForHeapStart());
+        device.CreateRenderTargetView(renderTargetB, null, narrowRtvHeap.GetCPUDescriptorHandleForHeapStart());
         renderTargetC = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
         renderTargetA.Name = StringTable.StringResource1590(); renderTargetB.Name = StringTable.StringResource1591(); renderTargetC.Name = StringTable.StringResource1592();
-        uavHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
-        device.CreateRenderTargetView(renderTargetC, null, uavHeap.GetCPUDescriptorHandleForHeapStart());
+        historyRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
+        device.CreateRenderTargetView(renderTargetC, null, historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
         descriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.ConstantBufferViewShaderResourceViewUnorderedAccessView, 40, DescriptorHeapFlags.ShaderVisible));
         descriptorIncrement = device.GetDescriptorHandleIncrementSize(DescriptorHeapType.ConstantBufferViewShaderResourceViewUnorderedAccessView);
         uiSamplerHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.Sampler, 2, DescriptorHeapFlags.ShaderVisible));

@@ -241,9 +241,9 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(renderTargetC,
                 ResourceStates.PixelShaderResource,
                 ResourceStates.RenderTarget);
-            commandList.OMSetRenderTargets(uavHeap.GetCPUDescriptorHandleForHeapStart());
+            commandList.OMSetRenderTargets(historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
             commandList.ClearRenderTargetView(
-                uavHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
+                historyRtvHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
             commandList.ResourceBarrierTransition(renderTargetC,
                 ResourceStates.RenderTarget,
                 ResourceStates.PixelShaderResource);
@@ -256,7 +256,7 @@ public partial class DX12Renderer
         var sceneBefore = ResourceStates.PixelShaderResource;
         commandList.ResourceBarrierTransition(
             renderTargetA, sceneBefore, ResourceStates.RenderTarget);
-        var rtHandle = srvHeap.GetCPUDescriptorHandleForHeapStart();
+        var rtHandle = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
         commandList.ClearRenderTargetView(rtHandle, new Color4(0, 0, 0, 1));
         commandList.OMSetRenderTargets(rtHandle);
 
@@ -323,7 +323,7 @@ public partial class DX12Renderer
 
         commandList.ResourceBarrierTransition(
             renderTargetB, sceneBefore, ResourceStates.RenderTarget);
-        var narrowHandle = samplerHeap.GetCPUDescriptorHandleForHeapStart();
+        var narrowHandle = narrowRtvHeap.GetCPUDescriptorHandleForHeapStart();
         commandList.ClearRenderTargetView(narrowHandle, new Color4(0, 0, 0, 1));
         if (NarrowPipelineState != null)
         {

@@ -118,7 +118,7 @@ namespace DXRenderer
 
         // Feedback textures
         readonly ID3D12Resource?[] feedbackTextures = new ID3D12Resource?[2];
-        ID3D12DescriptorHeap? srvHeap;
+        ID3D12DescriptorHeap? sceneRtvHeap;
         /// <summary>
         /// Minus one marks "no texture chosen yet". Feedback and simulation each ping-pong between
         /// two textures, so a valid index is only ever 0 or 1.
@@ -592,7 +592,7 @@ namespace DXRenderer
             graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
-        ID3D12DescriptorHeap? samplerHeap, uavHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, sharedRtvHeap, vrRtvHeap;
+        ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, sharedRtvHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
         ID3D12RootSignature? RootSignature;
