@@ -95,41 +95,41 @@ namespace DXRenderer
             // later points it two descriptors further in.
             commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
 
-            // After a mode change, clear renderTargetC once
+            // After a mode change, clear historyTarget once
             if (this.IsModeDirty)
             {
-                // renderTargetC rests in PixelShaderResource between passes. It is moved to
+                // historyTarget rests in PixelShaderResource between passes. It is moved to
                 // RenderTarget only long enough to clear, then returned.
-                commandList.ResourceBarrierTransition(this.renderTargetC, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+                commandList.ResourceBarrierTransition(this.historyTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
                 commandList.OMSetRenderTargets(this.historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
                 commandList.ClearRenderTargetView(this.historyRtvHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
-                commandList.ResourceBarrierTransition(this.renderTargetC, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                commandList.ResourceBarrierTransition(this.historyTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
                 this.IsModeDirty = false;
             }
 
-            // Draw the current mode into renderTargetA
-            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+            // Draw the current mode into sceneTarget
+            commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             var currentUavCopyRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(currentUavCopyRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(currentUavCopyRtv);
             // Guards against an empty mode list or a mode with no compiled pipeline. In that case
-            // renderTargetA stays the cleared black.
+            // sceneTarget stays the cleared black.
             if (this.ModeNames.Count > 0 && this.Pipelines.TryGetValue(this.ModeNames[this.CurrentIndex], out var pso))
             {
                 commandList.SetPipelineState(pso);
                 // Four vertices in a triangle-strip topology form one full-screen quad.
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
-            // Copy renderTargetA → renderTargetC so compositing reads the current frame.
-            commandList.ResourceBarrierTransition(renderTargetC, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+            // Copy sceneTarget → historyTarget so compositing reads the current frame.
+            commandList.ResourceBarrierTransition(historyTarget, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
             // CopyResource needs the source in CopySource and the destination in CopyDest, and
             // both resources must match in size and format.
-            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.CopySource);
-            commandList.CopyResource(renderTargetC, renderTargetA);
-            commandList.ResourceBarrierTransition(renderTargetC, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
-            // renderTargetA is returned to RenderTarget so that the later transition from
+            commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.RenderTarget, ResourceStates.CopySource);
+            commandList.CopyResource(historyTarget, sceneTarget);
+            commandList.ResourceBarrierTransition(historyTarget, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+            // sceneTarget is returned to RenderTarget so that the later transition from
             // RenderTarget to PixelShaderResource starts from the right state.
-            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.CopySource, ResourceStates.RenderTarget);
+            commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.CopySource, ResourceStates.RenderTarget);
 
             // Copy each ready color texture into its back buffer.
             if (this.IsInitialized && ModeNames.Count > 0 && this.ModeNames[this.CurrentIndex] == StringTable.HistoryModeName())
@@ -149,9 +149,9 @@ namespace DXRenderer
                 }
             }
 
-            // Draw the narrow pass into renderTargetB
+            // Draw the narrow pass into narrowTarget
             var currentRtv = narrowRtvHeap.GetCPUDescriptorHandleForHeapStart();
-            commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+            commandList.ResourceBarrierTransition(narrowTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             commandList.ClearRenderTargetView(currentRtv, new Color4(0, 0, 0, 1));
             if (this.NarrowPipelineState != null)
             {
@@ -161,8 +161,8 @@ namespace DXRenderer
             }
 
             // Transition output textures back to SRV for the present pass
-            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
-            commandList.ResourceBarrierTransition(renderTargetB, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+            commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+            commandList.ResourceBarrierTransition(narrowTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             // Transition the shared output to render target for the present pass.
             commandList.ResourceBarrierTransition(sharedTexture, ResourceStates.Common, ResourceStates.RenderTarget);
             var backbufferRtv = sharedRtvHeap.GetCPUDescriptorHandleForHeapStart();
@@ -268,10 +268,10 @@ namespace DXRenderer
             commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
 
-            // Draw the current mode into renderTargetA
+            // Draw the current mode into sceneTarget
             var gpuHandle = descriptorHeap.GetGPUDescriptorHandleForHeapStart();
             commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
-            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+            commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             var animCompRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(animCompRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(animCompRtv);
@@ -280,9 +280,9 @@ namespace DXRenderer
                 commandList.SetPipelineState(pso);
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
-            // Unlike the shared-texture path, this path has no renderTargetC copy, history copy or
-            // narrow pass. renderTargetB is never transitioned here.
-            commandList.ResourceBarrierTransition(renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+            // Unlike the shared-texture path, this path has no historyTarget copy, history-mode copy or
+            // narrow pass. narrowTarget is never transitioned here.
+            commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
 
             // Present into the destination texture.
             commandList.ResourceBarrierTransition(destCopy, ResourceStates.Common, ResourceStates.RenderTarget);
@@ -375,7 +375,7 @@ namespace DXRenderer
             this.vrRtvHeap?.Dispose();
             this.scratchBuffer?.Dispose();
             this.HistoryResource?.Dispose();
-            this.renderTargetA?.Dispose();
+            this.sceneTarget?.Dispose();
             for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
             this.rootSignature?.Dispose();
             this.graphicsPipelineState?.Dispose();
@@ -386,7 +386,7 @@ namespace DXRenderer
             this.commandQueue2?.Dispose();
             this.computeFence?.Dispose();
             this.sceneRtvHeap?.Dispose();
-            this.renderTargetB?.Dispose();
+            this.narrowTarget?.Dispose();
             this.narrowRtvHeap?.Dispose();
             this.NarrowPipelineState?.Dispose();
             this.passBuffer?.Dispose();
@@ -400,7 +400,7 @@ namespace DXRenderer
             this.ScenePipelineState?.Dispose();
             this.OverlayPipelineState?.Dispose();
             this.PostPipelineState?.Dispose();
-            this.renderTargetC?.Dispose();
+            this.historyTarget?.Dispose();
             this.outputBuffer?.Dispose();
             this.outputBufferAlt?.Dispose();
             this.BlendPipelineState?.Dispose();

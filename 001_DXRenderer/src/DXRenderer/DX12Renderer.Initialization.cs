@@ -199,24 +199,24 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         sceneRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
-        renderTargetA = device.CreateCommittedResource(HeapType.Default,
+        sceneTarget = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-        device.CreateRenderTargetView(renderTargetA, null, sceneRtvHeap.GetCPUDescriptorHandleForHeapStart());
+        device.CreateRenderTargetView(sceneTarget, null, sceneRtvHeap.GetCPUDescriptorHandleForHeapStart());
         narrowRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
-        renderTargetB = device.CreateCommittedResource(HeapType.Default,
+        narrowTarget = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-        device.CreateRenderTargetView(renderTargetB, null, narrowRtvHeap.GetCPUDescriptorHandleForHeapStart());
-        renderTargetC = device.CreateCommittedResource(HeapType.Default,
+        device.CreateRenderTargetView(narrowTarget, null, narrowRtvHeap.GetCPUDescriptorHandleForHeapStart());
+        historyTarget = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-        renderTargetA.Name = StringTable.StringResource1590(); renderTargetB.Name = StringTable.StringResource1591(); renderTargetC.Name = StringTable.StringResource1592();
+        sceneTarget.Name = StringTable.StringResource1590(); narrowTarget.Name = StringTable.StringResource1591(); historyTarget.Name = StringTable.StringResource1592();
         historyRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
-        device.CreateRenderTargetView(renderTargetC, null, historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
+        device.CreateRenderTargetView(historyTarget, null, historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
         descriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.ConstantBufferViewShaderResourceViewUnorderedAccessView, 40, DescriptorHeapFlags.ShaderVisible));
         descriptorIncrement = device.GetDescriptorHandleIncrementSize(DescriptorHeapType.ConstantBufferViewShaderResourceViewUnorderedAccessView);
         uiSamplerHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.Sampler, 2, DescriptorHeapFlags.ShaderVisible));
@@ -298,7 +298,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         HistoryResource.SetData(new float[1024 * 3], 0);
 
         // The half-resolution targets exist only when IsReady; otherwise the SRV slots for them
-        // alias renderTargetA, so the descriptor layout never has gaps.
+        // alias sceneTarget, so the descriptor layout never has gaps.
         if (IsReady)
         {
             scratchBuffer2 = device.CreateCommittedResource(HeapType.Default,
@@ -422,25 +422,25 @@ public partial class DX12Renderer : IRenderer, IDisposable
         var srvHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
         device.CreateShaderResourceView(scratchBuffer, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(renderTargetA, null, srvHandle);
+        device.CreateShaderResourceView(sceneTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(renderTargetB, null, srvHandle);
+        device.CreateShaderResourceView(narrowTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(scratchBuffer2 != null ? scratchBuffer2 : renderTargetA, null, srvHandle);
+        device.CreateShaderResourceView(scratchBuffer2 != null ? scratchBuffer2 : sceneTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(constantBuffer != null ? constantBuffer : renderTargetA, null, srvHandle);
+        device.CreateShaderResourceView(constantBuffer != null ? constantBuffer : sceneTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(renderTargetC, null, srvHandle);
+        device.CreateShaderResourceView(historyTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(passBuffer, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(outputBuffer, null, srvHandle);
 
         var aliasHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
-        // Slots 14 through 17 are filled with renderTargetA views so each of them holds a valid
+        // Slots 14 through 17 are filled with sceneTarget views so each of them holds a valid
         // descriptor.
         for (int i = 0; i < 4; i++)
-            device.CreateShaderResourceView(renderTargetA, null, aliasHandle + (int)(descriptorIncrement * (14 + i)));
+            device.CreateShaderResourceView(sceneTarget, null, aliasHandle + (int)(descriptorIncrement * (14 + i)));
 
         CreatePipelines(bytecode);
         CreateBuffersAndDescriptors();

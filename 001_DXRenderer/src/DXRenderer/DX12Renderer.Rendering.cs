@@ -237,14 +237,14 @@ public partial class DX12Renderer
         // --- Clear the history target after a mode change ---
         if (IsModeDirty)
         {
-            // Clearing renderTargetC to opaque black removes the previous mode's history.
-            commandList.ResourceBarrierTransition(renderTargetC,
+            // Clearing historyTarget to opaque black removes the previous mode's history.
+            commandList.ResourceBarrierTransition(historyTarget,
                 ResourceStates.PixelShaderResource,
                 ResourceStates.RenderTarget);
             commandList.OMSetRenderTargets(historyRtvHeap.GetCPUDescriptorHandleForHeapStart());
             commandList.ClearRenderTargetView(
                 historyRtvHeap.GetCPUDescriptorHandleForHeapStart(), new Color4(0, 0, 0, 1));
-            commandList.ResourceBarrierTransition(renderTargetC,
+            commandList.ResourceBarrierTransition(historyTarget,
                 ResourceStates.RenderTarget,
                 ResourceStates.PixelShaderResource);
             IsModeDirty = false;
@@ -255,7 +255,7 @@ public partial class DX12Renderer
         // -----------------------------------------------------------------
         var sceneBefore = ResourceStates.PixelShaderResource;
         commandList.ResourceBarrierTransition(
-            renderTargetA, sceneBefore, ResourceStates.RenderTarget);
+            sceneTarget, sceneBefore, ResourceStates.RenderTarget);
         var rtHandle = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
         commandList.ClearRenderTargetView(rtHandle, new Color4(0, 0, 0, 1));
         commandList.OMSetRenderTargets(rtHandle);
@@ -312,17 +312,17 @@ public partial class DX12Renderer
         // Copy the scene into the history target
         // -----------------------------------------------------------------
         commandList.ResourceBarrierTransition(
-            renderTargetC, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+            historyTarget, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
         commandList.ResourceBarrierTransition(
-            renderTargetA, ResourceStates.RenderTarget, ResourceStates.CopySource);
-        commandList.CopyResource(renderTargetC, renderTargetA);
+            sceneTarget, ResourceStates.RenderTarget, ResourceStates.CopySource);
+        commandList.CopyResource(historyTarget, sceneTarget);
         commandList.ResourceBarrierTransition(
-            renderTargetC, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+            historyTarget, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
         commandList.ResourceBarrierTransition(
-            renderTargetA, ResourceStates.CopySource, ResourceStates.RenderTarget);
+            sceneTarget, ResourceStates.CopySource, ResourceStates.RenderTarget);
 
         commandList.ResourceBarrierTransition(
-            renderTargetB, sceneBefore, ResourceStates.RenderTarget);
+            narrowTarget, sceneBefore, ResourceStates.RenderTarget);
         var narrowHandle = narrowRtvHeap.GetCPUDescriptorHandleForHeapStart();
         commandList.ClearRenderTargetView(narrowHandle, new Color4(0, 0, 0, 1));
         if (NarrowPipelineState != null)
@@ -339,7 +339,7 @@ public partial class DX12Renderer
         if (postChainActive)
         {
             commandList.ResourceBarrierTransition(
-                renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                sceneTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             // The half-resolution viewport is, for example, 1920x1080 -> 960x540. It is restored
             // to full size at the end of the block.
             commandList.RSSetViewports(new Viewport(0, 0, renderWidth / 2f, renderHeight / 2f));
@@ -382,15 +382,15 @@ public partial class DX12Renderer
             commandList.RSSetViewports(new Viewport(0, 0, renderWidth, renderHeight));
         }
 
-        // renderTargetA must end in PixelShaderResource on both paths, because it is sampled later
+        // sceneTarget must end in PixelShaderResource on both paths, because it is sampled later
         // and transitioned from that state next frame.
         if (!postChainActive)
         {
             commandList.ResourceBarrierTransition(
-                renderTargetA, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                sceneTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
         }
         commandList.ResourceBarrierTransition(
-            renderTargetB, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+            narrowTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
 
         // -----------------------------------------------------------------
         // Composite pass

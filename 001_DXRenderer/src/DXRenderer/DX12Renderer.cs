@@ -587,7 +587,7 @@ namespace DXRenderer
         static bool CompilerInitAttempted;
         static string? ShaderDirectory;
 
-        ID3D12Resource? renderTargetA, renderTargetB, renderTargetC, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
+        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
             ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
             graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
