@@ -241,7 +241,7 @@ namespace DXRenderer {
                     }
                 }, srvCpuHandle + descriptorSize * 30);
 
-                device.CreateUnorderedAccessView(scratchBuffer, null, null, srvCpuHandle + descriptorSize * 31);
+                device.CreateUnorderedAccessView(spectrumTexture, null, null, srvCpuHandle + descriptorSize * 31);
 
                 // Three elements of 88 bytes give exactly the 264-byte buffer; the stride and
                 // count must stay consistent with the allocation and with the 264-byte readback

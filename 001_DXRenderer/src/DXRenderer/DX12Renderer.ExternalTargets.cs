@@ -52,23 +52,23 @@ namespace DXRenderer
             // Upload latest audio spectrum (written by WriteAudioData)
             if (this.spectrumDirty)
             {
-                // One row of 1024 R32 floats read from the start of HistoryResource. RowPitch must
+                // One row of 1024 R32 floats read from the start of spectrumUploadBuffer. RowPitch must
                 // match the stride WriteAudioData used when it wrote the data.
-                var asrc = new TextureCopyLocation(this.HistoryResource, new PlacedSubresourceFootPrint
+                var asrc = new TextureCopyLocation(this.spectrumUploadBuffer, new PlacedSubresourceFootPrint
                 {
                     Offset = 0, Footprint = new SubresourceFootPrint { Format = Format.R32_Float, Width = 1024, Height = 1, Depth = 1, RowPitch = this.spectrumStride }
                 });
-                // spectrumTextureReadable is false only before the first upload, when scratchBuffer has not
+                // spectrumTextureReadable is false only before the first upload, when spectrumTexture has not
                 // yet been moved to PixelShaderResource. After the copy below it is set true, so
                 // later uploads transition it back to CopyDest first.
                 if (this.spectrumTextureReadable)
                 {
-                    commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+                    commandList.ResourceBarrierTransition(spectrumTexture, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
                 }
                 // The destination is subresource 0 at offset (0,0,0). A null source box copies the
                 // whole footprint.
-                commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
-                commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+                commandList.CopyTextureRegion(new TextureCopyLocation(spectrumTexture, 0), 0, 0, 0, asrc, null);
+                commandList.ResourceBarrierTransition(spectrumTexture, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
                 this.spectrumTextureReadable = true;
                 this.spectrumDirty = false;
             }
@@ -238,7 +238,7 @@ namespace DXRenderer
             // Upload latest audio spectrum
             if (spectrumDirty)
             {
-                var asrc = new TextureCopyLocation(HistoryResource, new PlacedSubresourceFootPrint
+                var asrc = new TextureCopyLocation(spectrumUploadBuffer, new PlacedSubresourceFootPrint
                 {
                     Offset = 0, Footprint = new SubresourceFootPrint
                     {
@@ -248,9 +248,9 @@ namespace DXRenderer
                     }
                 });
                 if (spectrumTextureReadable)
-                    commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
-                commandList.CopyTextureRegion(new TextureCopyLocation(scratchBuffer, 0), 0, 0, 0, asrc, null);
-                commandList.ResourceBarrierTransition(scratchBuffer, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
+                    commandList.ResourceBarrierTransition(spectrumTexture, ResourceStates.PixelShaderResource, ResourceStates.CopyDest);
+                commandList.CopyTextureRegion(new TextureCopyLocation(spectrumTexture, 0), 0, 0, 0, asrc, null);
+                commandList.ResourceBarrierTransition(spectrumTexture, ResourceStates.CopyDest, ResourceStates.PixelShaderResource);
                 spectrumTextureReadable = true;
                 spectrumDirty = false;
             }
@@ -373,8 +373,8 @@ namespace DXRenderer
             this.audioBuffer?.Dispose();
             this.audioBufferAlt?.Dispose();
             this.vrRtvHeap?.Dispose();
-            this.scratchBuffer?.Dispose();
-            this.HistoryResource?.Dispose();
+            this.spectrumTexture?.Dispose();
+            this.spectrumUploadBuffer?.Dispose();
             this.sceneTarget?.Dispose();
             for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
             this.rootSignature?.Dispose();

@@ -281,21 +281,21 @@ public partial class DX12Renderer : IRenderer, IDisposable
         UploadPalette();
 
         // A 1024x3 R32_Float texture. It starts in CopyDest, so the data copied from
-        // HistoryResource can land in it.
-        scratchBuffer = device.CreateCommittedResource(
+        // spectrumUploadBuffer can land in it.
+        spectrumTexture = device.CreateCommittedResource(
             HeapType.Default,
             ResourceDescription.Texture2D(Format.R32_Float, 1024, 3, arraySize: 1, flags: ResourceFlags.AllowUnorderedAccess),
             ResourceStates.CopyDest);
-        scratchBuffer.Name = StringTable.StringResource1594();
+        spectrumTexture.Name = StringTable.StringResource1594();
 
         // One row of 1024 floats for each of the 3 texture rows at 4 bytes each: 1024 * 3 * 4 =
         // 12,288 bytes. The buffer starts zeroed.
         spectrumStride = 1024 * 3 * 4;
-        HistoryResource = device.CreateCommittedResource(
+        spectrumUploadBuffer = device.CreateCommittedResource(
             HeapType.Upload,
             ResourceDescription.Buffer(spectrumStride),
             ResourceStates.GenericRead);
-        HistoryResource.SetData(new float[1024 * 3], 0);
+        spectrumUploadBuffer.SetData(new float[1024 * 3], 0);
 
         // The half-resolution targets exist only when IsReady; otherwise the SRV slots for them
         // alias sceneTarget, so the descriptor layout never has gaps.
@@ -417,10 +417,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
             $"{StringTable.StringResource1515()}{pipelineStatus}");
 
         // The shader-visible heap order is fixed and is read by index from shaders: 0
-        // scratchBuffer, 1 A, 2 B, 3 the first half-resolution target, 4 the second, 5 C, 6
+        // spectrumTexture, 1 A, 2 B, 3 the first half-resolution target, 4 the second, 5 C, 6
         // passBuffer, 7 outputBuffer.
         var srvHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
-        device.CreateShaderResourceView(scratchBuffer, null, srvHandle);
+        device.CreateShaderResourceView(spectrumTexture, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(sceneTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;

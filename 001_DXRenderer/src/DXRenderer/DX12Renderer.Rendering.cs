@@ -83,7 +83,7 @@ public partial class DX12Renderer
                 DebugLogger.Info(StringTable.StringResource1714());
             // The source footprint is 3 rows of 1024 R32 floats, so RowPitch is 4 * 1024 = 4096
             // bytes.
-            var pcmSrc = new TextureCopyLocation(HistoryResource,
+            var pcmSrc = new TextureCopyLocation(spectrumUploadBuffer,
                 new PlacedSubresourceFootPrint
                 {
                     Offset = 0,
@@ -96,18 +96,18 @@ public partial class DX12Renderer
                         RowPitch = 4 * 1024
                     }
                 });
-            var pcmDst = new TextureCopyLocation(scratchBuffer, 0);
+            var pcmDst = new TextureCopyLocation(spectrumTexture, 0);
 
             // Transition spectrum texture to COPY_DEST
             if (spectrumTextureReadable)
             {
-                commandList.ResourceBarrierTransition(scratchBuffer,
+                commandList.ResourceBarrierTransition(spectrumTexture,
                     ResourceStates.PixelShaderResource,
                     ResourceStates.CopyDest);
             }
             commandList.CopyTextureRegion(pcmDst, 0, 0, 0, pcmSrc);
             // Transition back to PixelShaderResource
-            commandList.ResourceBarrierTransition(scratchBuffer,
+            commandList.ResourceBarrierTransition(spectrumTexture,
                 ResourceStates.CopyDest,
                 ResourceStates.PixelShaderResource);
             spectrumTextureReadable = true;
@@ -183,7 +183,7 @@ public partial class DX12Renderer
             var fftBarrierBefore = spectrumTextureReadable
                 ? ResourceStates.PixelShaderResource
                 : ResourceStates.CopyDest;
-            commandList.ResourceBarrierTransition(scratchBuffer,
+            commandList.ResourceBarrierTransition(spectrumTexture,
                 fftBarrierBefore,
                 ResourceStates.UnorderedAccess);
             // bandTextureWritten records whether bandReadbackAlt has left its initial Common state.
@@ -208,7 +208,7 @@ public partial class DX12Renderer
             commandList.Dispatch(3, 1, 1);
 
             // Transition compute outputs back to PIXEL_SHADER_RESOURCE for graphics pipeline
-            commandList.ResourceBarrierTransition(scratchBuffer,
+            commandList.ResourceBarrierTransition(spectrumTexture,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
             spectrumTextureReadable = true;

@@ -221,9 +221,9 @@ namespace DXRenderer
                 for (int i = 0; i < monoLen; i++) packed[2048 + i] = spectrum[i];
             }
 
-            HistoryResource.SetData(packed, 0);
-            // Set after the upload so the render loop knows new spectrum data is in the history
-            // resource.
+            spectrumUploadBuffer.SetData(packed, 0);
+            // Set after the upload so the render loop knows new spectrum data is in the upload
+            // buffer.
             spectrumDirty = true;
 
             if (IsVerboseLogging() && (frameCounter % 60) == 0)

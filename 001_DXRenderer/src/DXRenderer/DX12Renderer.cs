@@ -587,8 +587,8 @@ namespace DXRenderer
         static bool CompilerInitAttempted;
         static string? ShaderDirectory;
 
-        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, scratchBuffer, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
-            ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, HistoryResource, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
+        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
+            ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
             graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
