@@ -193,7 +193,7 @@ public class RendererTests : IDisposable
         Frame(r, 0.1f);
         // The blend pipeline's shader file is not there (its name is blank), so nothing is copied.
         Assert.Null(Field(r, "BlendPipelineState"));
-        byte* upload = (byte*)(nint)Field(r, "outputPointer");
+        byte* upload = (byte*)(nint)Field(r, "skiaOverlayUploadPointer");
         Assert.All(new ReadOnlySpan<byte>(upload, 320 * 240 * 4).ToArray(), b => Assert.Equal(0, b));
         r.ToggleSkiaOverlay();
         Frame(r, 0.2f);

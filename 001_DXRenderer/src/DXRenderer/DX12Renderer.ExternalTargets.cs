@@ -401,8 +401,8 @@ namespace DXRenderer
             this.OverlayPipelineState?.Dispose();
             this.PostPipelineState?.Dispose();
             this.historyTarget?.Dispose();
-            this.outputBuffer?.Dispose();
-            this.outputBufferAlt?.Dispose();
+            this.skiaOverlayTexture?.Dispose();
+            this.skiaOverlayUploadBuffer?.Dispose();
             this.BlendPipelineState?.Dispose();
             this.skiaOverlay?.Dispose();
             this.rtvHeap?.Dispose();

@@ -329,18 +329,18 @@ public partial class DX12Renderer : IRenderer, IDisposable
         postDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
         device.CreateRenderTargetView(passBuffer, null, postDescriptorHeap.GetCPUDescriptorHandleForHeapStart());
 
-        outputBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Texture2D(Format.R8G8B8A8_UNorm, (uint)renderWidth, (uint)renderHeight), ResourceStates.CopyDest);
-        outputBuffer.Name = StringTable.StringResource1598();
+        skiaOverlayTexture = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Texture2D(Format.R8G8B8A8_UNorm, (uint)renderWidth, (uint)renderHeight), ResourceStates.CopyDest);
+        skiaOverlayTexture.Name = StringTable.StringResource1598();
         // Four bytes per R8G8B8A8 pixel, each row rounded up to the 256-byte pitch a texture copy
         // needs; 1920x1080 gives 8,294,400 bytes, which is already aligned, while 100x100 rounds
         // each 400-byte row up to 512 and gives 51,200.
-        outputStride = (((uint)renderWidth * 4 + 255U) & ~255U) * (uint)renderHeight;
+        skiaOverlayUploadSize = (((uint)renderWidth * 4 + 255U) & ~255U) * (uint)renderHeight;
 
-        outputBufferAlt = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(outputStride), ResourceStates.GenericRead);
+        skiaOverlayUploadBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(skiaOverlayUploadSize), ResourceStates.GenericRead);
         unsafe
         {
-            outputPointer = (nint)outputBufferAlt.Map<byte>(0);
-            var dst = new Span<byte>((void*)outputPointer, (int)outputStride); dst.Clear();
+            skiaOverlayUploadPointer = (nint)skiaOverlayUploadBuffer.Map<byte>(0);
+            var dst = new Span<byte>((void*)skiaOverlayUploadPointer, (int)skiaOverlayUploadSize); dst.Clear();
             skiaOverlay = new SkiaOverlay(renderWidth, renderHeight);
         }
 
@@ -418,7 +418,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
 
         // The shader-visible heap order is fixed and is read by index from shaders: 0
         // spectrumTexture, 1 A, 2 B, 3 the first half-resolution target, 4 the second, 5 C, 6
-        // passBuffer, 7 outputBuffer.
+        // passBuffer, 7 skiaOverlayTexture.
         var srvHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
         device.CreateShaderResourceView(spectrumTexture, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
@@ -434,7 +434,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(passBuffer, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(outputBuffer, null, srvHandle);
+        device.CreateShaderResourceView(skiaOverlayTexture, null, srvHandle);
 
         var aliasHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
         // Slots 14 through 17 are filled with sceneTarget views so each of them holds a valid

@@ -445,17 +445,17 @@ public partial class DX12Renderer
                 // The overlay rows are copied into the mapped upload memory, each at the start of
                 // its 256-byte aligned row, the pitch the texture copy below reads.
                 for (int row = 0; row < renderHeight; row++)
-                    Buffer.MemoryCopy(overlaySource + row * renderWidth * 4, (void*)(outputPointer + row * rowPitch), rowPitch, renderWidth * 4);
+                    Buffer.MemoryCopy(overlaySource + row * renderWidth * 4, (void*)(skiaOverlayUploadPointer + row * rowPitch), rowPitch, renderWidth * 4);
             }
-            // overlayUploaded tracks outputBuffer's state: while it is false the texture is treated as
+            // overlayUploaded tracks skiaOverlayTexture's state: while it is false the texture is treated as
             // still in CopyDest, so no transition is recorded.
             if (overlayUploaded)
             {
-                commandList.ResourceBarrierTransition(outputBuffer,
+                commandList.ResourceBarrierTransition(skiaOverlayTexture,
                     ResourceStates.PixelShaderResource,
                     ResourceStates.CopyDest);
             }
-            var overlaySrc = new TextureCopyLocation(outputBufferAlt,
+            var overlaySrc = new TextureCopyLocation(skiaOverlayUploadBuffer,
                 new PlacedSubresourceFootPrint
                 {
                     Offset = 0,
@@ -468,9 +468,9 @@ public partial class DX12Renderer
                         RowPitch = rowPitch
                     }
                 });
-            var overlayDst = new TextureCopyLocation(outputBuffer, 0);
+            var overlayDst = new TextureCopyLocation(skiaOverlayTexture, 0);
             commandList.CopyTextureRegion(overlayDst, 0, 0, 0, overlaySrc);
-            commandList.ResourceBarrierTransition(outputBuffer,
+            commandList.ResourceBarrierTransition(skiaOverlayTexture,
                 ResourceStates.CopyDest,
                 ResourceStates.PixelShaderResource);
             overlayUploaded = true;

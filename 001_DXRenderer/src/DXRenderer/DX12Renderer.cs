@@ -587,7 +587,7 @@ namespace DXRenderer
         static bool CompilerInitAttempted;
         static string? ShaderDirectory;
 
-        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, scratchBuffer2, passBuffer, outputBuffer, outputBufferAlt,
+        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, scratchBuffer2, passBuffer, skiaOverlayTexture, skiaOverlayUploadBuffer,
             ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
             graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
@@ -599,9 +599,9 @@ namespace DXRenderer
         ID3D12CommandQueue? commandQueue2;
         ID3D12CommandAllocator? commandAllocator;
         ID3D12GraphicsCommandList6? commandList2;
-        nint audioAltPointer, audioBufferPointer, palettePointer, outputPointer, pongPointer, paramWeightsPointer, graphWeightsPointer,
+        nint audioAltPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, pongPointer, paramWeightsPointer, graphWeightsPointer,
             brainExtPtr, analysisPtr, constantUploadPointer;
-        uint descriptorIncrement, spectrumStride, outputStride;
+        uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
         int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
         long gpuTimestamp;
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, latencySumMs;
