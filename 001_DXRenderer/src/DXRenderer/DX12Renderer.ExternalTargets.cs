@@ -389,13 +389,13 @@ namespace DXRenderer
             this.narrowTarget?.Dispose();
             this.narrowRtvHeap?.Dispose();
             this.NarrowPipelineState?.Dispose();
-            this.passBuffer?.Dispose();
-            this.postDescriptorHeap?.Dispose();
+            this.compositeTarget?.Dispose();
+            this.compositeRtvHeap?.Dispose();
             this.TexturedPipelineState?.Dispose();
             this.paletteBuffer?.Dispose();
             this.DepthPipelineState?.Dispose();
-            this.scratchBuffer2?.Dispose();
-            this.constantBuffer?.Dispose();
+            this.halfResPassTarget?.Dispose();
+            this.halfResOverlayTarget?.Dispose();
             this.passDescriptorHeap?.Dispose();
             this.ScenePipelineState?.Dispose();
             this.OverlayPipelineState?.Dispose();

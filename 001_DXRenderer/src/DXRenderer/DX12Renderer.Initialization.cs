@@ -301,33 +301,33 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // alias sceneTarget, so the descriptor layout never has gaps.
         if (IsReady)
         {
-            scratchBuffer2 = device.CreateCommittedResource(HeapType.Default,
+            halfResPassTarget = device.CreateCommittedResource(HeapType.Default,
                         ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)(renderWidth / 2), (uint)(renderHeight / 2), 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                         ResourceStates.Common,
                         new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-            scratchBuffer2.Name = StringTable.StringResource1595();
-            constantBuffer = device.CreateCommittedResource(HeapType.Default,
+            halfResPassTarget.Name = StringTable.StringResource1595();
+            halfResOverlayTarget = device.CreateCommittedResource(HeapType.Default,
                         ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)(renderWidth / 2), (uint)(renderHeight / 2), 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                         ResourceStates.Common,
                         new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-            constantBuffer.Name = StringTable.StringResource1596();
+            halfResOverlayTarget.Name = StringTable.StringResource1596();
             passDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 2));
             var segRtvHandle = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
-            device.CreateRenderTargetView(scratchBuffer2, null, segRtvHandle);
+            device.CreateRenderTargetView(halfResPassTarget, null, segRtvHandle);
             var segRtvHandle2 = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
             // The second RTV lies one rtvDescriptorSize past the heap start, because the heap
             // holds two descriptors.
             segRtvHandle2.Ptr += rtvDescriptorSize;
-            device.CreateRenderTargetView(constantBuffer, null, segRtvHandle2);
+            device.CreateRenderTargetView(halfResOverlayTarget, null, segRtvHandle2);
         }
 
-        passBuffer = device.CreateCommittedResource(HeapType.Default,
+        compositeTarget = device.CreateCommittedResource(HeapType.Default,
                     ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowRenderTarget),
                     ResourceStates.Common,
                     new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
-        passBuffer.Name = StringTable.StringResource1597();
-        postDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
-        device.CreateRenderTargetView(passBuffer, null, postDescriptorHeap.GetCPUDescriptorHandleForHeapStart());
+        compositeTarget.Name = StringTable.StringResource1597();
+        compositeRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 1));
+        device.CreateRenderTargetView(compositeTarget, null, compositeRtvHeap.GetCPUDescriptorHandleForHeapStart());
 
         skiaOverlayTexture = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Texture2D(Format.R8G8B8A8_UNorm, (uint)renderWidth, (uint)renderHeight), ResourceStates.CopyDest);
         skiaOverlayTexture.Name = StringTable.StringResource1598();
@@ -417,8 +417,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
             $"{StringTable.StringResource1515()}{pipelineStatus}");
 
         // The shader-visible heap order is fixed and is read by index from shaders: 0
-        // spectrumTexture, 1 A, 2 B, 3 the first half-resolution target, 4 the second, 5 C, 6
-        // passBuffer, 7 skiaOverlayTexture.
+        // spectrumTexture, 1 sceneTarget, 2 narrowTarget, 3 halfResPassTarget, 4 halfResOverlayTarget,
+        // 5 historyTarget, 6 compositeTarget, 7 skiaOverlayTexture.
         var srvHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
         device.CreateShaderResourceView(spectrumTexture, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
@@ -426,13 +426,13 @@ public partial class DX12Renderer : IRenderer, IDisposable
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(narrowTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(scratchBuffer2 != null ? scratchBuffer2 : sceneTarget, null, srvHandle);
+        device.CreateShaderResourceView(halfResPassTarget != null ? halfResPassTarget : sceneTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(constantBuffer != null ? constantBuffer : sceneTarget, null, srvHandle);
+        device.CreateShaderResourceView(halfResOverlayTarget != null ? halfResOverlayTarget : sceneTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(historyTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
-        device.CreateShaderResourceView(passBuffer, null, srvHandle);
+        device.CreateShaderResourceView(compositeTarget, null, srvHandle);
         srvHandle += (int)descriptorIncrement;
         device.CreateShaderResourceView(skiaOverlayTexture, null, srvHandle);
 

@@ -346,7 +346,7 @@ public partial class DX12Renderer
             var sceneSrvHandle = gpuHandle + (int)descriptorIncrement;
             commandList.SetGraphicsRootDescriptorTable(4, sceneSrvHandle);
             commandList.ResourceBarrierTransition(
-                scratchBuffer2, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+                halfResPassTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             var passHandle = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.OMSetRenderTargets(passHandle);
             commandList.SetPipelineState(ScenePipelineState);
@@ -357,9 +357,9 @@ public partial class DX12Renderer
             var passSrvHandle = gpuHandle + (int)descriptorIncrement * 3;
             commandList.SetGraphicsRootDescriptorTable(4, passSrvHandle);
             commandList.ResourceBarrierTransition(
-                scratchBuffer2, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                halfResPassTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             commandList.ResourceBarrierTransition(
-                constantBuffer, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+                halfResOverlayTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             var overlayHandle = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
             // The overlay target is the second RTV in passDescriptorHeap, one rtvDescriptorSize
             // past its start.
@@ -371,14 +371,14 @@ public partial class DX12Renderer
             var overlaySrvHandle = gpuHandle + (int)descriptorIncrement * 4;
             commandList.SetGraphicsRootDescriptorTable(4, overlaySrvHandle);
             commandList.ResourceBarrierTransition(
-                constantBuffer, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                halfResOverlayTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             commandList.ResourceBarrierTransition(
-                scratchBuffer2, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
+                halfResPassTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
             commandList.OMSetRenderTargets(passHandle);
             commandList.SetPipelineState(PostPipelineState);
             commandList.DrawInstanced(4, 1, 0, 0);
             commandList.ResourceBarrierTransition(
-                scratchBuffer2, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+                halfResPassTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             commandList.RSSetViewports(new Viewport(0, 0, renderWidth, renderHeight));
         }
 
@@ -396,8 +396,8 @@ public partial class DX12Renderer
         // Composite pass
         // -----------------------------------------------------------------
         var passBefore = ResourceStates.PixelShaderResource;
-        commandList.ResourceBarrierTransition(passBuffer, passBefore, ResourceStates.RenderTarget);
-        var postHandle = postDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+        commandList.ResourceBarrierTransition(compositeTarget, passBefore, ResourceStates.RenderTarget);
+        var postHandle = compositeRtvHeap.GetCPUDescriptorHandleForHeapStart();
         commandList.ClearRenderTargetView(postHandle, new Color4(0, 0, 0, 1));
         commandList.OMSetRenderTargets(postHandle);
         commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
@@ -411,7 +411,7 @@ public partial class DX12Renderer
             commandList.SetPipelineState(WidePipelineState);
             commandList.DrawInstanced(4, 1, 0, 0);
         }
-        commandList.ResourceBarrierTransition(passBuffer, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
+        commandList.ResourceBarrierTransition(compositeTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
 
         // -----------------------------------------------------------------
         // Final pass onto the back buffer

@@ -161,10 +161,10 @@ namespace DXRenderer
         ID3D12RootSignature? analysisRootSignature;
 
         // Constant and upload buffers
-        ID3D12Resource? constantBuffer;
+        ID3D12Resource? halfResOverlayTarget;
         /// <summary>
         /// CPU address of the persistently mapped upload buffer. It stays valid only while
-        /// constantBuffer is alive and mapped, so it must be cleared whenever that resource is
+        /// that buffer is alive and mapped, so it must be cleared whenever that resource is
         /// released.
         /// </summary>
         nint constantBufferPtr;
@@ -587,12 +587,12 @@ namespace DXRenderer
         static bool CompilerInitAttempted;
         static string? ShaderDirectory;
 
-        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, scratchBuffer2, passBuffer, skiaOverlayTexture, skiaOverlayUploadBuffer,
+        ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, halfResPassTarget, compositeTarget, skiaOverlayTexture, skiaOverlayUploadBuffer,
             ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
             graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
-        ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, postDescriptorHeap, sharedRtvHeap, vrRtvHeap;
+        ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, compositeRtvHeap, sharedRtvHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
         ID3D12RootSignature? RootSignature;
