@@ -82,10 +82,10 @@ namespace DXRenderer
             // Bind the shader-visible heaps
             commandList.SetGraphicsRootSignature(this.RootSignature);
             commandList.SetDescriptorHeaps(this.descriptorHeap, this.uiSamplerHeap);
-            commandList.SetGraphicsRootConstantBufferView(0, this.ScratchBuffer.GPUVirtualAddress);
-            commandList.SetGraphicsRootConstantBufferView(1, this.OutputBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(0, this.audioConstantBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(1, this.timeConstantBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(2, this.audioBuffer.GPUVirtualAddress);
-            commandList.SetGraphicsRootConstantBufferView(3, this.audioBufferAlt.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(3, this.renderModelBuffer.GPUVirtualAddress);
             commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
             commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
@@ -260,10 +260,10 @@ namespace DXRenderer
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, width, height));
             commandList.SetGraphicsRootSignature(RootSignature);
             commandList.SetDescriptorHeaps(descriptorHeap, uiSamplerHeap);
-            commandList.SetGraphicsRootConstantBufferView(0, ScratchBuffer.GPUVirtualAddress);
-            commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
-            commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
             commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
             commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
             commandList.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
@@ -368,10 +368,10 @@ namespace DXRenderer
             this.RootSignature?.Dispose();
             this.quadVertexBuffer?.Dispose();
             this.quadIndexBuffer?.Dispose();
-            this.ScratchBuffer?.Dispose();
-            this.OutputBuffer?.Dispose();
+            this.audioConstantBuffer?.Dispose();
+            this.timeConstantBuffer?.Dispose();
             this.audioBuffer?.Dispose();
-            this.audioBufferAlt?.Dispose();
+            this.renderModelBuffer?.Dispose();
             this.vrRtvHeap?.Dispose();
             this.spectrumTexture?.Dispose();
             this.spectrumUploadBuffer?.Dispose();

@@ -19,10 +19,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
     {
         // Set compute root signature and constant buffers
         commandList.SetComputeRootSignature(rootSignature);
-        commandList.SetComputeRootConstantBufferView(0, ScratchBuffer.GPUVirtualAddress);
-        commandList.SetComputeRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
+        commandList.SetComputeRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
+        commandList.SetComputeRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
-        commandList.SetComputeRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
+        commandList.SetComputeRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
         if (paramWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(4, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
         if (graphWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(5, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetComputeRootConstantBufferView(6, brainExtBuffer.GPUVirtualAddress);  // Brain extension data
@@ -89,10 +89,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // The graphics root signature uses different slot numbers from the compute one for the
         // same buffers (param weights at 6 rather than 4), so both sets of indices must be changed
         // together.
-        commandList.SetGraphicsRootConstantBufferView(0, ScratchBuffer.GPUVirtualAddress);
-        commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
-        commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
         if (paramWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(6, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
         if (graphWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(7, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
         if (brainExtBuffer != null) commandList.SetGraphicsRootConstantBufferView(8, brainExtBuffer.GPUVirtualAddress);  // Brain extension data

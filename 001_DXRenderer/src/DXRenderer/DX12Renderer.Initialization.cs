@@ -245,14 +245,14 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // & ~255 = 256, and 300 bytes gives 512.
         uint cbSize1 = (uint)((Marshal.SizeOf<AudioUBO>() + 255) & ~255);
         uint cbSize2 = (uint)((Marshal.SizeOf<TimeCB>() + 255) & ~255);
-        ScratchBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cbSize1),
+        audioConstantBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cbSize1),
                                 ResourceStates.GenericRead);
         unsafe
         {
-            audioUboPtr = (nint)ScratchBuffer.Map<byte>(0);
-            OutputBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cbSize2),
+            audioUboPtr = (nint)audioConstantBuffer.Map<byte>(0);
+            timeConstantBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cbSize2),
                                     ResourceStates.GenericRead);
-            pongPointer = (nint)OutputBuffer.Map<byte>(0);
+            timeConstantPointer = (nint)timeConstantBuffer.Map<byte>(0);
         }
 
         const uint cb3Size = 256u;
@@ -264,16 +264,16 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         const uint renderModelSize = 256u;
-        audioBufferAlt = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(renderModelSize),
+        renderModelBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(renderModelSize),
                                 ResourceStates.GenericRead);
         unsafe
         {
-            audioAltPointer = (nint)audioBufferAlt.Map<byte>(0);
+            renderModelPointer = (nint)renderModelBuffer.Map<byte>(0);
         }
         float[] renderModelUBOInit = { 0f,0f,0f,0f, 0f,0f,0f,1f, 0.063f,0f,0.75f,0.1f };
         // Copies 12 floats, 48 bytes, into the 256-byte mapped buffer; the rest of the buffer is
         // left unwritten here.
-        Marshal.Copy(renderModelUBOInit, 0, audioAltPointer, 12);
+        Marshal.Copy(renderModelUBOInit, 0, renderModelPointer, 12);
 
         paletteBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
         unsafe { palettePointer = (nint)paletteBuffer.Map<byte>(0); }

@@ -119,10 +119,10 @@ public partial class DX12Renderer
         commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, renderWidth, renderHeight));
         commandList.SetGraphicsRootSignature(RootSignature);
         commandList.SetDescriptorHeaps(new[] { descriptorHeap, uiSamplerHeap });
-        commandList.SetGraphicsRootConstantBufferView(0, ScratchBuffer.GPUVirtualAddress);
-        commandList.SetGraphicsRootConstantBufferView(1, OutputBuffer.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
-        commandList.SetGraphicsRootConstantBufferView(3, audioBufferAlt.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
 
         // Optional constant buffers (slots 6, 7 and 9)
         if (paramWeightsBuffer != null)

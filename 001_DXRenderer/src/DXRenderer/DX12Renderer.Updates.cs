@@ -188,7 +188,7 @@ namespace DXRenderer
                 DeltaTime = deltaSeconds,
                 RenderResolution = new Vector2(renderWidth, renderHeight)
             };
-            Marshal.StructureToPtr(timeData, pongPointer, false);
+            Marshal.StructureToPtr(timeData, timeConstantPointer, false);
 
             // ── Pack left, mono and right spectra into one buffer ──
             int monoLen  = spectrum      != null ? Math.Min(spectrum.Length,      1024) : 0;
@@ -297,7 +297,7 @@ namespace DXRenderer
             uboExData[8] = ipd; uboExData[9] = eyeIndex; uboExData[10] = fov;
             uboExData[11] = 0.1f;
             // Exactly 12 floats are copied, matching the slots filled above.
-            Marshal.Copy(uboExData, 0, audioAltPointer, 12);
+            Marshal.Copy(uboExData, 0, renderModelPointer, 12);
         }
 
         /// <summary>

@@ -588,7 +588,7 @@ namespace DXRenderer
         static string? ShaderDirectory;
 
         ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, halfResPassTarget, compositeTarget, skiaOverlayTexture, skiaOverlayUploadBuffer,
-            ScratchBuffer, OutputBuffer, audioBufferAlt, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
+            audioConstantBuffer, timeConstantBuffer, renderModelBuffer, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
             graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
@@ -599,7 +599,7 @@ namespace DXRenderer
         ID3D12CommandQueue? commandQueue2;
         ID3D12CommandAllocator? commandAllocator;
         ID3D12GraphicsCommandList6? commandList2;
-        nint audioAltPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, pongPointer, paramWeightsPointer, graphWeightsPointer,
+        nint renderModelPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, timeConstantPointer, paramWeightsPointer, graphWeightsPointer,
             brainExtPtr, analysisPtr, constantUploadPointer;
         uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
         int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
