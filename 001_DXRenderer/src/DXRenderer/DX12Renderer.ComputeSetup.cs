@@ -196,33 +196,33 @@ namespace DXRenderer {
         private unsafe void CreateBuffersAndDescriptors() {
             try {
                 // Upload buffers, mapped once for persistent CPU access
-                gainBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(12288), ResourceStates.GenericRead);
+                rawAnalysisBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(SpectrumBufferSize), ResourceStates.GenericRead);
                 // The mapping stays open for the renderer's lifetime; upload heaps allow this, and
                 // writes through analysisPtr go straight to memory the GPU reads.
-                analysisPtr = new IntPtr(gainBuffer.Map<byte>(0));
-                constantUploadBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
-                constantUploadPointer = new IntPtr(constantUploadBuffer.Map<byte>(0));
+                analysisPtr = new IntPtr(rawAnalysisBuffer.Map<byte>(0));
+                analysisParamsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(256), ResourceStates.GenericRead);
+                analysisParamsPointer = new IntPtr(analysisParamsBuffer.Map<byte>(0));
 
                 // GPU-side UAV buffers
-                accumulationBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(264, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                bandBufferAlt = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(12288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                bandReadback = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(BandBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                analysisResultBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(264, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                analysisSpectrumBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(SpectrumBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                analysisBandBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(BandBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 bandReadbackAlt = device.CreateCommittedResource(
                     HeapType.Default,
                     ResourceDescription.Texture2D(Format.R32_Float, 24, 12, 1, 0, 1, 0, ResourceFlags.AllowUnorderedAccess),
                     ResourceStates.Common);
                 bandReadbackAlt.Name = StringTable.StringResource1551();
                 perceptBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                lightBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(PerceptBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
+                perceptResultBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(PerceptBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
 
                 // Double-buffered readback buffers
                 for (int v = 0; v < FrameCount; v++) {
                     // Two copies of each readback buffer let the CPU read one frame's results
                     // while the GPU copies into the other. Readback heaps must start in CopyDest,
-                    // and the sizes match the 264-byte accumulation buffer and the 1152-byte light
-                    // buffer.
-                    analysisBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(264), ResourceStates.CopyDest);
-                    computeBuffers[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(PerceptBufferSize), ResourceStates.CopyDest);
+                    // and the sizes match the 264-byte analysis result buffer and the 1152-byte
+                    // percept result buffer.
+                    analysisReadbacks[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(264), ResourceStates.CopyDest);
+                    perceptReadbacks[v] = device.CreateCommittedResource(HeapType.Readback, ResourceDescription.Buffer(PerceptBufferSize), ResourceStates.CopyDest);
                 }
 
                 var srvCpuHandle = descriptorHeap.GetCPUDescriptorHandleForHeapStart();
@@ -231,7 +231,7 @@ namespace DXRenderer {
                 // 3072 four-byte elements cover exactly the 12288-byte upload buffer. Changing the
                 // buffer size without changing NumElements leaves the view reading past the end or
                 // ignoring the tail.
-                device.CreateShaderResourceView(gainBuffer, new ShaderResourceViewDescription {
+                device.CreateShaderResourceView(rawAnalysisBuffer, new ShaderResourceViewDescription {
                     Shader4ComponentMapping = ShaderComponentMapping.Default,
                     Format = Format.Unknown,
                     ViewDimension = ShaderResourceViewDimension.Buffer,
@@ -246,7 +246,7 @@ namespace DXRenderer {
                 // Three elements of 88 bytes give exactly the 264-byte buffer; the stride and
                 // count must stay consistent with the allocation and with the 264-byte readback
                 // copies.
-                device.CreateUnorderedAccessView(accumulationBuffer, null, new UnorderedAccessViewDescription {
+                device.CreateUnorderedAccessView(analysisResultBuffer, null, new UnorderedAccessViewDescription {
                     Format = Format.Unknown,
                     ViewDimension = UnorderedAccessViewDimension.Buffer,
                     Buffer = new BufferUnorderedAccessView {
@@ -255,7 +255,7 @@ namespace DXRenderer {
                     }
                 }, srvCpuHandle + descriptorSize * 32);
 
-                device.CreateUnorderedAccessView(bandBufferAlt, null, new UnorderedAccessViewDescription {
+                device.CreateUnorderedAccessView(analysisSpectrumBuffer, null, new UnorderedAccessViewDescription {
                     Format = Format.Unknown,
                     ViewDimension = UnorderedAccessViewDimension.Buffer,
                     Buffer = new BufferUnorderedAccessView {
@@ -265,7 +265,7 @@ namespace DXRenderer {
                 }, srvCpuHandle + descriptorSize * 33);
 
                 // 48 four-byte elements fill the 192-byte buffer.
-                device.CreateUnorderedAccessView(bandReadback, null, new UnorderedAccessViewDescription {
+                device.CreateUnorderedAccessView(analysisBandBuffer, null, new UnorderedAccessViewDescription {
                     Format = Format.Unknown,
                     ViewDimension = UnorderedAccessViewDimension.Buffer,
                     Buffer = new BufferUnorderedAccessView {
@@ -288,7 +288,7 @@ namespace DXRenderer {
 
                 // 288 four-byte elements match the 1152-byte buffer and the 1152-byte readback
                 // buffers it is copied into.
-                device.CreateUnorderedAccessView(lightBuffer, null, new UnorderedAccessViewDescription {
+                device.CreateUnorderedAccessView(perceptResultBuffer, null, new UnorderedAccessViewDescription {
                     Format = Format.Unknown,
                     ViewDimension = UnorderedAccessViewDimension.Buffer,
                     Buffer = new BufferUnorderedAccessView {

@@ -37,7 +37,7 @@ public partial class DX12Renderer
         {
             // analysisBufferIndex stays negative until the first analysis dispatch records a copy,
             // so nothing is read before data exists.
-            var bandReadback = analysisBuffers[analysisBufferIndex];
+            var bandReadback = analysisReadbacks[analysisBufferIndex];
             float* bandData = bandReadback.Map<float>(0);
             // Readback layout from float 22: bands 0-7 at 22..29, per-band flux at 30..37, then
             // centroid, clarity, env, total flux, level env and roughness at 38..43.
@@ -61,7 +61,7 @@ public partial class DX12Renderer
         // Read back the perceptual values copied on an earlier frame
         if (analysisPipeline != null && computeBufferIndex >= 0)
         {
-            var perceptReadback = computeBuffers[computeBufferIndex];
+            var perceptReadback = perceptReadbacks[computeBufferIndex];
             float* perceptData = perceptReadback.Map<float>(0);
             // 36 * 8 = 288 floats are copied; GpuPercept must hold at least that many.
             for (int i = 0; i < 36 * 8; i++)
@@ -169,7 +169,7 @@ public partial class DX12Renderer
         {
             // The analysis constants are laid out as gain, Hz per bin, dt, then an enable flag
             // passed as 1 or 0.
-            float* gpuParams = (float*)constantUploadPointer;
+            float* gpuParams = (float*)analysisParamsPointer;
             *gpuParams = analysisGain;
             gpuParams[1] = analysisHzPerBin;
             gpuParams[2] = analysisDt;
@@ -194,7 +194,7 @@ public partial class DX12Renderer
 
             // Bind compute resources
             commandList.SetComputeRootSignature(computeRootSignature);
-            commandList.SetComputeRootConstantBufferView(0, constantUploadBuffer.GPUVirtualAddress);
+            commandList.SetComputeRootConstantBufferView(0, analysisParamsBuffer.GPUVirtualAddress);
 
             // Compute tables use descriptor 30 for table 1 and descriptor 31 for table 2.
             var computeGpuHandle = gpuHandle + (int)descriptorIncrement * 30;
@@ -218,18 +218,18 @@ public partial class DX12Renderer
             bandTextureWritten = true;
 
             // Copy compute outputs to per-frame readback buffers (read on a later frame)
-            commandList.ResourceBarrierTransition(accumulationBuffer, ResourceStates.Common, ResourceStates.CopySource);
+            commandList.ResourceBarrierTransition(analysisResultBuffer, ResourceStates.Common, ResourceStates.CopySource);
             // Each frame slot has its own readback buffer, so this copy does not overwrite the one
             // being mapped for another in-flight frame.
-            commandList.CopyResource(analysisBuffers[frameIndex], accumulationBuffer);
+            commandList.CopyResource(analysisReadbacks[frameIndex], analysisResultBuffer);
             // Recording the slot lets later frames read this result once the GPU has finished.
             analysisBufferIndex = frameIndex;
-            commandList.ResourceBarrierTransition(accumulationBuffer, ResourceStates.CopySource, ResourceStates.Common);
+            commandList.ResourceBarrierTransition(analysisResultBuffer, ResourceStates.CopySource, ResourceStates.Common);
 
-            commandList.ResourceBarrierTransition(lightBuffer, ResourceStates.Common, ResourceStates.CopySource);
-            commandList.CopyResource(computeBuffers[frameIndex], lightBuffer);
+            commandList.ResourceBarrierTransition(perceptResultBuffer, ResourceStates.Common, ResourceStates.CopySource);
+            commandList.CopyResource(perceptReadbacks[frameIndex], perceptResultBuffer);
             computeBufferIndex = frameIndex;
-            commandList.ResourceBarrierTransition(lightBuffer, ResourceStates.CopySource, ResourceStates.Common);
+            commandList.ResourceBarrierTransition(perceptResultBuffer, ResourceStates.CopySource, ResourceStates.Common);
 
             analysisDirty = false;
         }

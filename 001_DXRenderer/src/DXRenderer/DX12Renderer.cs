@@ -589,9 +589,9 @@ namespace DXRenderer
 
         ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, halfResPassTarget, compositeTarget, skiaOverlayTexture, skiaOverlayUploadBuffer,
             audioConstantBuffer, timeConstantBuffer, renderModelBuffer, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
-            graphWeightsBuffer, gainBuffer, constantUploadBuffer, accumulationBuffer, bandBufferAlt, bandReadback, bandReadbackAlt, lightBuffer, sharedTexture;
+            graphWeightsBuffer, rawAnalysisBuffer, analysisParamsBuffer, analysisResultBuffer, analysisSpectrumBuffer, analysisBandBuffer, bandReadbackAlt, perceptResultBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
-        readonly ID3D12Resource?[] analysisBuffers = new ID3D12Resource?[FrameCount], computeBuffers = new ID3D12Resource?[FrameCount];
+        readonly ID3D12Resource?[] analysisReadbacks = new ID3D12Resource?[FrameCount], perceptReadbacks = new ID3D12Resource?[FrameCount];
         ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, compositeRtvHeap, sharedRtvHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
@@ -600,7 +600,7 @@ namespace DXRenderer
         ID3D12CommandAllocator? commandAllocator;
         ID3D12GraphicsCommandList6? commandList2;
         nint renderModelPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, timeConstantPointer, paramWeightsPointer, graphWeightsPointer,
-            brainExtPtr, analysisPtr, constantUploadPointer;
+            brainExtPtr, analysisPtr, analysisParamsPointer;
         uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
         int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
         long gpuTimestamp;
