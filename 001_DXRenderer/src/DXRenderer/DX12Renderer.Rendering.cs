@@ -33,11 +33,11 @@ public partial class DX12Renderer
         WaitForGpu();
 
         // Read back the band analysis copied on an earlier frame
-        if (analysisPipeline != null && analysisBufferIndex >= 0)
+        if (analysisPipeline != null && analysisReadbackIndex >= 0)
         {
-            // analysisBufferIndex stays negative until the first analysis dispatch records a copy,
+            // analysisReadbackIndex stays negative until the first analysis dispatch records a copy,
             // so nothing is read before data exists.
-            var bandReadback = analysisReadbacks[analysisBufferIndex];
+            var bandReadback = analysisReadbacks[analysisReadbackIndex];
             float* bandData = bandReadback.Map<float>(0);
             // Readback layout from float 22: bands 0-7 at 22..29, per-band flux at 30..37, then
             // centroid, clarity, env, total flux, level env and roughness at 38..43.
@@ -59,9 +59,9 @@ public partial class DX12Renderer
         }
 
         // Read back the perceptual values copied on an earlier frame
-        if (analysisPipeline != null && computeBufferIndex >= 0)
+        if (analysisPipeline != null && perceptReadbackIndex >= 0)
         {
-            var perceptReadback = perceptReadbacks[computeBufferIndex];
+            var perceptReadback = perceptReadbacks[perceptReadbackIndex];
             float* perceptData = perceptReadback.Map<float>(0);
             // 36 * 8 = 288 floats are copied; GpuPercept must hold at least that many.
             for (int i = 0; i < 36 * 8; i++)
@@ -223,12 +223,12 @@ public partial class DX12Renderer
             // being mapped for another in-flight frame.
             commandList.CopyResource(analysisReadbacks[frameIndex], analysisResultBuffer);
             // Recording the slot lets later frames read this result once the GPU has finished.
-            analysisBufferIndex = frameIndex;
+            analysisReadbackIndex = frameIndex;
             commandList.ResourceBarrierTransition(analysisResultBuffer, ResourceStates.CopySource, ResourceStates.Common);
 
             commandList.ResourceBarrierTransition(perceptResultBuffer, ResourceStates.Common, ResourceStates.CopySource);
             commandList.CopyResource(perceptReadbacks[frameIndex], perceptResultBuffer);
-            computeBufferIndex = frameIndex;
+            perceptReadbackIndex = frameIndex;
             commandList.ResourceBarrierTransition(perceptResultBuffer, ResourceStates.CopySource, ResourceStates.Common);
 
             analysisDirty = false;

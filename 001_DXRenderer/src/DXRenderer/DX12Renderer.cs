@@ -602,7 +602,7 @@ namespace DXRenderer
         nint renderModelPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, timeConstantPointer, paramWeightsPointer, graphWeightsPointer,
             brainExtPtr, analysisPtr, analysisParamsPointer;
         uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
-        int raytracingTier, shadingRateTier, eyeIndex, analysisBufferIndex = -1, computeBufferIndex = -1;
+        int raytracingTier, shadingRateTier, eyeIndex, analysisReadbackIndex = -1, perceptReadbackIndex = -1;
         long gpuTimestamp;
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, latencySumMs;
         float smoothedFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
