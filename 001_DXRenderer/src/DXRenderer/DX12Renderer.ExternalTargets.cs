@@ -38,7 +38,7 @@ namespace DXRenderer
             // Requires a shared texture and its RTV heap.
             if (this.sharedTexture == null || this.sharedRtvHeap == null) return;
 
-            this.gpuTimestamp = frameClock.ElapsedTicks;
+            this.frameStartTicks = frameClock.ElapsedTicks;
             this.deltaSeconds = time - globalTime;
             this.globalTime = time;
             // Blocks until the last submitted frame finishes, so the allocator reset below never
@@ -192,8 +192,8 @@ namespace DXRenderer
             this.frameIndex = (this.frameIndex + 1) % FrameCount;
             this.presentEnabled = false;
 
-            // Latency is measured from gpuTimestamp, set at the start of this call.
-            RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
+            // Latency is measured from frameStartTicks, set at the start of this call.
+            RenderLatencyMs = (float)(frameClock.ElapsedTicks - frameStartTicks) / (float)Stopwatch.Frequency * 1000f;
             // Exponential moving average with weight 0.1 on the newest sample. The latency is
             // clamped to 0.1 ms so the rate never divides by zero; at 10 ms latency a prior 60
             // becomes 60*0.9 + 100*0.1 = 64.
@@ -205,7 +205,7 @@ namespace DXRenderer
             // A null destination skips the frame entirely, with no GPU work and no timing update.
             if (destNativePtr == IntPtr.Zero) return;
 
-            gpuTimestamp = frameClock.ElapsedTicks;
+            frameStartTicks = frameClock.ElapsedTicks;
             deltaSeconds = time - globalTime;
             globalTime = time;
             WaitForGpu();
@@ -306,7 +306,7 @@ namespace DXRenderer
             frameIndex = (frameIndex + 1) % FrameCount;
             presentEnabled = false;
 
-            RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / (float)Stopwatch.Frequency * 1000f;
+            RenderLatencyMs = (float)(frameClock.ElapsedTicks - frameStartTicks) / (float)Stopwatch.Frequency * 1000f;
             smoothedFps = smoothedFps * 0.9f + (1000f / MathF.Max(RenderLatencyMs, 0.1f)) * 0.1f;
         }
 

@@ -12,7 +12,7 @@ public partial class DX12Renderer
     {
         // Start of the CPU timing window; RenderLatencyMs near the end measures from here, so it
         // includes the wait for the GPU and the Present call.
-        gpuTimestamp = frameClock.ElapsedTicks;
+        frameStartTicks = frameClock.ElapsedTicks;
 
         // deltaSeconds is the gap between the caller's timestamps, not measured time. It can be
         // zero or negative if the caller repeats or rewinds time, which is why the HUD clamps it.
@@ -552,7 +552,7 @@ public partial class DX12Renderer
         presentEnabled = false;
 
         // Frame timing statistics
-        RenderLatencyMs = (float)(frameClock.ElapsedTicks - gpuTimestamp) / Stopwatch.Frequency * 1000f;
+        RenderLatencyMs = (float)(frameClock.ElapsedTicks - frameStartTicks) / Stopwatch.Frequency * 1000f;
         // This is a moving average with 0.1 weight. For example, at 60 fps with a 10 ms frame:
         // 60*0.9 + 100*0.1 = 64. The 0.1 ms floor caps a single sample at 10000 fps.
         smoothedFps = smoothedFps * 0.9f + (1000.0f / Math.Max(RenderLatencyMs, 0.1f)) * 0.1f;

@@ -603,7 +603,7 @@ namespace DXRenderer
             brainExtPtr, analysisPtr, analysisParamsPointer;
         uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
         int raytracingTier, shadingRateTier, eyeIndex, analysisReadbackIndex = -1, perceptReadbackIndex = -1;
-        long gpuTimestamp;
+        long frameStartTicks;
         float globalTime, deltaSeconds, analysisDt, analysisGain, analysisHzPerBin, ipd, fov, latencySumMs;
         float smoothedFps = 60f, minLatencyMs = float.MaxValue, maxLatencyMs = -float.MaxValue;
         bool IsReady, IsInitialized, IsModeDirty, skiaOverlayEnabled, hudVisible, hudDetailsVisible, debugLayerActive, isFeatureLevel12_2, analysisDirty,
