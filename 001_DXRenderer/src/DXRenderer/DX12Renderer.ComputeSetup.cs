@@ -105,7 +105,7 @@ namespace DXRenderer {
                 };
 
                 var rootSigDesc = new RootSignatureDescription1(RootSignatureFlags.None, rootParameters, staticSamplers);
-                rootSignature = device.CreateRootSignature(rootSigDesc);
+                graphRootSignature = device.CreateRootSignature(rootSigDesc);
                 DebugLogger.Info(StringTable.StringResource1526());
 
                 // Compile one compute pipeline per mode
@@ -123,7 +123,7 @@ namespace DXRenderer {
                         source = ResolveShaderIncludes(source, null);
                         byte[] bytecode = CompileShader(source, StringTable.StringResource366(), shaderNames[m] + StringTable.StringResource537(), StringTable.StringResource1535(), StringTable.StringResource1536());
                         var psoDesc = new ComputePipelineStateDescription {
-                            RootSignature = rootSignature,
+                            RootSignature = graphRootSignature,
                             ComputeShader = bytecode
                         };
                         computePipelineStates[m] = device.CreateComputePipelineState(psoDesc);

@@ -377,7 +377,7 @@ namespace DXRenderer
             this.spectrumUploadBuffer?.Dispose();
             this.sceneTarget?.Dispose();
             for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
-            this.rootSignature?.Dispose();
+            this.graphRootSignature?.Dispose();
             this.graphicsPipelineState?.Dispose();
             this.paramWeightsBuffer?.Dispose();
             this.graphWeightsBuffer?.Dispose();

@@ -18,7 +18,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
     private void RecordFrame()
     {
         // Set compute root signature and constant buffers
-        commandList.SetComputeRootSignature(rootSignature);
+        commandList.SetComputeRootSignature(graphRootSignature);
         commandList.SetComputeRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);

@@ -155,7 +155,7 @@ namespace DXRenderer
         bool dxrInitialized;
         bool dxrEnabled;
 
-        ID3D12RootSignature? rootSignature;
+        ID3D12RootSignature? graphRootSignature;
         ID3D12PipelineState? pipelineState;
         ID3D12PipelineState? analysisPipelineState;
         ID3D12RootSignature? analysisRootSignature;
