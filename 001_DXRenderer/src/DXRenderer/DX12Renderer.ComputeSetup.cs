@@ -160,12 +160,12 @@ namespace DXRenderer {
                         // objects.
                         try {
                             var queueDesc = new CommandQueueDescription(CommandListType.Compute, 0, CommandQueueFlags.None, 0);
-                            commandQueue2 = device.CreateCommandQueue(queueDesc);
-                            commandAllocator = device.CreateCommandAllocator(CommandListType.Compute);
-                            commandList2 = device.CreateCommandList<ID3D12GraphicsCommandList6>(CommandListType.Compute, commandAllocator, null);
+                            asyncComputeQueue = device.CreateCommandQueue(queueDesc);
+                            asyncComputeAllocator = device.CreateCommandAllocator(CommandListType.Compute);
+                            asyncComputeList = device.CreateCommandList<ID3D12GraphicsCommandList6>(CommandListType.Compute, asyncComputeAllocator, null);
                             // Command lists are created in the recording state; closing it now
                             // lets the first use begin with a Reset like every later one.
-                            commandList2.Close();
+                            asyncComputeList.Close();
                             computeFence = device.CreateFence(0, FenceFlags.None);
                             DebugLogger.Info(StringTable.StringResource1541());
                         } catch (Exception queueEx) {

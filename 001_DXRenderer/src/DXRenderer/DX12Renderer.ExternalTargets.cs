@@ -381,9 +381,9 @@ namespace DXRenderer
             this.graphicsPipelineState?.Dispose();
             this.paramWeightsBuffer?.Dispose();
             this.graphWeightsBuffer?.Dispose();
-            this.commandList2?.Dispose();
-            this.commandAllocator?.Dispose();
-            this.commandQueue2?.Dispose();
+            this.asyncComputeList?.Dispose();
+            this.asyncComputeAllocator?.Dispose();
+            this.asyncComputeQueue?.Dispose();
             this.computeFence?.Dispose();
             this.sceneRtvHeap?.Dispose();
             this.narrowTarget?.Dispose();

@@ -596,9 +596,9 @@ namespace DXRenderer
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
         ID3D12RootSignature? RootSignature;
-        ID3D12CommandQueue? commandQueue2;
-        ID3D12CommandAllocator? commandAllocator;
-        ID3D12GraphicsCommandList6? commandList2;
+        ID3D12CommandQueue? asyncComputeQueue;
+        ID3D12CommandAllocator? asyncComputeAllocator;
+        ID3D12GraphicsCommandList6? asyncComputeList;
         nint renderModelPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, timeConstantPointer, paramWeightsPointer, graphWeightsPointer,
             brainExtPtr, analysisPtr, analysisParamsPointer;
         uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
