@@ -322,7 +322,7 @@ namespace DXRenderer
             }
         }
 
-        private void LogDebugMessages(string p)
+        private void LogDebugMessages(string prefix)
         {
             if (infoQueue == null) return;
             var prevMessageCount = infoQueue.NumStoredMessages;
@@ -336,7 +336,7 @@ namespace DXRenderer
                 // Dedup by message ID + description hash
                 if (!this.loggedMessages.Add($"{message.Id}|{message.Description?.GetHashCode()}"))
                     continue;
-                var str = $"{p} [Sev={message.Severity} ID={message.Id} Category={message.Category}] {message.Description?.Trim()}";
+                var str = $"{prefix} [Sev={message.Severity} ID={message.Id} Category={message.Category}] {message.Description?.Trim()}";
                 // Severity values run from Corruption through Error downward, so this comparison
                 // routes Corruption and Error to the error log and the rest to warnings.
                 if (message.Severity <= MessageSeverity.Error)
