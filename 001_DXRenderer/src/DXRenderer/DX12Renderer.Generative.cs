@@ -143,13 +143,13 @@ public partial class DX12Renderer : IRenderer, IDisposable
     private void UploadPalette()
     {
         if (paletteBuffer == null) return;
-        float[] u;
+        float[] palette;
         // Falls back to the default palette when there are no modes or the current mode has no
         // palette of its own. CurrentIndex must be a valid index into ModeNames whenever the list
         // is non-empty.
-        u = ModeNames.Count > 0 && palettesByName.TryGetValue(ModeNames[CurrentIndex], out float[] palette) ? palette : defaultPalette;
+        palette = ModeNames.Count > 0 && palettesByName.TryGetValue(ModeNames[CurrentIndex], out float[] modePalette) ? modePalette : defaultPalette;
         // Copies the whole palette, so every palette must fit within the mapped buffer.
-        Marshal.Copy(u, 0, palettePointer, u.Length);
+        Marshal.Copy(palette, 0, palettePointer, palette.Length);
     }
 
     /// <summary>
