@@ -17,7 +17,7 @@ namespace DXRenderer {
         private unsafe void CreatePipelines(ReadOnlySpan<byte> vertexShaderBytecode) {
             try {
                 // Create one color texture (UAV) and one back buffer per mode
-                for (int x = 0; x < 6; x++) {
+                for (int x = 0; x < BufferSlotCount; x++) {
                     colorTextures[x] = device.CreateCommittedResource(
                         HeapType.Default,
                         ResourceDescription.Texture2D(Format.R16G16B16A16_Float, (uint)renderWidth, (uint)renderHeight, 1, 0, 1, 0, ResourceFlags.AllowUnorderedAccess),
@@ -39,21 +39,21 @@ namespace DXRenderer {
                 int descriptorSize = (int)descriptorIncrement;
 
                 // Color texture SRVs at 8..13
-                for (int t = 0; t < 6; t++) {
+                for (int t = 0; t < BufferSlotCount; t++) {
                     // Slot = 8 + mode, for example mode 3 goes at slot 11. Each view's address is
                     // heap start + descriptorIncrement × slot.
                     device.CreateShaderResourceView(colorTextures[t], null, srvCpuHandle + descriptorSize * (8 + t));
                 }
 
                 // Back buffer SRVs at 18..23
-                for (int b = 0; b < 6; b++) {
+                for (int b = 0; b < BufferSlotCount; b++) {
                     // Slot = 18 + mode, for example mode 0 goes at slot 18. Slots 14 to 17 are not
                     // written here.
                     device.CreateShaderResourceView(backBuffers[b], null, srvCpuHandle + descriptorSize * (18 + b));
                 }
 
                 // Color texture UAVs at 24..29
-                for (int u = 0; u < 6; u++) {
+                for (int u = 0; u < BufferSlotCount; u++) {
                     // Slot = 24 + mode. The same colour texture is both read through slots 8 to 13
                     // and written through slots 24 to 29, so a mode's pipeline picks a view by
                     // which table it binds.
@@ -115,7 +115,7 @@ namespace DXRenderer {
                 };
                 // A mode whose shader source is missing is skipped with a warning, which leaves
                 // its pipeline slot unset, so the dispatch code must handle that mode being null.
-                for (int m = 0; m < 6; m++) {
+                for (int m = 0; m < BufferSlotCount; m++) {
                     string? source = LoadShaderSource(shaderNames[m] + StringTable.StringResource537());
                     if (source == null) {
                         DebugLogger.Warn(StringTable.StringResource1533() + shaderNames[m] + StringTable.StringResource1534());

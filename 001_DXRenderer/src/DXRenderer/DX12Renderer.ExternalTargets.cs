@@ -136,7 +136,7 @@ namespace DXRenderer
             {
                 // The history copies run only in the history mode. Six is the fixed count of
                 // colorTextures, backBuffers and ready flags.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < BufferSlotCount; i++)
                 {
                     if (this.bufferReadyFlags[i])
                     {
@@ -376,7 +376,7 @@ namespace DXRenderer
             this.spectrumTexture?.Dispose();
             this.spectrumUploadBuffer?.Dispose();
             this.sceneTarget?.Dispose();
-            for (int i = 0; i < 6; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
+            for (int i = 0; i < BufferSlotCount; i++) { this.colorTextures[i]?.Dispose(); this.backBuffers[i]?.Dispose(); this.computePipelineStates[i]?.Dispose(); }
             this.graphRootSignature?.Dispose();
             this.graphicsPipelineState?.Dispose();
             this.paramWeightsBuffer?.Dispose();

@@ -33,7 +33,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         int descSize = (int)descriptorIncrement;
         GpuDescriptorHandle gpuBase = descriptorHeap.GetGPUDescriptorHandleForHeapStart();
 
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < BufferSlotCount; i++)
         {
             // A graph without a pipeline state is skipped entirely, so its textures get no
             // barriers; the closing loop must skip the same graphs to keep resource states
@@ -75,7 +75,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         // Transition all output textures to pixel shader resource state
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < BufferSlotCount; i++)
         {
             // Output textures stay in UnorderedAccess until every graph has been dispatched, then
             // all return to PixelShaderResource for the blend pass.
