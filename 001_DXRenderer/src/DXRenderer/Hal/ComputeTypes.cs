@@ -49,7 +49,7 @@ public enum ComputeBackend
     Dx12Compute,
 
     ///<summary>
-    /// CPU with AVX2 SIMD (on the ladder when Avx2.IsSupported).
+    /// CPU with AVX2 SIMD (on the ladder when vector hardware acceleration and AVX2 are both supported).
     ///</summary>
     CpuAvx,
 
