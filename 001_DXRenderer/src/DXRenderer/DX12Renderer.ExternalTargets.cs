@@ -49,11 +49,11 @@ namespace DXRenderer
             cmd.Reset();
             this.commandList.Reset(cmd);
 
-            // Upload latest audio spectrum (written by WriteAudioData)
+            // Upload latest audio spectrum (written by UpdateAudioData)
             if (this.spectrumDirty)
             {
                 // One row of 1024 R32 floats read from the start of spectrumUploadBuffer. RowPitch must
-                // match the stride WriteAudioData used when it wrote the data.
+                // match the stride UpdateAudioData used when it wrote the data.
                 var asrc = new TextureCopyLocation(this.spectrumUploadBuffer, new PlacedSubresourceFootPrint
                 {
                     Offset = 0, Footprint = new SubresourceFootPrint { Format = Format.R32_Float, Width = 1024, Height = 1, Depth = 1, RowPitch = this.spectrumStride }
@@ -134,7 +134,7 @@ namespace DXRenderer
             // Copy each ready color texture into its back buffer.
             if (this.IsInitialized && ModeNames.Count > 0 && this.ModeNames[this.CurrentIndex] == StringTable.HistoryModeName())
             {
-                // The history copies run only in the history mode. Six is the fixed count of
+                // The history copies run only in the history mode. BufferSlotCount is the count of
                 // colorTextures, backBuffers and ready flags.
                 for (int i = 0; i < BufferSlotCount; i++)
                 {

@@ -95,8 +95,8 @@ namespace DXRenderer
         readonly System.Threading.AutoResetEvent fenceEvent = new System.Threading.AutoResetEvent(false);
 
         /// <summary>
-        /// Sizes the temporal, smoothed, initialised-flag and compute pipeline arrays together. All
-        /// four are indexed by the same slot number, so they must change together.
+        /// Sizes the temporal, smoothed, initialised-flag, compute pipeline, colour texture and back
+        /// buffer arrays together. All six share one slot number, so they must change together.
         /// </summary>
         const int BufferSlotCount = 6;
         ID3D12Resource?[] temporalBuffers = new ID3D12Resource?[BufferSlotCount];
@@ -160,7 +160,7 @@ namespace DXRenderer
         ID3D12PipelineState? analysisPipelineState;
         ID3D12RootSignature? analysisRootSignature;
 
-        // Constant and upload buffers
+        // Half-resolution overlay target, then constant and upload buffers
         ID3D12Resource? halfResOverlayTarget;
         /// <summary>
         /// CPU address of the persistently mapped upload buffer. It stays valid only while
