@@ -80,7 +80,7 @@ namespace DXRenderer
             commandList.RSSetViewports(new Viewport(0, 0, this.renderWidth, this.renderHeight));
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, this.renderWidth, this.renderHeight));
             // Bind the shader-visible heaps
-            commandList.SetGraphicsRootSignature(this.RootSignature);
+            commandList.SetGraphicsRootSignature(this.graphicsRootSignature);
             commandList.SetDescriptorHeaps(this.descriptorHeap, this.uiSamplerHeap);
             commandList.SetGraphicsRootConstantBufferView(0, this.audioConstantBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(1, this.timeConstantBuffer.GPUVirtualAddress);
@@ -258,7 +258,7 @@ namespace DXRenderer
             // Same heap-binding / handle-explicit rules as RenderToSharedTexture.
             commandList.RSSetViewports(new Viewport(0, 0, width, height));
             commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, width, height));
-            commandList.SetGraphicsRootSignature(RootSignature);
+            commandList.SetGraphicsRootSignature(graphicsRootSignature);
             commandList.SetDescriptorHeaps(descriptorHeap, uiSamplerHeap);
             commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
@@ -365,7 +365,7 @@ namespace DXRenderer
             foreach (var state in this.Pipelines.Values) state.Dispose();
             foreach (var state in this.retiredPipelines) state.Dispose();
             this.WidePipelineState?.Dispose();
-            this.RootSignature?.Dispose();
+            this.graphicsRootSignature?.Dispose();
             this.quadVertexBuffer?.Dispose();
             this.quadIndexBuffer?.Dispose();
             this.audioConstantBuffer?.Dispose();

@@ -85,7 +85,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         // === Blend pass: graph images → scene image ===
-        commandList.SetGraphicsRootSignature(RootSignature);
+        commandList.SetGraphicsRootSignature(graphicsRootSignature);
         // The graphics root signature uses different slot numbers from the compute one for the
         // same buffers (param weights at 6 rather than 4), so both sets of indices must be changed
         // together.

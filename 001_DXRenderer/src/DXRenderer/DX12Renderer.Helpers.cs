@@ -84,7 +84,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         internal void WriteRootSignature()
         {
             // Writes the root signature's native pointer as a 64-bit value.
-            Writer.Write(Renderer.RootSignature.NativePointer.ToInt64());
+            Writer.Write(Renderer.graphicsRootSignature.NativePointer.ToInt64());
         }
 
         internal void WriteGeometryRef()

@@ -261,7 +261,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
 		RootSignatureDescription1 root = new RootSignatureDescription1(
 			RootSignatureFlags.AllowInputAssemblerInputLayout,
 			rp, samplers);
-		RootSignature = device.CreateRootSignature(root);
+		graphicsRootSignature = device.CreateRootSignature(root);
 	}
 
 	private GraphicsPipelineStateDescription BuildPipelineStateDescription(ReadOnlySpan<byte> vsBytecode, ReadOnlySpan<byte> psBytecode, Format rtFormat)
@@ -270,7 +270,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
 		// target must match the target the pipeline draws into.
 		return new GraphicsPipelineStateDescription
 		{
-			RootSignature = RootSignature,
+			RootSignature = graphicsRootSignature,
 			VertexShader = vsBytecode.ToArray(),
 			PixelShader = psBytecode.ToArray(),
 			InputLayout = new InputLayoutDescription(

@@ -468,7 +468,7 @@ namespace DXRenderer
                 BlendPipelineState = device.CreateGraphicsPipelineState(
                     new GraphicsPipelineStateDescription
                     {
-                        RootSignature = RootSignature,
+                        RootSignature = graphicsRootSignature,
                         VertexShader = vsBytecode.ToArray(),
                         PixelShader = psBytecode.ToArray(),
 

@@ -117,7 +117,7 @@ public partial class DX12Renderer
         // --- Set viewport and common state ---
         commandList.RSSetViewports(new Viewport(0, 0, renderWidth, renderHeight));
         commandList.RSSetScissorRects(new Vortice.RawRect(0, 0, renderWidth, renderHeight));
-        commandList.SetGraphicsRootSignature(RootSignature);
+        commandList.SetGraphicsRootSignature(graphicsRootSignature);
         commandList.SetDescriptorHeaps(new[] { descriptorHeap, uiSamplerHeap });
         commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);

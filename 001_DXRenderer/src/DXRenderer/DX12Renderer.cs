@@ -595,7 +595,7 @@ namespace DXRenderer
         ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, compositeRtvHeap, sharedRtvHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
-        ID3D12RootSignature? RootSignature;
+        ID3D12RootSignature? graphicsRootSignature;
         ID3D12CommandQueue? asyncComputeQueue;
         ID3D12CommandAllocator? asyncComputeAllocator;
         ID3D12GraphicsCommandList6? asyncComputeList;
