@@ -84,7 +84,7 @@ namespace DXRenderer
             commandList.SetDescriptorHeaps(this.descriptorHeap, this.uiSamplerHeap);
             commandList.SetGraphicsRootConstantBufferView(0, this.audioConstantBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(1, this.timeConstantBuffer.GPUVirtualAddress);
-            commandList.SetGraphicsRootConstantBufferView(2, this.audioBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(2, this.dspParamsBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(3, this.renderModelBuffer.GPUVirtualAddress);
             commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = this.quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
             commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = this.quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
@@ -262,7 +262,7 @@ namespace DXRenderer
             commandList.SetDescriptorHeaps(descriptorHeap, uiSamplerHeap);
             commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
-            commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
+            commandList.SetGraphicsRootConstantBufferView(2, dspParamsBuffer.GPUVirtualAddress);
             commandList.SetGraphicsRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
             commandList.IASetVertexBuffers(0, new VertexBufferView { BufferLocation = quadVertexBuffer.GPUVirtualAddress, SizeInBytes = 4 * 20, StrideInBytes = 20 });
             commandList.IASetIndexBuffer(new IndexBufferView { BufferLocation = quadIndexBuffer.GPUVirtualAddress, SizeInBytes = 6 * 4, Format = Format.R32_UInt });
@@ -370,7 +370,7 @@ namespace DXRenderer
             this.quadIndexBuffer?.Dispose();
             this.audioConstantBuffer?.Dispose();
             this.timeConstantBuffer?.Dispose();
-            this.audioBuffer?.Dispose();
+            this.dspParamsBuffer?.Dispose();
             this.renderModelBuffer?.Dispose();
             this.vrRtvHeap?.Dispose();
             this.spectrumTexture?.Dispose();

@@ -21,7 +21,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         commandList.SetComputeRootSignature(graphRootSignature);
         commandList.SetComputeRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
-        commandList.SetComputeRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
+        commandList.SetComputeRootConstantBufferView(2, dspParamsBuffer.GPUVirtualAddress);
         commandList.SetComputeRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
         if (paramWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(4, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
         if (graphWeightsBuffer != null) commandList.SetComputeRootConstantBufferView(5, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights
@@ -91,7 +91,7 @@ public partial class DX12Renderer : IRenderer, IDisposable
         // together.
         commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
-        commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(2, dspParamsBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
         if (paramWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(6, paramWeightsBuffer.GPUVirtualAddress);  // Param weights
         if (graphWeightsBuffer != null) commandList.SetGraphicsRootConstantBufferView(7, graphWeightsBuffer.GPUVirtualAddress);  // Graph weights

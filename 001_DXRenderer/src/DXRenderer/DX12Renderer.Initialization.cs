@@ -256,11 +256,11 @@ public partial class DX12Renderer : IRenderer, IDisposable
         }
 
         const uint cb3Size = 256u;
-        audioBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cb3Size),
+        dspParamsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cb3Size),
                                 ResourceStates.GenericRead);
         unsafe
         {
-            audioBufferPointer = (nint)audioBuffer.Map<byte>(0);
+            dspParamsPointer = (nint)dspParamsBuffer.Map<byte>(0);
         }
 
         const uint renderModelSize = 256u;

@@ -121,7 +121,7 @@ public partial class DX12Renderer
         commandList.SetDescriptorHeaps(new[] { descriptorHeap, uiSamplerHeap });
         commandList.SetGraphicsRootConstantBufferView(0, audioConstantBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(1, timeConstantBuffer.GPUVirtualAddress);
-        commandList.SetGraphicsRootConstantBufferView(2, audioBuffer.GPUVirtualAddress);
+        commandList.SetGraphicsRootConstantBufferView(2, dspParamsBuffer.GPUVirtualAddress);
         commandList.SetGraphicsRootConstantBufferView(3, renderModelBuffer.GPUVirtualAddress);
 
         // Optional constant buffers (slots 6, 7 and 9)

@@ -284,7 +284,7 @@ namespace DXRenderer
             hudData[12] = frame.DspBand4; hudData[13] = frame.DspBand5;
             hudData[14] = frame.DspBand6; hudData[15] = frame.DspBand7;
             // Exactly 16 floats are copied; the meter layout has 8 meters then 8 DSP bands.
-            Marshal.Copy(hudData, 0, audioBufferPointer, 16);
+            Marshal.Copy(hudData, 0, dspParamsPointer, 16);
             var uboExData = bandWeights;
             // The VR block reuses the band-weights array: position, an active flag, rotation, then
             // IPD, eye index and fov in the order the shader reads.

@@ -168,7 +168,7 @@ namespace DXRenderer
         /// released.
         /// </summary>
         nint constantBufferPtr;
-        ID3D12Resource? audioBuffer;
+        ID3D12Resource? dspParamsBuffer;
         nint audioBufferPtr;
         ID3D12Resource? spectrumBuffer;
         nint spectrumBufferPtr;
@@ -599,7 +599,7 @@ namespace DXRenderer
         ID3D12CommandQueue? asyncComputeQueue;
         ID3D12CommandAllocator? asyncComputeAllocator;
         ID3D12GraphicsCommandList6? asyncComputeList;
-        nint renderModelPointer, audioBufferPointer, palettePointer, skiaOverlayUploadPointer, timeConstantPointer, paramWeightsPointer, graphWeightsPointer,
+        nint renderModelPointer, dspParamsPointer, palettePointer, skiaOverlayUploadPointer, timeConstantPointer, paramWeightsPointer, graphWeightsPointer,
             brainExtPtr, analysisPtr, analysisParamsPointer;
         uint descriptorIncrement, spectrumStride, skiaOverlayUploadSize;
         int raytracingTier, shadingRateTier, eyeIndex, analysisReadbackIndex = -1, perceptReadbackIndex = -1;
