@@ -207,11 +207,11 @@ namespace DXRenderer {
                 analysisResultBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(264, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 analysisSpectrumBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(SpectrumBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 analysisBandBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(BandBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
-                bandReadbackAlt = device.CreateCommittedResource(
+                bandTexture = device.CreateCommittedResource(
                     HeapType.Default,
                     ResourceDescription.Texture2D(Format.R32_Float, 24, 12, 1, 0, 1, 0, ResourceFlags.AllowUnorderedAccess),
                     ResourceStates.Common);
-                bandReadbackAlt.Name = StringTable.StringResource1551();
+                bandTexture.Name = StringTable.StringResource1551();
                 perceptBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(288, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
                 perceptResultBuffer = device.CreateCommittedResource(HeapType.Default, ResourceDescription.Buffer(PerceptBufferSize, ResourceFlags.AllowUnorderedAccess), ResourceStates.Common);
 
@@ -274,7 +274,7 @@ namespace DXRenderer {
                     }
                 }, srvCpuHandle + descriptorSize * 34);
 
-                device.CreateUnorderedAccessView(bandReadbackAlt, null, null, srvCpuHandle + descriptorSize * 35);
+                device.CreateUnorderedAccessView(bandTexture, null, null, srvCpuHandle + descriptorSize * 35);
 
                 // 72 four-byte elements fill the 288-byte buffer.
                 device.CreateUnorderedAccessView(perceptBuffer, null, new UnorderedAccessViewDescription {
@@ -300,7 +300,7 @@ namespace DXRenderer {
                 // The same texture is also exposed as an SRV at slot 38, just past the seven-slot
                 // UAV run, so it can be read through a single-SRV table without disturbing u0
                 // through u6.
-                device.CreateShaderResourceView(bandReadbackAlt, null, srvCpuHandle + descriptorSize * 38);
+                device.CreateShaderResourceView(bandTexture, null, srvCpuHandle + descriptorSize * 38);
 
                 // Compute root signature: CBV b0, SRV table t0, UAV table u0-u6
                 var rootParameters = new RootParameter1[] {

@@ -186,9 +186,9 @@ public partial class DX12Renderer
             commandList.ResourceBarrierTransition(spectrumTexture,
                 fftBarrierBefore,
                 ResourceStates.UnorderedAccess);
-            // bandTextureWritten records whether bandReadbackAlt has left its initial Common state.
+            // bandTextureWritten records whether bandTexture has left its initial Common state.
             // After the first dispatch it is always in PixelShaderResource.
-            commandList.ResourceBarrierTransition(bandReadbackAlt,
+            commandList.ResourceBarrierTransition(bandTexture,
                 bandTextureWritten ? ResourceStates.PixelShaderResource : ResourceStates.Common,
                 ResourceStates.UnorderedAccess);
 
@@ -212,7 +212,7 @@ public partial class DX12Renderer
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
             spectrumTextureReadable = true;
-            commandList.ResourceBarrierTransition(bandReadbackAlt,
+            commandList.ResourceBarrierTransition(bandTexture,
                 ResourceStates.UnorderedAccess,
                 ResourceStates.PixelShaderResource);
             bandTextureWritten = true;

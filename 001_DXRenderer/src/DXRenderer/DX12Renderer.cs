@@ -589,7 +589,7 @@ namespace DXRenderer
 
         ID3D12Resource? sceneTarget, narrowTarget, historyTarget, spectrumTexture, halfResPassTarget, compositeTarget, skiaOverlayTexture, skiaOverlayUploadBuffer,
             audioConstantBuffer, timeConstantBuffer, renderModelBuffer, paletteBuffer, spectrumUploadBuffer, quadVertexBuffer, quadIndexBuffer, paramWeightsBuffer,
-            graphWeightsBuffer, rawAnalysisBuffer, analysisParamsBuffer, analysisResultBuffer, analysisSpectrumBuffer, analysisBandBuffer, bandReadbackAlt, perceptResultBuffer, sharedTexture;
+            graphWeightsBuffer, rawAnalysisBuffer, analysisParamsBuffer, analysisResultBuffer, analysisSpectrumBuffer, analysisBandBuffer, bandTexture, perceptResultBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisReadbacks = new ID3D12Resource?[FrameCount], perceptReadbacks = new ID3D12Resource?[FrameCount];
         ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, compositeRtvHeap, sharedRtvHeap, vrRtvHeap;
