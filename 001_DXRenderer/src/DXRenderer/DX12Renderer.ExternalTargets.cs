@@ -396,7 +396,7 @@ namespace DXRenderer
             this.DepthPipelineState?.Dispose();
             this.halfResPassTarget?.Dispose();
             this.halfResOverlayTarget?.Dispose();
-            this.passDescriptorHeap?.Dispose();
+            this.halfResRtvHeap?.Dispose();
             this.ScenePipelineState?.Dispose();
             this.OverlayPipelineState?.Dispose();
             this.PostPipelineState?.Dispose();

@@ -311,10 +311,10 @@ public partial class DX12Renderer : IRenderer, IDisposable
                         ResourceStates.Common,
                         new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
             halfResOverlayTarget.Name = StringTable.StringResource1596();
-            passDescriptorHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 2));
-            var segRtvHandle = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+            halfResRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 2));
+            var segRtvHandle = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
             device.CreateRenderTargetView(halfResPassTarget, null, segRtvHandle);
-            var segRtvHandle2 = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+            var segRtvHandle2 = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
             // The second RTV lies one rtvDescriptorSize past the heap start, because the heap
             // holds two descriptors.
             segRtvHandle2.Ptr += rtvDescriptorSize;

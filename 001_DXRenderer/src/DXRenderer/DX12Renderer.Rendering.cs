@@ -347,7 +347,7 @@ public partial class DX12Renderer
             commandList.SetGraphicsRootDescriptorTable(4, sceneSrvHandle);
             commandList.ResourceBarrierTransition(
                 halfResPassTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-            var passHandle = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
+            var passHandle = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.OMSetRenderTargets(passHandle);
             commandList.SetPipelineState(ScenePipelineState);
             commandList.DrawInstanced(4, 1, 0, 0);
@@ -360,8 +360,8 @@ public partial class DX12Renderer
                 halfResPassTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
             commandList.ResourceBarrierTransition(
                 halfResOverlayTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-            var overlayHandle = passDescriptorHeap.GetCPUDescriptorHandleForHeapStart();
-            // The overlay target is the second RTV in passDescriptorHeap, one rtvDescriptorSize
+            var overlayHandle = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
+            // The overlay target is the second RTV in halfResRtvHeap, one rtvDescriptorSize
             // past its start.
             overlayHandle.Ptr += rtvDescriptorSize;
             commandList.OMSetRenderTargets(overlayHandle);

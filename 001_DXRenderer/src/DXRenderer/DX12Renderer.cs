@@ -592,7 +592,7 @@ namespace DXRenderer
             graphWeightsBuffer, rawAnalysisBuffer, analysisParamsBuffer, analysisResultBuffer, analysisSpectrumBuffer, analysisBandBuffer, bandTexture, perceptResultBuffer, sharedTexture;
         readonly ID3D12Resource?[] colorTextures = new ID3D12Resource?[BufferSlotCount], backBuffers = new ID3D12Resource?[BufferSlotCount];
         readonly ID3D12Resource?[] analysisReadbacks = new ID3D12Resource?[FrameCount], perceptReadbacks = new ID3D12Resource?[FrameCount];
-        ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, passDescriptorHeap, compositeRtvHeap, sharedRtvHeap, vrRtvHeap;
+        ID3D12DescriptorHeap? narrowRtvHeap, historyRtvHeap, descriptorHeap, halfResRtvHeap, compositeRtvHeap, sharedRtvHeap, vrRtvHeap;
         ID3D12PipelineState? WidePipelineState, NarrowPipelineState, TexturedPipelineState, DepthPipelineState, BlendPipelineState,
             ScenePipelineState, OverlayPipelineState, PostPipelineState, graphicsPipelineState;
         ID3D12RootSignature? graphicsRootSignature;
