@@ -109,9 +109,9 @@ namespace DXRenderer
 
             // Draw the current mode into sceneTarget
             commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-            var currentUavCopyRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
-            commandList.ClearRenderTargetView(currentUavCopyRtv, new Color4(0, 0, 0, 1));
-            commandList.OMSetRenderTargets(currentUavCopyRtv);
+            var sceneRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ClearRenderTargetView(sceneRtv, new Color4(0, 0, 0, 1));
+            commandList.OMSetRenderTargets(sceneRtv);
             // Guards against an empty mode list or a mode with no compiled pipeline. In that case
             // sceneTarget stays the cleared black.
             if (this.ModeNames.Count > 0 && this.Pipelines.TryGetValue(this.ModeNames[this.CurrentIndex], out var pso))
@@ -272,9 +272,9 @@ namespace DXRenderer
             var gpuHandle = descriptorHeap.GetGPUDescriptorHandleForHeapStart();
             commandList.SetGraphicsRootDescriptorTable(4, gpuHandle);
             commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.PixelShaderResource, ResourceStates.RenderTarget);
-            var animCompRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
-            commandList.ClearRenderTargetView(animCompRtv, new Color4(0, 0, 0, 1));
-            commandList.OMSetRenderTargets(animCompRtv);
+            var sceneRtv = sceneRtvHeap.GetCPUDescriptorHandleForHeapStart();
+            commandList.ClearRenderTargetView(sceneRtv, new Color4(0, 0, 0, 1));
+            commandList.OMSetRenderTargets(sceneRtv);
             if (ModeNames.Count > 0 && Pipelines.TryGetValue(ModeNames[CurrentIndex], out var pso))
             {
                 commandList.SetPipelineState(pso);
