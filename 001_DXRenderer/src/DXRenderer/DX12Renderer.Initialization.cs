@@ -312,13 +312,13 @@ public partial class DX12Renderer : IRenderer, IDisposable
                         new ClearValue(Format.R16G16B16A16_Float, new Color4(0.0f, 0.0f, 0.0f, 1f)));
             halfResOverlayTarget.Name = StringTable.StringResource1596();
             halfResRtvHeap = device.CreateDescriptorHeap(new DescriptorHeapDescription(DescriptorHeapType.RenderTarget, 2));
-            var segRtvHandle = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
-            device.CreateRenderTargetView(halfResPassTarget, null, segRtvHandle);
-            var segRtvHandle2 = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
+            var passRtvHandle = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
+            device.CreateRenderTargetView(halfResPassTarget, null, passRtvHandle);
+            var overlayRtvHandle = halfResRtvHeap.GetCPUDescriptorHandleForHeapStart();
             // The second RTV lies one rtvDescriptorSize past the heap start, because the heap
             // holds two descriptors.
-            segRtvHandle2.Ptr += rtvDescriptorSize;
-            device.CreateRenderTargetView(halfResOverlayTarget, null, segRtvHandle2);
+            overlayRtvHandle.Ptr += rtvDescriptorSize;
+            device.CreateRenderTargetView(halfResOverlayTarget, null, overlayRtvHandle);
         }
 
         compositeTarget = device.CreateCommittedResource(HeapType.Default,
