@@ -230,10 +230,10 @@ namespace DXRenderer
 
             // The destination is wrapped fresh each call because the pointer can change between
             // frames. The wrapper is not AddRef'd, so the image stays the runtime's to release.
-            var destCopy = new ID3D12Resource(destNativePtr);
+            var destTexture = new ID3D12Resource(destNativePtr);
             // The RTV is rewritten every frame into the one persistent slot, since the destination
             // resource may differ between calls.
-            device.CreateRenderTargetView(destCopy, null, vrRtvHeap.GetCPUDescriptorHandleForHeapStart());
+            device.CreateRenderTargetView(destTexture, null, vrRtvHeap.GetCPUDescriptorHandleForHeapStart());
 
             // Upload latest audio spectrum
             if (spectrumDirty)
@@ -285,7 +285,7 @@ namespace DXRenderer
             commandList.ResourceBarrierTransition(sceneTarget, ResourceStates.RenderTarget, ResourceStates.PixelShaderResource);
 
             // Present into the destination texture.
-            commandList.ResourceBarrierTransition(destCopy, ResourceStates.Common, ResourceStates.RenderTarget);
+            commandList.ResourceBarrierTransition(destTexture, ResourceStates.Common, ResourceStates.RenderTarget);
             var presentRtv = vrRtvHeap.GetCPUDescriptorHandleForHeapStart();
             commandList.ClearRenderTargetView(presentRtv, new Color4(0, 0, 0, 1));
             commandList.OMSetRenderTargets(presentRtv);
@@ -297,7 +297,7 @@ namespace DXRenderer
                 commandList.SetPipelineState(WidePipelineState);
                 commandList.DrawInstanced(4, 1, 0, 0);
             }
-            commandList.ResourceBarrierTransition(destCopy, ResourceStates.RenderTarget, ResourceStates.Common);
+            commandList.ResourceBarrierTransition(destTexture, ResourceStates.RenderTarget, ResourceStates.Common);
 
             commandList.Close();
             commandQueue.ExecuteCommandList(commandList);
