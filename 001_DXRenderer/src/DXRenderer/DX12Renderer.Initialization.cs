@@ -255,8 +255,8 @@ public partial class DX12Renderer : IRenderer, IDisposable
             timeConstantPointer = (nint)timeConstantBuffer.Map<byte>(0);
         }
 
-        const uint cb3Size = 256u;
-        dspParamsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(cb3Size),
+        const uint dspParamsSize = 256u;
+        dspParamsBuffer = device.CreateCommittedResource(HeapType.Upload, ResourceDescription.Buffer(dspParamsSize),
                                 ResourceStates.GenericRead);
         unsafe
         {
